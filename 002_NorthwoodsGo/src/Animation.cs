@@ -340,7 +340,7 @@ namespace Northwoods.Go
       // and a manager duration of 600 ms, the animation runs for 600 ms.
       this._CurrentDuration = (int)(this._Duration ?? predefined.Duration).TotalMilliseconds;
       this._CurrentEasing = this._Easing;
-      if (predefined._InitialAnimationOngoing && predefined._InitialAnimationStyle == InitialAnimationStyle.AnimateExpansion)
+      if (predefined._InitialAnimationOngoing && predefined._InitialAnimationStyle == AnimationStyle.AnimateExpansion)
       {
         if (this == predefined.DefaultAnimation) // only for the default animation
         {
@@ -420,8 +420,8 @@ namespace Northwoods.Go
       {
         // Colour effects take Brushes and animate only solid paints. If either end is any other
         // kind of paint, the effect is dropped.
-        if (!((startValue as Brush)!.Paint is SolidPaint scolor)
-            ||  !((endValue as Brush)!.Paint is SolidPaint ecolor))
+        if (!(((Brush)startValue).Paint is SolidPaint scolor)
+            ||  !(((Brush)endValue).Paint is SolidPaint ecolor))
           return this;
 
         startValue = scolor.Color;

@@ -205,10 +205,10 @@ namespace Northwoods.Go {
         }
 
         if (diagram.GetRenderingHint("temporaryPixelRatio") != null) {
-          _ = diagram.EnableTempPixelRatio(); // if we rescale, don't need to do this later
+          diagram.EnableTempPixelRatio(); // if we rescale, don't need to do this later
         }
 
-        _ = diagram.MaybeResize();
+        diagram.MaybeResize();
 
         _PendingAnimation = false;
 
@@ -227,7 +227,7 @@ namespace Northwoods.Go {
         // AnimationStarting raised.
         diagram.InvalidateDocumentBounds();
 
-        _ = da.ModifyObjects();
+        da.ModifyObjects(0);
         diagram.DoUpdate(true);
 
         RestoreState();
@@ -324,7 +324,7 @@ namespace Northwoods.Go {
               if (!anim.ObjectsHaveDiagram()) {
                 anim._IsSuspended = true;
               } else {
-                _ = anim.Tick();
+                anim.Tick(false);
               }
             }
           }
@@ -411,14 +411,14 @@ namespace Northwoods.Go {
       }
 
       if (_IsAnimating) {
-        _ = da.DoCompletion(true);
+        da.DoCompletion(true);
         da.ClearState(null);
 
         // Only custom animations in _ActiveAnimations are completed, and only when asked.
         // Completion jumps each one to its end state.
         if (stopsAllAnimations) {
           foreach (var animation in _ActiveAnimations) {
-            _ = animation.DoCompletion(true);
+            animation.DoCompletion(true);
           }
         }
       } else {

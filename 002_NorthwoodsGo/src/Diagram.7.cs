@@ -690,7 +690,7 @@ public partial class Diagram : IDiagram, IHasContextMenu, IHasToolTip {
         if (oldr != value)
         {
           // The Infinity check runs only when Debug is on.
-          if (this.Debug && (double.IsInfinity(value.Width) || double.IsInfinity(value.Height)))
+          if (Diagram.Debug && (double.IsInfinity(value.Width) || double.IsInfinity(value.Height)))
           {
             Go.Trace.ArgumentError("value", "FixedBounds width/height must not be Infinity");
           }
@@ -937,7 +937,7 @@ public partial class Diagram : IDiagram, IHasContextMenu, IHasToolTip {
       set
       {
         // The range check runs only when Debug is on; the value is stored either way.
-        if (this.Debug && value <= 0)
+        if (Diagram.Debug && value <= 0)
         {
           Go.Trace.ArgumentRangeError("value", "DefaultScale must be larger than zero, not: " + value);
         }

@@ -7,7 +7,7 @@ using System.Windows;
 using System.Windows.Input;
 
 using Northwoods.Go.Tools;
-using Northwoods.Go.Layout;
+using Northwoods.Go.Layouts;
 using System.IO;
 using System.Text;
 using System.Text.Json;

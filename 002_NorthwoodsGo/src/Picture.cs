@@ -233,7 +233,7 @@ namespace Northwoods.Go
             bool success = pc.PictureMap.TryGetValue(uri, out ImageElement pic);
             if (!success)
             {
-                pic = new ImageElement(uri);
+                pic = new ImageElement(uri, null);
                 pc.PictureMap[uri] = pic;
                 pc.GetImageForURI(uri, pic);
             }

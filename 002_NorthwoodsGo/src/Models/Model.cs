@@ -1348,7 +1348,7 @@ namespace Northwoods.Go.Models
           return;
         }
       }
-      if (!ModelHelper.MakeKeyUnique(key!, prop, nodedata, _MapKeyNodeData))
+      if (!ModelHelper.MakeKeyUnique(key!, prop, nodedata, _MapKeyNodeData, 2))
       {
         Trace.Error("Model.MakeNodeDataKeyUnique could not automatically generate a key: " + key);
       }

@@ -3,7 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 
 using Northwoods.Go.Tools;
-using Northwoods.Go.Layout;
+using Northwoods.Go.Layouts;
 
 namespace Northwoods.Go.Models
 {

@@ -5,7 +5,7 @@ using System.Windows;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-using Northwoods.Go.Layout;
+using Northwoods.Go.Layouts;
 
 namespace Northwoods.Go.Models
 {

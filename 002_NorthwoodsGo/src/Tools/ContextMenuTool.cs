@@ -194,7 +194,7 @@ public class ContextMenuTool : Tool
     GraphObject currentElement = null;
 
     // Passing the diagram skips hit-testing, so only the diagram's own menu can be returned.
-    if (obj is not Diagram)
+    if (obj is not Northwoods.Go.Diagram)
     {
       if (obj is GraphObject graphObject)
       {
@@ -203,7 +203,7 @@ public class ContextMenuTool : Tool
       else
       {
         // Elements in temporary layers are ignored by the hit test.
-        currentElement = diagram.FindElementAt<GraphObject>(e.DocumentPoint, predicate: x => !x.Layer.IsTemporary);
+        currentElement = diagram.FindElementAt<GraphObject>(e.DocumentPoint, pred: x => !x.Layer.IsTemporary);
 
       }
     }

@@ -6,7 +6,7 @@ namespace Northwoods.Go.Wpf {
     internal SKPicture? _Picture = null;
     internal SKPictureRecorder _Recorder = new SKPictureRecorder();
 
-    public ContextSkiaSharp(Brush bgColor) {
+    public ContextSkiaSharp(System.Windows.Media.Brush bgColor) {
       _BackColor = SKColors.White;
       // Only a solid brush sets the background; gradients, images or null leave it white.
       var scb = bgColor as SolidColorBrush;

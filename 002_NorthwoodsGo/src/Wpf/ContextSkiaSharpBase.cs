@@ -246,6 +246,11 @@ namespace Northwoods.Go.Wpf
             }
         }
 
+        /// <summary>
+        /// Whether images are drawn smoothly resampled; when false, DrawImage takes the nearest pixel.
+        /// </summary>
+        public bool ImageSmoothingEnabled { get; set; } = true;
+
         public float ShadowBlur
         {
             get => _ShadowBlur;
@@ -485,9 +490,10 @@ namespace Northwoods.Go.Wpf
                 }
             }
 
+            var sampling = ImageSmoothingEnabled ? new SKSamplingOptions(SKCubicResampler.Mitchell) : new SKSamplingOptions(SKFilterMode.Nearest);
             if (GlobalAlpha == 1)
             {
-                Canvas.DrawImage(img, first, second, new(SKCubicResampler.Mitchell), paint: null);
+                Canvas.DrawImage(img, first, second, sampling, paint: null);
             }
             else
             {
@@ -495,7 +501,7 @@ namespace Northwoods.Go.Wpf
                 // GlobalAlpha, and Skia applies that to the image.
                 using var paint = new SKPaint();
                 ApplyGlobalAlpha(paint);
-                Canvas.DrawImage(img, first, second, new(SKCubicResampler.Mitchell), paint);
+                Canvas.DrawImage(img, first, second, sampling, paint);
             }
         }
 

@@ -9,7 +9,7 @@ namespace Northwoods.Go.Wpf {
     internal Stream? _Stream = null;
     internal XDocument? _XDocument = null;
 
-    public ContextSkiaSharpSvg(Brush bgColor) {
+    public ContextSkiaSharpSvg(System.Windows.Media.Brush bgColor) {
       _BackColor = SKColors.White;
       var scb = bgColor as SolidColorBrush;
       if (scb != null) {

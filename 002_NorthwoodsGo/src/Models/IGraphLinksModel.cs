@@ -1,0 +1,7 @@
+using System.Collections;
+
+namespace Northwoods.Go.Models;
+
+public interface IGraphLinksModel {
+
+}

@@ -1,0 +1,3 @@
+namespace Northwoods.Go.Models;
+
+public delegate object TargetConversion(object val, object target);

@@ -1,0 +1,7 @@
+using Northwoods.Go.Models;
+
+namespace Northwoods.Go.Tools;
+
+public class ResizingTool : Tool {
+
+}

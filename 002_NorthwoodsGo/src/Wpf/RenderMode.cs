@@ -1,0 +1,6 @@
+namespace Northwoods.Go.Wpf;
+
+public enum RenderMode {
+  Software = 0,
+  Hardware = 1,
+}

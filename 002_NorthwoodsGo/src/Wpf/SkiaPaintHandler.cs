@@ -1,0 +1,3 @@
+namespace Northwoods.Go.Wpf;
+
+public delegate void SkiaPaintHandler(SkiaSharp.SKCanvas canvas, SkiaSharp.SKSizeI pixelSize, SkiaSharp.SKSize logicalSize);
