@@ -1,0 +1,69 @@
+using Northwoods.Go;
+using Xunit;
+
+namespace GoWpf.Tests;
+
+public class ShapeTests {
+  [Fact]
+  public void PathStringParsesAndStringifiesBack() {
+    // Relative commands, H/V, implicit repeats and S/T reflections come back as absolute segments.
+    var g = Geometry.Parse("F m1 1 h4 v4 l-4 0z X M10 10 L12 10 14 12 C15 10 17 10 18 12 S21 14 22 12 Q23 10 24 12 T26 12 A2 2 0 0 1 30 12");
+    var s = Geometry.Stringify(g);
+    Assert.Equal("F M1 1 L5 1 L5 5 L1 5z X M10 10 L12 10 L14 12 C15 10 17 10 18 12 C19 14 21 14 22 12 Q23 10 24 12 Q25 14 26 12 A2 2 0 0 1 30 12", s);
+    var back = Geometry.Parse(s);
+    Assert.Equal(2, back.Figures.Count);
+    Assert.True(back.Figures[0].IsFilled);
+    Assert.False(back.Figures[1].IsFilled);
+    for (var i = 0; i < 2; i++) Assert.True(g.Figures[i].EqualsApprox(back.Figures[i]));
+    Assert.Equal(s, Geometry.Stringify(back));
+  }
+
+  [Fact]
+  public void FigureGeometryHasItsBoundsAtTheSize() {
+    var g = Geo.GeometryGenerators["Diamond"](null, 40, 20);
+    var b = g.Bounds;
+    Assert.Equal((0.0, 0.0, 40.0, 20.0), (b.X, b.Y, b.Width, b.Height));
+    Assert.Equal(0.25, g.Spot1.X);
+    // A Capsule's round ends are arcs; their curves bound it exactly.
+    b = Geo.GeometryGenerators["Capsule"](null, 100, 40).Bounds;
+    Assert.Equal(0, b.X, 6);
+    Assert.Equal(0, b.Y, 6);
+    Assert.Equal(100, b.Width, 6);
+    Assert.Equal(40, b.Height, 6);
+  }
+
+  [Fact]
+  public void ShapeMeasuresToGeometryPlusStroke() {
+    var s = new Shape("Rectangle") { DesiredSize = new Size(40, 20), StrokeWidth = 4 };
+    s.Measure(double.PositiveInfinity, double.PositiveInfinity);
+    Assert.Equal(44, s.MeasuredBounds.Width);
+    Assert.Equal(24, s.MeasuredBounds.Height);
+    var b = s.Geometry.Bounds;
+    Assert.Equal((40.0, 20.0), (b.Width, b.Height));
+    // A given geometry keeps its size, moved by its bounds' origin.
+    var p = new Shape { GeometryString = "M10 10 L30 20", StrokeWidth = 2 };
+    p.Measure(double.PositiveInfinity, double.PositiveInfinity);
+    Assert.Equal((22.0, 12.0), (p.MeasuredBounds.Width, p.MeasuredBounds.Height));
+  }
+
+  [Fact]
+  public void FilledShapeContainsPointsInside() {
+    var s = new Shape("Diamond") { DesiredSize = new Size(40, 40), StrokeWidth = 0, Stroke = null };
+    s.Measure(double.PositiveInfinity, double.PositiveInfinity);
+    Assert.True(s.ContainsLocalPoint(new Point(20, 20)));
+    Assert.True(s.ContainsLocalPoint(new Point(20, 2)));
+    Assert.False(s.ContainsLocalPoint(new Point(3, 3)));
+    s.Fill = null;
+    Assert.False(s.ContainsLocalPoint(new Point(20, 20)));
+  }
+
+  [Fact]
+  public void StrokedLineContainsPointsNearIt() {
+    var s = new Shape { GeometryString = "M0 0 L100 0", StrokeWidth = 4, Fill = "black" };
+    s.Measure(double.PositiveInfinity, double.PositiveInfinity);
+    // The line is drawn at y = 2, half the stroke in.
+    Assert.True(s.ContainsLocalPoint(new Point(50, 4.5)));
+    Assert.False(s.ContainsLocalPoint(new Point(50, 6)));
+    Assert.False(s.ContainsLocalPoint(new Point(106, 2)));
+  }
+}
