@@ -1,11 +1,11 @@
-using System.Collections;
-using Northwoods.Go.Models;
-using Northwoods.Go.Tools;
-using Northwoods.Go.PanelLayouts;
-using Northwoods.Go.Layouts;
-
 namespace Northwoods.Go;
 
+/// <summary>
+/// Extension methods on double (ExtensionMethods in Utils.cs is not partial).
+/// </summary>
 internal static class DoubleExtensions {
-  public static bool IsNaN(this double d) { throw new NotImplementedException(); }
+  /// <summary>
+  /// True when the number is NaN.
+  /// </summary>
+  public static bool IsNaN(this double d) { return double.IsNaN(d); }
 }
