@@ -394,7 +394,8 @@ public class Shape : GraphObject, IGraduatedObject {
 
   /// <summary>
   /// Sizes the geometry: DesiredSize if set, else the available size less the stroke where the
-  /// shape stretches and the room is finite, else the given geometry's size or 100 for a figure.
+  /// shape stretches (or is an Auto panel's main element) and the room is finite, else the given
+  /// geometry's size or 100 for a figure.
   /// The natural size adds the stroke width.
   /// </summary>
   private protected override void MeasureProtected(double width, double height, double minw, double minh) {
@@ -407,11 +408,14 @@ public class Shape : GraphObject, IGraduatedObject {
       h = b.Height;
     }
     var ds = DesiredSize;
-    var stretch = GetEffectiveStretch(false);
+    var stretch = GetEffectiveStretch(true);
+    // The main element of an Auto panel is measured at the size that holds the other elements.
+    var pan = Panel;
+    var main = pan != null && pan.Type == PanelLayoutAuto.Instance && pan.FindMainElement() == this;
     if (!double.IsNaN(ds.Width)) w = ds.Width;
-    else if ((stretch == Stretch.Fill || stretch == Stretch.Horizontal) && double.IsFinite(width)) w = Math.Max(0, width - sw);
+    else if ((main || stretch == Stretch.Fill || stretch == Stretch.Horizontal) && double.IsFinite(width)) w = Math.Max(0, width - sw);
     if (!double.IsNaN(ds.Height)) h = ds.Height;
-    else if ((stretch == Stretch.Fill || stretch == Stretch.Vertical) && double.IsFinite(height)) h = Math.Max(0, height - sw);
+    else if ((main || stretch == Stretch.Fill || stretch == Stretch.Vertical) && double.IsFinite(height)) h = Math.Max(0, height - sw);
     w = Math.Max(w, minw - sw);
     h = Math.Max(h, minh - sw);
 
