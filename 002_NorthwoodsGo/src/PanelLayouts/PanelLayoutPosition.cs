@@ -1,8 +1,64 @@
-
 namespace Northwoods.Go.PanelLayouts;
 
+/// <summary>
+/// The Position layout puts each element at its <see cref="GraphObject.Position"/> in the panel's
+/// coordinates (an unset Position counts as 0), at its natural size. The panel covers its origin
+/// and all elements with their margins; elements at negative positions extend it up and left.
+/// </summary>
 public sealed class PanelLayoutPosition : PanelLayout {
-  public static PanelLayoutPosition Instance { get; }
-  public override void Measure(Panel panel, double width, double height, IList<GraphObject> children, ref Rect union, double minw, double minh) { throw new NotImplementedException(); }
-  public override void Arrange(Panel panel, IList<GraphObject> children, Rect union) { throw new NotImplementedException(); }
+  static readonly Lazy<PanelLayoutPosition> _Lazy = new Lazy<PanelLayoutPosition>(() => new PanelLayoutPosition());
+
+  /// <summary>
+  /// Gets the single instance of the Position layout.
+  /// </summary>
+  public static PanelLayoutPosition Instance { get { return _Lazy.Value; } }
+
+  PanelLayoutPosition() { }
+
+  /// <summary>
+  /// Measures every element with unlimited space and unions their areas with the origin.
+  /// </summary>
+  public override void Measure(Panel panel, double width, double height, IList<GraphObject> children, ref Rect union, double minw, double minh) {
+    var locelt = panel.GetLocationElement();
+    double x1 = 0, y1 = 0, x2 = 0, y2 = 0;
+    for (var i = 0; i < children.Count; i++) {
+      var elt = children[i];
+      if (!elt.Visible && elt != locelt) continue;
+      elt.Measure(double.PositiveInfinity, double.PositiveInfinity, 0, 0);
+      if (!elt.Visible) continue;
+      var b = ElementArea(elt);
+      x1 = Math.Min(x1, b.X);
+      y1 = Math.Min(y1, b.Y);
+      x2 = Math.Max(x2, b.X + b.Width);
+      y2 = Math.Max(y2, b.Y + b.Height);
+    }
+    union = new Rect(x1, y1, Math.Max(x2 - x1, minw), Math.Max(y2 - y1, minh));
+  }
+
+  /// <summary>
+  /// Arranges each element at its Position, shifted by how far the union reaches above or left
+  /// of the origin and by the padding.
+  /// </summary>
+  public override void Arrange(Panel panel, IList<GraphObject> children, Rect union) {
+    var pad = panel.Padding;
+    for (var i = 0; i < children.Count; i++) {
+      var elt = children[i];
+      if (!elt.Visible) continue;
+      var pos = elt.Position;
+      var mb = elt.MeasuredBounds;
+      var x = (double.IsNaN(pos.X) ? 0 : pos.X) - union.X + pad.Left;
+      var y = (double.IsNaN(pos.Y) ? 0 : pos.Y) - union.Y + pad.Top;
+      elt.Arrange(x, y, mb.Width, mb.Height);
+    }
+  }
+
+  // the area an element takes, margin included
+  static Rect ElementArea(GraphObject elt) {
+    var pos = elt.Position;
+    var m = elt.Margin;
+    var mb = elt.MeasuredBounds;
+    var x = double.IsNaN(pos.X) ? 0 : pos.X;
+    var y = double.IsNaN(pos.Y) ? 0 : pos.Y;
+    return new Rect(x - m.Left, y - m.Top, Math.Max(mb.Width + m.Left + m.Right, 0), Math.Max(mb.Height + m.Top + m.Bottom, 0));
+  }
 }
