@@ -1,0 +1,75 @@
+using Northwoods.Go;
+using Northwoods.Go.Models;
+using Northwoods.Go.PanelLayouts;
+using Xunit;
+
+namespace GoWpf.Tests;
+
+public class PanelTests {
+  static void Layout(GraphObject g) {
+    g.Measure(double.PositiveInfinity, double.PositiveInfinity);
+    var mb = g.MeasuredBounds;
+    g.Arrange(0, 0, mb.Width, mb.Height);
+  }
+
+  static Panel Box(double w, double h) {
+    return new Panel { DesiredSize = new Size(w, h) };
+  }
+
+  [Fact]
+  public void TemplateWithDataShowsBoundTextSizedByTextAndMargins() {
+    var tb = new TextBlock { Name = "TEXT", Margin = new Margin(2, 3, 4, 5) }.Bind("Text", "Name");
+    var template = new Part(PanelLayoutVertical.Instance).Add(
+      new Panel(PanelLayoutAuto.Instance).Set(new { Padding = new Margin(1) }).Add(tb));
+    var part = (Part)template.Copy();
+    part.Data = new { Name = "Hello" };
+    Layout(part);
+    var text = (TextBlock)part.FindElement("TEXT");
+    Assert.Equal("Hello", text.Text);
+    Assert.Equal("", tb.Text);
+    var tw = text.MeasuredBounds.Width;
+    Assert.True(tw > 0);
+    Assert.Equal(tw + 5 + 3 + 2, part.MeasuredBounds.Width, 6);
+    Assert.Equal(text.MeasuredBounds.Height + 2 + 4 + 2, part.MeasuredBounds.Height, 6);
+    Assert.Equal(1 + 5, text.ActualBounds.X, 6);
+  }
+
+  [Fact]
+  public void TablePutsCellsInRowsAndColumns() {
+    var a = Box(30, 10);
+    var b = Box(20, 40);
+    var c = Box(5, 5);
+    b.Column = 1;
+    c.Row = 1; c.Column = 1; c.Alignment = Spot.BottomRight;
+    var table = new Panel(PanelLayoutTable.Instance).Add(a, b, c);
+    Layout(table);
+    Assert.Equal(new Rect(0, 15, 30, 10), a.ActualBounds);
+    Assert.Equal(new Rect(30, 0, 20, 40), b.ActualBounds);
+    Assert.Equal(new Rect(45, 40, 5, 5), c.ActualBounds);
+    Assert.Equal(new Rect(0, 0, 50, 45), table.NaturalBounds);
+  }
+
+  [Fact]
+  public void HorizontalStacksAndStretches() {
+    var a = Box(30, 10);
+    var b = Box(20, 40);
+    b.Margin = new Margin(0, 2, 0, 3);
+    var c = new Panel { Width = 10, Stretch = Stretch.Vertical };
+    var row = new Panel(PanelLayoutHorizontal.Instance).Add(a, b, c);
+    Layout(row);
+    Assert.Equal(new Rect(0, 15, 30, 10), a.ActualBounds);
+    Assert.Equal(new Rect(33, 0, 20, 40), b.ActualBounds);
+    Assert.Equal(new Rect(55, 0, 10, 40), c.ActualBounds);
+  }
+
+  [Fact]
+  public void LinkLayoutCountsNegativeSegmentIndexesFromTheEnd() {
+    var pts = new List<Point> { new Point(0, 0), new Point(100, 0), new Point(100, 50) };
+    var p = PanelLayoutLink.PointOnRoute(pts, -1, 0.2, out var angle);
+    Assert.Equal(new Point(100, 40), p);
+    Assert.Equal(90, angle, 6);
+    var mid = PanelLayoutLink.PointOnRoute(pts, double.NaN, 0, out angle);
+    Assert.Equal(new Point(75, 0), mid);
+    Assert.Equal(0, angle, 6);
+  }
+}
