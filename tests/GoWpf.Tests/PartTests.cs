@@ -1,0 +1,114 @@
+using Northwoods.Go;
+using Northwoods.Go.PanelLayouts;
+using Xunit;
+
+namespace GoWpf.Tests;
+
+public class PartTests {
+  static Panel Box(double w, double h, string name = null) {
+    return new Panel { DesiredSize = new Size(w, h), Name = name };
+  }
+
+  static Node NodeAt(double x, double y, double w, double h) {
+    var n = new Node();
+    n.Add(Box(w, h));
+    n.Location = new Point(x, y);
+    n.EnsureBounds();
+    return n;
+  }
+
+  [Fact]
+  public void LocationNamesTheLocationSpotOfTheLocationElement() {
+    var n = new Node(PanelLayoutVertical.Instance) { LocationSpot = Spot.Center, LocationElementName = "BODY" };
+    n.Add(Box(40, 10), Box(40, 20, "BODY"));
+    n.Location = new Point(100, 100);
+    n.EnsureBounds();
+    // the centre of BODY, which lies 10 below the top of the node, is at the location
+    Assert.Equal(new Rect(80, 80, 40, 30), n.ActualBounds);
+    n.Position = new Point(0, 0);
+    Assert.Equal(new Point(20, 20), n.Location);
+  }
+
+  [Fact]
+  public void TreeParentAndChildrenFollowTheLinks() {
+    var a = new Node();
+    var b = new Node();
+    var c = new Node();
+    var ab = new Link { FromNode = a, ToNode = b };
+    var ac = new Link { FromNode = a, ToNode = c };
+    Assert.Same(a, b.FindTreeParentNode());
+    Assert.Same(ab, b.FindTreeParentLink());
+    Assert.Null(a.FindTreeParentNode());
+    Assert.Equal(new[] { b, c }, a.FindTreeChildrenNodes());
+    Assert.False(a.IsTreeLeaf);
+    Assert.True(b.IsTreeLeaf);
+    ac.ToNode = null;
+    Assert.Equal(new[] { b }, a.FindTreeChildrenNodes());
+  }
+
+  [Fact]
+  public void CollapsingATreeHidesTheSubtreeAndItsLinks() {
+    var a = new Node();
+    var b = new Node();
+    var c = new Node();
+    var ab = new Link { FromNode = a, ToNode = b };
+    new Link { FromNode = b, ToNode = c };
+    a.IsTreeExpanded = false;
+    Assert.False(b.IsVisible());
+    Assert.False(c.IsVisible());
+    Assert.False(ab.IsVisible());
+    a.IsTreeExpanded = true;
+    Assert.True(c.IsVisible());
+    Assert.True(ab.IsVisible());
+  }
+
+  [Fact]
+  public void GroupPlaceholderCoversTheMembersWithItsPadding() {
+    var g = new Group(PanelLayoutAuto.Instance);
+    g.Add(new Placeholder { Padding = new Margin(5) });
+    var n1 = NodeAt(0, 0, 20, 20);
+    var n2 = NodeAt(50, 30, 20, 20);
+    n1.ContainingGroup = g;
+    n2.ContainingGroup = g;
+    Assert.Equal(new HashSet<Part> { n1, n2 }, new HashSet<Part>(g.MemberParts));
+    Assert.True(n2.IsMemberOf(g));
+    g.EnsureBounds();
+    Assert.Equal(new Rect(-5, -5, 80, 60), g.ActualBounds);
+    n2.ContainingGroup = null;
+    g.EnsureBounds();
+    Assert.Equal(new Rect(-5, -5, 30, 30), g.ActualBounds);
+  }
+
+  [Fact]
+  public void CollapsedGroupHidesItsMembers() {
+    var outer = new Group();
+    var inner = new Group { ContainingGroup = outer };
+    var n = new Node { ContainingGroup = inner };
+    outer.IsSubGraphExpanded = false;
+    Assert.False(n.IsVisible());
+    Assert.False(inner.IsVisible());
+    outer.IsSubGraphExpanded = true;
+    Assert.True(n.IsVisible());
+  }
+
+  [Fact]
+  public void UnnestedPartsLeaveOutMembersOfOtherParts() {
+    var g = new Group();
+    var n = new Node { ContainingGroup = g };
+    var m = new Node();
+    Assert.Equal(new HashSet<Part> { g, m }, new HashSet<Part>(Part.FindUnnestedNodes(new Part[] { n, g, m })));
+  }
+
+  [Fact]
+  public void LayerFindsTheFrontmostPartAtAPoint() {
+    var layer = new Layer();
+    var back = NodeAt(0, 0, 50, 50);
+    var front = NodeAt(20, 20, 50, 50);
+    layer.InternalAdd(99999999, front, false);
+    layer.InternalAdd(99999999, back, false);
+    back.ZOrder = -1;
+    Assert.Equal(new Part[] { back, front }, layer.Parts);
+    Assert.Same(front, layer.FindElementAt<Part>(new Point(30, 30), o => o.Part));
+    Assert.Same(back, layer.FindElementAt<Part>(new Point(10, 10), o => o.Part));
+  }
+}
