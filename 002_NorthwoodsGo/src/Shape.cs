@@ -36,6 +36,8 @@ public class Shape : GraphObject, IGraduatedObject {
   internal Geometry _Geometry;
   // The geometry last measured: the figure's, or the given one stretched; null to use _Geometry.
   private Geometry? _DrawGeometry;
+  // The given geometry that _DrawGeometry was stretched from, null for a figure's.
+  private Geometry? _DrawSource;
 
   /// <summary>
   /// Create a Shape, by default a black "None" (rectangle) figure with a black stroke of width 1.
@@ -427,10 +429,12 @@ public class Shape : GraphObject, IGraduatedObject {
         g = MakeFigureGeometry(w, h);
       }
       _DrawGeometry = g;
+      _DrawSource = null;
     } else {
       var b = geo.Bounds;
       var gs = GetGeometryStretch();
       _DrawGeometry = null;
+      _DrawSource = geo;
       if (gs != GeometryStretch.None && (b.Width != w || b.Height != h)) {
         var sx = b.Width > 0 ? w / b.Width : 1;
         var sy = b.Height > 0 ? h / b.Height : 1;
@@ -450,10 +454,25 @@ public class Shape : GraphObject, IGraduatedObject {
     CommonArrange(fx, fy, fw, fh);
   }
 
-  // Where the geometry's coordinates start within the shape.
-  private void GetOffset(Geometry g, out double ox, out double oy) {
+  // The geometry drawn: the one made at the last measure, unless the given geometry has been
+  // replaced since.
+  private Geometry? GetDrawGeometry() {
+    return _DrawGeometry != null && _DrawSource == _Geometry ? _DrawGeometry : _Geometry;
+  }
+
+  /// <summary>
+  /// The offset from the drawn geometry's coordinates to this shape's local coordinates: half the
+  /// stroke width, less the top-left of the bounds of a given geometry.
+  /// </summary>
+  internal Point GetGeometryOffset() {
+    var g = GetDrawGeometry();
+    GetOffset(g, out var ox, out var oy);
+    return new Point(ox, oy);
+  }
+
+  private void GetOffset(Geometry? g, out double ox, out double oy) {
     ox = oy = _StrokeWidth / 2;
-    if (_Geometry != null) {
+    if (_Geometry != null && g != null) {
       var b = g.Bounds;
       ox -= b.X;
       oy -= b.Y;
@@ -464,7 +483,7 @@ public class Shape : GraphObject, IGraduatedObject {
   /// Fills the filled figures and then strokes all of them, with dashes if any.
   /// </summary>
   internal override void DrawProtected(IDrawingContext context, Diagram diagram) {
-    var g = _DrawGeometry ?? _Geometry;
+    var g = GetDrawGeometry();
     if (g == null) return;
     GetOffset(g, out var ox, out var oy);
     var b = NaturalBounds;
@@ -564,7 +583,7 @@ public class Shape : GraphObject, IGraduatedObject {
   /// (with a Stroke).
   /// </summary>
   internal bool ContainsLocalPoint(Point p) {
-    var g = _DrawGeometry ?? _Geometry;
+    var g = GetDrawGeometry();
     if (g == null) return false;
     GetOffset(g, out var ox, out var oy);
     var x = p.X - ox;
