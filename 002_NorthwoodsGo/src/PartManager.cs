@@ -62,7 +62,7 @@ public class PartManager {
     Following(() => {
       var made = new List<Part>();
       foreach (var d in nodedatasource.ToList()) {
-        var p = Ensure(d, false, out _);
+        var p = Ensure(d, false, false, out _);
         if (p != null) made.Add(p);
       }
       foreach (var p in made) Relate(p);
@@ -77,7 +77,7 @@ public class PartManager {
     Following(() => {
       var made = new List<Part>();
       foreach (var d in linkdatasource.ToList()) {
-        var p = Ensure(d, true, out _);
+        var p = Ensure(d, true, false, out _);
         if (p != null) made.Add(p);
       }
       foreach (var p in made) Relate(p);
@@ -268,7 +268,6 @@ public class PartManager {
       if (!_NodeParts.TryGetValue(data, out var x) || x != part) return;
       _NodeParts.Remove(data);
       if (IsQuiet() || !model.ContainsNodeData(data)) return;
-      if (part is Node ln && ln.LabeledLink?.Data is object ld && model is ILinkLabelsModel lm) lm.RemoveLabelKeyForLinkData(ld, model.GetKeyForNodeData(data));
       model.RemoveNodeData(data);
     }
   }
@@ -364,7 +363,8 @@ public class PartManager {
     } else {
       var data = m == ModelChangeType.NodeDataSource || m == ModelChangeType.LinkDataSource
         ? (e.Change == ChangeType.Insert ? e.NewValue : e.OldValue) : e.Object;
-      var p = Ensure(data, m >= ModelChangeType.LinkDataSource, out var replaced);
+      var recat = m == ModelChangeType.NodeCategory || m == ModelChangeType.LinkCategory;
+      var p = Ensure(data, m >= ModelChangeType.LinkDataSource, recat, out var replaced);
       // a replacing part takes over the links, members and label of the old one
       if (replaced) {
         foreach (var q in AllParts()) Relate(q);
@@ -374,9 +374,10 @@ public class PartManager {
     }
   }
 
-  // Makes the part of a data exist when the model holds the data, with a template of its current
-  // category, or removes it when the model no longer holds the data.
-  private Part Ensure(object data, bool link, out bool replaced) {
+  // Makes the part of a data exist when the model holds the data, or removes it when the model no
+  // longer holds the data. With recat, a part whose category (or group-ness) differs from the data's
+  // is replaced by one from the template of the data's category.
+  private Part Ensure(object data, bool link, bool recat, out bool replaced) {
     replaced = false;
     if (data == null) return null;
     var diagram = Diagram;
@@ -388,7 +389,7 @@ public class PartManager {
     }
     var cat = (link ? (model as ILinkModel)?.GetLinkCategoryForData(data) : model.GetCategoryForNodeData(data)) ?? "";
     var group = !link && model is IGroupModel gm && gm.IsGroupForData(data);
-    if (p != null && p.Category == cat && (link || (p is Group) == group)) return p;
+    if (p != null && (!recat || p.Category == cat && (link || (p is Group) == group))) return p;
     var n = Make(data, link, group, cat);
     if (p != null && n != null) {
       if (!n.Location.IsReal()) n.Location = p.Location;
