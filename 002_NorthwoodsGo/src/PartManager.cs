@@ -306,9 +306,9 @@ public class PartManager {
   /// </summary>
   public void UpdateAllTargetBindings(string srcprop = "") {
     foreach (var p in AllParts()) {
-      Retarget(p, null, srcprop);
+      p.UpdateTargetBindings(null, srcprop);
       p.WalkPanels(pn => {
-        if (pn != p && pn.Data != null) Retarget(pn, null, srcprop);
+        if (pn != p && pn.Data != null) pn.UpdateTargetBindings(null, srcprop);
       });
     }
   }
@@ -472,12 +472,12 @@ public class PartManager {
       return;
     }
     var found = false;
-    if (_NodeParts.TryGetValue(data, out var p)) { Retarget(p, null, srcprop); found = true; }
-    if (_LinkParts.TryGetValue(data, out var l)) { Retarget(l, null, srcprop); found = true; }
+    if (_NodeParts.TryGetValue(data, out var p)) { p.UpdateTargetBindings(null, srcprop); found = true; }
+    if (_LinkParts.TryGetValue(data, out var l)) { l.UpdateTargetBindings(null, srcprop); found = true; }
     if (found) return;
     foreach (var ps in _ItemListPanels.Values) {
       foreach (var ip in ps) {
-        foreach (var e in ip._Elements) if (e is Panel ep && ep.Data == data) Retarget(ep, null, srcprop);
+        foreach (var e in ip._Elements) if (e is Panel ep && ep.Data == data) ep.UpdateTargetBindings(null, srcprop);
       }
     }
   }
@@ -488,14 +488,8 @@ public class PartManager {
     if (list == null || !_ItemListPanels.TryGetValue(list, out var ps)) return;
     foreach (var p in ps.ToList()) {
       var bp = p.FindBindingPanel();
-      if (bp != null) Retarget(bp, p, "");
+      if (bp != null) bp.UpdateTargetBindings(p, "");
       p.InvalidateMeasure();
     }
-  }
-
-  // Evaluates again the target bindings of panel p (of root and what is inside it, when given).
-  // Until Panel.UpdateTargetBindings(GraphObject, string) reaches main it is looked up by name.
-  private static void Retarget(Panel p, GraphObject root, string srcprop) {
-    typeof(Panel).GetMethod("UpdateTargetBindings", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.Invoke(p, new object[] { root, srcprop });
   }
 }
