@@ -11,7 +11,11 @@ public enum ChangeType {
   Insert = 2,
   Remove = 3,
   Transaction = 4,
-  StateChange = 5,
+  /// <summary>
+  /// Another name for <see cref="Transaction"/>: the UndoManager raises its state changes
+  /// (StartingFirstTransaction, CommittedTransaction, FinishedUndo...) as Transaction, and the Diagram reads them as StateChange.
+  /// </summary>
+  StateChange = Transaction,
 }
 
 public enum ErrorMode {

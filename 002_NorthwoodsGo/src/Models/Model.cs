@@ -1880,7 +1880,12 @@ namespace Northwoods.Go.Models
     }
     Action<IDictionary<object, object>, IModel, IModel>? IModel.AfterCopyFunction
     {
-      get { return (Action<IDictionary<object, object>, IModel, IModel>?)(object?)AfterCopyFunction; }
+      get {
+        var f = AfterCopyFunction;
+        if (f == null) return null;
+        return (map, from, to) => f(map.ToDictionary(kv => (TNodeData)kv.Key, kv => (TNodeData)kv.Value),
+          (Model<TNodeData, TNodeKey, TSharedData>)from, (Model<TNodeData, TNodeKey, TSharedData>)to);
+      }
       set { AfterCopyFunction = (Action<IDictionary<TNodeData, TNodeData>, Model<TNodeData, TNodeKey, TSharedData>, Model<TNodeData, TNodeKey, TSharedData>>?)(object?)value; }
     }
 
