@@ -66,4 +66,25 @@ public class ShapeTests {
     Assert.False(s.ContainsLocalPoint(new Point(50, 6)));
     Assert.False(s.ContainsLocalPoint(new Point(106, 2)));
   }
+
+  [Fact]
+  public void GivenGeometryStretchesToTheSizeGiven() {
+    // The check mark of CheckBoxButton: 16.2 square, stretched uniformly into 14 less the stroke.
+    var s = new Shape { GeometryString = "M0 0 M0 8.85 L4.9 13.75 16.2 2.45 M16.2 16.2", StrokeWidth = 2,
+                        Stretch = Stretch.Fill, GeometryStretch = GeometryStretch.Uniform };
+    s.Measure(14, 20);
+    Assert.Equal((14.0, 20.0), (s.MeasuredBounds.Width, s.MeasuredBounds.Height));
+    // A point on the stretched stroke (4.9, 13.75 scaled by 12/16.2, moved by half the stroke).
+    Assert.True(s.ContainsLocalPoint(new Point(1 + 4.9 * 12 / 16.2, 1 + 13.75 * 12 / 16.2)));
+    Assert.False(s.ContainsLocalPoint(new Point(1 + 4.9, 1 + 13.75)));
+  }
+
+  [Fact]
+  public void SvgArcSweepsTheWayItsFlagSays() {
+    var down = Geometry.Parse("M0 0 A50 50 0 0 0 100 0").Bounds;
+    var up = Geometry.Parse("M0 0 A50 50 0 0 1 100 0").Bounds;
+    Assert.Equal((0.0, 50.0), (Math.Round(down.Y, 6), Math.Round(down.Height, 6)));
+    Assert.Equal((-50.0, 50.0), (Math.Round(up.Y, 6), Math.Round(up.Height, 6)));
+    Assert.Equal(100, down.Width, 6);
+  }
 }
