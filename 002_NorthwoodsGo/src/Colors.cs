@@ -11,21 +11,20 @@ namespace Northwoods.Go;
 /// </summary>
 /// <remarks>
 /// _ColorToRgba and _RgbaToHsla leave their results in the shared <see cref="_RGBA"/> and
-/// <see cref="_HSLA"/>, which a caller reads before the next conversion.
+/// <see cref="_HSLA"/>, which a caller reads before the next conversion. They are per thread, so
+/// conversions on other threads do not overwrite them.
 /// </remarks>
 internal static class Colors {
   /// <summary>The result of _ColorToRgba: R, G, B from 0 to 255, A from 0 to 1.</summary>
-  internal static RGBAColor _RGBA;
+  [ThreadStatic] internal static RGBAColor _RGBA;
   /// <summary>The result of _RgbaToHsla: H in degrees from 0 to 360, S and L in percent, A from 0 to 1.</summary>
-  internal static HSLAColor _HSLA;
+  [ThreadStatic] internal static HSLAColor _HSLA;
 
   // CSS color names, from the names of SkiaSharp's SKColors (the same named colors), lowercase
   private static readonly Dictionary<string, SKColor> _Named = typeof(SKColors)
     .GetFields(BindingFlags.Public | BindingFlags.Static)
     .Where(f => f.FieldType == typeof(SKColor))
     .ToDictionary(f => f.Name.ToLowerInvariant(), f => (SKColor)f.GetValue(null)!);
-
-  private static readonly Random _Random = new Random();
 
   /// <summary>
   /// Parses a color string into <see cref="_RGBA"/>. A null or empty string gives transparent,
@@ -62,7 +61,7 @@ internal static class Colors {
   /// Returns a random opaque color "#RRGGBB" whose components lie from min to max.
   /// </summary>
   public static string RandomColor(int min = 128, int max = 255) {
-    int C() => _Random.Next(min, max + 1);
+    int C() => Random.Shared.Next(min, max + 1);
     return "#" + C().ToString("X2") + C().ToString("X2") + C().ToString("X2");
   }
 
@@ -72,17 +71,19 @@ internal static class Colors {
   public static bool IsValidColor(string color) { return TryParse(color, out _); }
 
   /// <summary>
-  /// Returns the color made lighter by the fraction (of the whole lightness range) in the given color space, as "#RRGGBBAA".
+  /// Returns the color moved toward white by the fraction (0 no change, 1 white), interpolated in
+  /// the given color space, as "#RRGGBBAA".
   /// </summary>
   public static string Lighten(string color, double fraction = 0.2, ColorSpace mode = ColorSpace.Oklch) {
-    return ChangeLightness(color, fraction, mode);
+    return Interpolate(color, fraction, 1, mode);
   }
 
   /// <summary>
-  /// Returns the color made darker by the fraction (of the whole lightness range) in the given color space, as "#RRGGBBAA".
+  /// Returns the color moved toward black by the fraction (0 no change, 1 black), interpolated in
+  /// the given color space, as "#RRGGBBAA".
   /// </summary>
   public static string Darken(string color, double fraction = 0.2, ColorSpace mode = ColorSpace.Oklch) {
-    return ChangeLightness(color, -fraction, mode);
+    return Interpolate(color, fraction, 0, mode);
   }
 
   /// <summary>
@@ -105,36 +106,38 @@ internal static class Colors {
     return 0.299 * _RGBA.R + 0.587 * _RGBA.G + 0.114 * _RGBA.B < 111;
   }
 
-  private static string ChangeLightness(string color, double delta, ColorSpace mode) {
+  // Moves the lightness a fraction of the way to target (1 white, 0 black) and the chroma as far
+  // toward none, in the given color space; alpha is kept.
+  private static string Interpolate(string color, double fraction, double target, ColorSpace mode) {
     _ColorToRgba(color);
     var c = _RGBA;
+    double T(double v, double to) => v + (to - v) * fraction;
     if (mode == ColorSpace.HSL) {
       _RgbaToHsla();
       var hsl = _HSLA;
-      c = HslToRgba(hsl.H, hsl.S / 100, Math.Clamp(hsl.L / 100 + delta, 0, 1), c.A);
+      c = HslToRgba(hsl.H, hsl.S / 100, T(hsl.L / 100, target), c.A);
     } else {
       double r = ToLinear(c.R), g = ToLinear(c.G), b = ToLinear(c.B);
       if (mode == ColorSpace.Lab) {
-        // CIE Lab (D65): L from 0 to 100, a and b kept
+        // CIE Lab (D65): L from 0 to 100
         double x = (0.4124 * r + 0.3576 * g + 0.1805 * b) / 0.95047;
         double y = 0.2126 * r + 0.7152 * g + 0.0722 * b;
         double z = (0.0193 * r + 0.1192 * g + 0.9505 * b) / 1.08883;
         double fx = LabF(x), fy = LabF(y), fz = LabF(z);
-        double L = Math.Clamp(116 * fy - 16 + delta * 100, 0, 100);
-        double A = 500 * (fx - fy), B = 200 * (fy - fz);
+        double L = T(116 * fy - 16, target * 100), A = T(500 * (fx - fy), 0), B = T(200 * (fy - fz), 0);
         fy = (L + 16) / 116; fx = fy + A / 500; fz = fy - B / 200;
         x = LabFInv(fx) * 0.95047; y = LabFInv(fy); z = LabFInv(fz) * 1.08883;
         r = 3.2406 * x - 1.5372 * y - 0.4986 * z;
         g = -0.9689 * x + 1.8758 * y + 0.0415 * z;
         b = 0.0557 * x - 0.2040 * y + 1.0570 * z;
       } else {
-        // Oklab: the lightness of Oklch; the chroma and hue (a and b) are kept
+        // Oklab, the rectangular form of Oklch: L from 0 to 1
         double l = Math.Cbrt(0.4122214708 * r + 0.5363325363 * g + 0.0514459929 * b);
         double m = Math.Cbrt(0.2119034982 * r + 0.6806995451 * g + 0.1073969566 * b);
         double s = Math.Cbrt(0.0883024619 * r + 0.2817188376 * g + 0.6299787005 * b);
-        double L = Math.Clamp(0.2104542553 * l + 0.7936177850 * m - 0.0040720468 * s + delta, 0, 1);
-        double A = 1.9779984951 * l - 2.4285922050 * m + 0.4505937099 * s;
-        double B = 0.0259040371 * l + 0.7827717662 * m - 0.8086757660 * s;
+        double L = T(0.2104542553 * l + 0.7936177850 * m - 0.0040720468 * s, target);
+        double A = T(1.9779984951 * l - 2.4285922050 * m + 0.4505937099 * s, 0);
+        double B = T(0.0259040371 * l + 0.7827717662 * m - 0.8086757660 * s, 0);
         l = Math.Pow(L + 0.3963377774 * A + 0.2158037573 * B, 3);
         m = Math.Pow(L - 0.1055613458 * A - 0.0638541728 * B, 3);
         s = Math.Pow(L - 0.0894841775 * A - 1.2914855480 * B, 3);
