@@ -11,7 +11,8 @@ public enum ChangeType {
   Insert = 2,
   Remove = 3,
   Transaction = 4,
-  StateChange = 5,
+  // the name Diagram.7.cs uses for the transaction steps that UndoManager raises as Transaction
+  StateChange = Transaction,
 }
 
 public enum ErrorMode {
