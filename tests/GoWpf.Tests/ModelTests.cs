@@ -85,6 +85,18 @@ public class ModelTests {
   }
 
   [Fact]
+  public void CommittedTransactionGivesIncrementalJson() {
+    var model = MakeModel();
+    model.UndoManager.IsEnabled = true;
+    string json = null;
+    model.Changed += (s, e) => { if (e.IsTransactionFinished) json = model.ToIncrementalJson(e); };
+    model.StartTransaction("change");
+    model.Set(model.FindNodeDataForKey("B"), "Text", "bee");
+    model.CommitTransaction("change");
+    Assert.Contains("bee", json);
+  }
+
+  [Fact]
   public void ModelRoundTripsThroughJson() {
     var model = MakeModel();
     var copy = MyModel.FromJson<MyModel>(model.ToJson());

@@ -31,14 +31,14 @@ public class ChangedEvent : EventArgs {
   public object NewParam { get; set; }
 
   /// <summary>
-  /// True when this is the transaction step that ends a transaction, an undo or a redo:
-  /// "CommittedTransaction", "RolledBackTransaction", "FinishedUndo" or "FinishedRedo".
+  /// True when this is the transaction step after which the changes of a transaction stand:
+  /// "CommittedTransaction", "FinishedUndo" or "FinishedRedo". A rolled-back transaction has
+  /// changed nothing, so "RolledBackTransaction" is not one.
   /// </summary>
   public bool IsTransactionFinished {
     get {
       return Change == ChangeType.Transaction &&
-        (PropertyName == "CommittedTransaction" || PropertyName == "RolledBackTransaction" ||
-         PropertyName == "FinishedUndo" || PropertyName == "FinishedRedo");
+        (PropertyName == "CommittedTransaction" || PropertyName == "FinishedUndo" || PropertyName == "FinishedRedo");
     }
   }
 
