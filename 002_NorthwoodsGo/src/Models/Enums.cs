@@ -11,7 +11,10 @@ public enum ChangeType {
   Insert = 2,
   Remove = 3,
   Transaction = 4,
-  // the name Diagram.7.cs uses for the transaction steps that UndoManager raises as Transaction
+  /// <summary>
+  /// Another name for <see cref="Transaction"/>: the UndoManager raises its state changes
+  /// (StartingFirstTransaction, CommittedTransaction, FinishedUndo...) as Transaction, and the Diagram reads them as StateChange.
+  /// </summary>
   StateChange = Transaction,
 }
 
