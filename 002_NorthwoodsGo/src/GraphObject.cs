@@ -66,10 +66,6 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
   internal ReshapingBehavior _ReshapingBehavior = ReshapingBehavior.None;
   internal Panel _Panel;
   internal Part _Part;
-  /// <summary>
-  /// The layer of a Part; the Layer sets it when the Part is added.
-  /// </summary>
-  internal Layer _Layer;
   internal List<Binding> _Bindings;
   internal List<AnimationTrigger> _Triggers;
   /// <summary>
@@ -137,7 +133,6 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
   protected virtual void CloneProtected(GraphObject c) {
     c._Panel = null;
     c._Part = null;
-    c._Layer = null;
     c._Transform = _Transform.Copy();
     c._AllTransforms = _AllTransforms.Copy();
     c._LocalTransform = null;

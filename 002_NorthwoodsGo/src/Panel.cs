@@ -771,5 +771,5 @@ public class Panel : GraphObject {
   }
 
   // the Bindings stored on an element
-  private static IEnumerable<Binding> BindingsOf(GraphObject elt) { return null; }
+  private static IEnumerable<Binding> BindingsOf(GraphObject elt) { return elt._Bindings; }
 }
