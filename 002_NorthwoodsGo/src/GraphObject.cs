@@ -1040,8 +1040,7 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
   /// Ask the Diagram of this element to draw again.
   /// </summary>
   internal void InvalidateDraw() {
-    var d = Diagram;
-    if (d != null && IsVisibleElement()) d.InvalidateDraw();
+    Diagram?.InvalidateDraw();
   }
 
   /// <summary>

@@ -112,4 +112,58 @@ public class GraphObjectTests {
     Assert.Equal("hi", tb["Text"]);
     Assert.Throws<InvalidOperationException>(() => tb.Set("NoSuchProperty", 1));
   }
+  [Fact]
+  public void DrawFillsTheBackgroundWithOpacityInPlaceAndLeavesTheContextAsFound() {
+    var box = new GraphObject { Background = "red", Opacity = 0.5, Scale = 2 };
+    box._NaturalBounds = new Rect(0, 0, 10, 5);
+    box.ActualBounds = new Rect(30, 40, 20, 10);
+    var ctx = new RecordingContext();
+    box.Draw(ctx, null);
+    Assert.Equal("red", ctx.FillStyle);
+    Assert.Equal((30.0, 40.0, 20.0, 10.0, 0.5), Assert.Single(ctx.Fills));
+    Assert.Equal(1, ctx.GlobalAlpha);
+    Assert.Equal(new[] { 1.0, 0, 0, 1, 0, 0 }, ctx.M);
+    box.Visible = false;
+    box.Draw(ctx, null);
+    Assert.Single(ctx.Fills);
+  }
+
+  // Keeps the current matrix like a drawing context and records filled rectangles in document units.
+  private class RecordingContext : IDrawingContext {
+    public double[] M = { 1, 0, 0, 1, 0, 0 };
+    public List<(double, double, double, double, double)> Fills = new();
+    public string FillStyle { get; set; }
+    public Font Font { get; set; }
+    public TextAlign TextAlign { get; set; }
+    public double LineWidth { get; set; }
+    public double GlobalAlpha { get; set; } = 1;
+    public bool PictureRatioOptimization { set { } }
+    public bool ImageSmoothingEnabled { get; set; }
+    public void BeginDraw() { }
+    public void EndDraw() { }
+    public void BeginPath() { }
+    public void MoveTo(double x, double y) { }
+    public void LineTo(double x, double y) { }
+    public void Rect(double x, double y, double width, double height) { }
+    public void Clip() { }
+    public void Stroke() { }
+    public void FillRect(double x, double y, double w, double h) {
+      Fills.Add((M[0] * x + M[2] * y + M[4], M[1] * x + M[3] * y + M[5], M[0] * w, M[3] * h, GlobalAlpha));
+    }
+    public void FillText(string text, double x, double y, double baselineY = 0, double? maxWidth = null) { }
+    public void ClearRect(double x, double y, double width, double height) { }
+    public void ClearContextCache(bool clearFont) { }
+    public bool Resize(double pixelWidth, double pixelHeight, double width, double height) => false;
+    public void Save() { }
+    public void Restore() { }
+    public void Scale(double x, double y) => Transform(x, 0, 0, y, 0, 0);
+    public void Translate(double x, double y) => Transform(1, 0, 0, 1, x, y);
+    public void SetTransform(double m11, double m12, double m21, double m22, double dx, double dy) => M = new[] { m11, m12, m21, m22, dx, dy };
+    public void Transform(double m11, double m12, double m21, double m22, double dx, double dy) {
+      M = new[] { M[0] * m11 + M[2] * m12, M[1] * m11 + M[3] * m12, M[0] * m21 + M[2] * m22, M[1] * m21 + M[3] * m22,
+                  M[0] * dx + M[2] * dy + M[4], M[1] * dx + M[3] * dy + M[5] };
+    }
+    public void CommitTransform() { }
+    public void DrawImage(ImageElement elem, double sx, double sy, double? sw, double? sh, double? dx, double? dy, double? dw, double? dh) { }
+  }
 }
