@@ -1278,15 +1278,6 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
     return ContainsLocalPoint(GetLocalPoint(p));
   }
 
-  /// <summary>
-  /// Call <paramref name="visit"/> for this element, and for a panel the elements in it, that are at a point in
-  /// document coordinates, frontmost and deepest first; stop and return true when it returns true.
-  /// The default visits this element if <see cref="ContainsPoint"/>.
-  /// </summary>
-  internal virtual bool _FindElementsAt(Point p, Predicate<GraphObject> visit) {
-    return ContainsPoint(p) && visit(this);
-  }
-
   #endregion
 
   #region Drawing
