@@ -124,7 +124,14 @@ public class Panel : GraphObject {
   /// that source property (and those of the whole data).
   /// </summary>
   internal void UpdateTargetBindings(GraphObject root = null, string srcprop = "") {
-    UpdateTargetBindingsOf(root ?? this, srcprop);
+    // values set by the bindings are not written back to the data by TwoWay bindings
+    var old = _UpdatingTargets;
+    _UpdatingTargets = true;
+    try {
+      UpdateTargetBindingsOf(root ?? this, srcprop);
+    } finally {
+      _UpdatingTargets = old;
+    }
   }
 
   private void UpdateTargetBindingsOf(GraphObject elt, string srcprop) {
@@ -684,8 +691,8 @@ public class Panel : GraphObject {
     var ds = DesiredSize;
     if (!double.IsNaN(ds.Width)) w = ds.Width;
     if (!double.IsNaN(ds.Height)) h = ds.Height;
-    w = Math.Max(w, minw);
-    h = Math.Max(h, minh);
+    w = Math.Max(Math.Min(w, MaxSize.Width), minw);
+    h = Math.Max(Math.Min(h, MaxSize.Height), minh);
     _NaturalBounds = new Rect(0, 0, w, h);
     _MeasureRect(0, 0, w, h);
   }
@@ -708,6 +715,20 @@ public class Panel : GraphObject {
     _NaturalBounds = new Rect(0, 0, w, h);
     var u = _MeasuredUnion;
     _Type.Arrange(this, _Elements, new Rect(u.X, u.Y, w, h));
+    if (_Type == PanelLayoutTable.Instance) {
+      // the Table arranged the elements of its row and column panels in its own coordinates;
+      // they are moved into those of their panel
+      foreach (var elt in _Elements) {
+        if (!(elt is Panel rc) || !rc.Visible || !rc.IsTableRowCol()) continue;
+        var o = rc.ActualBounds;
+        foreach (var c in rc._Elements) {
+          if (!c.Visible) continue;
+          var ab = c.ActualBounds;
+          c.ActualBounds = new Rect(ab.X - o.X, ab.Y - o.Y, ab.Width, ab.Height);
+          if (c._ClipRect is Rect cr) c._ClipRect = new Rect(cr.X - o.X, cr.Y - o.Y, cr.Width, cr.Height);
+        }
+      }
+    }
   }
 
   /// <summary>

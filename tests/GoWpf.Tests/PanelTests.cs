@@ -50,6 +50,18 @@ public class PanelTests {
   }
 
   [Fact]
+  public void TableRowElementsAreCellsOfTheTableRow() {
+    var a = Box(30, 10);
+    var c = Box(20, 20);
+    c.Column = 1;
+    var row = new Panel(PanelLayoutTableRow.Instance) { Row = 1 }.Add(c);
+    var table = new Part(PanelLayoutTable.Instance).Add(a, row);
+    Layout(table);
+    Assert.Equal(new Rect(0, 10, 50, 20), row.ActualBounds);
+    Assert.Equal(new Point(30, 10), c.GetDocumentPoint(Spot.TopLeft));
+  }
+
+  [Fact]
   public void HorizontalStacksAndStretches() {
     var a = Box(30, 10);
     var b = Box(20, 40);
@@ -60,6 +72,19 @@ public class PanelTests {
     Assert.Equal(new Rect(0, 15, 30, 10), a.ActualBounds);
     Assert.Equal(new Rect(33, 0, 20, 40), b.ActualBounds);
     Assert.Equal(new Rect(55, 0, 10, 40), c.ActualBounds);
+  }
+
+  [Fact]
+  public void HitTestFindsTheElementAtAPointAndNotOutsideIt() {
+    var box = Box(20, 20);
+    box.Position = new Point(10, 10);
+    var part = new Part().Add(box);
+    Layout(part);
+    var layer = new Layer();
+    layer.InternalAdd(0, part, false);
+    Assert.Same(box, layer.FindElementAt<GraphObject>(new Point(15, 15)));
+    Assert.Same(part, layer.FindElementAt<GraphObject>(new Point(5, 5)));
+    Assert.Null(layer.FindElementAt<GraphObject>(new Point(35, 5)));
   }
 
   [Fact]

@@ -48,10 +48,11 @@ public sealed class PanelLayoutHorizontal : PanelLayout {
       var m = elt.Margin;
       var mw = m.Left + m.Right;
       var mh = m.Top + m.Bottom;
+      // the room given includes the element's margin
       if (vertical) {
-        elt.Measure(Math.Max(width - mw, 0), Math.Max(height - along - mh, 0), 0, 0);
+        elt.Measure(width, Math.Max(height - along, 0), 0, 0);
       } else {
-        elt.Measure(Math.Max(width - along - mw, 0), Math.Max(height - mh, 0), 0, 0);
+        elt.Measure(Math.Max(width - along, 0), height, 0, 0);
       }
       if (!elt.Visible) continue;
       var mb = elt.MeasuredBounds;
@@ -67,11 +68,9 @@ public sealed class PanelLayoutHorizontal : PanelLayout {
       var m = elt.Margin;
       var mb = elt.MeasuredBounds;
       if (vertical) {
-        var need = Math.Max(Math.Min(across - m.Left - m.Right, elt.MaxSize.Width), 0);
-        if (mb.Width < need) elt.Measure(need, mb.Height, need, 0);
+        if (mb.Width + m.Left + m.Right < across) elt.Measure(across, mb.Height + m.Top + m.Bottom, across, 0);
       } else {
-        var need = Math.Max(Math.Min(across - m.Top - m.Bottom, elt.MaxSize.Height), 0);
-        if (mb.Height < need) elt.Measure(mb.Width, need, 0, need);
+        if (mb.Height + m.Top + m.Bottom < across) elt.Measure(mb.Width + m.Left + m.Right, across, 0, across);
       }
     }
     if (vertical) {
