@@ -135,7 +135,7 @@ public class Panel : GraphObject {
   }
 
   private void UpdateTargetBindingsOf(GraphObject elt, string srcprop) {
-    var bindings = BindingsOf(elt);
+    var bindings = elt._Bindings;
     if (bindings != null) {
       foreach (var b in bindings) {
         if (b.IsToModel) {
@@ -790,7 +790,4 @@ public class Panel : GraphObject {
       p._Elements.Add(ec);
     }
   }
-
-  // the Bindings stored on an element
-  private static IEnumerable<Binding> BindingsOf(GraphObject elt) { return elt._Bindings; }
 }
