@@ -494,11 +494,7 @@ public class Panel : GraphObject {
   /// Layouts measure it even when it is not visible.
   /// </summary>
   internal GraphObject GetLocationElement() {
-    var part = OwnPart;
-    if (part == null) return this;
-    var name = part.LocationElementName;
-    if (string.IsNullOrEmpty(name)) return part;
-    return part.FindElement(name) ?? part;
+    return OwnPart?.LocationElement ?? this;
   }
 
   /// <summary>
