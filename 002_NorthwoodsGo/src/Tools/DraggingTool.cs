@@ -199,8 +199,7 @@ public class DraggingTool : Tool {
     var copying = e.Control && diagram.AllowCopy && diagram.AllowInsert && !diagram.IsModelReadOnly;
     if (copying && CopiedParts == null) {
       diagram.MoveParts2(DraggedParts, new Point(0, 0), DragOptions, true);
-      var copies = diagram.CopyParts(DraggedParts.Keys, diagram, true);
-      CopiedParts = diagram.CommandHandler.ComputeEffectiveCollection(copies.Values, DragOptions);
+      CopiedParts = CopyInto(diagram, true);
     } else if (!copying && CopiedParts != null) {
       diagram.RemoveParts(CopiedParts.Keys);
       CopiedParts = null;
@@ -255,8 +254,16 @@ public class DraggingTool : Tool {
     _ExternalParts = null;
     if (ComputeDropEffect(target) != DropEffect.Copy) return;
     target.StartTransaction("ExternalCopy");
-    var copies = target.CopyParts(DraggedParts.Keys, target, false);
-    _ExternalParts = target.CommandHandler.ComputeEffectiveCollection(copies.Values, DragOptions);
+    _ExternalParts = CopyInto(target, false);
+  }
+
+  // copy the dragged parts into a diagram, placing each copied node where its original was when the drag started
+  private IDictionary<Part, DraggingInfo> CopyInto(Diagram target, bool check) {
+    var copies = target.CopyParts(DraggedParts.Keys, target, check);
+    foreach (var kv in copies) {
+      if (kv.Value is not Link && DraggedParts.TryGetValue(kv.Key, out var info)) kv.Value.Location = info.Point;
+    }
+    return target.CommandHandler.ComputeEffectiveCollection(copies.Values, DragOptions);
   }
 
   // remove the copies from a diagram that the mouse has left

@@ -105,7 +105,7 @@ public class ResizingTool : Tool {
   /// Make the adornment holding the eight handles for the given element.
   /// </summary>
   public virtual Adornment MakeAdornment(GraphObject elt) {
-    var ad = new Adornment { Type = PanelLayoutPosition.Instance };
+    var ad = new Adornment { Type = PanelLayoutPosition.Instance, Category = Name };
     for (var i = 0; i < _HandleSpots.Length; i++) {
       var h = HandleArchetype.Copy();
       h.Alignment = _HandleSpots[i];

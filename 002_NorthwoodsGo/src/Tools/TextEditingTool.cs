@@ -45,7 +45,7 @@ public class TextEditingTool : Tool {
   }
 
   private TextBlock FindTextBlock() {
-    var tb = Diagram.FindElementAt(Diagram.LastInput.DocumentPoint) as TextBlock;
+    var tb = Diagram.FindElementAtNoTemp<GraphObject>(Diagram.LastInput.DocumentPoint) as TextBlock;
     if (tb == null || !tb.Editable) return null;
     var part = tb.Part;
     return part != null && part.IsSelected && part.CanEdit() ? tb : null;

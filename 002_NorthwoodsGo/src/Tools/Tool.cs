@@ -154,8 +154,8 @@ public class Tool {
   }
 
   /// <summary>
-  /// Find a tool handle at the document point: an element of an <see cref="Adornment"/>
-  /// whose category is <paramref name="category"/>.
+  /// Find a tool handle at the document point: an element of the <see cref="Adornment"/> that its
+  /// adorned part holds under <paramref name="category"/>.
   /// </summary>
   /// <returns>the element directly inside the adornment, or null</returns>
   public virtual GraphObject FindToolHandleAt(Point p, string category) {
@@ -165,7 +165,7 @@ public class Tool {
         while (x.Panel != null && x.Panel != x.Part) x = x.Panel;
         return x;
       },
-      x => x.Part is Adornment ad && ad.Category == category && x != ad && !(x is Placeholder));
+      x => x.Part is Adornment ad && ad.AdornedPart?.FindAdornment(category) == ad && x != ad && x is not Placeholder);
   }
 
   /// <summary>
