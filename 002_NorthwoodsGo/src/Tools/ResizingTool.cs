@@ -203,9 +203,10 @@ public class ResizingTool : Tool {
     var scale = elt.GetDocumentScale();
     var nb = elt.NaturalBounds;
     var s = _HandleSpot;
-    // distances in document units from the fixed point; a middle handle keeps that dimension
-    var w = s.X == 0.5 ? nb.Width : Math.Abs(p.X - _FixedPoint.X) / scale;
-    var h = s.Y == 0.5 ? nb.Height : Math.Abs(p.Y - _FixedPoint.Y) / scale;
+    // distances in document units from the fixed point; a middle handle keeps the other dimension
+    var orig = _OriginalDesiredSize;
+    var w = s.X != 0.5 ? Math.Abs(p.X - _FixedPoint.X) / scale : double.IsNaN(orig.Width) ? nb.Width : orig.Width;
+    var h = s.Y != 0.5 ? Math.Abs(p.Y - _FixedPoint.Y) / scale : double.IsNaN(orig.Height) ? nb.Height : orig.Height;
     var cell = CellSize;
     if (cell.Width > 0 && s.X != 0.5) w = Math.Max(cell.Width, Math.Round(w / cell.Width) * cell.Width);
     if (cell.Height > 0 && s.Y != 0.5) h = Math.Max(cell.Height, Math.Round(h / cell.Height) * cell.Height);
