@@ -13,6 +13,8 @@ namespace Northwoods.Go.Tools;
 /// through <see cref="Diagram.ComputeMove"/> and the <see cref="DragOptions"/>. Holding Control, when the
 /// diagram allows copying, drags copies instead. The mouse-up drops the parts onto the group under the
 /// mouse, if any, and commits one "Move" or "Copy" transaction; Escape puts everything back.
+/// With <see cref="DraggingOptions.DragsLink"/>, a lone selected link is dragged free of its nodes, the
+/// <see cref="RelinkingTool"/> shows the valid ports near its ends, and the drop connects it to them.
 /// </para>
 /// <para>
 /// When the diagram allows dragging out and the mouse leaves the viewport, the drag continues as a
@@ -93,10 +95,16 @@ public class DraggingTool : Tool {
     }
     _StartPoint = diagram.FirstInput.DocumentPoint;
     IsActive = true;
+    // with DragsLink, a lone relinkable link is dragged free of its nodes and reconnects where it is dropped
+    if (DragOptions.DragsLink && CurrentPart is Link link && diagram.AllowRelink && diagram.Selection.Count == 1) diagram.DraggedLink = link;
     DraggedParts = diagram.CommandHandler.ComputeEffectiveCollection(diagram.Selection, DragOptions);
     diagram.IsMouseCaptured = true;
     StartTransaction("Drag");
     diagram._SuspendRouting(DraggedParts);
+    if (diagram.DraggedLink != null) {
+      diagram.DraggedLink.FromNode = null;
+      diagram.DraggedLink.ToNode = null;
+    }
   }
 
   /// <summary>
@@ -108,6 +116,10 @@ public class DraggingTool : Tool {
       if (_CurrentDiagram != diagram) LeaveExternal(_CurrentDiagram);
       _Source = null;
       _CurrentDiagram = null;
+    }
+    if (diagram.DraggedLink != null) {
+      diagram.ToolManager.RelinkingTool?.StopDraggingMouseMove();
+      diagram.DraggedLink = null;
     }
     diagram.StopAutoScroll();
     diagram._ResumeRouting(DraggedParts);
@@ -136,6 +148,11 @@ public class DraggingTool : Tool {
       if (CopiedParts != null) diagram.RemoveParts(CopiedParts.Keys);
       CopiedParts = null;
       diagram.MoveParts2(DraggedParts, new Point(0, 0), DragOptions, true);
+      var link = diagram.DraggedLink;
+      if (link != null) {
+        Reconnect(link, diagram.OldFromPort, false);
+        Reconnect(link, diagram.OldToPort, true);
+      }
     }
     StopTool();
   }
@@ -176,6 +193,7 @@ public class DraggingTool : Tool {
         var diagram = Diagram;
         var e = _Source == this ? _CurrentDiagram.LastInput : diagram.LastInput;
         MoveTo(e);
+        if (diagram.DraggedLink != null) DragLinkEnds(diagram.DraggedLink, true);
         var parts = CopiedParts ?? DraggedParts;
         DropOnto(diagram, e, parts.Keys);
         if (CopiedParts != null) {
@@ -206,6 +224,32 @@ public class DraggingTool : Tool {
     }
     if (CopiedParts != null) diagram.MoveParts2(CopiedParts, offset, DragOptions, false);
     else diagram.MoveParts2(DraggedParts, offset, DragOptions, true);
+    if (diagram.DraggedLink != null) DragLinkEnds(diagram.DraggedLink, false);
+  }
+
+  // Find the valid ports near the ends of a dragged link: show them with the RelinkingTool's
+  // temporary nodes while dragging, or connect the link to them.
+  private void DragLinkEnds(Link link, bool reconnect) {
+    var rt = Diagram.ToolManager.RelinkingTool;
+    if (rt == null || link.PointsCount == 0) return;
+    rt.Diagram = Diagram;
+    rt.OriginalLink = link;
+    var fromport = rt.FindTargetPortAt(link.GetPoint(0), false);
+    var toport = rt.FindTargetPortAt(link.GetPoint(link.PointsCount - 1), true);
+    rt.OriginalLink = null;
+    if (reconnect) {
+      Reconnect(link, fromport, false);
+      Reconnect(link, toport, true);
+    } else {
+      rt.DoDraggingMouseMove(fromport?.Part as Node, fromport, toport?.Part as Node, toport);
+    }
+  }
+
+  private static void Reconnect(Link link, GraphObject port, bool toend) {
+    var node = port?.Part as Node;
+    var pid = port?.PortId ?? "";
+    if (toend) { link.ToNode = node; link.ToPortId = pid; }
+    else { link.FromNode = node; link.FromPortId = pid; }
   }
 
   // The group under the mouse (or the group of the part there) that is not being dragged receives

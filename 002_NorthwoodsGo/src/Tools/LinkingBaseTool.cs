@@ -80,8 +80,15 @@ public class LinkingBaseTool : Tool {
   /// </summary>
   /// <returns>a port, or null if none is valid</returns>
   public virtual GraphObject FindTargetPort(bool toend) {
+    return FindTargetPortAt(Diagram.LastInput.DocumentPoint, toend);
+  }
+
+  /// <summary>
+  /// The valid port for the "to" end (or the "from" end) nearest to the point <paramref name="p"/>
+  /// within <see cref="PortGravity"/>, or null.
+  /// </summary>
+  internal GraphObject FindTargetPortAt(Point p, bool toend) {
     var diagram = Diagram;
-    var p = diagram.LastInput.DocumentPoint;
     var elts = diagram.FindElementsNear(p, Math.Max(PortGravity, 0.1), null, x => x.Layer != null && !x.Layer.IsTemporary, true);
     GraphObject best = null;
     var bestdist = double.PositiveInfinity;
@@ -167,6 +174,18 @@ public class LinkingBaseTool : Tool {
       }
     }
     return false;
+  }
+
+  /// <summary>
+  /// Forget the original link, nodes and ports and the target port.
+  /// </summary>
+  public override void DoStop() {
+    OriginalLink = null;
+    OriginalFromNode = null;
+    OriginalFromPort = null;
+    OriginalToNode = null;
+    OriginalToPort = null;
+    TargetPort = null;
   }
 
   /// <summary>

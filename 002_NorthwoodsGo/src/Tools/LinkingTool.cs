@@ -89,17 +89,6 @@ public class LinkingTool : LinkingBaseTool {
   }
 
   /// <summary>
-  /// Forget the original and target ports.
-  /// </summary>
-  public override void DoStop() {
-    OriginalFromNode = null;
-    OriginalFromPort = null;
-    OriginalToNode = null;
-    OriginalToPort = null;
-    TargetPort = null;
-  }
-
-  /// <summary>
   /// On mouse-up over a valid target port, insert the new link, select it and raise <b>LinkDrawn</b>;
   /// then stop the tool.
   /// </summary>
