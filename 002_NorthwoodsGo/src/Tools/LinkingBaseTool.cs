@@ -118,13 +118,14 @@ public class LinkingBaseTool : Tool {
 
   /// <summary>
   /// Whether a link from <paramref name="fromport"/> to <paramref name="toport"/> is allowed: the
-  /// model must hold links, a node does not link to itself, a tree model gives a node at most one
+  /// model must hold links, the from port has fewer than its <see cref="GraphObject.FromMaxLinks"/>, a node does not link to itself, a tree model gives a node at most one
   /// parent, and the link must not make a cycle that <see cref="Diagram.ValidCycle"/> forbids.
   /// The <see cref="OriginalLink"/> being relinked does not count. A missing node at one end is valid.
   /// </summary>
   internal bool IsValidLink(Node fromnode, GraphObject fromport, Node tonode, GraphObject toport) {
     var diagram = Diagram;
     if (diagram.Model is not ILinkModel) return false;
+    if (fromport != null && fromnode != null && CountFromLinks(fromnode, fromport) >= fromport.FromMaxLinks) return false;
     if (fromnode == null || tonode == null) return true;
     if (fromnode == tonode) return false;
     var mode = diagram.ValidCycle;
@@ -143,6 +144,15 @@ public class LinkingBaseTool : Tool {
     }
     // no directed path back from the new link's destination to its source
     return !IsReachable(tonode, fromnode, true);
+  }
+
+  // the number of links going out of the port, not counting the link being relinked
+  internal int CountFromLinks(Node node, GraphObject port) {
+    var n = 0;
+    foreach (var l in node.LinksConnected) {
+      if (l != OriginalLink && l.FromPort == port) n++;
+    }
+    return n;
   }
 
   // the number of links going out of (or coming into) the node, not counting the link being relinked

@@ -35,13 +35,14 @@ public class LinkingTool : LinkingBaseTool {
   }
 
   /// <summary>
-  /// The port at the mouse-down point whose part is a node, outside the temporary layers.
+  /// The port at the mouse-down point whose part is a node, outside the temporary layers, that may
+  /// have another link going out of it.
   /// </summary>
   private GraphObject FindLinkablePort() {
     var diagram = Diagram;
     var elt = diagram.FindElementAt(diagram.FirstInput.DocumentPoint, null, x => x.Layer != null && !x.Layer.IsTemporary);
     var port = FindPort(elt);
-    return port != null && port.Part is Node ? port : null;
+    return port != null && port.Part is Node node && CountFromLinks(node, port) < port.FromMaxLinks ? port : null;
   }
 
   /// <summary>
