@@ -118,8 +118,9 @@ public class LinkingBaseTool : Tool {
 
   /// <summary>
   /// Whether a link from <paramref name="fromport"/> to <paramref name="toport"/> is allowed: the
-  /// model must hold links, the from port has fewer than its <see cref="GraphObject.FromMaxLinks"/>, a node does not link to itself, a tree model gives a node at most one
-  /// parent, and the link must not make a cycle that <see cref="Diagram.ValidCycle"/> forbids.
+  /// model must hold links, the from port must have fewer links out than its <see cref="GraphObject.FromMaxLinks"/>,
+  /// a node does not link to itself, a tree model gives a node at most one parent, and the link
+  /// must not make a cycle that <see cref="Diagram.ValidCycle"/> forbids.
   /// The <see cref="OriginalLink"/> being relinked does not count. A missing node at one end is valid.
   /// </summary>
   internal bool IsValidLink(Node fromnode, GraphObject fromport, Node tonode, GraphObject toport) {
