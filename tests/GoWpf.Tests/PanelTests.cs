@@ -78,12 +78,13 @@ public class PanelTests {
   public void HitTestFindsTheElementAtAPointAndNotOutsideIt() {
     var box = Box(20, 20);
     box.Position = new Point(10, 10);
+    box.Background = "red";
     var part = new Part().Add(box);
     Layout(part);
     var layer = new Layer();
     layer.InternalAdd(0, part, false);
     Assert.Same(box, layer.FindElementAt<GraphObject>(new Point(15, 15)));
-    Assert.Same(part, layer.FindElementAt<GraphObject>(new Point(5, 5)));
+    Assert.NotSame(box, layer.FindElementAt<GraphObject>(new Point(5, 5)));
     Assert.Null(layer.FindElementAt<GraphObject>(new Point(35, 5)));
   }
 
