@@ -582,7 +582,7 @@ public class Shape : GraphObject, IGraduatedObject {
   /// inside a filled figure (with a Fill) or within half a stroke width plus 1 of the outline
   /// (with a Stroke).
   /// </summary>
-  internal bool ContainsLocalPoint(Point p) {
+  internal override bool ContainsLocalPoint(Point p) {
     var g = GetDrawGeometry();
     if (g == null) return false;
     GetOffset(g, out var ox, out var oy);
