@@ -488,7 +488,7 @@ public class Shape : GraphObject, IGraduatedObject {
     GetOffset(g, out var ox, out var oy);
     var b = NaturalBounds;
     var ab = ActualBounds;
-    if (_Fill != null && g.Type != GeometryType.Line) {
+    if (_Fill != null && (g.Type == GeometryType.Path ? g.Figures.Exists(f => f.IsFilled) : g.Type != GeometryType.Line)) {
       SetBrush(context, _Fill, true, b, ab);
       context.BeginPath();
       AddPath(context, g, ox, oy, true);
