@@ -22,7 +22,7 @@ public class Geometry {
   private Spot _Spot1 = Spot.TopLeft;
   private Spot _Spot2 = Spot.BottomRight;
   private GeometryStretch _DefaultStretch = GeometryStretch.Fill;
-  internal List<PathFigure> _Figures = new List<PathFigure>();
+  private List<PathFigure> _Figures = new List<PathFigure>();
   private bool _InvalidBounds = true;
   private Rect _Bounds;
   private List<List<double>>? _FlattenedSegments;
