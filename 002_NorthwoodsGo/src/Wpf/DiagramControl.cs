@@ -530,11 +530,13 @@ namespace Northwoods.Go.Wpf {
         if ((Keyboard.Modifiers & ModifierKeys.Alt) != 0) mods += 2;
         if ((Keyboard.Modifiers & ModifierKeys.Shift) != 0) mods += 4;
         var button = 0;
-        // Later checks win, so with left and middle both held Button is 2. With no button held it
-        // stays 0, the same as left.
+        // Numbered as InputEvent reads them: left 0, middle 1, right 2. Later checks win, so with
+        // left and right both held Button is 2. A button event gives the button that went down or
+        // up, since on a mouse-up that button is no longer held.
         if (gme.LeftButton == MouseButtonState.Pressed) button = 0;
-        if (gme.RightButton == MouseButtonState.Pressed) button = 1;
-        if (gme.MiddleButton == MouseButtonState.Pressed) button = 2;
+        if (gme.MiddleButton == MouseButtonState.Pressed) button = 1;
+        if (gme.RightButton == MouseButtonState.Pressed) button = 2;
+        if (gme is MouseButtonEventArgs mbe) button = mbe.ChangedButton == MouseButton.Right ? 2 : mbe.ChangedButton == MouseButton.Middle ? 1 : 0;
         oldinput.Button = button;
         var buttons = 0;
         // Buttons is a bitmask, so left plus middle gives 5.

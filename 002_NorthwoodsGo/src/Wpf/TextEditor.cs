@@ -115,11 +115,11 @@ internal sealed class TextEditor : IHostInfo, IShowHidable {
       var r = _GetInitialBounds();
       box.Width = r.Width;
       box.Height = r.Height;
-      // The box's Canvas carries a render transform. Subtracting its offset places the box over
-      // the TextBlock in view coordinates.
-      var m = (box.Parent as Canvas)!.RenderTransform.Value;
-      Canvas.SetLeft(box, r.Left - m.OffsetX);
-      Canvas.SetTop(box, r.Top - m.OffsetY);
+      // The box's Canvas scrolls, and the drawing canvas sits in it at the scroll offset, so
+      // adding that offset places the box over the TextBlock's view point.
+      var sv = d.Control._ScrollViewer;
+      Canvas.SetLeft(box, r.Left + sv.HorizontalOffset);
+      Canvas.SetTop(box, r.Top + sv.VerticalOffset);
       box.Visibility = Visibility.Visible;
       box.Focus();
       if (_Tool.SelectsTextOnActivate) {
