@@ -69,8 +69,9 @@ internal sealed class TextEditor : IHostInfo, IShowHidable {
       box.Focus();
       return;
     }
-    else
-      box.Text = tb.Text;
+    // Any other state shows the box's own background again.
+    box.ClearValue(Control.BackgroundProperty);
+    box.Text = tb.Text;
     // Font size is the TextBlock's Skia size times the combined text scale, e.g. 12 at scale 1.5
     // gives 18.
     var font = tb.Font.SysFont;
