@@ -989,6 +989,8 @@ namespace Northwoods.Go
             part.ClearAdornments();
             PartManager.InternalRemove(part);
             var dia = this;
+            // The pictures remembered when the part was added are forgotten.
+            part.WalkPanels(p => dia.ForgetPictures(p));
             if (part.Data != null)
             {
                 part.WalkPanels(p =>
