@@ -69,8 +69,9 @@ internal sealed class TextEditor : IHostInfo, IShowHidable {
       box.Focus();
       return;
     }
-    else
-      box.Text = tb.Text;
+    // Any other state shows the box's own background again.
+    box.ClearValue(Control.BackgroundProperty);
+    box.Text = tb.Text;
     // Font size is the TextBlock's Skia size times the combined text scale, e.g. 12 at scale 1.5
     // gives 18.
     var font = tb.Font.SysFont;
@@ -115,11 +116,11 @@ internal sealed class TextEditor : IHostInfo, IShowHidable {
       var r = _GetInitialBounds();
       box.Width = r.Width;
       box.Height = r.Height;
-      // The box's Canvas carries a render transform. Subtracting its offset places the box over
-      // the TextBlock in view coordinates.
-      var m = (box.Parent as Canvas)!.RenderTransform.Value;
-      Canvas.SetLeft(box, r.Left - m.OffsetX);
-      Canvas.SetTop(box, r.Top - m.OffsetY);
+      // The box's Canvas scrolls, and the drawing canvas sits in it at the scroll offset, so
+      // adding that offset places the box over the TextBlock's view point.
+      var sv = d.Control._ScrollViewer;
+      Canvas.SetLeft(box, r.Left + sv.HorizontalOffset);
+      Canvas.SetTop(box, r.Top + sv.VerticalOffset);
       box.Visibility = Visibility.Visible;
       box.Focus();
       if (_Tool.SelectsTextOnActivate) {
