@@ -37,10 +37,8 @@ public class Layout {
   /// </summary>
   public bool IsViewportSized { get; set; }
 
-  /// <summary>
-  /// Gets or sets the horizontal and vertical space between the nodes placed in rows. The default is 10 by 10.
-  /// </summary>
-  public Size Spacing { get; set; } = new Size(10, 10);
+  // the space between the nodes placed in rows
+  private const double _Spacing = 10;
 
   /// <summary>
   /// Mark this layout as needing a run, and ask the Diagram for an update.
@@ -64,7 +62,7 @@ public class Layout {
     var nodes = new List<Node>();
     var placed = new List<Node>();
     foreach (var p in coll) {
-      if (p is not Node n || n is Adornment || n.LabeledLink != null) continue;
+      if (p is not Node n || n.LabeledLink != null) continue;
       if (!n.IsVisible()) continue;
       if (n.Location.IsReal()) placed.Add(n);
       else nodes.Add(n);
@@ -86,8 +84,8 @@ public class Layout {
       n.EnsureBounds();
       var b = n.ActualBounds;
       if (!b.IsReal()) continue;
-      if (!any) { x0 = b.X; y0 = b.Bottom + Spacing.Height; any = true; }
-      else { x0 = Math.Min(x0, b.X); y0 = Math.Max(y0, b.Bottom + Spacing.Height); }
+      if (!any) { x0 = b.X; y0 = b.Bottom + _Spacing; any = true; }
+      else { x0 = Math.Min(x0, b.X); y0 = Math.Max(y0, b.Bottom + _Spacing); }
     }
     // a row is as wide as the square root of the total area, at least as wide as the widest node
     double area = 0;
@@ -97,10 +95,10 @@ public class Layout {
       var b = n.ActualBounds;
       var w = double.IsNaN(b.Width) ? 0 : b.Width;
       var h = double.IsNaN(b.Height) ? 0 : b.Height;
-      area += (w + Spacing.Width) * (h + Spacing.Height);
+      area += (w + _Spacing) * (h + _Spacing);
       widest = Math.Max(widest, w);
     }
-    var rowWidth = Math.Max(Math.Sqrt(area), widest);
+    var rowWidth = Math.Max(Math.Sqrt(area) + _Spacing, widest);
     var x = x0;
     var y = y0;
     double rowHeight = 0;
@@ -110,11 +108,11 @@ public class Layout {
       var h = double.IsNaN(b.Height) ? 0 : b.Height;
       if (x > x0 && x + w > x0 + rowWidth) {
         x = x0;
-        y += rowHeight + Spacing.Height;
+        y += rowHeight + _Spacing;
         rowHeight = 0;
       }
       n.MoveTo(x, y);
-      x += w + Spacing.Width;
+      x += w + _Spacing;
       rowHeight = Math.Max(rowHeight, h);
     }
     _IsValidLayout = true;

@@ -232,12 +232,13 @@ public class Layer {
     if (index < 0 || index >= _Parts.Count || _Parts[index] != part) index = _Parts.IndexOf(part);
     if (index < 0) return -1;
     _Parts.RemoveAt(index);
-    if (part._Layer == this) part._Layer = null;
     var diagram = Diagram;
-    if (diagram != null) {
-      if (!layerchange) diagram.InternalRemove(part);
-      diagram.InvalidateDraw();
+    if (diagram != null && !layerchange) {
+      diagram.InternalRemove(part);
+      part.NotifyDiagram(false, diagram);
     }
+    if (part._Layer == this) part._Layer = null;
+    diagram?.InvalidateDraw();
     return index;
   }
 
@@ -341,8 +342,7 @@ public class Layer {
       ctx.Save();
       var s = diagram.Scale;
       var pos = diagram.Position;
-      ctx.Transform(1 / s, 0, 0, 1 / s, 0, 0);
-      ctx.Transform(1, 0, 0, 1, -pos.X * s, -pos.Y * s);
+      ctx.Transform(1 / s, 0, 0, 1 / s, pos.X, pos.Y);
       ctx.CommitTransform();
       p.Draw(ctx, diagram);
       ctx.Restore();

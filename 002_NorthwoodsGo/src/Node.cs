@@ -12,7 +12,7 @@ namespace Northwoods.Go;
 /// that can be collapsed and expanded.
 /// </summary>
 public class Node : Part {
-  private readonly List<Link> _LinksConnected = new List<Link>();
+  private List<Link> _LinksConnected = new List<Link>();
   private Dictionary<GraphObject, Knot> _Knots;
   private bool _IsTreeExpanded = true;
   private bool _WasTreeExpanded;
@@ -39,7 +39,7 @@ public class Node : Part {
   protected override void CloneProtected(GraphObject c) {
     base.CloneProtected(c);
     var n = (Node)c;
-    n._LinksConnected.Clear();
+    n._LinksConnected = new List<Link>();
     n._Knots = null;
     n._LabeledLink = null;
   }

@@ -616,7 +616,11 @@ public class Part : Panel {
     get { return _InvalidPosition; }
     set {
       _InvalidPosition = value;
-      if (value) Diagram?.InvalidatePart(this);
+      var diagram = Diagram;
+      if (value && diagram != null) {
+        diagram.InvalidatePart(this);
+        diagram.RequestUpdate();
+      }
     }
   }
 

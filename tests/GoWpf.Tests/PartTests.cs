@@ -100,6 +100,21 @@ public class PartTests {
   }
 
   [Fact]
+  public void LayoutGivesNodesWithoutALocationPlacesInRows() {
+    var placed = NodeAt(0, 0, 20, 20);
+    var a = new Node();
+    a.Add(Box(20, 20));
+    var b = new Node();
+    b.Add(Box(20, 20));
+    new Northwoods.Go.Layouts.Layout().DoLayout(new Part[] { placed, a, b });
+    a.EnsureBounds();
+    b.EnsureBounds();
+    Assert.Equal(new Point(0, 0), placed.Location);
+    Assert.Equal(new Point(0, 30), a.Location);
+    Assert.Equal(new Point(30, 30), b.Location);
+  }
+
+  [Fact]
   public void LayerFindsTheFrontmostPartAtAPoint() {
     var layer = new Layer();
     var back = NodeAt(0, 0, 50, 50);
