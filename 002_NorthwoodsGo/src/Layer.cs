@@ -368,6 +368,7 @@ public class Layer {
   /// <returns>the mapped element, or null if there is none</returns>
   public T FindElementAt<T>(Point p, Func<GraphObject, T> navig = null, Predicate<T> pred = null) where T : GraphObject {
     if (!_Pickable) return null;
+    p = _ToLayer(p);
     for (var i = _Parts.Count - 1; i >= 0; i--) {
       var part = _Parts[i];
       if (!_CanPick(part)) continue;
@@ -416,6 +417,7 @@ public class Layer {
   /// <returns>the collection</returns>
   public S FindElementsAt<T, S>(Point p, Func<GraphObject, T> navig, Predicate<T> pred, S coll) where T : GraphObject where S : class, ICollection<T> {
     if (!_Pickable) return coll;
+    p = _ToLayer(p);
     for (var i = _Parts.Count - 1; i >= 0; i--) {
       var part = _Parts[i];
       if (!_CanPick(part)) continue;
@@ -450,6 +452,7 @@ public class Layer {
   /// </summary>
   internal S FindElementsIn2<T, S>(Rect r, Func<GraphObject, T> navig, Predicate<T> pred, bool partialInclusion, S coll, Predicate<T> extraPred, bool inView) where T : GraphObject where S : class, ICollection<T> {
     if (!_Pickable) return coll;
+    r = new Rect(_ToLayer(new Point(r.X, r.Y)), _ToLayer(new Point(r.Right, r.Bottom)));
     for (var i = _Parts.Count - 1; i >= 0; i--) {
       var part = _Parts[i];
       if (!_CanPick(part)) continue;
@@ -488,6 +491,10 @@ public class Layer {
   /// <returns>the collection</returns>
   public S FindElementsNear<T, S>(Point p, double dist, Func<GraphObject, T> navig, Predicate<T> pred, bool partialInclusion, S coll) where T : GraphObject where S : class, ICollection<T> {
     var r = new Rect(p.X - dist, p.Y - dist, dist * 2, dist * 2);
+    // the circle test is made in the layer's coordinates, like the parts' bounds
+    var s = _IsViewportAligned && Diagram != null ? Diagram.Scale : 1;
+    p = _ToLayer(p);
+    dist *= s;
     var d2 = dist * dist;
     return FindElementsIn2(r, navig, pred, partialInclusion, coll, t => {
       var b = _DocBounds(t);
@@ -501,6 +508,17 @@ public class Layer {
       return _Dist2(b.X, b.Y, p) <= d2 && _Dist2(b.Right, b.Y, p) <= d2 &&
              _Dist2(b.X, b.Bottom, p) <= d2 && _Dist2(b.Right, b.Bottom, p) <= d2;
     }, false);
+  }
+
+  /// <summary>
+  /// A document point in this layer's coordinates: view units for a viewport-aligned layer.
+  /// </summary>
+  private Point _ToLayer(Point p) {
+    var d = Diagram;
+    if (!_IsViewportAligned || d == null) return p;
+    var pos = d.Position;
+    var s = d.Scale;
+    return new Point((p.X - pos.X) * s, (p.Y - pos.Y) * s);
   }
 
   private static double _Dist2(double x, double y, Point p) {

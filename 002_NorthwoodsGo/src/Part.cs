@@ -40,6 +40,7 @@ public class Part : Panel {
   private Point _ShadowOffset = new Point(6, 6);
   private Dictionary<string, Adornment> _Adornments;
   private bool _AdornmentsInvalid;
+  private bool _ArrangedVisible = true;
 
   /// <summary>
   /// Construct an empty Part.
@@ -465,11 +466,12 @@ public class Part : Panel {
   }
 
   /// <summary>
-  /// Gets the element named by <see cref="SelectionElementName"/>, or the part itself.
+  /// Gets the element named by <see cref="SelectionElementName"/>, or else a link's path or the part itself.
   /// </summary>
   public GraphObject SelectionElement {
     get {
-      if (string.IsNullOrEmpty(_SelectionElementName)) return this;
+      // a link is adorned along its path
+      if (string.IsNullOrEmpty(_SelectionElementName)) return this is Link l ? (GraphObject)l.Path ?? this : this;
       return FindElement(_SelectionElementName) ?? this;
     }
   }
@@ -831,7 +833,15 @@ public class Part : Panel {
     var old = ActualBounds;
     var pos = Position;
     var target = HasPlaceholder() ? _PlaceholderTarget() : new Point(double.NaN, double.NaN);
-    if (target.IsReal()) {
+    var layer = Layer;
+    if (layer != null && layer.IsViewportAligned && Alignment.IsSpot() && layer.Diagram != null) {
+      // in a viewport-aligned layer a part with an Alignment is placed at that spot of the viewport, in view units
+      var d = layer.Diagram;
+      var vb = d.ViewportBounds;
+      var vp = Point.SetSpot(0, 0, vb.Width * d.Scale, vb.Height * d.Scale, Alignment);
+      var fp = Point.SetSpot(0, 0, w, h, AlignmentFocus.IsSpot() ? AlignmentFocus : Alignment);
+      pos = new Point(vp.X - fp.X, vp.Y - fp.Y);
+    } else if (target.IsReal()) {
       _ArrangeAt(0, 0, w, h);
       var off = _FindPlaceholder().GetDocumentPoint(Spot.TopLeft);
       pos = new Point(target.X - off.X, target.Y - off.Y);
@@ -850,6 +860,12 @@ public class Part : Panel {
       _Location = loc;
     }
     var nb = ActualBounds;
+    var vis = IsVisible();
+    if (vis != _ArrangedVisible) {
+      // a member shown or hidden changes what its group's placeholder covers
+      _ArrangedVisible = vis;
+      InvalidateContainingGroup();
+    }
     if (!(old.X.Equals(nb.X) && old.Y.Equals(nb.Y) && old.Width.Equals(nb.Width) && old.Height.Equals(nb.Height))) {
       _BoundsChanged(old, nb);
     }
