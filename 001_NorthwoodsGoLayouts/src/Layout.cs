@@ -44,7 +44,6 @@ public class Layout {
   /// Mark this layout as needing a run, and ask the Diagram for an update.
   /// </summary>
   public virtual void InvalidateLayout() {
-    if (!_IsValidLayout) return;
     _IsValidLayout = false;
     var diagram = Diagram ?? Group?.Diagram;
     if (diagram != null && !diagram.UndoManager.IsUndoingRedoing) {

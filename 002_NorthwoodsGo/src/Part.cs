@@ -841,16 +841,20 @@ public class Part : Panel {
       var vp = Point.SetSpot(0, 0, vb.Width * d.Scale, vb.Height * d.Scale, Alignment);
       var fp = Point.SetSpot(0, 0, w, h, AlignmentFocus.IsSpot() ? AlignmentFocus : Alignment);
       pos = new Point(vp.X - fp.X, vp.Y - fp.Y);
+    } else if (this is Adornment && Type is PanelLayoutLink) {
+      // an adornment along a link is where the link layout measured its elements, in document coordinates
+      var u = _MeasuredUnion;
+      if (u.IsReal()) pos = new Point(u.X - Padding.Left, u.Y - Padding.Top);
     } else if (target.IsReal()) {
       _ArrangeAt(0, 0, w, h);
       var off = _FindPlaceholder().GetDocumentPoint(Spot.TopLeft);
       pos = new Point(target.X - off.X, target.Y - off.Y);
     } else if (_InvalidPosition || !pos.IsReal()) {
-      if (_Location.IsReal()) {
-        _ArrangeAt(0, 0, w, h);
-        var off = LocationElement.GetDocumentPoint(_EffectiveLocationSpot());
-        pos = new Point(_Location.X - off.X, _Location.Y - off.Y);
-      }
+      // where the location lies in the part, found with the part at the origin
+      _ArrangeAt(0, 0, w, h);
+      var off = LocationElement.GetDocumentPoint(_EffectiveLocationSpot());
+      _LocationOffset = off;
+      pos = _Location.IsReal() ? new Point(_Location.X - off.X, _Location.Y - off.Y) : new Point(double.NaN, double.NaN);
     }
     _ArrangeAt(pos.X, pos.Y, w, h);
     _InvalidPosition = false;
@@ -933,6 +937,7 @@ public class Part : Panel {
     if (diagram == null) return;
     if (old.IsReal()) diagram.InvalidateDraw(GetDrawnSize(old));
     if (nb.IsReal()) diagram.InvalidateDraw(GetDrawnSize(nb));
+    diagram.InvalidateViewportElements();
     if (CanIncludeBounds()) diagram.InvalidateDocumentBounds();
     if (_Adornments != null) {
       foreach (var ad in _Adornments.Values) {
