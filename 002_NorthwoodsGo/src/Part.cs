@@ -202,18 +202,13 @@ public class Part : Panel {
   }
 
   /// <summary>
-  /// Make this part's relationships match its data: its containing group from the group key in a model that has groups.
+  /// Make this part's relationships match its data, as the Diagram's PartManager reads them from the model:
+  /// its containing group, and for a node of a tree model the link from its tree parent.
   /// </summary>
   public virtual void UpdateRelationshipsFromData() {
-    var data = Data;
     var diagram = Diagram;
-    if (data == null || diagram == null || this is Link) return;
-    if (diagram.Model is IGroupModel gm) {
-      var key = gm.GetGroupKeyForData(data);
-      Group g = null;
-      if (key != null) g = diagram.FindNodeForKey(key) as Group;
-      if (g != ContainingGroup) ContainingGroup = g;
-    }
+    if (Data == null || diagram == null) return;
+    diagram.PartManager.UpdateRelationshipsFromData(this);
   }
 
   /// <summary>
@@ -973,10 +968,12 @@ public class Part : Panel {
   /// </summary>
   internal Rect GetDrawnSize(Rect r) {
     if (!IsShadowed) return r;
+    // the shadow is offset, and blurred as far as GraphObject draws it
+    const double blur = 4;
     var off = ShadowOffset;
-    var x = Math.Min(r.X, r.X + off.X);
-    var y = Math.Min(r.Y, r.Y + off.Y);
-    return new Rect(x, y, r.Width + Math.Abs(off.X), r.Height + Math.Abs(off.Y));
+    var x = Math.Min(r.X, r.X + off.X) - blur;
+    var y = Math.Min(r.Y, r.Y + off.Y) - blur;
+    return new Rect(x, y, r.Width + Math.Abs(off.X) + 2 * blur, r.Height + Math.Abs(off.Y) + 2 * blur);
   }
 
   /// <summary>
