@@ -391,23 +391,28 @@ public class Layer {
         if (found != null) return found;
       }
     }
-    if (!_Contains(obj, p)) return null;
+    if (!_Hit(obj, p)) return null;
     var t = navig != null ? navig(obj) : obj as T;
     if (t != null && (pred == null || pred(t))) return t;
     return null;
   }
 
   /// <summary>
-  /// The document bounds of an element.
+  /// The document bounds of an element: the rectangle around its four corners.
   /// </summary>
   private static Rect _DocBounds(GraphObject obj) {
     if (obj is Part) return obj.ActualBounds;
-    return new Rect(obj.GetDocumentPoint(Spot.TopLeft), obj.GetDocumentPoint(Spot.BottomRight));
+    var r = new Rect(obj.GetDocumentPoint(Spot.TopLeft), obj.GetDocumentPoint(Spot.BottomRight));
+    return r.Union(obj.GetDocumentPoint(Spot.TopRight)).Union(obj.GetDocumentPoint(Spot.BottomLeft));
   }
 
-  private static bool _Contains(GraphObject obj, Point p) {
-    var b = _DocBounds(obj);
-    return b.IsReal() && b.Contains(p);
+  /// <summary>
+  /// Whether a point is on an element itself: on its real shape, and for a panel only where it has a background
+  /// (the point is tested on the elements of a panel before the panel).
+  /// </summary>
+  private static bool _Hit(GraphObject obj, Point p) {
+    if (obj is Panel && obj.Background == null) return false;
+    return obj.ContainsPoint(p);
   }
 
   /// <summary>
@@ -433,7 +438,7 @@ public class Layer {
     if (obj is Panel panel && panel._Elements != null) {
       for (var i = panel._Elements.Count - 1; i >= 0; i--) _FindAllAt(panel._Elements[i], p, navig, pred, coll);
     }
-    if (!_Contains(obj, p)) return;
+    if (!_Hit(obj, p)) return;
     var t = navig != null ? navig(obj) : obj as T;
     if (t != null && (pred == null || pred(t)) && !coll.Contains(t)) coll.Add(t);
   }

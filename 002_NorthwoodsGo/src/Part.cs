@@ -899,7 +899,11 @@ public class Part : Panel {
       var elt = ad.AdornedElement;
       if (elt == null) return new Rect(double.NaN, double.NaN, 0, 0);
       if (elt is Part p) return p.ActualBounds;
-      return new Rect(elt.GetDocumentPoint(Spot.TopLeft), elt.GetDocumentPoint(Spot.BottomRight));
+      // the element's own size, also when it is turned: the lengths of its top and left sides
+      var tl = elt.GetDocumentPoint(Spot.TopLeft);
+      var tr = elt.GetDocumentPoint(Spot.TopRight);
+      var bl = elt.GetDocumentPoint(Spot.BottomLeft);
+      return new Rect(tl.X, tl.Y, Math.Sqrt(tl.DistanceSquared(tr)), Math.Sqrt(tl.DistanceSquared(bl)));
     }
     if (this is Group g) {
       var r = g._ComputeMemberBounds();
@@ -960,7 +964,16 @@ public class Part : Panel {
   /// Freeze the bindings of every element of this part, as is done to a template before it is copied.
   /// </summary>
   public void FreezeBindings() {
-    // the bindings are kept by each element; freezing them follows once GraphObject keeps them
+    _FreezeBindings(this);
+  }
+
+  private static void _FreezeBindings(GraphObject obj) {
+    if (obj._Bindings != null) {
+      foreach (var b in obj._Bindings) b.Freeze();
+    }
+    if (obj is Panel p && p._Elements != null) {
+      foreach (var e in p._Elements) _FreezeBindings(e);
+    }
   }
 
   /// <summary>

@@ -6,7 +6,7 @@ namespace GoWpf.Tests;
 
 public class PartTests {
   static Panel Box(double w, double h, string name = null) {
-    return new Panel { DesiredSize = new Size(w, h), Name = name };
+    return new Panel { DesiredSize = new Size(w, h), Name = name, Background = "red" };
   }
 
   static Node NodeAt(double x, double y, double w, double h) {
