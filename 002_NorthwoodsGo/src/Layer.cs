@@ -206,12 +206,9 @@ public class Layer {
   /// <returns>the index, or -1 if the part was already in this layer</returns>
   internal int InternalAdd(int index, Part part, bool layerchange) {
     if (_Parts.Contains(part)) return -1;
+    // a part with a z-order goes where that puts it; one without keeps a given index before the parts placed by z-order
     var zidx = _ZIndex(part);
-    if (index < 0 || index > _Parts.Count || index != zidx) {
-      // an index that would break the z-order is replaced by the z-order's place
-      var z = part.ZOrder;
-      if (index < 0 || index > _Parts.Count || !double.IsNaN(z) || index > zidx) index = zidx;
-    }
+    if (index < 0 || index > zidx || !double.IsNaN(part.ZOrder)) index = zidx;
     _Parts.Insert(index, part);
     part._Layer = this;
     var diagram = Diagram;

@@ -426,7 +426,9 @@ public class Node : Part {
   /// </summary>
   internal Node FindVisibleNode() {
     Node n = this;
+    var seen = new HashSet<Node>();
     while (n != null && !n.IsVisible()) {
+      if (!seen.Add(n)) return null;
       var g = n.ContainingGroup;
       if (g != null && !(g.IsSubGraphExpanded && g.IsVisible())) n = g;
       else if (!n.Visible) n = n.FindTreeParentNode();

@@ -938,7 +938,9 @@ public class Part : Panel {
     if (nb.IsReal()) diagram.InvalidateDraw(GetDrawnSize(nb));
     diagram.InvalidateViewportElements();
     if (CanIncludeBounds()) diagram.InvalidateDocumentBounds();
-    if (_Adornments != null) {
+    if (_Adornments != null && _Adornments.Count > 0) {
+      // tools place some handles themselves, so they are asked again
+      _AdornmentsInvalid = true;
       foreach (var ad in _Adornments.Values) {
         ad.InvalidateMeasure();
         diagram.InvalidatePart(ad);
