@@ -73,7 +73,8 @@ public class Group : Node {
       }
       _IsSubGraphExpanded = value;
       RaiseChanged("IsSubGraphExpanded", old, value);
-      if (animate && value) {
+      // the CommandHandler may register the expanded members itself afterwards
+      if (animate && value && !diagram.AnimationManager._DefersExpandAnimation) {
         foreach (var m in _MemberParts) {
           if (m is Node n && n.IsVisible()) diagram.AddExpandedNode(n, this);
         }

@@ -196,9 +196,15 @@ public class Part : Panel {
   }
 
   /// <summary>
-  /// Remove from the Diagram the parts that cannot stay once this one is removed. A plain Part takes nothing with it.
+  /// Remove from the Diagram the parts that cannot stay once this one is removed: a link's label nodes.
+  /// A plain Part takes nothing with it.
   /// </summary>
   internal virtual void DeleteCascade() {
+    var diagram = Diagram;
+    if (diagram == null || this is not Link link) return;
+    foreach (var n in link.LabelNodes.ToArray()) {
+      if (n.Diagram == diagram) diagram.Remove(n);
+    }
   }
 
   /// <summary>
