@@ -41,6 +41,7 @@ public class Part : Panel {
   private Dictionary<string, Adornment> _Adornments;
   private bool _AdornmentsInvalid;
   private bool _ArrangedVisible = true;
+  private Point _ArrangedPosition = new Point(double.NaN, double.NaN);
 
   /// <summary>
   /// Construct an empty Part.
@@ -847,17 +848,21 @@ public class Part : Panel {
       var u = _MeasuredUnion;
       if (u.IsReal()) pos = new Point(u.X - Padding.Left, u.Y - Padding.Top);
     } else if (target.IsReal()) {
-      _ArrangeAt(0, 0, w, h);
+      Arrange(0, 0, w, h);
       var off = _FindPlaceholder().GetDocumentPoint(Spot.TopLeft);
       pos = new Point(target.X - off.X, target.Y - off.Y);
-    } else if (_InvalidPosition || !pos.IsReal()) {
-      // where the location lies in the part, found with the part at the origin
-      _ArrangeAt(0, 0, w, h);
-      var off = LocationElement.GetDocumentPoint(_EffectiveLocationSpot());
-      _LocationOffset = off;
-      pos = _Location.IsReal() ? new Point(_Location.X - off.X, _Location.Y - off.Y) : new Point(double.NaN, double.NaN);
+    } else if (_InvalidPosition || !pos.IsReal() || _Same(pos, _ArrangedPosition)) {
+      // unless the position was changed since the last arrangement, the location stays where it is,
+      // also when the part changed size: find where it lies in the part as arranged, and move the part
+      var p0 = pos.IsReal() ? pos : new Point(0, 0);
+      Arrange(p0.X, p0.Y, w, h);
+      var loc = LocationElement.GetDocumentPoint(_EffectiveLocationSpot());
+      _LocationOffset = new Point(loc.X - p0.X, loc.Y - p0.Y);
+      if (_Location.IsReal()) pos = new Point(p0.X + _Location.X - loc.X, p0.Y + _Location.Y - loc.Y);
     }
-    _ArrangeAt(pos.X, pos.Y, w, h);
+    var ab = ActualBounds;
+    if (!_Same(pos, Position) || InvalidArrange || !ab.Width.Equals(w) || !ab.Height.Equals(h)) Arrange(pos.X, pos.Y, w, h);
+    _ArrangedPosition = pos;
     _InvalidPosition = false;
     if (pos.IsReal()) {
       var loc = LocationElement.GetDocumentPoint(_EffectiveLocationSpot());
@@ -877,8 +882,8 @@ public class Part : Panel {
     if (_AdornmentsInvalid) UpdateAdornments();
   }
 
-  private void _ArrangeAt(double x, double y, double w, double h) {
-    Arrange(x, y, w, h);
+  private static bool _Same(Point a, Point b) {
+    return a.X.Equals(b.X) && a.Y.Equals(b.Y);
   }
 
   private Spot _EffectiveLocationSpot() {
