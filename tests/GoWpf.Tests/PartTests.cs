@@ -30,6 +30,19 @@ public class PartTests {
   }
 
   [Fact]
+  public void ResizedPartKeepsItsLocation() {
+    var box = Box(20, 20);
+    var n = new Node { LocationSpot = Spot.Center };
+    n.Add(box);
+    n.Location = new Point(50, 50);
+    n.EnsureBounds();
+    box.DesiredSize = new Size(40, 60);
+    n.EnsureBounds();
+    Assert.Equal(new Point(50, 50), n.Location);
+    Assert.Equal(new Rect(30, 20, 40, 60), n.ActualBounds);
+  }
+
+  [Fact]
   public void TreeParentAndChildrenFollowTheLinks() {
     var a = new Node();
     var b = new Node();
