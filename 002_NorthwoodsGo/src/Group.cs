@@ -73,6 +73,7 @@ public class Group : Node {
       }
       _IsSubGraphExpanded = value;
       RaiseChanged("IsSubGraphExpanded", old, value);
+      UpdateTargetBindings(null, "IsSubGraphExpanded");
       // the CommandHandler may register the expanded members itself afterwards
       if (animate && value && !diagram.AnimationManager._DefersExpandAnimation) {
         foreach (var m in _MemberParts) {

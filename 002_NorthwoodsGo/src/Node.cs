@@ -55,6 +55,7 @@ public class Node : Part {
       if (old == value) return;
       _IsTreeExpanded = value;
       RaiseChanged("IsTreeExpanded", old, value);
+      UpdateTargetBindings(null, "IsTreeExpanded");
       var diagram = Diagram;
       // while undoing or redoing, the visibility changes are replayed on their own
       if (diagram != null && diagram.UndoManager.IsUndoingRedoing) return;
@@ -95,6 +96,7 @@ public class Node : Part {
       if (old != value) {
         _IsTreeLeaf = value;
         RaiseChanged("IsTreeLeaf", old, value);
+        UpdateTargetBindings(null, "IsTreeLeaf");
       }
     }
   }

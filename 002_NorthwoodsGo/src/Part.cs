@@ -399,7 +399,8 @@ public class Part : Panel {
         UpdateAdornments();
         diagram.InvalidateDraw();
       }
-      // selection is view state: it is not recorded as a model change
+      // selection is view state: it is not recorded as a model change, but elements of the part may be bound to it
+      UpdateTargetBindings(null, "IsSelected");
     }
   }
 
@@ -418,6 +419,7 @@ public class Part : Panel {
         else diagram._Highlighteds.Remove(this);
         diagram.InvalidateDraw();
       }
+      UpdateTargetBindings(null, "IsHighlighted");
     }
   }
 

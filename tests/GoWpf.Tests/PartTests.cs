@@ -43,6 +43,18 @@ public class PartTests {
   }
 
   [Fact]
+  public void ElementsBoundToThePartFollowItsState() {
+    var mark = Box(5, 5);
+    mark.Bind(new Northwoods.Go.Models.Binding("Visible", "IsSelected").OfElement());
+    var n = new Node();
+    n.Add(mark);
+    n.IsSelected = true;
+    Assert.True(mark.Visible);
+    n.IsSelected = false;
+    Assert.False(mark.Visible);
+  }
+
+  [Fact]
   public void TreeParentAndChildrenFollowTheLinks() {
     var a = new Node();
     var b = new Node();
