@@ -41,6 +41,17 @@ public class Layout {
   private const double _Spacing = 10;
 
   /// <summary>
+  /// A copy of this layout with its settings, for a copy of its group; it belongs to no diagram or group and needs a run.
+  /// </summary>
+  internal Layout _Copy() {
+    var c = (Layout)MemberwiseClone();
+    c.Diagram = null;
+    c.Group = null;
+    c._IsValidLayout = false;
+    return c;
+  }
+
+  /// <summary>
   /// Mark this layout as needing a run, and ask the Diagram for an update.
   /// </summary>
   public virtual void InvalidateLayout() {

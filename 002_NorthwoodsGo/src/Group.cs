@@ -47,11 +47,8 @@ public class Group : Node {
     g._PlaceholderKnown = false;
     g._Layout = null;
     if (_Layout != null) {
-      var lay = (Layout)Activator.CreateInstance(_Layout.GetType());
-      lay.IsRealtime = _Layout.IsRealtime;
-      lay.IsViewportSized = _Layout.IsViewportSized;
-      lay.Group = g;
-      g._Layout = lay;
+      g._Layout = _Layout._Copy();
+      g._Layout.Group = g;
     }
   }
 
