@@ -853,9 +853,10 @@ public class Part : Panel {
       Arrange(0, 0, w, h);
       var off = _FindPlaceholder().GetDocumentPoint(Spot.TopLeft);
       pos = new Point(target.X - off.X, target.Y - off.Y);
-    } else if (_InvalidPosition || !pos.IsReal() || _Same(pos, _ArrangedPosition)) {
+    } else if (_InvalidPosition || !pos.IsReal() || (_Same(pos, _ArrangedPosition) && this is not Link)) {
       // unless the position was changed since the last arrangement, the location stays where it is,
       // also when the part changed size: find where it lies in the part as arranged, and move the part
+      // (a link's position follows its route instead)
       var p0 = pos.IsReal() ? pos : new Point(0, 0);
       Arrange(p0.X, p0.Y, w, h);
       var loc = LocationElement.GetDocumentPoint(_EffectiveLocationSpot());
