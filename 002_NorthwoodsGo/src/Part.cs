@@ -187,6 +187,8 @@ public class Part : Panel {
       }
     } else {
       RemoveAdornment("Selection");
+      // a part selected before it was arranged gets its adornments when it is
+      if (IsSelected && !(ActualBounds.IsReal() && selelt != null && selelt.ActualBounds.IsReal())) _AdornmentsInvalid = true;
     }
     var tm = diagram.ToolManager;
     if (tm == null) return;
