@@ -42,6 +42,7 @@ public class Part : Panel {
   private bool _AdornmentsInvalid;
   private bool _ArrangedVisible = true;
   private Point _ArrangedPosition = new Point(double.NaN, double.NaN);
+  private Rect _ArrangedBounds = new Rect(double.NaN, double.NaN, double.NaN, double.NaN);
 
   /// <summary>
   /// Construct an empty Part.
@@ -836,7 +837,8 @@ public class Part : Panel {
     var mb = MeasuredBounds;
     var w = mb.Width;
     var h = mb.Height;
-    var old = ActualBounds;
+    // compared with the bounds of the last arrangement, since moving the Position moves ActualBounds at once
+    var old = _ArrangedBounds;
     var pos = Position;
     var target = HasPlaceholder() ? _PlaceholderTarget() : new Point(double.NaN, double.NaN);
     var layer = Layer;
@@ -875,6 +877,7 @@ public class Part : Panel {
       _Location = loc;
     }
     var nb = ActualBounds;
+    _ArrangedBounds = nb;
     var vis = IsVisible();
     if (vis != _ArrangedVisible) {
       // a member shown or hidden changes what its group's placeholder covers

@@ -99,6 +99,10 @@ public class PartTests {
     Assert.True(n2.IsMemberOf(g));
     g.EnsureBounds();
     Assert.Equal(new Rect(-5, -5, 80, 60), g.ActualBounds);
+    n2.Location = new Point(60, 30);
+    n2.EnsureBounds();
+    g.EnsureBounds();
+    Assert.Equal(new Rect(-5, -5, 90, 60), g.ActualBounds);
     n2.ContainingGroup = null;
     g.EnsureBounds();
     Assert.Equal(new Rect(-5, -5, 30, 30), g.ActualBounds);
