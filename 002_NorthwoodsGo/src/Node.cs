@@ -123,14 +123,6 @@ public class Node : Part {
     get { return _FindPortIn(this, "") ?? this; }
   }
 
-  /// <summary>
-  /// Return the element whose <see cref="GraphObject.PortId"/> is the given id, or the default <see cref="Port"/>.
-  /// </summary>
-  internal GraphObject FindPort(string pid) {
-    if (pid == null) pid = "";
-    return _FindPortIn(this, pid) ?? Port;
-  }
-
   private static GraphObject _FindPortIn(GraphObject obj, string pid) {
     if (obj.PortId == pid) return obj;
     if (obj is Panel p && p._Elements != null) {
