@@ -47,11 +47,8 @@ public class Group : Node {
     g._PlaceholderKnown = false;
     g._Layout = null;
     if (_Layout != null) {
-      var lay = (Layout)Activator.CreateInstance(_Layout.GetType());
-      lay.IsRealtime = _Layout.IsRealtime;
-      lay.IsViewportSized = _Layout.IsViewportSized;
-      lay.Group = g;
-      g._Layout = lay;
+      g._Layout = _Layout._Copy();
+      g._Layout.Group = g;
     }
   }
 
@@ -73,7 +70,9 @@ public class Group : Node {
       }
       _IsSubGraphExpanded = value;
       RaiseChanged("IsSubGraphExpanded", old, value);
-      if (animate && value) {
+      UpdateTargetBindings(null, "IsSubGraphExpanded");
+      // the CommandHandler may register the expanded members itself afterwards
+      if (animate && value && !diagram.AnimationManager._DefersExpandAnimation) {
         foreach (var m in _MemberParts) {
           if (m is Node n && n.IsVisible()) diagram.AddExpandedNode(n, this);
         }

@@ -206,12 +206,9 @@ public class Layer {
   /// <returns>the index, or -1 if the part was already in this layer</returns>
   internal int InternalAdd(int index, Part part, bool layerchange) {
     if (_Parts.Contains(part)) return -1;
+    // a part with a z-order goes where that puts it; one without keeps a given index before the parts placed by z-order
     var zidx = _ZIndex(part);
-    if (index < 0 || index > _Parts.Count || index != zidx) {
-      // an index that would break the z-order is replaced by the z-order's place
-      var z = part.ZOrder;
-      if (index < 0 || index > _Parts.Count || !double.IsNaN(z) || index > zidx) index = zidx;
-    }
+    if (index < 0 || index > zidx || !double.IsNaN(part.ZOrder)) index = zidx;
     _Parts.Insert(index, part);
     part._Layer = this;
     var diagram = Diagram;
@@ -232,12 +229,13 @@ public class Layer {
     if (index < 0 || index >= _Parts.Count || _Parts[index] != part) index = _Parts.IndexOf(part);
     if (index < 0) return -1;
     _Parts.RemoveAt(index);
-    if (part._Layer == this) part._Layer = null;
     var diagram = Diagram;
-    if (diagram != null) {
-      if (!layerchange) diagram.InternalRemove(part);
-      diagram.InvalidateDraw();
+    if (diagram != null && !layerchange) {
+      diagram.InternalRemove(part);
+      part.NotifyDiagram(false, diagram);
     }
+    if (part._Layer == this) part._Layer = null;
+    diagram?.InvalidateDraw();
     return index;
   }
 
@@ -341,8 +339,7 @@ public class Layer {
       ctx.Save();
       var s = diagram.Scale;
       var pos = diagram.Position;
-      ctx.Transform(1 / s, 0, 0, 1 / s, 0, 0);
-      ctx.Transform(1, 0, 0, 1, -pos.X * s, -pos.Y * s);
+      ctx.Transform(1 / s, 0, 0, 1 / s, pos.X, pos.Y);
       ctx.CommitTransform();
       p.Draw(ctx, diagram);
       ctx.Restore();
@@ -368,6 +365,7 @@ public class Layer {
   /// <returns>the mapped element, or null if there is none</returns>
   public T FindElementAt<T>(Point p, Func<GraphObject, T> navig = null, Predicate<T> pred = null) where T : GraphObject {
     if (!_Pickable) return null;
+    p = _ToLayer(p);
     for (var i = _Parts.Count - 1; i >= 0; i--) {
       var part = _Parts[i];
       if (!_CanPick(part)) continue;
@@ -390,23 +388,28 @@ public class Layer {
         if (found != null) return found;
       }
     }
-    if (!_Contains(obj, p)) return null;
+    if (!_Hit(obj, p)) return null;
     var t = navig != null ? navig(obj) : obj as T;
     if (t != null && (pred == null || pred(t))) return t;
     return null;
   }
 
   /// <summary>
-  /// The document bounds of an element.
+  /// The document bounds of an element: the rectangle around its four corners.
   /// </summary>
   private static Rect _DocBounds(GraphObject obj) {
     if (obj is Part) return obj.ActualBounds;
-    return new Rect(obj.GetDocumentPoint(Spot.TopLeft), obj.GetDocumentPoint(Spot.BottomRight));
+    var r = new Rect(obj.GetDocumentPoint(Spot.TopLeft), obj.GetDocumentPoint(Spot.BottomRight));
+    return r.Union(obj.GetDocumentPoint(Spot.TopRight)).Union(obj.GetDocumentPoint(Spot.BottomLeft));
   }
 
-  private static bool _Contains(GraphObject obj, Point p) {
-    var b = _DocBounds(obj);
-    return b.IsReal() && b.Contains(p);
+  /// <summary>
+  /// Whether a point is on an element itself: on its real shape, and for a panel only where it has a background
+  /// (the point is tested on the elements of a panel before the panel).
+  /// </summary>
+  private static bool _Hit(GraphObject obj, Point p) {
+    if (obj is Panel && obj.Background == null) return false;
+    return obj.ContainsPoint(p);
   }
 
   /// <summary>
@@ -416,6 +419,7 @@ public class Layer {
   /// <returns>the collection</returns>
   public S FindElementsAt<T, S>(Point p, Func<GraphObject, T> navig, Predicate<T> pred, S coll) where T : GraphObject where S : class, ICollection<T> {
     if (!_Pickable) return coll;
+    p = _ToLayer(p);
     for (var i = _Parts.Count - 1; i >= 0; i--) {
       var part = _Parts[i];
       if (!_CanPick(part)) continue;
@@ -431,7 +435,7 @@ public class Layer {
     if (obj is Panel panel && panel._Elements != null) {
       for (var i = panel._Elements.Count - 1; i >= 0; i--) _FindAllAt(panel._Elements[i], p, navig, pred, coll);
     }
-    if (!_Contains(obj, p)) return;
+    if (!_Hit(obj, p)) return;
     var t = navig != null ? navig(obj) : obj as T;
     if (t != null && (pred == null || pred(t)) && !coll.Contains(t)) coll.Add(t);
   }
@@ -450,6 +454,7 @@ public class Layer {
   /// </summary>
   internal S FindElementsIn2<T, S>(Rect r, Func<GraphObject, T> navig, Predicate<T> pred, bool partialInclusion, S coll, Predicate<T> extraPred, bool inView) where T : GraphObject where S : class, ICollection<T> {
     if (!_Pickable) return coll;
+    r = new Rect(_ToLayer(new Point(r.X, r.Y)), _ToLayer(new Point(r.Right, r.Bottom)));
     for (var i = _Parts.Count - 1; i >= 0; i--) {
       var part = _Parts[i];
       if (!_CanPick(part)) continue;
@@ -488,6 +493,10 @@ public class Layer {
   /// <returns>the collection</returns>
   public S FindElementsNear<T, S>(Point p, double dist, Func<GraphObject, T> navig, Predicate<T> pred, bool partialInclusion, S coll) where T : GraphObject where S : class, ICollection<T> {
     var r = new Rect(p.X - dist, p.Y - dist, dist * 2, dist * 2);
+    // the circle test is made in the layer's coordinates, like the parts' bounds
+    var s = _IsViewportAligned && Diagram != null ? Diagram.Scale : 1;
+    p = _ToLayer(p);
+    dist *= s;
     var d2 = dist * dist;
     return FindElementsIn2(r, navig, pred, partialInclusion, coll, t => {
       var b = _DocBounds(t);
@@ -501,6 +510,17 @@ public class Layer {
       return _Dist2(b.X, b.Y, p) <= d2 && _Dist2(b.Right, b.Y, p) <= d2 &&
              _Dist2(b.X, b.Bottom, p) <= d2 && _Dist2(b.Right, b.Bottom, p) <= d2;
     }, false);
+  }
+
+  /// <summary>
+  /// A document point in this layer's coordinates: view units for a viewport-aligned layer.
+  /// </summary>
+  private Point _ToLayer(Point p) {
+    var d = Diagram;
+    if (!_IsViewportAligned || d == null) return p;
+    var pos = d.Position;
+    var s = d.Scale;
+    return new Point((p.X - pos.X) * s, (p.Y - pos.Y) * s);
   }
 
   private static double _Dist2(double x, double y, Point p) {

@@ -12,7 +12,7 @@ namespace Northwoods.Go;
 /// that can be collapsed and expanded.
 /// </summary>
 public class Node : Part {
-  private readonly List<Link> _LinksConnected = new List<Link>();
+  private List<Link> _LinksConnected = new List<Link>();
   private Dictionary<GraphObject, Knot> _Knots;
   private bool _IsTreeExpanded = true;
   private bool _WasTreeExpanded;
@@ -39,7 +39,7 @@ public class Node : Part {
   protected override void CloneProtected(GraphObject c) {
     base.CloneProtected(c);
     var n = (Node)c;
-    n._LinksConnected.Clear();
+    n._LinksConnected = new List<Link>();
     n._Knots = null;
     n._LabeledLink = null;
   }
@@ -55,6 +55,7 @@ public class Node : Part {
       if (old == value) return;
       _IsTreeExpanded = value;
       RaiseChanged("IsTreeExpanded", old, value);
+      UpdateTargetBindings(null, "IsTreeExpanded");
       var diagram = Diagram;
       // while undoing or redoing, the visibility changes are replayed on their own
       if (diagram != null && diagram.UndoManager.IsUndoingRedoing) return;
@@ -95,6 +96,7 @@ public class Node : Part {
       if (old != value) {
         _IsTreeLeaf = value;
         RaiseChanged("IsTreeLeaf", old, value);
+        UpdateTargetBindings(null, "IsTreeLeaf");
       }
     }
   }
@@ -119,14 +121,6 @@ public class Node : Part {
   /// </summary>
   public GraphObject Port {
     get { return _FindPortIn(this, "") ?? this; }
-  }
-
-  /// <summary>
-  /// Return the element whose <see cref="GraphObject.PortId"/> is the given id, or the default <see cref="Port"/>.
-  /// </summary>
-  internal GraphObject FindPort(string pid) {
-    if (pid == null) pid = "";
-    return _FindPortIn(this, pid) ?? Port;
   }
 
   private static GraphObject _FindPortIn(GraphObject obj, string pid) {
@@ -426,7 +420,9 @@ public class Node : Part {
   /// </summary>
   internal Node FindVisibleNode() {
     Node n = this;
+    var seen = new HashSet<Node>();
     while (n != null && !n.IsVisible()) {
+      if (!seen.Add(n)) return null;
       var g = n.ContainingGroup;
       if (g != null && !(g.IsSubGraphExpanded && g.IsVisible())) n = g;
       else if (!n.Visible) n = n.FindTreeParentNode();

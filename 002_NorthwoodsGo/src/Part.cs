@@ -40,6 +40,9 @@ public class Part : Panel {
   private Point _ShadowOffset = new Point(6, 6);
   private Dictionary<string, Adornment> _Adornments;
   private bool _AdornmentsInvalid;
+  private bool _ArrangedVisible = true;
+  private Point _ArrangedPosition = new Point(double.NaN, double.NaN);
+  private Rect _ArrangedBounds = new Rect(double.NaN, double.NaN, double.NaN, double.NaN);
 
   /// <summary>
   /// Construct an empty Part.
@@ -185,6 +188,8 @@ public class Part : Panel {
       }
     } else {
       RemoveAdornment("Selection");
+      // a part selected before it was arranged gets its adornments when it is
+      if (IsSelected && !(ActualBounds.IsReal() && selelt != null && selelt.ActualBounds.IsReal())) _AdornmentsInvalid = true;
     }
     var tm = diagram.ToolManager;
     if (tm == null) return;
@@ -195,24 +200,25 @@ public class Part : Panel {
   }
 
   /// <summary>
-  /// Remove from the Diagram the parts that cannot stay once this one is removed. A plain Part takes nothing with it.
+  /// Remove from the Diagram the parts that cannot stay once this one is removed: a link's label nodes.
+  /// A plain Part takes nothing with it.
   /// </summary>
   internal virtual void DeleteCascade() {
+    var diagram = Diagram;
+    if (diagram == null || this is not Link link) return;
+    foreach (var n in link.LabelNodes.ToArray()) {
+      if (n.Diagram == diagram) diagram.Remove(n);
+    }
   }
 
   /// <summary>
-  /// Make this part's relationships match its data: its containing group from the group key in a model that has groups.
+  /// Make this part's relationships match its data, as the Diagram's PartManager reads them from the model:
+  /// its containing group, and for a node of a tree model the link from its tree parent.
   /// </summary>
   public virtual void UpdateRelationshipsFromData() {
-    var data = Data;
     var diagram = Diagram;
-    if (data == null || diagram == null || this is Link) return;
-    if (diagram.Model is IGroupModel gm) {
-      var key = gm.GetGroupKeyForData(data);
-      Group g = null;
-      if (key != null) g = diagram.FindNodeForKey(key) as Group;
-      if (g != ContainingGroup) ContainingGroup = g;
-    }
+    if (Data == null || diagram == null) return;
+    diagram.PartManager.UpdateRelationshipsFromData(this);
   }
 
   /// <summary>
@@ -396,7 +402,8 @@ public class Part : Panel {
         UpdateAdornments();
         diagram.InvalidateDraw();
       }
-      // selection is view state: it is not recorded as a model change
+      // selection is view state: it is not recorded as a model change, but elements of the part may be bound to it
+      UpdateTargetBindings(null, "IsSelected");
     }
   }
 
@@ -415,6 +422,7 @@ public class Part : Panel {
         else diagram._Highlighteds.Remove(this);
         diagram.InvalidateDraw();
       }
+      UpdateTargetBindings(null, "IsHighlighted");
     }
   }
 
@@ -465,11 +473,12 @@ public class Part : Panel {
   }
 
   /// <summary>
-  /// Gets the element named by <see cref="SelectionElementName"/>, or the part itself.
+  /// Gets the element named by <see cref="SelectionElementName"/>, or else a link's path or the part itself.
   /// </summary>
   public GraphObject SelectionElement {
     get {
-      if (string.IsNullOrEmpty(_SelectionElementName)) return this;
+      // a link is adorned along its path
+      if (string.IsNullOrEmpty(_SelectionElementName)) return this is Link l ? (GraphObject)l.Path ?? this : this;
       return FindElement(_SelectionElementName) ?? this;
     }
   }
@@ -616,7 +625,11 @@ public class Part : Panel {
     get { return _InvalidPosition; }
     set {
       _InvalidPosition = value;
-      if (value) Diagram?.InvalidatePart(this);
+      var diagram = Diagram;
+      if (value && diagram != null) {
+        diagram.InvalidatePart(this);
+        diagram.RequestUpdate();
+      }
     }
   }
 
@@ -824,21 +837,39 @@ public class Part : Panel {
     var mb = MeasuredBounds;
     var w = mb.Width;
     var h = mb.Height;
-    var old = ActualBounds;
+    // compared with the bounds of the last arrangement, since moving the Position moves ActualBounds at once
+    var old = _ArrangedBounds;
     var pos = Position;
     var target = HasPlaceholder() ? _PlaceholderTarget() : new Point(double.NaN, double.NaN);
-    if (target.IsReal()) {
-      _ArrangeAt(0, 0, w, h);
+    var layer = Layer;
+    if (layer != null && layer.IsViewportAligned && Alignment.IsSpot() && layer.Diagram != null) {
+      // in a viewport-aligned layer a part with an Alignment is placed at that spot of the viewport, in view units
+      var d = layer.Diagram;
+      var vb = d.ViewportBounds;
+      var vp = Point.SetSpot(0, 0, vb.Width * d.Scale, vb.Height * d.Scale, Alignment);
+      var fp = Point.SetSpot(0, 0, w, h, AlignmentFocus.IsSpot() ? AlignmentFocus : Alignment);
+      pos = new Point(vp.X - fp.X, vp.Y - fp.Y);
+    } else if (this is Adornment && Type is PanelLayoutLink) {
+      // an adornment along a link is where the link layout measured its elements, in document coordinates
+      var u = _MeasuredUnion;
+      if (u.IsReal()) pos = new Point(u.X - Padding.Left, u.Y - Padding.Top);
+    } else if (target.IsReal()) {
+      Arrange(0, 0, w, h);
       var off = _FindPlaceholder().GetDocumentPoint(Spot.TopLeft);
       pos = new Point(target.X - off.X, target.Y - off.Y);
-    } else if (_InvalidPosition || !pos.IsReal()) {
-      if (_Location.IsReal()) {
-        _ArrangeAt(0, 0, w, h);
-        var off = LocationElement.GetDocumentPoint(_EffectiveLocationSpot());
-        pos = new Point(_Location.X - off.X, _Location.Y - off.Y);
-      }
+    } else if (_InvalidPosition || !pos.IsReal() || (_Same(pos, _ArrangedPosition) && this is not Link)) {
+      // unless the position was changed since the last arrangement, the location stays where it is,
+      // also when the part changed size: find where it lies in the part as arranged, and move the part
+      // (a link's position follows its route instead)
+      var p0 = pos.IsReal() ? pos : new Point(0, 0);
+      Arrange(p0.X, p0.Y, w, h);
+      var loc = LocationElement.GetDocumentPoint(_EffectiveLocationSpot());
+      _LocationOffset = new Point(loc.X - p0.X, loc.Y - p0.Y);
+      if (_Location.IsReal()) pos = new Point(p0.X + _Location.X - loc.X, p0.Y + _Location.Y - loc.Y);
     }
-    _ArrangeAt(pos.X, pos.Y, w, h);
+    var ab = ActualBounds;
+    if (!_Same(pos, Position) || InvalidArrange || !ab.Width.Equals(w) || !ab.Height.Equals(h)) Arrange(pos.X, pos.Y, w, h);
+    _ArrangedPosition = pos;
     _InvalidPosition = false;
     if (pos.IsReal()) {
       var loc = LocationElement.GetDocumentPoint(_EffectiveLocationSpot());
@@ -846,14 +877,21 @@ public class Part : Panel {
       _Location = loc;
     }
     var nb = ActualBounds;
+    _ArrangedBounds = nb;
+    var vis = IsVisible();
+    if (vis != _ArrangedVisible) {
+      // a member shown or hidden changes what its group's placeholder covers
+      _ArrangedVisible = vis;
+      InvalidateContainingGroup();
+    }
     if (!(old.X.Equals(nb.X) && old.Y.Equals(nb.Y) && old.Width.Equals(nb.Width) && old.Height.Equals(nb.Height))) {
       _BoundsChanged(old, nb);
     }
     if (_AdornmentsInvalid) UpdateAdornments();
   }
 
-  private void _ArrangeAt(double x, double y, double w, double h) {
-    Arrange(x, y, w, h);
+  private static bool _Same(Point a, Point b) {
+    return a.X.Equals(b.X) && a.Y.Equals(b.Y);
   }
 
   private Spot _EffectiveLocationSpot() {
@@ -880,7 +918,11 @@ public class Part : Panel {
       var elt = ad.AdornedElement;
       if (elt == null) return new Rect(double.NaN, double.NaN, 0, 0);
       if (elt is Part p) return p.ActualBounds;
-      return new Rect(elt.GetDocumentPoint(Spot.TopLeft), elt.GetDocumentPoint(Spot.BottomRight));
+      // the element's own size, also when it is turned: the lengths of its top and left sides
+      var tl = elt.GetDocumentPoint(Spot.TopLeft);
+      var tr = elt.GetDocumentPoint(Spot.TopRight);
+      var bl = elt.GetDocumentPoint(Spot.BottomLeft);
+      return new Rect(tl.X, tl.Y, Math.Sqrt(tl.DistanceSquared(tr)), Math.Sqrt(tl.DistanceSquared(bl)));
     }
     if (this is Group g) {
       var r = g._ComputeMemberBounds();
@@ -913,8 +955,11 @@ public class Part : Panel {
     if (diagram == null) return;
     if (old.IsReal()) diagram.InvalidateDraw(GetDrawnSize(old));
     if (nb.IsReal()) diagram.InvalidateDraw(GetDrawnSize(nb));
+    diagram.InvalidateViewportElements();
     if (CanIncludeBounds()) diagram.InvalidateDocumentBounds();
-    if (_Adornments != null) {
+    if (_Adornments != null && _Adornments.Count > 0) {
+      // tools place some handles themselves, so they are asked again
+      _AdornmentsInvalid = true;
       foreach (var ad in _Adornments.Values) {
         ad.InvalidateMeasure();
         diagram.InvalidatePart(ad);
@@ -940,7 +985,16 @@ public class Part : Panel {
   /// Freeze the bindings of every element of this part, as is done to a template before it is copied.
   /// </summary>
   public void FreezeBindings() {
-    // the bindings are kept by each element; freezing them follows once GraphObject keeps them
+    _FreezeBindings(this);
+  }
+
+  private static void _FreezeBindings(GraphObject obj) {
+    if (obj._Bindings != null) {
+      foreach (var b in obj._Bindings) b.Freeze();
+    }
+    if (obj is Panel p && p._Elements != null) {
+      foreach (var e in p._Elements) _FreezeBindings(e);
+    }
   }
 
   /// <summary>
@@ -948,10 +1002,12 @@ public class Part : Panel {
   /// </summary>
   internal Rect GetDrawnSize(Rect r) {
     if (!IsShadowed) return r;
+    // the shadow is offset, and blurred as far as GraphObject draws it
+    const double blur = 4;
     var off = ShadowOffset;
-    var x = Math.Min(r.X, r.X + off.X);
-    var y = Math.Min(r.Y, r.Y + off.Y);
-    return new Rect(x, y, r.Width + Math.Abs(off.X), r.Height + Math.Abs(off.Y));
+    var x = Math.Min(r.X, r.X + off.X) - blur;
+    var y = Math.Min(r.Y, r.Y + off.Y) - blur;
+    return new Rect(x, y, r.Width + Math.Abs(off.X) + 2 * blur, r.Height + Math.Abs(off.Y) + 2 * blur);
   }
 
   /// <summary>

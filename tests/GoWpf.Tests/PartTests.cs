@@ -6,7 +6,7 @@ namespace GoWpf.Tests;
 
 public class PartTests {
   static Panel Box(double w, double h, string name = null) {
-    return new Panel { DesiredSize = new Size(w, h), Name = name };
+    return new Panel { DesiredSize = new Size(w, h), Name = name, Background = "red" };
   }
 
   static Node NodeAt(double x, double y, double w, double h) {
@@ -27,6 +27,31 @@ public class PartTests {
     Assert.Equal(new Rect(80, 80, 40, 30), n.ActualBounds);
     n.Position = new Point(0, 0);
     Assert.Equal(new Point(20, 20), n.Location);
+  }
+
+  [Fact]
+  public void ResizedPartKeepsItsLocation() {
+    var box = Box(20, 20);
+    var n = new Node { LocationSpot = Spot.Center };
+    n.Add(box);
+    n.Location = new Point(50, 50);
+    n.EnsureBounds();
+    box.DesiredSize = new Size(40, 60);
+    n.EnsureBounds();
+    Assert.Equal(new Point(50, 50), n.Location);
+    Assert.Equal(new Rect(30, 20, 40, 60), n.ActualBounds);
+  }
+
+  [Fact]
+  public void ElementsBoundToThePartFollowItsState() {
+    var mark = Box(5, 5);
+    mark.Bind(new Northwoods.Go.Models.Binding("Visible", "IsSelected").OfElement());
+    var n = new Node();
+    n.Add(mark);
+    n.IsSelected = true;
+    Assert.True(mark.Visible);
+    n.IsSelected = false;
+    Assert.False(mark.Visible);
   }
 
   [Fact]
@@ -74,6 +99,10 @@ public class PartTests {
     Assert.True(n2.IsMemberOf(g));
     g.EnsureBounds();
     Assert.Equal(new Rect(-5, -5, 80, 60), g.ActualBounds);
+    n2.Location = new Point(60, 30);
+    n2.EnsureBounds();
+    g.EnsureBounds();
+    Assert.Equal(new Rect(-5, -5, 90, 60), g.ActualBounds);
     n2.ContainingGroup = null;
     g.EnsureBounds();
     Assert.Equal(new Rect(-5, -5, 30, 30), g.ActualBounds);
@@ -97,6 +126,21 @@ public class PartTests {
     var n = new Node { ContainingGroup = g };
     var m = new Node();
     Assert.Equal(new HashSet<Part> { g, m }, new HashSet<Part>(Part.FindUnnestedNodes(new Part[] { n, g, m })));
+  }
+
+  [Fact]
+  public void LayoutGivesNodesWithoutALocationPlacesInRows() {
+    var placed = NodeAt(0, 0, 20, 20);
+    var a = new Node();
+    a.Add(Box(20, 20));
+    var b = new Node();
+    b.Add(Box(20, 20));
+    new Northwoods.Go.Layouts.Layout().DoLayout(new Part[] { placed, a, b });
+    a.EnsureBounds();
+    b.EnsureBounds();
+    Assert.Equal(new Point(0, 0), placed.Location);
+    Assert.Equal(new Point(0, 30), a.Location);
+    Assert.Equal(new Point(30, 30), b.Location);
   }
 
   [Fact]
