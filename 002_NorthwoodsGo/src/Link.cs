@@ -907,8 +907,15 @@ public class Link : Part {
     var lq = new Point(lf.X + dx / len * far, lf.Y + dy / len * far);
     var best = -1.0;
     if (port is Shape shape && shape.Geometry != null) {
+      // the geometry as the shape draws it: its bounds fill the shape inside half the stroke
+      var gb = shape.Geometry.Bounds;
+      var nb = shape.NaturalBounds;
+      double sw = shape.StrokeWidth, h = sw / 2;
+      double sx = gb.Width > 0 ? (nb.Width - sw) / gb.Width : 1, sy = gb.Height > 0 ? (nb.Height - sw) / gb.Height : 1;
       foreach (var fig in shape.Geometry.FlattenedSegments) {
-        for (int j = 2; j + 1 < fig.Count; j += 2) best = Math.Max(best, Cross(lf, lq, fig[j - 2], fig[j - 1], fig[j], fig[j + 1]));
+        for (int j = 2; j + 1 < fig.Count; j += 2) {
+          best = Math.Max(best, Cross(lf, lq, h + (fig[j - 2] - gb.X) * sx, h + (fig[j - 1] - gb.Y) * sy, h + (fig[j] - gb.X) * sx, h + (fig[j + 1] - gb.Y) * sy));
+        }
       }
     }
     if (best < 0) {
@@ -1142,34 +1149,10 @@ public class Link : Part {
     return false;
   }
 
-  // the point at a fraction of segment index (counted from the end when negative), or the middle of the route when the index is NaN
-  internal Point PointAlong(double index, double fraction) {
-    var pts = _Points;
-    int n = pts.Count;
-    if (n == 0) return new Point(double.NaN, double.NaN);
-    if (n == 1) return pts[0];
-    if (double.IsNaN(index)) {
-      double total = 0;
-      for (int j = 1; j < n; j++) total += Dist(pts[j - 1], pts[j]);
-      var half = total / 2;
-      for (int j = 1; j < n; j++) {
-        var d = Dist(pts[j - 1], pts[j]);
-        if (half <= d && d > 0) return Toward(pts[j - 1], pts[j], half);
-        half -= d;
-      }
-      return pts[n - 1];
-    }
-    var i = (int)index;
-    if (i < 0) i += n - 1;
-    i = Math.Max(0, Math.Min(i, n - 2));
-    var f = double.IsNaN(fraction) ? 0 : Math.Max(0, Math.Min(fraction, 1));
-    return new Point(pts[i].X + (pts[i + 1].X - pts[i].X) * f, pts[i].Y + (pts[i + 1].Y - pts[i].Y) * f);
-  }
-
   private void PositionLabelNodes() {
     foreach (var node in LabelNodes) {
-      var p = PointAlong(node.SegmentIndex, node.SegmentFraction);
-      if (p.IsReal()) node.Location = p;
+      if (_Points.Count < 2) return;
+      node.Location = PanelLayoutLink.PointOnRoute(_Points, node.SegmentIndex, node.SegmentFraction, out _);
     }
   }
 
