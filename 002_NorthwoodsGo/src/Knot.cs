@@ -178,7 +178,7 @@ namespace Northwoods.Go
       Point topleft = Port!.GetDocumentPoint(Spot.TopLeft);
       Point bottomright = Port.GetDocumentPoint(Spot.BottomRight);
       Rect rect = new(topleft.X, topleft.Y, 0, 0);
-      rect.Union(bottomright);
+      rect = rect.Union(bottomright);
       Point center = new(rect.X + rect.Width / 2, rect.Y + rect.Height / 2);
 
       double tilt = Port.GetDocumentAngle();

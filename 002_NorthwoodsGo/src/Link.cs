@@ -534,9 +534,9 @@ public class Link : Part {
     if (SamePoints(old, _Points)) return;
     RaiseChanged("Points", old, new List<Point>(_Points));
     var d = Diagram;
-    // links that jump over this one must be redrawn where this route was
-    if (d != null && old.Count > 0) {
-      var r = PointsBounds(old);
+    // links that jump over this one must be redrawn where this route was and is
+    if (d != null) {
+      var r = PointsBounds(old).Union(PointsBounds(_Points));
       d._DelayedGeometries[this] = d._DelayedGeometries.TryGetValue(this, out var r0) ? r0.Union(r) : r;
     }
     PositionLabelNodes();
@@ -583,6 +583,7 @@ public class Link : Part {
   }
 
   private static Rect PointsBounds(List<Point> pts) {
+    if (pts.Count == 0) return Rect.NoRect;
     double x1 = double.MaxValue, y1 = double.MaxValue, x2 = double.MinValue, y2 = double.MinValue;
     foreach (var p in pts) {
       x1 = Math.Min(x1, p.X); y1 = Math.Min(y1, p.Y);
