@@ -68,10 +68,6 @@ public class Link : Part {
     cc._SavedRoute = null;
   }
 
-  internal override bool IsNodeLike() {
-    return false;
-  }
-
   internal override bool IsReadyToMeasureArrange() {
     // a route needs the bounds of the nodes at both ends
     return (_FromNode == null || !_FromNode.InvalidArrange) && (_ToNode == null || !_ToNode.InvalidArrange);
@@ -213,23 +209,6 @@ public class Link : Part {
     if (d.Model is ILinkPortsModel pm) {
       var pid = from ? _FromPortId : _ToPortId;
       if (!Equals(pm.GetPortIdForLinkData(data, from) ?? "", pid)) pm.SetPortIdForLinkData(data, pid, from);
-    }
-  }
-
-  /// <summary>
-  /// Connects this link to the nodes and ports that its data names in a links model.
-  /// </summary>
-  public override void UpdateRelationshipsFromData() {
-    var d = Diagram;
-    var data = Data;
-    if (d == null || data == null) return;
-    if (d.Model is ILinkDataModel m) {
-      FromNode = d.FindNodeForKey(m.GetNodeKeyForLinkData(data, true));
-      ToNode = d.FindNodeForKey(m.GetNodeKeyForLinkData(data, false));
-    }
-    if (d.Model is ILinkPortsModel pm) {
-      FromPortId = pm.GetPortIdForLinkData(data, true) as string;
-      ToPortId = pm.GetPortIdForLinkData(data, false) as string;
     }
   }
 
@@ -772,7 +751,8 @@ public class Link : Part {
   private static void OrthoMiddle(List<Point> pts, Point p, double ha, Point q, double hb) {
     bool hza = IsHorizontal(ha), hzb = IsHorizontal(hb);
     if (hza == hzb) {
-      // parallel: a Z shape when q is ahead, a U shape when they head toward each other's backs
+      // parallel: a Z shape when q is ahead, around through the middle when it is behind, and a U
+      // shape out and back when the ends face the same way
       var same = Math.Abs(ha - hb) < 1;
       var ahead = hza ? (ha < 90 || ha > 270 ? q.X >= p.X : q.X <= p.X) : (ha < 180 ? q.Y >= p.Y : q.Y <= p.Y);
       if (same && !ahead) {
@@ -821,7 +801,7 @@ public class Link : Part {
     }
   }
 
-  // keeps the middle of a reshaped route old when its ends move to those of the new route
+  // the middle points of the old (reshaped) route, kept, scaled or stretched, between the ends of the new route pts
   private List<Point> AdjustPoints(List<Point> old, List<Point> pts, LinkAdjusting adj) {
     var ortho = IsOrthogonal;
     int k = ortho ? 2 : 1, n = old.Count;

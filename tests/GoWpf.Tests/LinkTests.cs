@@ -104,6 +104,25 @@ public class LinkTests {
   }
 
   [Fact]
+  public void EndAdjustingKeepsTheReshapedMiddle() {
+    var b = MakeNode(100, 20);
+    var link = MakeLink(MakeNode(0, 0), b, l => { l.Routing = LinkRouting.Orthogonal; l.Adjusting = LinkAdjusting.End; });
+    Assert.Equal(6, link.PointsCount);
+    link.SetPoint(2, 60, 10);
+    link.SetPoint(3, 60, 30);
+    b.Position = new Point(100, 40);
+    b.Arrange();
+    link.InvalidateRoute();
+    link.Measure(double.PositiveInfinity, double.PositiveInfinity, 0, 0);
+    // the ends follow B down; the middle stays at x = 60 and the segments stay orthogonal
+    Near(60, link.GetPoint(2).X);
+    Near(10, link.GetPoint(2).Y);
+    Near(60, link.GetPoint(3).X);
+    Near(50, link.GetPoint(3).Y);
+    Near(50, link.GetPoint(5).Y);
+  }
+
+  [Fact]
   public void AvoidingSearchGoesAroundOccupiedCells() {
     var pa = new PositionArray(new Size(10, 10));
     pa.Initialize(new Rect(0, 0, 200, 200));
