@@ -197,13 +197,14 @@ public class Link : Part {
     InvalidateMeasure();
   }
 
+  // a modeled link connected to a modeled node names that node and port in its data
   private void UpdateModel(bool from) {
     var d = Diagram;
     var data = Data;
-    if (d == null || data == null || d.SkipsModelSourceBindings) return;
     var node = from ? _FromNode : _ToNode;
+    if (d == null || data == null || node?.Data == null || d.SkipsModelSourceBindings || d.UndoManager.IsUndoingRedoing) return;
     if (d.Model is ILinkDataModel m) {
-      var key = node?.Data != null ? d.Model.GetKeyForNodeData(node.Data) : null;
+      var key = d.Model.GetKeyForNodeData(node.Data);
       if (!Equals(m.GetNodeKeyForLinkData(data, from), key)) m.SetNodeKeyForLinkData(data, key, from);
     }
     if (d.Model is ILinkPortsModel pm) {
