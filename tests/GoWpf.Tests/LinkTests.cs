@@ -43,6 +43,20 @@ public class LinkTests {
   }
 
   [Fact]
+  public void EndLiesOnTheOutlineOfAShapePort() {
+    var a = new Node();
+    a.Add(new Shape("Ellipse") { DesiredSize = new Size(40, 40), StrokeWidth = 0, PortId = "" });
+    a.Position = new Point(0, 0);
+    a.Measure(double.PositiveInfinity, double.PositiveInfinity, 0, 0);
+    a.Arrange();
+    var link = MakeLink(a, MakeNode(80, 90));
+    // toward (100,100), 45 degrees from the circle's center (20,20): on the circle, not on its bounds
+    var p = link.GetPoint(0);
+    Assert.InRange(Math.Sqrt((p.X - 20) * (p.X - 20) + (p.Y - 20) * (p.Y - 20)), 19.5, 20.5);
+    Near(p.X, p.Y);
+  }
+
+  [Fact]
   public void OrthogonalRouteHasOnlyHorizontalAndVerticalSegments() {
     var link = MakeLink(MakeNode(0, 0), MakeNode(100, 20), l => l.Routing = LinkRouting.Orthogonal);
     var p = link.Points;
