@@ -118,6 +118,18 @@ public class LinkTests {
   }
 
   [Fact]
+  public void LinksBetweenTheSamePortsAreKeptApart() {
+    Node a = MakeNode(0, 0), b = MakeNode(100, 0);
+    var one = MakeLink(a, b);
+    var back = MakeLink(b, a);
+    one.Measure(double.PositiveInfinity, double.PositiveInfinity, 0, 0);
+    // parallel, 10 apart, whichever way they go
+    Near(one.GetPoint(0).Y, one.GetPoint(1).Y);
+    Near(back.GetPoint(0).Y, back.GetPoint(1).Y);
+    Near(10, Math.Abs(one.GetPoint(0).Y - back.GetPoint(0).Y));
+  }
+
+  [Fact]
   public void EndAdjustingKeepsTheReshapedMiddle() {
     var b = MakeNode(100, 20);
     var link = MakeLink(MakeNode(0, 0), b, l => { l.Routing = LinkRouting.Orthogonal; l.Adjusting = LinkAdjusting.End; });
