@@ -27,13 +27,14 @@ public class LinkData : ExampleModel.LinkData { }
 public static class Templates {
   /// <summary>
   /// A node: a rounded rectangle filled with the data's Color, holding the data's Text, which the
-  /// user can edit (the binding is two-way, so the edited text goes back into the data).
+  /// user can edit (the binding is two-way, so the edited text goes back into the data). The shape is
+  /// the node's port: a drag that starts on its border draws a new link; one that starts on the text moves the node.
   /// </summary>
   public static Node MakeNodeTemplate() {
     var node = new Node { Type = PanelLayoutAuto.Instance, LocationSpot = Spot.Center };
     node.Bind(new Binding("Location", "Location").MakeTwoWay());
     node.Add(
-      new Shape("RoundedRectangle") { StrokeWidth = 1, Stroke = "gray" }
+      new Shape("RoundedRectangle") { StrokeWidth = 1, Stroke = "gray", PortId = "", Cursor = "pointer" }
         .Bind(new Binding("Fill", "Color")),
       new TextBlock { Margin = 8, Editable = true }
         .BindTwoWay("Text")
