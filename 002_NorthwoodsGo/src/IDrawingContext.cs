@@ -35,13 +35,12 @@ public interface IDrawingContext {
   void Transform(double m11, double m12, double m21, double m22, double dx, double dy);
   void CommitTransform();
   void DrawImage(ImageElement elem, double sx, double sy, double? sw, double? sh, double? dx, double? dy, double? dw, double? dh);
-  // Paths and strokes of Shapes. The bodies let contexts without them draw straight lines only.
-  LineCap LineCap { get => LineCap.Butt; set { } }
-  LineJoin LineJoin { get => LineJoin.Miter; set { } }
-  void ClosePath() { }
-  void BezierCurveTo(double cp1X, double cp1Y, double cp2X, double cp2Y, double x, double y) => LineTo(x, y);
-  void QuadraticCurveTo(double cpx, double cpy, double x, double y) => LineTo(x, y);
-  void Fill() { }
-  void EnableDash(float[]? segments, float strokeDashOffset, float strokeWidth) { }
-  void DisableDash() { }
+  LineCap LineCap { get; set; }
+  LineJoin LineJoin { get; set; }
+  void ClosePath();
+  void BezierCurveTo(double cp1X, double cp1Y, double cp2X, double cp2Y, double x, double y);
+  void QuadraticCurveTo(double cpx, double cpy, double x, double y);
+  void Fill();
+  void EnableDash(float[]? segments, float strokeDashOffset, float strokeWidth);
+  void DisableDash();
 }

@@ -164,6 +164,14 @@ public class GraphObjectTests {
                   M[0] * dx + M[2] * dy + M[4], M[1] * dx + M[3] * dy + M[5] };
     }
     public void CommitTransform() { }
+    public LineCap LineCap { get; set; }
+    public LineJoin LineJoin { get; set; }
+    public void ClosePath() { }
+    public void BezierCurveTo(double cp1X, double cp1Y, double cp2X, double cp2Y, double x, double y) { }
+    public void QuadraticCurveTo(double cpx, double cpy, double x, double y) { }
+    public void Fill() { }
+    public void EnableDash(float[]? segments, float strokeDashOffset, float strokeWidth) { }
+    public void DisableDash() { }
     public void DrawImage(ImageElement elem, double sx, double sy, double? sw, double? sh, double? dx, double? dy, double? dw, double? dh) { }
   }
 }
