@@ -143,18 +143,21 @@ public class DraggingTool : Tool {
   /// Remove any copies and put the dragged parts back where they were, then stop the tool.
   /// </summary>
   public override void DoCancel() {
-    var diagram = Diagram;
-    if (IsActive) {
-      if (CopiedParts != null) diagram.RemoveParts(CopiedParts.Keys);
-      CopiedParts = null;
-      diagram.MoveParts2(DraggedParts, new Point(0, 0), DragOptions, true);
-      var link = diagram.DraggedLink;
-      if (link != null) {
-        Reconnect(link, diagram.OldFromPort, false);
-        Reconnect(link, diagram.OldToPort, true);
-      }
-    }
+    if (IsActive) Restore();
     StopTool();
+  }
+
+  // remove any copies from this diagram and put the dragged parts (and a dragged link's ends) back where they were
+  private void Restore() {
+    var diagram = Diagram;
+    if (CopiedParts != null) diagram.RemoveParts(CopiedParts.Keys);
+    CopiedParts = null;
+    diagram.MoveParts2(DraggedParts, new Point(0, 0), DragOptions, true);
+    var link = diagram.DraggedLink;
+    if (link != null) {
+      Reconnect(link, diagram.OldFromPort, false);
+      Reconnect(link, diagram.OldToPort, true);
+    }
   }
 
   /// <summary>
@@ -313,6 +316,7 @@ public class DraggingTool : Tool {
   // remove the copies from a diagram that the mouse has left
   private void LeaveExternal(Diagram target) {
     if (_ExternalParts == null) return;
+    target.RemoveParts(_ExternalParts.Keys);
     _ExternalParts = null;
     target.RollbackTransaction();
   }
@@ -322,6 +326,7 @@ public class DraggingTool : Tool {
     var parts = _ExternalParts;
     _ExternalParts = null;
     TransactionResult = null;
+    Restore();
     if (parts == null) return;
     var e = target.LastInput;
     target.MoveParts2(parts, e.DocumentPoint.Subtract(_StartPoint), DragOptions, false);

@@ -114,7 +114,7 @@ public class TextEditingTool : Tool {
     if (!IsActive || tb == null) return;
     var diagram = Diagram;
     var oldtext = tb.Text;
-    var newtext = EditorValue(_Editor) ?? oldtext;
+    var newtext = _Editor?.Value() ?? oldtext;
     State = TextEditingState.Validating;
     if (tb.TextValidation != null && !tb.TextValidation(tb, oldtext, newtext)) {
       State = TextEditingState.Invalid;
@@ -135,11 +135,6 @@ public class TextEditingTool : Tool {
       }
     }
     StopTool();
-  }
-
-  // IHostInfo declares no member for the edited text, so the editor's Value() method is found by name
-  private static string EditorValue(IHostInfo editor) {
-    return editor?.GetType().GetMethod("Value", Type.EmptyTypes)?.Invoke(editor, null) as string;
   }
 }
 
