@@ -251,6 +251,7 @@ namespace Northwoods.Go
             AllowCopy = false;
             AllowDelete = false;
             AllowResize = false;
+            AllowRotate = false;
             AllowSelect = true;
             AutoScrollRegion = new Margin(0, 0, 0, 0);
             _Position = new Point(0, 0);
