@@ -1377,14 +1377,17 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
 
   /// <summary>
   /// Report a change of a property of this element to its part, for the undo manager and the Diagram's listeners,
-  /// and write the new value back to the data through this element's TwoWay bindings of that property.
+  /// animate it when this element has a trigger for that property, and, unless the Diagram skips model source
+  /// bindings, write the new value back to the data through this element's TwoWay bindings of that property.
   /// </summary>
   internal void RaiseChanged(string propname, object oldval, object newval) {
     var part = Part;
     if (part == null) return;
     part.RaisePartChangedEvent(ChangeType.Property, propname, this, oldval, newval);
+    var diagram = part.Diagram;
+    if (_Triggers != null && diagram != null) _StartTriggers(diagram.AnimationManager, propname, oldval, newval);
     var bindings = _Bindings;
-    if (bindings == null) return;
+    if (bindings == null || diagram != null && diagram.SkipsModelSourceBindings) return;
     Panel binder = null;
     foreach (var b in bindings) {
       if (b.Mode != BindingMode.TwoWay || b.TargetProperty != propname || b.IsToModel) continue;
@@ -1418,6 +1421,24 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
   public void RemoveTrigger(AnimationTrigger trigger) {
     if (trigger == null || _Triggers == null) return;
     if (_Triggers.Remove(trigger)) trigger._TargetElement = null;
+  }
+
+  // Animate a property change from the old value to the new one for each trigger of that property: a Default
+  // trigger joins the default animation when one is running or being prepared, otherwise the trigger's own
+  // animation, with its settings, starts at once. Changes made by ticking animations start nothing.
+  private void _StartTriggers(AnimationManager am, string propname, object oldval, object newval) {
+    if (am.IsTicking || am._AvoidTriggers || oldval == null || newval == null) return;
+    foreach (var t in _Triggers) {
+      if (t.PropertyName != propname) continue;
+      var da = am.DefaultAnimation;
+      if (t.StartCondition == TriggerStart.Default && (am._PendingAnimation || da.IsAnimating)) {
+        da.Add(this, propname, oldval, newval);
+      } else {
+        var anim = new Animation();
+        t.ApplySettings(anim);
+        anim.Add(this, propname, oldval, newval).Start();
+      }
+    }
   }
 
   private void _AddTrigger(AnimationTrigger t) {

@@ -212,14 +212,18 @@ public class Panel : GraphObject {
   }
 
   /// <summary>
-  /// Gets or sets the list of item data that this panel shows.
+  /// Gets or sets the list of item data that this panel shows; a panel in a diagram is remembered under its list,
+  /// so that changes of the list reach it.
   /// </summary>
   public IList ItemList {
     get { return _ItemList; }
     set {
       var old = _ItemList;
       if (old != value) {
+        var diagram = Diagram;
+        diagram?.PartManager.ForgetItemListPanel(this, diagram);
         _ItemList = value;
+        diagram?.PartManager.RememberItemListPanel(this, diagram);
         InvalidateMeasure();
         RaiseChanged("ItemList", old, value);
       }

@@ -103,6 +103,17 @@ public class GraphObjectTests {
   }
 
   [Fact]
+  public void ATriggeredChangeOutsideADiagramStillWritesBackToTheData() {
+    var data = new Dictionary<string, object> { ["op"] = 1.0 };
+    var shape = new Shape().Bind(new Binding("Opacity", "op").MakeTwoWay()).Trigger("Opacity");
+    var node = new Node();
+    node.Add(shape);
+    node.Data = data;
+    shape.Opacity = 0.25;
+    Assert.Equal(0.25, data["op"]);
+  }
+
+  [Fact]
   public void SetByNameConvertsValuesAndRejectsUnknownNames() {
     var tb = new TextBlock().Set(new { Text = "hi", Margin = 3 });
     Assert.Equal("hi", tb.Text);
