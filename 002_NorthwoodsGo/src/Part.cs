@@ -75,6 +75,17 @@ public class Part : Panel {
   }
 
   /// <summary>
+  /// Make a copy of this part. The copy's elements are announced to it as inserted, so that a part that keeps track
+  /// of its elements, such as an Adornment of its Placeholder, finds them in the copy.
+  /// </summary>
+  public override GraphObject Copy() {
+    var c = (Part)base.Copy();
+    var elts = c._Elements;
+    for (var i = 0; i < elts.Count; i++) c.RaisePartChangedEvent(ChangeType.Insert, "Elements", c, null, elts[i], null, i);
+    return c;
+  }
+
+  /// <summary>
   /// Whether this part has a visible Placeholder whose bounds come from other parts. A plain Part has none.
   /// </summary>
   public virtual bool HasPlaceholder() {

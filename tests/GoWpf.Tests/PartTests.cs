@@ -109,6 +109,15 @@ public class PartTests {
   }
 
   [Fact]
+  public void CopiedAdornmentHasItsOwnPlaceholder() {
+    var template = new Adornment(PanelLayoutAuto.Instance);
+    template.Add(new Placeholder());
+    var copy = (Adornment)template.Copy();
+    Assert.True(copy.HasPlaceholder());
+    Assert.NotSame(template.Placeholder, copy.Placeholder);
+  }
+
+  [Fact]
   public void CollapsedGroupHidesItsMembers() {
     var outer = new Group();
     var inner = new Group { ContainingGroup = outer };
