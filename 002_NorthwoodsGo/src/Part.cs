@@ -962,20 +962,17 @@ public class Part : Panel {
   /// </summary>
   internal virtual void _BoundsChanged(Rect old, Rect nb) {
     InvalidateContainingGroup();
+    if (_Adornments != null && _Adornments.Count > 0) {
+      // adornments follow the part, and tools place some handles themselves, so they are asked again
+      _AdornmentsInvalid = true;
+      foreach (var ad in _Adornments.Values) ad.InvalidateMeasure();
+    }
     var diagram = Diagram;
     if (diagram == null) return;
     if (old.IsReal()) diagram.InvalidateDraw(GetDrawnSize(old));
     if (nb.IsReal()) diagram.InvalidateDraw(GetDrawnSize(nb));
     diagram.InvalidateViewportElements();
     if (CanIncludeBounds()) diagram.InvalidateDocumentBounds();
-    if (_Adornments != null && _Adornments.Count > 0) {
-      // tools place some handles themselves, so they are asked again
-      _AdornmentsInvalid = true;
-      foreach (var ad in _Adornments.Values) {
-        ad.InvalidateMeasure();
-        diagram.InvalidatePart(ad);
-      }
-    }
   }
 
   /// <summary>
