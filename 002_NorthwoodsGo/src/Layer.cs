@@ -20,6 +20,7 @@ public class Layer {
   private bool _AllowSelect = true;
   private bool _Pickable = true;
   internal List<Part> _Parts = new List<Part>();
+  private Size _ViewportSize = new Size(double.NaN, double.NaN);
 
   /// <summary>
   /// Gets or sets the name of this layer, unique within its <see cref="Diagram"/>. The default layer's name is the empty string.
@@ -263,6 +264,13 @@ public class Layer {
   /// </summary>
   internal void SetInView(Diagram diagram, Rect viewport) {
     var aligned = _IsViewportAligned;
+    if (aligned && !(viewport.Width.Equals(_ViewportSize.Width) && viewport.Height.Equals(_ViewportSize.Height))) {
+      // parts aligned to a spot of the viewport move when it changes size
+      _ViewportSize = new Size(viewport.Width, viewport.Height);
+      foreach (var p in _Parts) {
+        if (p.Alignment.IsSpot()) p.InvalidPosition = true;
+      }
+    }
     foreach (var p in _Parts) {
       var b = p.ActualBounds;
       p._InView = aligned || (b.IsReal() && p.GetDrawnSize(b).Intersects(viewport));
