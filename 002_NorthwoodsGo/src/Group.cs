@@ -78,6 +78,7 @@ public class Group : Node {
         }
       }
       _InvalidatePlaceholder();
+      _UpdateMemberAdornments(this);
       _ExternalLinksConnected = null;
       foreach (var l in FindExternalLinksConnected()) l.InvalidateRoute();
       InvalidatePortInfo(null);
@@ -86,6 +87,14 @@ public class Group : Node {
         diagram.InvalidateDocumentBounds();
         diagram.InvalidateDraw();
       }
+    }
+  }
+
+  // members hidden or shown by collapsing or expanding lose or get their adornments
+  private static void _UpdateMemberAdornments(Group g) {
+    foreach (var m in g._MemberParts) {
+      m._UpdateAdornmentsIfAny();
+      if (m is Group mg) _UpdateMemberAdornments(mg);
     }
   }
 

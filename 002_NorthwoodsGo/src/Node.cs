@@ -264,6 +264,7 @@ public class Node : Part {
         diagram?.AddCollapsedNode(child, root);
         child.WasTreeExpanded = child.IsTreeExpanded;
         child.Visible = false;
+        child._UpdateAdornmentsIfAny();
         _UpdateLinkVisibility(child);
         if (child.IsTreeExpanded) _HideTree(child, root);
       }
@@ -278,6 +279,7 @@ public class Node : Part {
       if (child == null || child == root) continue;
       if (!child.Visible && _MayShow(child)) {
         child.Visible = true;
+        child._UpdateAdornmentsIfAny();
         diagram?.AddExpandedNode(child, root);
         _UpdateLinkVisibility(child);
         if (child.IsTreeExpanded) _ShowTree(child, root);
@@ -293,7 +295,10 @@ public class Node : Part {
     foreach (var l in n._LinksConnected) {
       var from = l.FromNode;
       var to = l.ToNode;
-      l.Visible = (from == null || from.Visible) && (to == null || to.Visible);
+      var vis = (from == null || from.Visible) && (to == null || to.Visible);
+      if (l.Visible == vis) continue;
+      l.Visible = vis;
+      l._UpdateAdornmentsIfAny();
     }
   }
 

@@ -834,6 +834,13 @@ public class Part : Panel {
   }
 
   /// <summary>
+  /// Update the adornments now if the part has any or is selected, after it was shown or hidden.
+  /// </summary>
+  internal void _UpdateAdornmentsIfAny() {
+    if (_IsSelected || (_Adornments != null && _Adornments.Count > 0)) UpdateAdornments();
+  }
+
+  /// <summary>
   /// Update the adornments if they were invalidated.
   /// </summary>
   internal void ValidateAdornments() {
@@ -891,9 +898,10 @@ public class Part : Panel {
     _ArrangedBounds = nb;
     var vis = IsVisible();
     if (vis != _ArrangedVisible) {
-      // a member shown or hidden changes what its group's placeholder covers
+      // a member shown or hidden changes what its group's placeholder covers, and a hidden part shows no adornments
       _ArrangedVisible = vis;
       InvalidateContainingGroup();
+      if (_IsSelected || (_Adornments != null && _Adornments.Count > 0)) _AdornmentsInvalid = true;
     }
     if (!(old.X.Equals(nb.X) && old.Y.Equals(nb.Y) && old.Width.Equals(nb.Width) && old.Height.Equals(nb.Height))) {
       _BoundsChanged(old, nb);
