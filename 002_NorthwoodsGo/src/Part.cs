@@ -204,6 +204,8 @@ public class Part : Panel {
     }
     var tm = diagram.ToolManager;
     if (tm == null) return;
+    // the ToolManager itself keeps a tooltip shown for this part in step
+    tm.UpdateAdornments(this);
     foreach (var list in new[] { tm.MouseDownTools, tm.MouseMoveTools, tm.MouseUpTools }) {
       if (list == null) continue;
       foreach (var tool in list) tool.UpdateAdornments(this);
