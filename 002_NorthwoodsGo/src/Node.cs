@@ -468,13 +468,13 @@ public class Node : Part {
   }
 
   /// <summary>
-  /// Remove the links connected to this node along with it.
+  /// Disconnect the links connected to this node as it is removed; a link goes with it only when
+  /// it is removed too (CommandHandler.DeletesConnectedLinks gathers them).
   /// </summary>
   internal override void DeleteCascade() {
-    var diagram = Diagram;
-    if (diagram == null) return;
     foreach (var l in _LinksConnected.ToArray()) {
-      if (l.Diagram == diagram) diagram.Remove(l);
+      if (l.FromNode == this) l.FromNode = null;
+      if (l.ToNode == this) l.ToNode = null;
     }
   }
 

@@ -791,6 +791,11 @@ public class Part : Panel {
   public void AddAdornment(string category, Adornment ad) {
     if (ad == null) return;
     if (_Adornments == null) _Adornments = new Dictionary<string, Adornment>();
+    // an adornment registered under its former category, such as "" by its AdornedElement setter, moves to this one
+    if (ad.Category != category) {
+      if (_Adornments.TryGetValue(ad.Category, out var prev) && prev == ad) _Adornments.Remove(ad.Category);
+      ad.Category = category;
+    }
     if (_Adornments.TryGetValue(category, out var old) && old != ad) old.Diagram?.Remove(old);
     _Adornments[category] = ad;
     var diagram = Diagram;

@@ -164,4 +164,17 @@ public class PartTests {
     Assert.Same(front, layer.FindElementAt<Part>(new Point(30, 30), o => o.Part));
     Assert.Same(back, layer.FindElementAt<Part>(new Point(10, 10), o => o.Part));
   }
+
+  [Fact]
+  public void AdornmentsMadeByAToolKeepTheirOwnCategories() {
+    var link = new Part();
+    var from = new Adornment { AdornedElement = link };
+    link.AddAdornment("RelinkFrom", from);
+    var to = new Adornment { AdornedElement = link };
+    link.AddAdornment("RelinkTo", to);
+    Assert.Same(from, link.FindAdornment("RelinkFrom"));
+    Assert.Same(to, link.FindAdornment("RelinkTo"));
+    Assert.Equal("RelinkTo", to.Category);
+    Assert.Null(link.FindAdornment(""));
+  }
 }
