@@ -922,14 +922,18 @@ public class Link : Part {
 
   #region Knots and bundles
 
-  // forgets the spreading of the links at a port of a node, and reroutes them
+  // forgets the spreading of the links along the sides of a port, and reroutes them: those the
+  // port's Knot placed, and those connected there with a side spot
   private static void InvalidateKnot(Node node, GraphObject port) {
     if (node == null || port == null) return;
     var k = node._GetKnot(port);
-    if (k.MySortedLinks.Count == 0) return;
-    var infos = k.MySortedLinks.ToArray();
+    var links = new List<Link>();
+    foreach (var info in k.MySortedLinks) if (info != null) links.Add(info.Link);
+    foreach (var l in node.LinksConnected) {
+      if ((l._FromSpot.IsSide() && l.FromPort == port) || (l._ToSpot.IsSide() && l.ToPort == port)) links.Add(l);
+    }
     k.Invalidate();
-    foreach (var info in infos) info?.Link.InvalidateRoute();
+    foreach (var l in links) l.InvalidateRoute();
   }
 
   // joins the bundle of the links between the same two ports, leaving any other
