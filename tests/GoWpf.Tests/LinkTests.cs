@@ -106,8 +106,8 @@ public class LinkTests {
   [Fact]
   public void LinksOnASideSpotAreSpreadEvenly() {
     var a = MakeNode(0, 0);
-    a.PortSpreading = PortSpreading.Evenly;
     var up = MakeLink(a, MakeNode(100, -60), l => l.FromSpot = Spot.RightSide);
+    a.PortSpreading = PortSpreading.Evenly;
     var down = MakeLink(a, MakeNode(100, 60), l => l.FromSpot = Spot.RightSide);
     // connecting the second link moved the first one's end
     up.Measure(double.PositiveInfinity, double.PositiveInfinity, 0, 0);
