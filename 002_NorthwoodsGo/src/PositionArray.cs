@@ -21,8 +21,8 @@ public class PositionArray {
   private double _Y;
   private int _Cols;
   private int _Rows;
-  private bool[] _Occupied = Array.Empty<bool>();
-  // the cost of reaching each cell heading in each of four directions, and from where, for the search
+  private BitArray _Occupied = new BitArray(0);
+  // the cost of reaching each cell of the searched area heading in each of four directions, and from where
   private double[] _Cost = Array.Empty<double>();
   private int[] _Prev = Array.Empty<int>();
 
@@ -58,10 +58,7 @@ public class PositionArray {
     _Y = Math.Floor(r.Y / _CellH) * _CellH;
     _Cols = Math.Max(1, (int)Math.Ceiling((r.X + r.Width - _X) / _CellW));
     _Rows = Math.Max(1, (int)Math.Ceiling((r.Y + r.Height - _Y) / _CellH));
-    _Occupied = new bool[_Cols * _Rows];
-    _Cost = new double[_Cols * _Rows * 4];
-    _Prev = new int[_Cols * _Rows * 4];
-    ClearAllUnoccupied();
+    _Occupied = new BitArray(_Cols * _Rows);
   }
 
   /// <summary>
@@ -112,17 +109,26 @@ public class PositionArray {
     if (pc == qc && pr == qr) return null;
     int c0 = Math.Max(0, Math.Min(pc, qc) - (int)marginx), c1 = Math.Min(_Cols - 1, Math.Max(pc, qc) + (int)marginx);
     int r0 = Math.Max(0, Math.Min(pr, qr) - (int)marginy), r1 = Math.Min(_Rows - 1, Math.Max(pr, qr) + (int)marginy);
-    int da = DirIndex(ha), db = DirIndex(hb), goal = qr * _Cols + qc;
+    int da = DirIndex(ha), db = DirIndex(hb), goal = qr * _Cols + qc, ww = c1 - c0 + 1;
+    if (_Cost.Length < ww * (r1 - r0 + 1) * 4) {
+      _Cost = new double[ww * (r1 - r0 + 1) * 4];
+      _Prev = new int[_Cost.Length];
+    }
     ClearAllUnoccupied();
+    // a state is a cell and a heading; its costs are kept by its place in the searched area
+    int At(int st) {
+      var cell = st / 4;
+      return ((cell / _Cols - r0) * ww + cell % _Cols - c0) * 4 + st % 4;
+    }
     var queue = new PriorityQueue<int, double>();
     var start = (pr * _Cols + pc) * 4 + da;
-    _Cost[start] = 0;
-    _Prev[start] = -1;
+    _Cost[At(start)] = 0;
+    _Prev[At(start)] = -1;
     queue.Enqueue(start, 0);
     int found = -1;
     var best = double.PositiveInfinity;
     while (queue.TryDequeue(out var s, out var cost)) {
-      if (cost > _Cost[s] || cost >= best) continue;
+      if (cost > _Cost[At(s)] || cost >= best) continue;
       int cell = s / 4, d = s % 4;
       if (cell == goal) {
         var total = cost + (d != db ? TurnCost : 0);
@@ -138,9 +144,9 @@ public class PositionArray {
         if (_Occupied[ncell] && ncell != goal) continue;
         var ns = ncell * 4 + nd;
         var ncost = cost + 1 + (nd != d ? TurnCost : 0);
-        if (ncost < _Cost[ns]) {
-          _Cost[ns] = ncost;
-          _Prev[ns] = s;
+        if (ncost < _Cost[At(ns)]) {
+          _Cost[At(ns)] = ncost;
+          _Prev[At(ns)] = s;
           queue.Enqueue(ns, ncost);
         }
       }
@@ -149,7 +155,7 @@ public class PositionArray {
     // the directions of the runs of the path, first to last
     var runs = new List<int>();
     var centers = new List<int>();
-    for (int s = found; _Prev[s] >= 0; s = _Prev[s]) {
+    for (int s = found; _Prev[At(s)] >= 0; s = _Prev[At(s)]) {
       if (runs.Count == 0 || runs[runs.Count - 1] != s % 4) { runs.Add(s % 4); centers.Add(s / 4); }
     }
     runs.Reverse();
