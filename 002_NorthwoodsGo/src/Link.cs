@@ -622,7 +622,9 @@ public class Link : Part {
       var b1 = Along(b.Pt, b.Dir, b.Len);
       pts.Add(a.Pt);
       pts.Add(a1);
-      if (!(IsAvoiding && AvoidRoute(pts, a1, a.Dir, b1, (b.Dir + 180) % 360))) OrthoMiddle(pts, a1, a.Dir, b1, (b.Dir + 180) % 360);
+      if (!(IsAvoiding && AvoidRoute(pts, a1, a.Dir, b1, (b.Dir + 180) % 360))) {
+        OrthoMiddle(pts, a1, a.Dir, b1, (b.Dir + 180) % 360, PortRect(fp, fc), PortRect(tp, tc));
+      }
       pts.Add(b1);
       pts.Add(b.Pt);
       return true;
@@ -680,8 +682,7 @@ public class Link : Part {
         end.Dir = Norm(SideAngle(info.Side) + tilt);
       } else {
         // the middle of the side facing the other end; a plain port offers all four sides
-        var tl = port.GetDocumentPoint(Spot.TopLeft);
-        var rect = new Rect(tl.X, tl.Y, 0, 0).Union(port.GetDocumentPoint(Spot.BottomRight));
+        var rect = PortRect(port, center);
         var angle = Norm(center.Direction(other) - tilt);
         var side = spot.IsSide() ? knot.GetSideAngle(rect, spot, angle, ortho) : CornerSide(rect, angle);
         end.Pt = port.GetDocumentPoint(side == 0 ? new Spot(1, 0.5, 0, 0) : side == 90 ? new Spot(0.5, 1, 0, 0) : side == 180 ? new Spot(0, 0.5, 0, 0) : new Spot(0.5, 0, 0, 0));
@@ -708,6 +709,13 @@ public class Link : Part {
       return ortho ? Quadrant(center, far) : dir;
     }
     return Norm(dir + tilt);
+  }
+
+  // the bounds of a port in document coordinates, or the point where there is no port
+  private static Rect PortRect(GraphObject port, Point pt) {
+    if (port == null) return new Rect(pt.X, pt.Y, 0, 0);
+    var tl = port.GetDocumentPoint(Spot.TopLeft);
+    return new Rect(tl.X, tl.Y, 0, 0).Union(port.GetDocumentPoint(Spot.BottomRight));
   }
 
   private static double CornerSide(Rect rect, double angle) {
@@ -748,34 +756,49 @@ public class Link : Part {
     return dir < 45 || dir >= 315 || (dir >= 135 && dir < 225);
   }
 
-  // adds the corners between p, left heading ha, and q, reached heading hb
-  private static void OrthoMiddle(List<Point> pts, Point p, double ha, Point q, double hb) {
+  // adds the corners between p, left heading ha, and q, reached heading hb, going around the ports fr and tr
+  private static void OrthoMiddle(List<Point> pts, Point p, double ha, Point q, double hb, Rect fr, Rect tr) {
     bool hza = IsHorizontal(ha), hzb = IsHorizontal(hb);
     if (hza == hzb) {
-      // parallel: a Z shape when q is ahead, around through the middle when it is behind, and a U
-      // shape out and back when the ends face the same way
+      // parallel: a Z shape when q is ahead; a U shape out and back when the ends face the same way;
+      // else along a line between the ports, or past both of them where they overlap
       var same = Math.Abs(ha - hb) < 1;
       var ahead = hza ? (ha < 90 || ha > 270 ? q.X >= p.X : q.X <= p.X) : (ha < 180 ? q.Y >= p.Y : q.Y <= p.Y);
-      if (same && !ahead) {
-        if (hza) { var my = (p.Y + q.Y) / 2; pts.Add(new Point(p.X, my)); pts.Add(new Point(q.X, my)); }
-        else { var mx = (p.X + q.X) / 2; pts.Add(new Point(mx, p.Y)); pts.Add(new Point(mx, q.Y)); }
-      } else if (hza) {
-        var x = same ? (p.X + q.X) / 2 : (ha < 90 || ha > 270) ? Math.Max(p.X, q.X) : Math.Min(p.X, q.X);
-        pts.Add(new Point(x, p.Y));
-        pts.Add(new Point(x, q.Y));
+      var overlap = hza ? fr.Top < tr.Bottom && tr.Top < fr.Bottom : fr.Left < tr.Right && tr.Left < fr.Right;
+      if (hza) {
+        if (same && ahead || !same && !overlap) {
+          var x = same ? (p.X + q.X) / 2 : (ha < 90 || ha > 270) ? Math.Max(p.X, q.X) : Math.Min(p.X, q.X);
+          pts.Add(new Point(x, p.Y));
+          pts.Add(new Point(x, q.Y));
+        } else {
+          var y = overlap ? Math.Min(fr.Top, tr.Top) - 10 : fr.Bottom <= tr.Top ? (fr.Bottom + tr.Top) / 2 : (tr.Bottom + fr.Top) / 2;
+          pts.Add(new Point(p.X, y));
+          pts.Add(new Point(q.X, y));
+        }
       } else {
-        var y = same ? (p.Y + q.Y) / 2 : ha < 180 ? Math.Max(p.Y, q.Y) : Math.Min(p.Y, q.Y);
-        pts.Add(new Point(p.X, y));
-        pts.Add(new Point(q.X, y));
+        if (same && ahead || !same && !overlap) {
+          var y = same ? (p.Y + q.Y) / 2 : ha < 180 ? Math.Max(p.Y, q.Y) : Math.Min(p.Y, q.Y);
+          pts.Add(new Point(p.X, y));
+          pts.Add(new Point(q.X, y));
+        } else {
+          var x = overlap ? Math.Max(fr.Right, tr.Right) + 10 : fr.Right <= tr.Left ? (fr.Right + tr.Left) / 2 : (tr.Right + fr.Left) / 2;
+          pts.Add(new Point(x, p.Y));
+          pts.Add(new Point(x, q.Y));
+        }
       }
     } else if (hza) {
-      // one corner, unless q lies behind p: then around by the middle
+      // one corner when q is ahead of p and reached heading hb from it; around by the middle when q
+      // is behind; else a corner by which q is reached heading ha
       var ahead = (ha < 90 || ha > 270) ? q.X >= p.X : q.X <= p.X;
-      if (ahead) pts.Add(new Point(q.X, p.Y));
+      var reach = hb < 180 ? q.Y >= p.Y : q.Y <= p.Y;
+      if (!reach) pts.Add(new Point(p.X, q.Y));
+      else if (ahead) pts.Add(new Point(q.X, p.Y));
       else { var my = (p.Y + q.Y) / 2; pts.Add(new Point(p.X, my)); pts.Add(new Point(q.X, my)); }
     } else {
       var ahead = ha < 180 ? q.Y >= p.Y : q.Y <= p.Y;
-      if (ahead) pts.Add(new Point(p.X, q.Y));
+      var reach = hb < 90 || hb > 270 ? q.X >= p.X : q.X <= p.X;
+      if (!reach) pts.Add(new Point(q.X, p.Y));
+      else if (ahead) pts.Add(new Point(p.X, q.Y));
       else { var mx = (p.X + q.X) / 2; pts.Add(new Point(mx, p.Y)); pts.Add(new Point(mx, q.Y)); }
     }
   }
