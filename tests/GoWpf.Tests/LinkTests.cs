@@ -72,6 +72,18 @@ public class LinkTests {
   }
 
   [Fact]
+  public void OrthogonalRouteGoesAroundNodesInLine() {
+    // out of A's right side and into the left side of B, which lies left of A on the same line
+    Node a = MakeNode(0, 0), b = MakeNode(-200, 0);
+    var link = MakeLink(a, b, l => { l.Routing = LinkRouting.Orthogonal; l.FromSpot = new Spot(1, 0.5, 0, 0); l.ToSpot = new Spot(0, 0.5, 0, 0); });
+    var p = link.Points;
+    for (int i = 2; i < p.Count - 1; i++) {
+      var seg = new Rect(Math.Min(p[i - 1].X, p[i].X), Math.Min(p[i - 1].Y, p[i].Y), Math.Abs(p[i].X - p[i - 1].X), Math.Abs(p[i].Y - p[i - 1].Y));
+      Assert.False(seg.Intersects(a.ActualBounds) || seg.Intersects(b.ActualBounds), "segment " + i);
+    }
+  }
+
+  [Fact]
   public void RouteLeavesAtTheFromSpot() {
     var link = MakeLink(MakeNode(0, 0), MakeNode(100, 60), l => l.FromSpot = Spot.Bottom);
     var p = link.Points;
