@@ -537,8 +537,8 @@ public static class Builder
             var propname = Builder.TakeBuilderArgument(ref args);
             var button = Make<Panel>("CheckBoxButton", propname).Set(new
             {
-                PanelProperty = "Button",
-                IgnoreVisibility = false,
+                Name = "Button",
+                IsActionable = false,  // the outer panel is the actionable one
                 Padding = new Margin(0, 1, 0, 0)
             });
             // The handlers move to the outer panel, so the whole checkbox area reacts, including
@@ -558,7 +558,8 @@ public static class Builder
                 _ButtonFillOver = button["_ButtonFillOver"],
                 _ButtonStrokeOver = button["_ButtonStrokeOver"],
                 _ButtonFillDisabled = button["_ButtonFillDisabled"],
-                _DoClick = button.Click
+                // the user's action, not the toggle itself, which would then call itself again
+                _DoClick = button["_DoClick"]
             }).Add(button);
             // They are cleared on the inner button so one click is not handled by both panels.
             button.MouseEnter = null;
