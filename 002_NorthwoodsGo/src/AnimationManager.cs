@@ -494,9 +494,10 @@ namespace Northwoods.Go {
         var start = (Point)starts;
         var end = (Point)ends;
         // Same split as "Position:Part", but passing true, and the final frame sets Location
-        // rather than Position.
+        // rather than Position. The eased values are locations, so the top-left keeps its offset from the location.
         if (currentTime < duration){
-          part.SetPosInplace(easing(currentTime, start.X, end.X - start.X, duration), easing(currentTime, start.Y, end.Y - start.Y, duration),
+          var loc = part.Location; var pos = part.Position;
+          part.SetPosInplace(easing(currentTime, start.X, end.X - start.X, duration) - loc.X + pos.X, easing(currentTime, start.Y, end.Y - start.Y, duration) - loc.Y + pos.Y,
             true);
         } else { part.Location = new Point(easing(currentTime, start.X, end.X - start.X, duration), easing(currentTime, start.Y, end.Y - start.Y, duration)); }
       } },

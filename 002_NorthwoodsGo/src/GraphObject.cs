@@ -403,6 +403,9 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
         var ab = _ActualBounds;
         if (ab.IsReal()) ActualBounds = new Rect(value.X, value.Y, ab.Width, ab.Height);
         InvalidateArrange();
+        // a part moved while an automatic animation is being prepared, as by a layout, is animated from where it was
+        var am = Diagram?.AnimationManager;
+        if (am != null && am._PendingAnimation) am.AddToAnimation(this, old, value, false);
       } else {
         InvalidateMeasure();
       }
