@@ -1389,6 +1389,10 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
     part.RaisePartChangedEvent(ChangeType.Property, propname, this, oldval, newval);
     var diagram = part.Diagram;
     if (_Triggers != null && diagram != null) _StartTriggers(diagram.AnimationManager, propname, oldval, newval);
+    // Bindings that read an element, such as a PanelExpanderButton's icon reading the Visible of the element it
+    // collapses, follow the change (but not while the Bindings are setting their targets)
+    var ebinder = FindBindingPanel() ?? part;
+    if (!ebinder._UpdatingTargets) ebinder.UpdateTargetBindings(null, propname, true);
     var bindings = _Bindings;
     if (bindings == null || diagram != null && diagram.SkipsModelSourceBindings) return;
     Panel binder = null;

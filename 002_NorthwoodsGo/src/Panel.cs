@@ -121,23 +121,24 @@ public class Panel : GraphObject {
   /// binding panel is this one: data Bindings read <see cref="Data"/> (when there is data), model
   /// Bindings the model's shared data, element Bindings their source element. Nested panels
   /// with data of their own are left to themselves. A srcprop limits the update to Bindings of
-  /// that source property (and those of the whole data).
+  /// that source property (and those of the whole data); elementsonly to the element Bindings.
   /// </summary>
-  internal void UpdateTargetBindings(GraphObject root = null, string srcprop = "") {
+  internal void UpdateTargetBindings(GraphObject root = null, string srcprop = "", bool elementsonly = false) {
     // values set by the bindings are not written back to the data by TwoWay bindings
     var old = _UpdatingTargets;
     _UpdatingTargets = true;
     try {
-      UpdateTargetBindingsOf(root ?? this, srcprop);
+      UpdateTargetBindingsOf(root ?? this, srcprop, elementsonly);
     } finally {
       _UpdatingTargets = old;
     }
   }
 
-  private void UpdateTargetBindingsOf(GraphObject elt, string srcprop) {
+  private void UpdateTargetBindingsOf(GraphObject elt, string srcprop, bool elementsonly) {
     var bindings = elt._Bindings;
     if (bindings != null) {
       foreach (var b in bindings) {
+        if (elementsonly && b.SourceName == null) continue;
         if (b.IsToModel) {
           var model = Diagram?.Model;
           if (model != null && model.SharedData != null) b.UpdateTarget(elt, model.SharedData, srcprop);
@@ -152,7 +153,7 @@ public class Panel : GraphObject {
     if (elt is Panel p) {
       if (p != this && p._Data != null) return;
       var elts = p._Elements;
-      for (var i = 0; i < elts.Count; i++) UpdateTargetBindingsOf(elts[i], srcprop);
+      for (var i = 0; i < elts.Count; i++) UpdateTargetBindingsOf(elts[i], srcprop, elementsonly);
     }
   }
 

@@ -15,4 +15,19 @@ public class WiringTests {
     Assert.NotNull(cb.Click);
     Assert.Null(cb["_DoClick"]);
   }
+
+  [Fact]
+  public void PanelExpanderButtonIconFollowsTheElementItCollapses() {
+    var btn = Builder.Make<Panel>("PanelExpanderButton", "LIST");
+    var list = new Shape { Name = "LIST" };
+    var n = new Node();
+    n.Add(list, btn);
+    n.Data = new object();
+    var icon = (Shape)btn.FindElement("ButtonIcon");
+    var open = icon.GeometryString;
+    list.Visible = false;
+    Assert.NotEqual(open, icon.GeometryString);
+    list.Visible = true;
+    Assert.Equal(open, icon.GeometryString);
+  }
 }
