@@ -798,6 +798,8 @@ public class Part : Panel {
     }
     if (_Adornments.TryGetValue(category, out var old) && old != ad) old.Diagram?.Remove(old);
     _Adornments[category] = ad;
+    // the adornment's bindings read the data of the part it adorns
+    ad.Data = Data;
     var diagram = Diagram;
     if (diagram != null && ad.Diagram != diagram) {
       ad.Diagram?.Remove(ad);

@@ -1,5 +1,6 @@
 using Northwoods.Go;
 using Xunit;
+using System.Collections.Generic;
 
 namespace GoWpf.Tests;
 
@@ -29,5 +30,18 @@ public class WiringTests {
     Assert.NotEqual(open, icon.GeometryString);
     list.Visible = true;
     Assert.Equal(open, icon.GeometryString);
+  }
+
+  [Fact]
+  public void AnAdornmentReadsTheDataOfThePartItAdorns() {
+    var n = new Node();
+    n.Add(new Shape());
+    n.Data = new Dictionary<string, object> { ["key"] = "Alpha" };
+    var text = new TextBlock();
+    text.Bind(new Northwoods.Go.Models.Binding("Text", "key"));
+    var ad = new Adornment();
+    ad.Add(text);
+    ad.AdornedElement = n;
+    Assert.Equal("Alpha", text.Text);
   }
 }
