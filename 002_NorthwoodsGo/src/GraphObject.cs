@@ -404,8 +404,9 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
         if (ab.IsReal()) ActualBounds = new Rect(value.X, value.Y, ab.Width, ab.Height);
         InvalidateArrange();
         // a part moved while an automatic animation is being prepared, as by a layout, is animated from where it was
+        // (not the grid, adornments and tool parts of temporary layers, which follow the viewport and their parts)
         var am = Diagram?.AnimationManager;
-        if (am != null && am._PendingAnimation) am.AddToAnimation(this, old, value, false);
+        if (am != null && am._PendingAnimation && !Layer.IsTemporary) am.AddToAnimation(this, old, value, false);
       } else {
         InvalidateMeasure();
       }
