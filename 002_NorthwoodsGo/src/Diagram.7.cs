@@ -1627,9 +1627,9 @@ public partial class Diagram : IDiagram, IHasContextMenu, IHasToolTip {
       set {
         var old = this._TreeCollapsePolicy;
         if (old != value) {
-          // Only TreeParent, None, AllParents and AnyParents are accepted; anything else is reported before
+          // Only TreeParent, AllParents and AnyParents are accepted; anything else is reported before
           // assignment.
-          if (value != CollapsePolicy.TreeParent && value != CollapsePolicy.None && value != CollapsePolicy.AllParents && value != CollapsePolicy.AnyParents) Go.Trace.ArgumentRangeError("value", "Unknown Diagram.TreeCollapsePolicy: " + value);
+          if (value != CollapsePolicy.TreeParent && value != CollapsePolicy.AllParents && value != CollapsePolicy.AnyParents) Go.Trace.ArgumentRangeError("value", "Unknown Diagram.TreeCollapsePolicy: " + value);
           _TreeCollapsePolicy = value;
           RaiseChanged("TreeCollapsePolicy", old, value, null, null);
         }

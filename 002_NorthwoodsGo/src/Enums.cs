@@ -21,7 +21,6 @@ public enum CollapsePolicy {
   TreeParent = 0,
   AllParents = 1,
   AnyParents = 2,
-  None = 3,
 }
 
 public enum ColorSpace {
