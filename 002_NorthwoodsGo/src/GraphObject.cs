@@ -403,6 +403,10 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
         var ab = _ActualBounds;
         if (ab.IsReal()) ActualBounds = new Rect(value.X, value.Y, ab.Width, ab.Height);
         InvalidateArrange();
+        // a part moved while an automatic animation is being prepared, as by a layout, is animated from where it was
+        // (not the grid, adornments and tool parts of temporary layers, which follow the viewport and their parts)
+        var am = Diagram?.AnimationManager;
+        if (am != null && am._PendingAnimation && !Layer.IsTemporary) am.AddToAnimation(this, old, value, false);
       } else {
         InvalidateMeasure();
       }
@@ -1386,6 +1390,10 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
     part.RaisePartChangedEvent(ChangeType.Property, propname, this, oldval, newval);
     var diagram = part.Diagram;
     if (_Triggers != null && diagram != null) _StartTriggers(diagram.AnimationManager, propname, oldval, newval);
+    // Bindings that read an element, such as a PanelExpanderButton's icon reading the Visible of the element it
+    // collapses, follow the change (but not while the Bindings are setting their targets)
+    var ebinder = FindBindingPanel() ?? part;
+    if (!ebinder._UpdatingTargets) ebinder.UpdateTargetBindings(null, propname, true);
     var bindings = _Bindings;
     if (bindings == null || diagram != null && diagram.SkipsModelSourceBindings) return;
     Panel binder = null;
