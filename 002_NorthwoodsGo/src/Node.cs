@@ -144,6 +144,7 @@ public class Node : Part {
       if (old != value) {
         _PortSpreading = value;
         InvalidatePortInfo(null);
+        foreach (var l in _LinksConnected) l.InvalidateRoute();
         RaiseChanged("PortSpreading", old, value);
       }
     }
