@@ -1,9 +1,6 @@
-using System.Collections;
 using System.Reflection;
 using Northwoods.Go.Models;
 using Northwoods.Go.Tools;
-using Northwoods.Go.PanelLayouts;
-using Northwoods.Go.Layouts;
 
 namespace Northwoods.Go;
 

@@ -1,6 +1,4 @@
-using System.Collections;
 using Northwoods.Go.Models;
-using Northwoods.Go.Tools;
 using Northwoods.Go.PanelLayouts;
 using Northwoods.Go.Layouts;
 

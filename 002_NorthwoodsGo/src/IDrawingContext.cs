@@ -1,9 +1,3 @@
-using System.Collections;
-using Northwoods.Go.Models;
-using Northwoods.Go.Tools;
-using Northwoods.Go.PanelLayouts;
-using Northwoods.Go.Layouts;
-
 namespace Northwoods.Go;
 
 public interface IDrawingContext {

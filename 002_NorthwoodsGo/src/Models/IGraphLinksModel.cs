@@ -1,5 +1,3 @@
-using System.Collections;
-
 namespace Northwoods.Go.Models;
 
 public interface IGraphLinksModel {

@@ -1,5 +1,3 @@
-using Northwoods.Go.Models;
-
 namespace Northwoods.Go.Tools;
 
 /// <summary>

@@ -1,4 +1,3 @@
-using Northwoods.Go.Models;
 using Northwoods.Go.PanelLayouts;
 
 namespace Northwoods.Go.Tools;

@@ -1,6 +1,3 @@
-using System.Threading;
-using Northwoods.Go.Models;
-
 namespace Northwoods.Go.Tools;
 
 /// <summary>
