@@ -68,7 +68,7 @@ public interface IModel {
   /// Calls func within a transaction, rolled back if func throws; when tname is null the UndoManager does
   /// not record the changes.
   /// </summary>
-  void Commit(Action<IModel> func, string tname = null);
+  void Commit(Action<IModel> func, string tname = "");
   /// <summary>
   /// Returns the key of the node data, or the default value.
   /// </summary>
