@@ -108,11 +108,7 @@ namespace Northwoods.Go.Wpf
 
                 _CurrentStroke.IsStroke = true;
                 _CurrentStroke.Color = PlatformConverters.StringToColor(value);
-                // A new solid stroke starts from fixed pen defaults, without dash or shadow.
-                _CurrentStroke.StrokeWidth = 0;
-                _CurrentStroke.StrokeCap = SKStrokeCap.Butt;
-                _CurrentStroke.StrokeJoin = SKStrokeJoin.Miter;
-                _CurrentStroke.StrokeMiter = 4;
+                // A new solid stroke starts from the pen defaults (ResetCurrentPen), without dash or shadow.
                 _CurrentStroke.PathEffect = null;
                 _CurrentStroke.ImageFilter = null;
                 ApplyGlobalAlpha(_CurrentStroke);
@@ -575,9 +571,9 @@ namespace Northwoods.Go.Wpf
         }
 
         /// <summary>
-        /// Resets only the cached pen fields that the LineWidth, LineCap, LineJoin and MiterLimit
-        /// setters compare against. The paint's own width, cap, join and miter are set by the
-        /// caller.
+        /// Resets the pen to width 1, butt caps, miter joins and miter limit 10: both the stroke
+        /// paint and the cached fields that the LineWidth, LineCap, LineJoin and MiterLimit setters
+        /// compare against, so that a setter skipped as unchanged leaves the paint right.
         /// </summary>
         private void ResetCurrentPen()
         {
@@ -585,6 +581,10 @@ namespace Northwoods.Go.Wpf
             _LineCap = LineCap.Butt;
             _LineJoin = LineJoin.Miter;
             _MiterLimit = 10;
+            _CurrentStroke.StrokeWidth = 1;
+            _CurrentStroke.StrokeCap = SKStrokeCap.Butt;
+            _CurrentStroke.StrokeJoin = SKStrokeJoin.Miter;
+            _CurrentStroke.StrokeMiter = 10;
         }
 
         public void Restore()
@@ -796,8 +796,9 @@ namespace Northwoods.Go.Wpf
                 _CurrentFill.Dispose();
             // The cached gradient paint becomes the current fill itself, not a copy. Shadow
             // filters applied later land on that shared paint. The previous paint is disposed only
-            // if it is not a shared gradient.
+            // if it is not a shared gradient. SetGradientStroke may have made that paint a stroke.
             _CurrentFill = _GradientArr[grad.UID];
+            _CurrentFill.IsStroke = false;
         }
 
         public void SetGradientStroke(GradientRef grad)
@@ -891,6 +892,7 @@ namespace Northwoods.Go.Wpf
 
         protected ContextSkiaSharpBase() : base()
         {
+            ResetCurrentPen();
         }
 
         public abstract void BeginDraw();
