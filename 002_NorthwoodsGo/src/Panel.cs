@@ -16,6 +16,7 @@ public class Panel : GraphObject {
   private Spot _DefaultAlignment = Spot.Default;
   private int _ItemIndex = -1;
   private IList _ItemList = null;
+  private Panel _ItemTemplate = null;
   private Size _GridCellSize = new Size(10, 10);
   private Point _GridOrigin = new Point(0, 0);
   private int _TopIndex = 0;
@@ -223,9 +224,54 @@ public class Panel : GraphObject {
         diagram?.PartManager.ForgetItemListPanel(this, diagram);
         _ItemList = value;
         diagram?.PartManager.RememberItemListPanel(this, diagram);
+        RebuildItemElements();
         InvalidateMeasure();
         RaiseChanged("ItemList", old, value);
       }
+    }
+  }
+
+  /// <summary>
+  /// Gets or sets the panel that is copied once per item of <see cref="ItemList"/> to show that item,
+  /// each copy with its <see cref="ItemIndex"/> and with the item as its <see cref="Data"/>; null, the default, shows no items.
+  /// </summary>
+  public Panel ItemTemplate {
+    get { return _ItemTemplate; }
+    set {
+      var old = _ItemTemplate;
+      if (old != value) {
+        _ItemTemplate = value;
+        RebuildItemElements();
+        RaiseChanged("ItemTemplate", old, value);
+      }
+    }
+  }
+
+  /// <summary>
+  /// Makes the item elements again: removes those made before (the panels with an ItemIndex) and,
+  /// where the first of them was, adds a copy of <see cref="ItemTemplate"/> per item of
+  /// <see cref="ItemList"/>, in order. The other elements stay. The undo manager records none of it:
+  /// undoing the change of the list or of the template makes them again.
+  /// </summary>
+  internal void RebuildItemElements() {
+    var diagram = Diagram;
+    var oldskips = diagram != null && diagram.SkipsUndoManager;
+    if (diagram != null) diagram.SkipsUndoManager = true;
+    try {
+      var idx = _Elements.Count;
+      for (var i = _Elements.Count - 1; i >= 0; i--) {
+        if (_Elements[i] is Panel ip && ip._ItemIndex >= 0) { InternalRemove(i, true); idx = i; }
+      }
+      var list = _ItemList;
+      if (list == null || _ItemTemplate == null) return;
+      for (var i = 0; i < list.Count; i++) {
+        var ip = (Panel)_ItemTemplate.Copy();
+        ip._ItemIndex = i;
+        ip._Data = list[i];  // inserting it evaluates its bindings, which read the item
+        _InsertAt<Panel>(idx + i, ip);
+      }
+    } finally {
+      if (diagram != null) diagram.SkipsUndoManager = oldskips;
     }
   }
 
@@ -744,7 +790,7 @@ public class Panel : GraphObject {
 
   /// <summary>
   /// Copies the panel's own settings and a copy of each element, and makes new row and column
-  /// definitions. The copy has no data and none of the layouts' cached results.
+  /// definitions. The copy has no data (its item elements keep their items) and none of the layouts' cached results.
   /// </summary>
   protected override void CloneProtected(GraphObject c) {
     base.CloneProtected(c);
@@ -755,6 +801,7 @@ public class Panel : GraphObject {
     p._DefaultAlignment = _DefaultAlignment;
     p._ItemIndex = _ItemIndex;
     p._ItemList = _ItemList;
+    p._ItemTemplate = _ItemTemplate;
     p._GridCellSize = _GridCellSize;
     p._GridOrigin = _GridOrigin;
     p._TopIndex = _TopIndex;
@@ -784,6 +831,8 @@ public class Panel : GraphObject {
     p._Elements = new List<GraphObject>(_Elements.Count);
     foreach (var elt in _Elements) {
       var ec = elt.Copy();
+      // a copy of an item element still shows its item
+      if (elt is Panel ie && ie._ItemIndex >= 0) ((Panel)ec)._Data = ie._Data;
       ec._Panel = p;
       SetPartTree(ec, part);
       p._Elements.Add(ec);

@@ -479,11 +479,13 @@ public class PartManager {
     }
   }
 
-  // An item list changed through Model.InsertListItem or RemoveListItem (or their undo).
+  // An item list changed through Model.InsertListItem or RemoveListItem (or their undo): the panels
+  // showing it make their item elements again.
   private void ItemListChanged(ChangedEvent e) {
     var list = e.Object as IList ?? (string.IsNullOrEmpty(e.PropertyName) ? null : ModelHelper.SafePropertyValue(e.Object, e.PropertyName) as IList);
     if (list == null || !_ItemListPanels.TryGetValue(list, out var ps)) return;
     foreach (var p in ps.ToList()) {
+      p.RebuildItemElements();
       var bp = p.FindBindingPanel();
       if (bp != null) bp.UpdateTargetBindings(p, "");
       p.InvalidateMeasure();

@@ -98,4 +98,27 @@ public class PanelTests {
     Assert.Equal(new Point(75, 0), mid);
     Assert.Equal(0, angle, 6);
   }
+
+  [Fact]
+  public void ItemListMakesOneCopyOfTheItemTemplatePerItemStacked() {
+    var header = new TextBlock { Text = "Header" };
+    var template = new Part(PanelLayoutVertical.Instance).Add(header);
+    template.ItemTemplate = new Panel(PanelLayoutAuto.Instance).Add(new TextBlock().Bind("Text", ""));
+    template.Bind(new Binding("ItemList", "Items"));
+    var part = (Part)template.Copy();
+    part.Data = new { Items = new List<string> { "alpha", "b", "gamma" } };
+    Layout(part);
+    var elts = part._Elements;
+    Assert.Equal(4, elts.Count);
+    Assert.Equal("Header", ((TextBlock)elts[0]).Text);
+    var y = elts[0].ActualBounds.Bottom;
+    var items = new[] { "alpha", "b", "gamma" };
+    for (var i = 0; i < 3; i++) {
+      var ip = (Panel)elts[i + 1];
+      Assert.Equal(i, ip.ItemIndex);
+      Assert.Equal(items[i], ((TextBlock)ip._Elements[0]).Text);
+      Assert.Equal(y, ip.ActualBounds.Y, 6);
+      y = ip.ActualBounds.Bottom;
+    }
+  }
 }
