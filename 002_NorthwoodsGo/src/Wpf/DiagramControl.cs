@@ -651,8 +651,10 @@ namespace Northwoods.Go.Wpf {
       // Alt combinations arrive as Key.System, with the real key in SystemKey.
       inp.Key = CanonicalizeKey(e.Key == Key.System ? e.SystemKey : e.Key);
       inp.Down = true;
-      // Unlike KeyUp, e.Handled is left unset, so key-down events keep routing to ancestors.
       Diagram.DoKeyDown();
+      // Only a key that no command took (Bubbles) routes on to ancestors; the enclosing
+      // ScrollViewer would otherwise scroll again for the arrow, page, Home and End keys.
+      e.Handled = !inp.Bubbles;
     }
 
     private void Canvas_KeyUp(object sender, KeyEventArgs e) {
