@@ -208,6 +208,11 @@ public class Link : Part {
       var pid = from ? _FromPortId : _ToPortId;
       if (!Equals(pm.GetPortIdForLinkData(data, from) ?? "", pid)) pm.SetPortIdForLinkData(data, pid, from);
     }
+    // a tree link's data is its child's: a new parent at its from end is the child's parent key
+    if (from && d.Model is ITreeModel tm && _ToNode?.Data == data) {
+      var key = d.Model.GetKeyForNodeData(node.Data);
+      if (!Equals(tm.GetParentKeyForNodeData(data), key)) tm.SetParentKeyForNodeData(data, key);
+    }
   }
 
   /// <summary>
