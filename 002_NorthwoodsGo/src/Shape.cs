@@ -55,13 +55,7 @@ public class Shape : GraphObject, IGraduatedObject {
   protected override void CloneProtected(GraphObject c) {
     base.CloneProtected(c);
     var cc = (Shape)c;
-    if (_GradElementSettings is not null) {
-      cc._GradElementSettings = new GradElementSettings {
-        _Interval = _GradElementSettings._Interval,
-        _GraduatedFunction = _GradElementSettings._GraduatedFunction,
-        _GraduatedSkip = _GradElementSettings._GraduatedSkip
-      };
-    }
+    if (_GradElementSettings is not null) cc._GradElementSettings = _GradElementSettings.Copy();
   }
 
   /// <summary>
