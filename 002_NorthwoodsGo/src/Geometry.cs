@@ -195,44 +195,9 @@ public class Geometry {
       if (y > maxy) maxy = y;
     }
     if (_Type == GeometryType.Path) {
-      foreach (var f in _Figures) {
-        var lastx = f.StartX;
-        var lasty = f.StartY;
-        Inc(lastx, lasty);
-        foreach (var s in f.Segments) {
-          switch (s.Type) {
-            case SegmentType.Bezier:
-              IncBezier(lastx, lasty, s.Point1X, s.Point1Y, s.Point2X, s.Point2Y, s.EndX, s.EndY, Inc);
-              break;
-            case SegmentType.QuadraticBezier:
-              IncBezier(lastx, lasty, lastx + 2.0 / 3 * (s.Point1X - lastx), lasty + 2.0 / 3 * (s.Point1Y - lasty),
-                        s.EndX + 2.0 / 3 * (s.Point1X - s.EndX), s.EndY + 2.0 / 3 * (s.Point1Y - s.EndY), s.EndX, s.EndY, Inc);
-              break;
-            case SegmentType.Arc:
-            case SegmentType.SvgArc: {
-                var bs = s.Type == SegmentType.Arc ? s.BuildBeziers(f) : s.BuildSvgBeziers(f, lastx, lasty);
-                foreach (var b in bs) IncBezier(b[0], b[1], b[2], b[3], b[4], b[5], b[6], b[7], Inc);
-                if (bs.Count > 0) {
-                  lastx = bs[bs.Count - 1][6];
-                  lasty = bs[bs.Count - 1][7];
-                  continue;
-                }
-                // Without curves, an Arc acts as a line to its center, as in PathFigure.ContainsPoint.
-                if (s.Type == SegmentType.Arc) {
-                  Inc(s.CenterX, s.CenterY);
-                  lastx = s.CenterX;
-                  lasty = s.CenterY;
-                  continue;
-                }
-                break;
-              }
-          }
-          Inc(s.EndX, s.EndY);
-          lastx = s.EndX;
-          lasty = s.EndY;
-        }
-        f.ValidateBounds();
-      }
+      // Cleared first, so that the arcs' Beziers built by the walk stay cached for drawing.
+      foreach (var f in _Figures) f.ValidateBounds();
+      Walk(false, Inc, Inc, (sx, sy, c1x, c1y, c2x, c2y, ex, ey) => IncBezier(sx, sy, c1x, c1y, c2x, c2y, ex, ey, Inc), () => { });
       if (double.IsInfinity(minx)) { minx = miny = maxx = maxy = 0; }
     } else {
       Inc(_StartX, _StartY);
@@ -296,9 +261,88 @@ public class Geometry {
     _FlattenedTotalLength = total;
   }
 
+  /// <summary>
+  /// Walks the outline as moves, lines and cubic Beziers (given with their start points):
+  /// arcs become cubic Beziers, and so do quadratic ones unless quad (control and end point) is
+  /// given; an arc without curves is a line to its center (Arc) or end (SvgArc); a closed segment
+  /// calls close, after which the current point is the start of its figure or of the last Move.
+  /// filledOnly skips unfilled figures and the Line type.
+  /// </summary>
+  internal void Walk(bool filledOnly, Action<double, double> move, Action<double, double> line,
+                     Action<double, double, double, double, double, double, double, double> curve, Action close,
+                     Action<double, double, double, double>? quad = null) {
+    switch (_Type) {
+      case GeometryType.Line:
+        if (filledOnly) return;
+        move(_StartX, _StartY);
+        line(_EndX, _EndY);
+        return;
+      case GeometryType.Rectangle:
+        move(_StartX, _StartY);
+        line(_EndX, _StartY);
+        line(_EndX, _EndY);
+        line(_StartX, _EndY);
+        close();
+        return;
+      case GeometryType.Ellipse: {
+          var list = new List<List<double>>();
+          PathSegment.AddArcBeziers(list, (_StartX + _EndX) / 2, (_StartY + _EndY) / 2, Math.Abs(_EndX - _StartX) / 2, Math.Abs(_EndY - _StartY) / 2, 1, 0, 0, 2 * Math.PI);
+          move(list[0][0], list[0][1]);
+          foreach (var b in list) curve(b[0], b[1], b[2], b[3], b[4], b[5], b[6], b[7]);
+          close();
+          return;
+        }
+    }
+    foreach (var f in _Figures) {
+      if (filledOnly && !f.IsFilled) continue;
+      double lastx = f.StartX, lasty = f.StartY, startx = lastx, starty = lasty;
+      move(lastx, lasty);
+      foreach (var s in f.Segments) {
+        double ex = s.EndX, ey = s.EndY;
+        switch (s.Type) {
+          case SegmentType.Move:
+            move(ex, ey);
+            startx = ex;
+            starty = ey;
+            break;
+          case SegmentType.Line:
+            line(ex, ey);
+            break;
+          case SegmentType.Bezier:
+            curve(lastx, lasty, s.Point1X, s.Point1Y, s.Point2X, s.Point2Y, ex, ey);
+            break;
+          case SegmentType.QuadraticBezier:
+            if (quad != null) quad(s.Point1X, s.Point1Y, ex, ey);
+            else curve(lastx, lasty, lastx + 2.0 / 3 * (s.Point1X - lastx), lasty + 2.0 / 3 * (s.Point1Y - lasty),
+                       ex + 2.0 / 3 * (s.Point1X - ex), ey + 2.0 / 3 * (s.Point1Y - ey), ex, ey);
+            break;
+          default: {
+              var bs = s.Type == SegmentType.Arc ? s.BuildBeziers(f) : s.BuildSvgBeziers(f, lastx, lasty);
+              if (bs.Count == 0) {
+                if (s.Type == SegmentType.Arc) { ex = s.CenterX; ey = s.CenterY; }
+                line(ex, ey);
+              } else {
+                line(bs[0][0], bs[0][1]);
+                foreach (var b in bs) curve(b[0], b[1], b[2], b[3], b[4], b[5], b[6], b[7]);
+                ex = bs[bs.Count - 1][6];
+                ey = bs[bs.Count - 1][7];
+              }
+              break;
+            }
+        }
+        if (s.IsClosed) {
+          close();
+          ex = startx;
+          ey = starty;
+        }
+        lastx = ex;
+        lasty = ey;
+      }
+    }
+  }
+
   // The geometry as flat x,y point lists, curves split until straight to within 0.25; each Move
-  // starts another list, and lists without a piece are left out. filledOnly skips unfilled
-  // figures and the Line type.
+  // starts another list, and lists without a piece are left out. filledOnly as for Walk.
   private List<List<double>> Polylines(bool filledOnly) {
     var segs = new List<List<double>>();
     List<double>? pts = null;
@@ -320,67 +364,7 @@ public class Geometry {
       Curve(l[0], l[1], l[2], l[3], l[4], l[5], l[6], l[7], depth + 1);
       Curve(r[0], r[1], r[2], r[3], r[4], r[5], r[6], r[7], depth + 1);
     }
-    switch (_Type) {
-      case GeometryType.Line:
-        if (filledOnly) break;
-        Start(_StartX, _StartY);
-        To(_EndX, _EndY);
-        break;
-      case GeometryType.Rectangle:
-        Start(_StartX, _StartY);
-        To(_EndX, _StartY);
-        To(_EndX, _EndY);
-        To(_StartX, _EndY);
-        To(_StartX, _StartY);
-        break;
-      case GeometryType.Ellipse: {
-          var list = new List<List<double>>();
-          PathSegment.AddArcBeziers(list, (_StartX + _EndX) / 2, (_StartY + _EndY) / 2, Math.Abs(_EndX - _StartX) / 2, Math.Abs(_EndY - _StartY) / 2, 1, 0, 0, 2 * Math.PI);
-          Start(list[0][0], list[0][1]);
-          foreach (var b in list) Curve(b[0], b[1], b[2], b[3], b[4], b[5], b[6], b[7], 0);
-          break;
-        }
-      default:
-        foreach (var f in _Figures) {
-          if (filledOnly && !f.IsFilled) continue;
-          double lastx = f.StartX, lasty = f.StartY, startx = lastx, starty = lasty;
-          Start(lastx, lasty);
-          foreach (var s in f.Segments) {
-            switch (s.Type) {
-              case SegmentType.Move:
-                Start(s.EndX, s.EndY);
-                startx = s.EndX;
-                starty = s.EndY;
-                break;
-              case SegmentType.Line:
-                To(s.EndX, s.EndY);
-                break;
-              case SegmentType.Bezier:
-                Curve(lastx, lasty, s.Point1X, s.Point1Y, s.Point2X, s.Point2Y, s.EndX, s.EndY, 0);
-                break;
-              case SegmentType.QuadraticBezier:
-                Curve(lastx, lasty, lastx + 2.0 / 3 * (s.Point1X - lastx), lasty + 2.0 / 3 * (s.Point1Y - lasty),
-                      s.EndX + 2.0 / 3 * (s.Point1X - s.EndX), s.EndY + 2.0 / 3 * (s.Point1Y - s.EndY), s.EndX, s.EndY, 0);
-                break;
-              default: {
-                  var bs = s.Type == SegmentType.Arc ? s.BuildBeziers(f) : s.BuildSvgBeziers(f, lastx, lasty);
-                  if (bs.Count == 0) {
-                    if (s.Type == SegmentType.Arc) To(s.CenterX, s.CenterY);
-                    else To(s.EndX, s.EndY);
-                  } else {
-                    To(bs[0][0], bs[0][1]);
-                    foreach (var b in bs) Curve(b[0], b[1], b[2], b[3], b[4], b[5], b[6], b[7], 0);
-                  }
-                  break;
-                }
-            }
-            lastx = pts![pts.Count - 2];
-            lasty = pts[pts.Count - 1];
-            if (s.IsClosed) To(startx, starty);
-          }
-        }
-        break;
-    }
+    Walk(filledOnly, Start, To, (sx, sy, c1x, c1y, c2x, c2y, ex, ey) => Curve(sx, sy, c1x, c1y, c2x, c2y, ex, ey, 0), () => To(pts![0], pts[1]));
     Start(0, 0);  // keeps the last polyline if it has a piece
     return segs;
   }
@@ -627,26 +611,11 @@ public class Geometry {
   internal Geometry ToPathGeometry() {
     if (_Type == GeometryType.Path) return this;
     var g = new Geometry(GeometryType.Path) { _Spot1 = _Spot1, _Spot2 = _Spot2, _DefaultStretch = _DefaultStretch };
-    switch (_Type) {
-      case GeometryType.Line:
-        g.Add(new PathFigure(_StartX, _StartY, false, true).Add(new PathSegment(SegmentType.Line, _EndX, _EndY, 0, 0, 0, 0, false)));
-        break;
-      case GeometryType.Rectangle:
-        g.Add(new PathFigure(_StartX, _StartY, true, true)
-          .Add(new PathSegment(SegmentType.Line, _EndX, _StartY, 0, 0, 0, 0, false))
-          .Add(new PathSegment(SegmentType.Line, _EndX, _EndY, 0, 0, 0, 0, false))
-          .Add(new PathSegment(SegmentType.Line, _StartX, _EndY, 0, 0, 0, 0, false).Close()));
-        break;
-      case GeometryType.Ellipse: {
-          var list = new List<List<double>>();
-          PathSegment.AddArcBeziers(list, (_StartX + _EndX) / 2, (_StartY + _EndY) / 2, Math.Abs(_EndX - _StartX) / 2, Math.Abs(_EndY - _StartY) / 2, 1, 0, 0, 2 * Math.PI);
-          var f = new PathFigure(list[0][0], list[0][1], true, true);
-          foreach (var b in list) f.Add(new PathSegment(SegmentType.Bezier, b[6], b[7], b[2], b[3], b[4], b[5], false));
-          f.Segments[f.Segments.Count - 1].IsClosed = true;
-          g.Add(f);
-          break;
-        }
-    }
+    PathFigure? f = null;
+    Walk(false, (x, y) => g.Add(f = new PathFigure(x, y, _Type != GeometryType.Line, true)),
+         (x, y) => f!.Add(new PathSegment(SegmentType.Line, x, y, 0, 0, 0, 0, false)),
+         (sx, sy, c1x, c1y, c2x, c2y, ex, ey) => f!.Add(new PathSegment(SegmentType.Bezier, ex, ey, c1x, c1y, c2x, c2y, false)),
+         () => f!.Segments[f.Segments.Count - 1].IsClosed = true);
     return g;
   }
 }

@@ -505,70 +505,9 @@ public class Shape : GraphObject, IGraduatedObject {
 
   // Adds the geometry, moved by (ox, oy), to the context's path; only filled figures if filledOnly.
   private static void AddPath(IDrawingContext ctx, Geometry g, double ox, double oy, bool filledOnly) {
-    switch (g.Type) {
-      case GeometryType.Line:
-        ctx.MoveTo(g.StartX + ox, g.StartY + oy);
-        ctx.LineTo(g.EndX + ox, g.EndY + oy);
-        return;
-      case GeometryType.Rectangle:
-        ctx.Rect(Math.Min(g.StartX, g.EndX) + ox, Math.Min(g.StartY, g.EndY) + oy, Math.Abs(g.EndX - g.StartX), Math.Abs(g.EndY - g.StartY));
-        return;
-      case GeometryType.Ellipse:
-        g = g.ToPathGeometry();
-        break;
-    }
-    foreach (var f in g.Figures) {
-      if (filledOnly && !f.IsFilled) continue;
-      double lastx = f.StartX, lasty = f.StartY, startx = lastx, starty = lasty;
-      ctx.MoveTo(lastx + ox, lasty + oy);
-      foreach (var s in f.Segments) {
-        switch (s.Type) {
-          case SegmentType.Move:
-            ctx.MoveTo(s.EndX + ox, s.EndY + oy);
-            startx = s.EndX;
-            starty = s.EndY;
-            break;
-          case SegmentType.Line:
-            ctx.LineTo(s.EndX + ox, s.EndY + oy);
-            break;
-          case SegmentType.Bezier:
-            ctx.BezierCurveTo(s.Point1X + ox, s.Point1Y + oy, s.Point2X + ox, s.Point2Y + oy, s.EndX + ox, s.EndY + oy);
-            break;
-          case SegmentType.QuadraticBezier:
-            ctx.QuadraticCurveTo(s.Point1X + ox, s.Point1Y + oy, s.EndX + ox, s.EndY + oy);
-            break;
-          default: {
-              // Arcs are drawn as their Bezier pieces, joined to the current point by a line.
-              var bs = s.Type == SegmentType.Arc ? s.BuildBeziers(f) : s.BuildSvgBeziers(f, lastx, lasty);
-              if (bs.Count == 0) {
-                var x = s.Type == SegmentType.Arc ? s.CenterX : s.EndX;
-                var y = s.Type == SegmentType.Arc ? s.CenterY : s.EndY;
-                ctx.LineTo(x + ox, y + oy);
-                lastx = x;
-                lasty = y;
-              } else {
-                ctx.LineTo(bs[0][0] + ox, bs[0][1] + oy);
-                foreach (var b in bs) ctx.BezierCurveTo(b[2] + ox, b[3] + oy, b[4] + ox, b[5] + oy, b[6] + ox, b[7] + oy);
-                lastx = bs[bs.Count - 1][6];
-                lasty = bs[bs.Count - 1][7];
-              }
-              if (s.IsClosed) {
-                ctx.ClosePath();
-                lastx = startx;
-                lasty = starty;
-              }
-              continue;
-            }
-        }
-        lastx = s.EndX;
-        lasty = s.EndY;
-        if (s.IsClosed) {
-          ctx.ClosePath();
-          lastx = startx;
-          lasty = starty;
-        }
-      }
-    }
+    g.Walk(filledOnly, (x, y) => ctx.MoveTo(x + ox, y + oy), (x, y) => ctx.LineTo(x + ox, y + oy),
+           (sx, sy, c1x, c1y, c2x, c2y, ex, ey) => ctx.BezierCurveTo(c1x + ox, c1y + oy, c2x + ox, c2y + oy, ex + ox, ey + oy),
+           ctx.ClosePath, (cx, cy, ex, ey) => ctx.QuadraticCurveTo(cx + ox, cy + oy, ex + ox, ey + oy));
   }
 
   /// <summary>

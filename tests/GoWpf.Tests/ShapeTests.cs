@@ -87,4 +87,12 @@ public class ShapeTests {
     Assert.Equal((-50.0, 50.0), (Math.Round(up.Y, 6), Math.Round(up.Height, 6)));
     Assert.Equal(100, down.Width, 6);
   }
+
+  [Fact]
+  public void SegmentAfterCloseStartsAtTheFigureStart() {
+    // After z the current point is the figure's start (0,0), not (100,10): the arc is a half circle.
+    var g = Geometry.Parse("M0 0 L100 0 L100 10z A50 50 0 0 1 100 0");
+    Assert.Equal(-50, g.Bounds.Y, 6);
+    Assert.Contains(g.FlattenedSegments[0], y => y < -49);
+  }
 }
