@@ -397,12 +397,8 @@ public class Shape : GraphObject, IGraduatedObject {
   private protected override void MeasureProtected(double width, double height, double minw, double minh) {
     var sw = _StrokeWidth;
     var geo = _Geometry;
-    double w = 100, h = 100;
-    if (geo != null) {
-      var b = geo.Bounds;
-      w = b.Width;
-      h = b.Height;
-    }
+    var b = geo?.Bounds ?? new Rect(0, 0, 100, 100);
+    double w = b.Width, h = b.Height;
     var ds = DesiredSize;
     var stretch = GetEffectiveStretch(true);
     // The main element of an Auto panel is measured at the size that holds the other elements.
@@ -415,20 +411,16 @@ public class Shape : GraphObject, IGraduatedObject {
     w = Math.Max(w, minw - sw);
     h = Math.Max(h, minh - sw);
 
+    _DrawSource = geo;
     if (geo == null) {
-      var g = MakeFigureGeometry(w, h);
-      var gs = _GeometryStretch != GeometryStretch.Default ? _GeometryStretch : g.DefaultStretch;
-      if (gs == GeometryStretch.Uniform && w != h) {
+      _DrawGeometry = MakeFigureGeometry(w, h);
+      if (w != h && GetGeometryStretch() == GeometryStretch.Uniform) {
         w = h = Math.Min(w, h);
-        g = MakeFigureGeometry(w, h);
+        _DrawGeometry = MakeFigureGeometry(w, h);
       }
-      _DrawGeometry = g;
-      _DrawSource = null;
     } else {
-      var b = geo.Bounds;
       var gs = GetGeometryStretch();
       _DrawGeometry = null;
-      _DrawSource = geo;
       if (gs != GeometryStretch.None && (b.Width != w || b.Height != h)) {
         var sx = b.Width > 0 ? w / b.Width : 1;
         var sy = b.Height > 0 ? h / b.Height : 1;
