@@ -99,17 +99,9 @@ internal static class Geo {
     var h = fuzz / 2;
     if (px < Math.Min(ax, bx) - h || px > Math.Max(ax, bx) + h ||
         py < Math.Min(ay, by) - h || py > Math.Max(ay, by) + h) return false;
-    var dx = bx - ax;
-    var dy = by - ay;
-    var len2 = dx * dx + dy * dy;
-    double qx = ax, qy = ay;
-    if (len2 > 0) {
-      var t = Math.Clamp(((px - ax) * dx + (py - ay) * dy) / len2, 0, 1);
-      qx = ax + t * dx;
-      qy = ay + t * dy;
-    }
-    var ex = px - qx;
-    var ey = py - qy;
+    NearestPointOnLine(ax, ay, bx, by, px, py, out var q);
+    var ex = px - q.X;
+    var ey = py - q.Y;
     return ex * ex + ey * ey <= h * h;
   }
 
