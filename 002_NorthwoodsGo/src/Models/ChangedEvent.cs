@@ -87,9 +87,6 @@ public class ChangedEvent : EventArgs {
       m.ChangeState(this, undo);
     } else if (Diagram != null) {
       DiagramChangeState(undo);
-    } else if (Change == ChangeType.Property && Object != null && PropertyName != null) {
-      // neither a model nor a diagram: set the property of the object itself
-      ModelHelper.SafePropertySet(Object, PropertyName, GetValue(undo));
     }
   }
 
