@@ -419,7 +419,7 @@ public class Geometry {
       f.StartY *= sy;
       foreach (var s in f.Segments) {
         if (s.Type == SegmentType.Arc) {
-          // Start and sweep angles stay; a non-uniform scale leaves them slightly off.
+          // The start and sweep angles stay: they are parameter angles of the ellipse, which scaling center and radii keeps exact.
           s.CenterX *= sx; s.CenterY *= sy; s.Point2X *= sx; s.Point2Y *= sy;
         } else if (s.Type == SegmentType.SvgArc) {
           s.EndX *= sx; s.EndY *= sy; s.Point1X *= sx; s.Point1Y *= sy;
