@@ -106,8 +106,8 @@ internal static class Colors {
     return 0.299 * _RGBA.R + 0.587 * _RGBA.G + 0.114 * _RGBA.B < 111;
   }
 
-  // Moves the lightness a fraction of the way to target (1 white, 0 black) and the chroma as far
-  // toward none, in the given color space; alpha is kept.
+  // Moves the lightness a fraction of the way to target (1 white, 0 black) in the given color
+  // space, and in Lab and Oklch the chroma as far toward none (HSL keeps the saturation); alpha is kept.
   private static string Interpolate(string color, double fraction, double target, ColorSpace mode) {
     _ColorToRgba(color);
     var c = _RGBA;
