@@ -25,15 +25,14 @@ internal static class Geo {
     new Dictionary<string, Func<Shape, double, double, Geometry>>(StringComparer.OrdinalIgnoreCase);
 
   // Arrowheads point to the right, with the tip at the right middle of their bounds.
-  private static readonly Dictionary<string, string> _ArrowheadStrings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) {
+  private static readonly Dictionary<string, Geometry> _Arrowheads = new Dictionary<string, string> {
     { "Standard", "F M0 0 L8 3 L0 6 L2 3z" },
     { "Triangle", "F M0 0 L8 4 L0 8z" },
     { "OpenTriangle", "M0 0 L8 4 L0 8" },
     { "Line", "M8 0 L8 8" },
     { "Circle", "F M0 4 A4 4 0 0 1 8 4 A4 4 0 0 1 0 4z" },
     { "Diamond", "F M0 4 L4 0 L8 4 L4 8z" }
-  };
-  private static readonly Dictionary<string, Geometry> _Arrowheads = new Dictionary<string, Geometry>(StringComparer.OrdinalIgnoreCase);
+  }.ToDictionary(kv => kv.Key, kv => Geometry.Parse(kv.Value), StringComparer.OrdinalIgnoreCase);
 
   static Geo() {
     FigureGenerator.Init();
@@ -55,12 +54,7 @@ internal static class Geo {
   /// shared and must not be modified.
   /// </summary>
   internal static Geometry? GetArrowheadGeometry(string name) {
-    if (string.IsNullOrEmpty(name)) return null;
-    if (_Arrowheads.TryGetValue(name, out var g)) return g;
-    if (!_ArrowheadStrings.TryGetValue(name, out var s)) return null;
-    g = Geometry.Parse(s, false);
-    _Arrowheads[name] = g;
-    return g;
+    return !string.IsNullOrEmpty(name) && _Arrowheads.TryGetValue(name, out var g) ? g : null;
   }
 
   /// <summary>
