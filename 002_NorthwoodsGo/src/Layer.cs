@@ -260,9 +260,10 @@ public class Layer {
   /// </summary>
   internal void SetInView(Diagram diagram, Rect viewport) {
     var aligned = _IsViewportAligned;
-    if (aligned && !(viewport.Width.Equals(_ViewportSize.Width) && viewport.Height.Equals(_ViewportSize.Height))) {
+    var size = new Size(viewport.Width, viewport.Height);
+    if (aligned && size != _ViewportSize) {
       // parts aligned to a spot of the viewport move when it changes size
-      _ViewportSize = new Size(viewport.Width, viewport.Height);
+      _ViewportSize = size;
       foreach (var p in _Parts) {
         if (p.Alignment.IsSpot()) p.InvalidPosition = true;
       }

@@ -301,7 +301,7 @@ public class Part : Panel {
     }
     set {
       var old = Location;
-      if (old.X.Equals(value.X) && old.Y.Equals(value.Y)) return;
+      if (old == value) return;
       _Location = value;
       var pos = Position;
       if (!_InvalidPosition && pos.IsReal() && _LocationOffset.IsReal() && value.IsReal()) {
@@ -372,7 +372,7 @@ public class Part : Panel {
     get { return _MinLocation; }
     set {
       var old = _MinLocation;
-      if (!(old.X.Equals(value.X) && old.Y.Equals(value.Y))) {
+      if (old != value) {
         _MinLocation = value;
         RaiseChanged("MinLocation", old, value);
       }
@@ -387,7 +387,7 @@ public class Part : Panel {
     get { return _MaxLocation; }
     set {
       var old = _MaxLocation;
-      if (!(old.X.Equals(value.X) && old.Y.Equals(value.Y))) {
+      if (old != value) {
         _MaxLocation = value;
         RaiseChanged("MaxLocation", old, value);
       }
@@ -608,7 +608,7 @@ public class Part : Panel {
     get { return _ShadowOffset; }
     set {
       var old = _ShadowOffset;
-      if (!(old.X.Equals(value.X) && old.Y.Equals(value.Y))) {
+      if (old != value) {
         _ShadowOffset = value;
         InvalidateDraw();
         RaiseChanged("ShadowOffset", old, value);
@@ -881,7 +881,7 @@ public class Part : Panel {
       Arrange(0, 0, w, h);
       var off = _FindPlaceholder().GetDocumentPoint(Spot.TopLeft);
       pos = new Point(target.X - off.X, target.Y - off.Y);
-    } else if (_InvalidPosition || !pos.IsReal() || (_Same(pos, _ArrangedPosition) && this is not Link)) {
+    } else if (_InvalidPosition || !pos.IsReal() || (pos == _ArrangedPosition && this is not Link)) {
       // unless the position was changed since the last arrangement, the location stays where it is,
       // also when the part changed size: find where it lies in the part as arranged, and move the part
       // (a link's position follows its route instead)
@@ -892,7 +892,7 @@ public class Part : Panel {
       if (_Location.IsReal()) pos = new Point(p0.X + _Location.X - loc.X, p0.Y + _Location.Y - loc.Y);
     }
     var ab = ActualBounds;
-    if (!_Same(pos, Position) || InvalidArrange || !ab.Width.Equals(w) || !ab.Height.Equals(h)) Arrange(pos.X, pos.Y, w, h);
+    if (pos != Position || InvalidArrange || !ab.Width.Equals(w) || !ab.Height.Equals(h)) Arrange(pos.X, pos.Y, w, h);
     _ArrangedPosition = pos;
     _InvalidPosition = false;
     if (pos.IsReal()) {
@@ -909,14 +909,8 @@ public class Part : Panel {
       InvalidateContainingGroup();
       if (_IsSelected || (_Adornments != null && _Adornments.Count > 0)) _AdornmentsInvalid = true;
     }
-    if (!(old.X.Equals(nb.X) && old.Y.Equals(nb.Y) && old.Width.Equals(nb.Width) && old.Height.Equals(nb.Height))) {
-      _BoundsChanged(old, nb);
-    }
+    if (old != nb) _BoundsChanged(old, nb);
     if (_AdornmentsInvalid) UpdateAdornments();
-  }
-
-  private static bool _Same(Point a, Point b) {
-    return a.X.Equals(b.X) && a.Y.Equals(b.Y);
   }
 
   private Spot _EffectiveLocationSpot() {
