@@ -354,7 +354,7 @@ public class Layer {
   }
 
   /// <summary>
-  /// Whether the parts of this layer may be found by the find methods.
+  /// Whether a part of this layer may be found by the find methods: it is pickable and visible.
   /// </summary>
   private bool _CanPick(Part p) {
     return p.Pickable && p.IsVisible();
@@ -505,13 +505,12 @@ public class Layer {
       var b = _DocBounds(t);
       if (partialInclusion) {
         // the nearest point of the bounds is within the distance
-        var nx = Math.Max(b.X, Math.Min(p.X, b.Right));
-        var ny = Math.Max(b.Y, Math.Min(p.Y, b.Bottom));
-        return (nx - p.X) * (nx - p.X) + (ny - p.Y) * (ny - p.Y) <= d2;
+        var nearest = new Point(Math.Max(b.X, Math.Min(p.X, b.Right)), Math.Max(b.Y, Math.Min(p.Y, b.Bottom)));
+        return p.DistanceSquared(nearest) <= d2;
       }
       // every corner is within the distance
-      return _Dist2(b.X, b.Y, p) <= d2 && _Dist2(b.Right, b.Y, p) <= d2 &&
-             _Dist2(b.X, b.Bottom, p) <= d2 && _Dist2(b.Right, b.Bottom, p) <= d2;
+      return p.DistanceSquared(new Point(b.X, b.Y)) <= d2 && p.DistanceSquared(new Point(b.Right, b.Y)) <= d2 &&
+             p.DistanceSquared(new Point(b.X, b.Bottom)) <= d2 && p.DistanceSquared(new Point(b.Right, b.Bottom)) <= d2;
     }, false);
   }
 
@@ -524,9 +523,5 @@ public class Layer {
     var pos = d.Position;
     var s = d.Scale;
     return new Point((p.X - pos.X) * s, (p.Y - pos.Y) * s);
-  }
-
-  private static double _Dist2(double x, double y, Point p) {
-    return (x - p.X) * (x - p.X) + (y - p.Y) * (y - p.Y);
   }
 }
