@@ -190,15 +190,11 @@ public class Group : Node {
   /// The union of the bounds of the visible members that have real bounds; NaN if there is none.
   /// </summary>
   internal Rect _ComputeMemberBounds() {
-    var first = true;
     var r = new Rect(double.NaN, double.NaN, 0, 0);
     if (!_IsSubGraphExpanded) return r;
     foreach (var m in _MemberParts) {
-      if (m is Adornment || !m.IsVisible()) continue;
-      var b = m.ActualBounds;
-      if (!b.IsReal()) continue;
-      if (first) { r = b; first = false; }
-      else r = r.Union(b);
+      // Union skips bounds that are not real, and starts from the first real ones
+      if (m is not Adornment && m.IsVisible()) r = r.Union(m.ActualBounds);
     }
     return r;
   }
