@@ -944,23 +944,25 @@ public class Part : Panel {
       return new Rect(tl.X, tl.Y, Math.Sqrt(tl.DistanceSquared(tr)), Math.Sqrt(tl.DistanceSquared(bl)));
     }
     if (this is Group g) {
-      var r = g._ComputeMemberBounds();
-      var ph = g.Placeholder;
-      if (ph == null) return r;
-      var pad = ph.Padding;
-      if (!r.IsReal()) {
-        // no members: a placeholder of just its padding, at the group's location
-        var loc = _Location;
-        return new Rect(loc.X, loc.Y, pad.Left + pad.Right, pad.Top + pad.Bottom);
-      }
-      return new Rect(r.X - pad.Left, r.Y - pad.Top, r.Width + pad.Left + pad.Right, r.Height + pad.Top + pad.Bottom);
+      var r = _PaddedMemberBounds(g);
+      if (r.IsReal() || g.Placeholder == null) return r;
+      // no members: a placeholder of just its padding, at the group's location
+      var pad = g.Placeholder.Padding;
+      return new Rect(_Location.X, _Location.Y, pad.Left + pad.Right, pad.Top + pad.Bottom);
     }
     return new Rect(double.NaN, double.NaN, 0, 0);
   }
 
+  // the bounds of the group's visible members with its placeholder's Padding around them; NaN when there are none
+  private static Rect _PaddedMemberBounds(Group g) {
+    var r = g._ComputeMemberBounds();
+    var ph = g.Placeholder;
+    return ph == null ? r : r.Inflate(ph.Padding);
+  }
+
+  // where the placeholder's top-left corner goes; NaN for a group without members, which stays at its location
   private Point _PlaceholderTarget() {
-    if (this is Group g && !g._ComputeMemberBounds().IsReal()) return new Point(double.NaN, double.NaN);
-    var r = _ComputePlaceholderBounds();
+    var r = this is Group g ? _PaddedMemberBounds(g) : _ComputePlaceholderBounds();
     return new Point(r.X, r.Y);
   }
 
