@@ -300,15 +300,23 @@ public class Node : Part {
   }
 
   /// <summary>
+  /// The tree links of this node towards its tree parents (with <paramref name="parents"/>) or its tree children:
+  /// those that go out of the node when the diagram's tree paths and the wanted direction agree, else those that come in.
+  /// </summary>
+  private IEnumerable<Link> _TreeLinks(bool parents) {
+    var outgoing = (Diagram?.IsTreePathToChildren ?? true) != parents;
+    foreach (var l in _LinksConnected) {
+      if (!l.IsTreeLink) continue;
+      var other = outgoing ? (l.FromNode == this ? l.ToNode : null) : (l.ToNode == this ? l.FromNode : null);
+      if (other != null && other != this) yield return l;
+    }
+  }
+
+  /// <summary>
   /// The tree parents of a node: the other ends of its tree links towards the root.
   /// </summary>
   private IEnumerable<Node> _TreeParents() {
-    var tochildren = Diagram?.IsTreePathToChildren ?? true;
-    foreach (var l in _LinksConnected) {
-      if (!l.IsTreeLink) continue;
-      var parent = tochildren ? (l.ToNode == this ? l.FromNode : null) : (l.FromNode == this ? l.ToNode : null);
-      if (parent != null && parent != this) yield return parent;
-    }
+    foreach (var l in _TreeLinks(true)) yield return l.FromNode == this ? l.ToNode : l.FromNode;
   }
 
   private static CollapsePolicy _Policy(Node n) {
@@ -349,14 +357,7 @@ public class Node : Part {
   /// Return the tree links that go from this node to its tree children.
   /// </summary>
   public IEnumerable<Link> FindTreeChildrenLinks() {
-    var tochildren = Diagram?.IsTreePathToChildren ?? true;
-    var list = new List<Link>();
-    foreach (var l in _LinksConnected) {
-      if (!l.IsTreeLink) continue;
-      var child = tochildren ? (l.FromNode == this ? l.ToNode : null) : (l.ToNode == this ? l.FromNode : null);
-      if (child != null && child != this) list.Add(l);
-    }
-    return list;
+    return _TreeLinks(false).ToList();
   }
 
   /// <summary>
@@ -375,13 +376,7 @@ public class Node : Part {
   /// Return the tree link that comes to this node from its tree parent, or null for a tree root.
   /// </summary>
   public Link FindTreeParentLink() {
-    var tochildren = Diagram?.IsTreePathToChildren ?? true;
-    foreach (var l in _LinksConnected) {
-      if (!l.IsTreeLink) continue;
-      var parent = tochildren ? (l.ToNode == this ? l.FromNode : null) : (l.FromNode == this ? l.ToNode : null);
-      if (parent != null && parent != this) return l;
-    }
-    return null;
+    return _TreeLinks(true).FirstOrDefault();
   }
 
   /// <summary>
@@ -437,7 +432,7 @@ public class Node : Part {
   /// Set <see cref="IsTreeLeaf"/> to whether this node has no tree children.
   /// </summary>
   internal void UpdateTreeLeaf() {
-    IsTreeLeaf = !FindTreeChildrenLinks().Any();
+    IsTreeLeaf = !_TreeLinks(false).Any();
   }
 
   /// <summary>
