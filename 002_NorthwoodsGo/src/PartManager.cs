@@ -55,26 +55,23 @@ public class PartManager {
   /// memberships and, for an <see cref="ITreeModel"/>, the links to the parents.
   /// </summary>
   public virtual void AddModeledParts(IEnumerable<object> nodedatasource) {
-    if (nodedatasource == null) return;
-    Following(() => {
-      var made = new List<Part>();
-      foreach (var d in nodedatasource.ToList()) {
-        var p = Ensure(d, false, false, out _);
-        if (p != null) made.Add(p);
-      }
-      foreach (var p in made) Relate(p);
-    });
+    AddModeled(nodedatasource, false);
   }
 
   /// <summary>
   /// Makes and adds a Link for each link data that has none yet and connects it to its nodes and label nodes.
   /// </summary>
   public virtual void AddModeledLinks(IEnumerable<object> linkdatasource) {
-    if (linkdatasource == null) return;
+    AddModeled(linkdatasource, true);
+  }
+
+  // Makes the parts of the node data (or link data) that have none yet; once all are made, relates each to its data.
+  private void AddModeled(IEnumerable<object> datasource, bool link) {
+    if (datasource == null) return;
     Following(() => {
       var made = new List<Part>();
-      foreach (var d in linkdatasource.ToList()) {
-        var p = Ensure(d, true, false, out _);
+      foreach (var d in datasource.ToList()) {
+        var p = Ensure(d, link, false, out _);
         if (p != null) made.Add(p);
       }
       foreach (var p in made) Relate(p);
