@@ -1065,8 +1065,10 @@ public class Part : Panel {
   internal void NotifyDiagram(bool added, Diagram diagram) {
     if (diagram == null) return;
     if (added) {
-      if (this is Group g && ContainingGroup == null) diagram._TopLevelGroups.Add(g);
-      if (this is Group gl && gl.Layout != null) gl.Layout.Diagram = diagram;
+      if (this is Group g) {
+        if (ContainingGroup == null) diagram._TopLevelGroups.Add(g);
+        if (g.Layout != null) g.Layout.Diagram = diagram;
+      }
       if (_IsSelected) diagram._Selection.Add(this);
       if (_IsHighlighted) diagram._Highlighteds.Add(this);
       InvalidateContainingGroup();
