@@ -116,18 +116,7 @@ public class Node : Part {
   /// Gets the default port: the element whose <see cref="GraphObject.PortId"/> is the empty string, or the node itself.
   /// </summary>
   public GraphObject Port {
-    get { return _FindPortIn(this, "") ?? this; }
-  }
-
-  private static GraphObject _FindPortIn(GraphObject obj, string pid) {
-    if (obj.PortId == pid) return obj;
-    if (obj is Panel p && p._Elements != null) {
-      foreach (var e in p._Elements) {
-        var found = _FindPortIn(e, pid);
-        if (found != null) return found;
-      }
-    }
-    return null;
+    get { return FindInVisualTree(o => o.PortId == "") ?? this; }
   }
 
   /// <summary>
