@@ -1031,10 +1031,12 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
     InvalidateDraw();
   }
 
-  // A change that only moves this element within its panel.
+  // A change that only moves this element within its panel; the Link layout places its elements when it measures them.
   private void _InvalidatePanelArrange() {
     var pan = _Panel;
-    if (pan != null) pan.InvalidateArrange();
+    if (pan == null) return;
+    if (pan.Type is PanelLayouts.PanelLayoutLink) InvalidateMeasure();
+    else pan.InvalidateArrange();
   }
 
   /// <summary>

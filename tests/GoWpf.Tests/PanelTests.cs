@@ -100,6 +100,27 @@ public class PanelTests {
   }
 
   [Fact]
+  public void MovingALinkLabelAlongItsSegmentTakesEffectOnTheNextUpdate() {
+    Node N(double x) {
+      var n = new Node();
+      n.Add(new Shape("Rectangle") { DesiredSize = new Size(40, 20), StrokeWidth = 0 });
+      n.Position = new Point(x, 0);
+      n.EnsureBounds();
+      return n;
+    }
+    var label = new Shape("Rectangle") { DesiredSize = new Size(6, 6), StrokeWidth = 0, SegmentIndex = 0, SegmentFraction = 0.25 };
+    var link = new Link();
+    link.Add(new Shape(), label);
+    link.FromNode = N(0);
+    link.ToNode = N(100);
+    link.EnsureBounds();
+    Assert.Equal(55, label.GetDocumentPoint(Spot.Center).X, 6);
+    label.SegmentFraction = 0.75;
+    link.EnsureBounds();
+    Assert.Equal(85, label.GetDocumentPoint(Spot.Center).X, 6);
+  }
+
+  [Fact]
   public void ItemListMakesOneCopyOfTheItemTemplatePerItemStacked() {
     var header = new TextBlock { Text = "Header" };
     var template = new Part(PanelLayoutVertical.Instance).Add(header);
