@@ -54,11 +54,11 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
   /// <summary>
   /// Local coordinates to the panel's coordinates.
   /// </summary>
-  internal Transform _Transform = _Identity();
+  internal Transform _Transform = new Transform();
   /// <summary>
   /// Local coordinates to document coordinates.
   /// </summary>
-  internal Transform _AllTransforms = _Identity();
+  internal Transform _AllTransforms = new Transform();
   internal double _DocumentScale = 1;
   internal ReshapingBehavior _ReshapingBehavior = ReshapingBehavior.None;
   internal Panel _Panel;
@@ -113,12 +113,6 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
     InvalidArrange = true;
     InvalidTransform = true;
     InvalidAllTransforms = true;
-  }
-
-  private static Transform _Identity() {
-    var t = new Transform();
-    t.Reset();
-    return t;
   }
 
   #region Copying
@@ -232,7 +226,7 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
     get { return _DesiredSize; }
     set {
       var old = _DesiredSize;
-      if (!_SameSize(old, value)) {
+      if (old != value) {
         _DesiredSize = value;
         InvalidateMeasure();
         RaiseChanged("DesiredSize", old, value);
@@ -247,7 +241,7 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
     get { return _MinSize; }
     set {
       var old = _MinSize;
-      if (!_SameSize(old, value)) {
+      if (old != value) {
         if (double.IsNaN(value.Width)) value.Width = 0;
         if (double.IsNaN(value.Height)) value.Height = 0;
         _MinSize = value;
@@ -264,7 +258,7 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
     get { return _MaxSize; }
     set {
       var old = _MaxSize;
-      if (!_SameSize(old, value)) {
+      if (old != value) {
         if (double.IsNaN(value.Width)) value.Width = double.PositiveInfinity;
         if (double.IsNaN(value.Height)) value.Height = double.PositiveInfinity;
         _MaxSize = value;
@@ -393,7 +387,7 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
     get { return _Position; }
     set {
       var old = _Position;
-      if (_SamePoint(old, value)) return;
+      if (old == value) return;
       _Position = value;
       if (this is Part && _Panel == null) {
         // a part moves where it is: its elements keep their places in it
@@ -582,7 +576,7 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
     get { return _SegmentOffset; }
     set {
       var old = _SegmentOffset;
-      if (!_SamePoint(old, value)) {
+      if (old != value) {
         _SegmentOffset = value;
         _InvalidatePanelArrange();
         RaiseChanged("SegmentOffset", old, value);
@@ -856,14 +850,6 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
       if (pi.Name == name && pi.GetIndexParameters().Length == 0) return pi;
     }
     return null;
-  }
-
-  private static bool _SameSize(Size a, Size b) {
-    return a.Width.Equals(b.Width) && a.Height.Equals(b.Height);
-  }
-
-  private static bool _SamePoint(Point a, Point b) {
-    return a.X.Equals(b.X) && a.Y.Equals(b.Y);
   }
 
   #endregion
