@@ -1127,13 +1127,11 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
   }
 
   /// <summary>
-  /// The stretch of this element in a Table cell of the given row and column. A Table does not stretch its
-  /// elements unless they ask to. With <paramref name="x"/> true, a dimension fixed by <see cref="DesiredSize"/> does not stretch.
+  /// The stretch of this element in a Table cell of the given row and column: its <see cref="GetEffectiveStretch"/>,
+  /// since rows and columns have no stretch of their own, so a Table does not stretch its elements unless they ask to.
   /// </summary>
   internal Stretch GetEffectiveTableStretch(RowDefinition row, ColumnDefinition col, bool x) {
-    var s = _Stretch;
-    if (s == Stretch.Default) s = Stretch.None;
-    return x ? _WithoutFixedSides(s) : s;
+    return GetEffectiveStretch(x);
   }
 
   private Stretch _WithoutFixedSides(Stretch s) {
