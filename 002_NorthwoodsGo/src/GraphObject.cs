@@ -1078,10 +1078,8 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
     var local = _GetTransform();
     if (pan != null) {
       // the panel's transform to the document after this element's transform to the panel
-      var q = pan._GetAllTransforms();
-      t.Set(q.M11 * local.M11 + q.M21 * local.M12, q.M12 * local.M11 + q.M22 * local.M12,
-            q.M11 * local.M21 + q.M21 * local.M22, q.M12 * local.M21 + q.M22 * local.M22,
-            q.M11 * local.Dx + q.M21 * local.Dy + q.Dx, q.M12 * local.Dx + q.M22 * local.Dy + q.Dy);
+      t.Set(pan._GetAllTransforms());
+      t.Multiply(local);
       _DocumentScale = pan._DocumentScale * _Scale;
     } else {
       t.Set(local);
@@ -1151,9 +1149,7 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
   /// Return the document point at a spot of this element's natural bounds.
   /// </summary>
   public Point GetDocumentPoint(Spot s) {
-    var nb = NaturalBounds;
-    var p = new Point(nb.X + s.X * nb.Width + s.OffsetX, nb.Y + s.Y * nb.Height + s.OffsetY);
-    return _GetAllTransforms().TransformPoint(p);
+    return _GetAllTransforms().TransformPoint(Point.SetSpot(NaturalBounds, s));
   }
 
   /// <summary>
@@ -1253,8 +1249,7 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
   /// elements with another shape override this.
   /// </summary>
   internal virtual bool ContainsLocalPoint(Point p) {
-    var nb = NaturalBounds;
-    return p.X >= nb.X && p.X <= nb.X + nb.Width && p.Y >= nb.Y && p.Y <= nb.Y + nb.Height;
+    return NaturalBounds.Contains(p);
   }
 
   /// <summary>
@@ -1340,19 +1335,15 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
     }
     var w = bounds.Width;
     var h = bounds.Height;
-    var s = gp.Start;
-    var e = gp.End;
-    var x0 = bounds.X + s.X * w + s.OffsetX;
-    var y0 = bounds.Y + s.Y * h + s.OffsetY;
-    var x1 = bounds.X + e.X * w + e.OffsetX;
-    var y1 = bounds.Y + e.Y * h + e.OffsetY;
+    var p0 = Point.SetSpot(bounds, gp.Start);
+    var p1 = Point.SetSpot(bounds, gp.End);
     GradientRef grad;
     if (gp is RadialGradientPaint rp) {
       var r0 = double.IsNaN(rp.StartRadius) ? 0 : rp.StartRadius;
       var r1 = double.IsNaN(rp.EndRadius) ? Math.Max(w, h) / 2 : rp.EndRadius;
-      grad = sk.CreateRadialGradient(b, w, h, x0, y0, r0, x1, y1, r1);
+      grad = sk.CreateRadialGradient(b, w, h, p0.X, p0.Y, r0, p1.X, p1.Y, r1);
     } else {
-      grad = sk.CreateLinearGradient(b, w, h, x0, y0, x1, y1);
+      grad = sk.CreateLinearGradient(b, w, h, p0.X, p0.Y, p1.X, p1.Y);
     }
     if (fill) sk.SetGradientFill(grad);
     else sk.SetGradientStroke(grad);
