@@ -789,28 +789,13 @@ public class Panel : GraphObject {
   public override Rect NaturalBounds { get { return _NaturalBounds; } }
 
   /// <summary>
-  /// Copies the panel's own settings and a copy of each element, and makes new row and column
+  /// Gives the copy, which starts with this panel's own settings, a copy of each element and new row and column
   /// definitions. The copy has no data (its item elements keep their items) and none of the layouts' cached results.
   /// </summary>
   protected override void CloneProtected(GraphObject c) {
     base.CloneProtected(c);
     var p = (Panel)c;
-    p._Type = _Type;
     p._Data = null;
-    p._Padding = _Padding;
-    p._DefaultAlignment = _DefaultAlignment;
-    p._ItemIndex = _ItemIndex;
-    p._ItemList = _ItemList;
-    p._ItemTemplate = _ItemTemplate;
-    p._GridCellSize = _GridCellSize;
-    p._GridOrigin = _GridOrigin;
-    p._TopIndex = _TopIndex;
-    p._LeftIndex = _LeftIndex;
-    p._GraduatedMin = _GraduatedMin;
-    p._GraduatedMax = _GraduatedMax;
-    p._GraduatedTickUnit = _GraduatedTickUnit;
-    p._GraduatedTickBase = _GraduatedTickBase;
-    p._MeasuredUnion = _MeasuredUnion;
     p.InRowsCols = null;
     p.GraduatedMarks = null;
     p.GraduatedBounds = null;
