@@ -677,9 +677,7 @@ public class Panel : GraphObject {
   protected internal T _InsertAt<T>(int index, GraphObject element) where T : Panel {
     if (element == null) Trace.ArgumentNullError("element", "Cannot add a null element to a Panel");
     if (element is Part) Trace.ArgumentError("element", "Cannot add a Part to a Panel: " + element.ToString());
-    for (GraphObject p = this; p != null; p = p._Panel) {
-      if (p == element) Trace.ArgumentError("element", "Cannot add a Panel to itself or to one of its own elements: " + element.ToString());
-    }
+    if (element == this || IsContainedBy(element)) Trace.ArgumentError("element", "Cannot add a Panel to itself or to one of its own elements: " + element.ToString());
     var oldpanel = element._Panel;
     if (oldpanel == this) {
       // a move within this panel: the index counts the elements without it
@@ -701,9 +699,7 @@ public class Panel : GraphObject {
     if (element is Panel ep && ep._Data != null) {
       ep.UpdateTargetBindings();
     } else {
-      for (var p = this; p != null; p = p._Panel) {
-        if (p._Data != null) { p.UpdateTargetBindings(element); break; }
-      }
+      FindBindingPanel()?.UpdateTargetBindings(element);
     }
     return (T)this;
   }
