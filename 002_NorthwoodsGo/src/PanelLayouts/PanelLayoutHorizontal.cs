@@ -33,9 +33,8 @@ public sealed class PanelLayoutHorizontal : PanelLayout {
   // whether an element stretches across the stack: horizontally in a Vertical panel, vertically
   // in a Horizontal one, and only when DesiredSize does not fix that dimension
   static bool StretchesAcross(GraphObject elt, bool vertical) {
-    var st = elt.Stretch;
-    if (vertical) return (st == Stretch.Fill || st == Stretch.Horizontal) && double.IsNaN(elt.DesiredSize.Width);
-    return (st == Stretch.Fill || st == Stretch.Vertical) && double.IsNaN(elt.DesiredSize.Height);
+    var st = elt.GetEffectiveStretch(true);
+    return st == Stretch.Fill || st == (vertical ? Stretch.Horizontal : Stretch.Vertical);
   }
 
   internal static void MeasureStack(Panel panel, double width, double height, IList<GraphObject> children, ref Rect union, double minw, double minh, bool vertical) {
