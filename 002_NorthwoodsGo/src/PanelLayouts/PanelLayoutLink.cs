@@ -127,12 +127,12 @@ public sealed class PanelLayoutLink : PanelLayout {
     if (double.IsNaN(fraction)) fraction = 0;
     if (double.IsNaN(index)) {
       double total = 0;
-      for (var i = 0; i < n - 1; i++) total += Distance(pts[i], pts[i + 1]);
+      for (var i = 0; i < n - 1; i++) total += Math.Sqrt(pts[i].DistanceSquared(pts[i + 1]));
       var half = total / 2;
       for (var i = 0; i < n - 1; i++) {
-        var len = Distance(pts[i], pts[i + 1]);
+        var len = Math.Sqrt(pts[i].DistanceSquared(pts[i + 1]));
         if (len > 0 && (half <= len || i == n - 2)) {
-          angle = Angle(pts[i], pts[i + 1]);
+          angle = pts[i].Direction(pts[i + 1]);
           return Between(pts[i], pts[i + 1], Math.Min(half / len, 1));
         }
         half -= len;
@@ -155,20 +155,9 @@ public sealed class PanelLayoutLink : PanelLayout {
   // zero-length segments
   static double SegmentAngle(List<Point> pts, int i, int dir) {
     for (var j = i; j >= 0 && j < pts.Count - 1; j += dir) {
-      if (Distance(pts[j], pts[j + 1]) > 0) return Angle(pts[j], pts[j + 1]);
+      if (pts[j].DistanceSquared(pts[j + 1]) > 0) return pts[j].Direction(pts[j + 1]);
     }
     return 0;
-  }
-
-  static double Distance(Point a, Point b) {
-    var dx = b.X - a.X;
-    var dy = b.Y - a.Y;
-    return Math.Sqrt(dx * dx + dy * dy);
-  }
-
-  static double Angle(Point a, Point b) {
-    var an = Math.Atan2(b.Y - a.Y, b.X - a.X) * 180 / Math.PI;
-    return an < 0 ? an + 360 : an;
   }
 
   static Point Between(Point a, Point b, double f) {
