@@ -20,19 +20,16 @@ public sealed class PanelLayoutPosition : PanelLayout {
   /// </summary>
   public override void Measure(Panel panel, double width, double height, IList<GraphObject> children, ref Rect union, double minw, double minh) {
     var locelt = panel.GetLocationElement();
-    double x1 = 0, y1 = 0, x2 = 0, y2 = 0;
+    var u = new Rect(0, 0, 0, 0);
     for (var i = 0; i < children.Count; i++) {
       var elt = children[i];
       if (!elt.Visible && elt != locelt) continue;
       elt.Measure(double.PositiveInfinity, double.PositiveInfinity, 0, 0);
       if (!elt.Visible) continue;
       var b = ElementArea(elt);
-      x1 = Math.Min(x1, b.X);
-      y1 = Math.Min(y1, b.Y);
-      x2 = Math.Max(x2, b.X + b.Width);
-      y2 = Math.Max(y2, b.Y + b.Height);
+      u = u.UnionNoCheck(b.X, b.Y, b.Width, b.Height);
     }
-    union = new Rect(x1, y1, Math.Max(x2 - x1, minw), Math.Max(y2 - y1, minh));
+    union = new Rect(u.X, u.Y, Math.Max(u.Width, minw), Math.Max(u.Height, minh));
   }
 
   /// <summary>
