@@ -1173,23 +1173,6 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
   }
 
   /// <summary>
-  /// Return the bounds in document coordinates of this element's natural bounds.
-  /// </summary>
-  internal Rect GetDocumentBounds() {
-    var nb = NaturalBounds;
-    var t = _GetAllTransforms();
-    var p1 = t.TransformPoint(new Point(nb.X, nb.Y));
-    var p2 = t.TransformPoint(new Point(nb.X + nb.Width, nb.Y));
-    var p3 = t.TransformPoint(new Point(nb.X, nb.Y + nb.Height));
-    var p4 = t.TransformPoint(new Point(nb.X + nb.Width, nb.Y + nb.Height));
-    var x1 = Math.Min(Math.Min(p1.X, p2.X), Math.Min(p3.X, p4.X));
-    var y1 = Math.Min(Math.Min(p1.Y, p2.Y), Math.Min(p3.Y, p4.Y));
-    var x2 = Math.Max(Math.Max(p1.X, p2.X), Math.Max(p3.X, p4.X));
-    var y2 = Math.Max(Math.Max(p1.Y, p2.Y), Math.Max(p3.Y, p4.Y));
-    return new Rect(x1, y1, x2 - x1, y2 - y1);
-  }
-
-  /// <summary>
   /// Return the angle of this element in the document: its own angle plus those of its panels, from 0 up to 360.
   /// </summary>
   public double GetDocumentAngle() {
