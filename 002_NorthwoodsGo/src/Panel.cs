@@ -68,9 +68,6 @@ public class Panel : GraphObject {
     return null;
   }
 
-  // the Part that elements of this panel belong to
-  private Part OwnPart { get { return this as Part ?? this._Part; } }
-
   // sets the Part of an element and of everything inside it
   private static void SetPartTree(GraphObject elt, Part part) {
     elt._Part = part;
@@ -487,7 +484,7 @@ public class Panel : GraphObject {
     _Elements.RemoveAt(index);
     GraduatedIntervals = null;
     InvalidateMeasure();
-    OwnPart?.RaisePartChangedEvent(ChangeType.Remove, "Elements", this, elt, null, index, null);
+    Part?.RaisePartChangedEvent(ChangeType.Remove, "Elements", this, elt, null, index, null);
     elt._Panel = null;
     SetPartTree(elt, null);
   }
@@ -543,7 +540,7 @@ public class Panel : GraphObject {
   /// Layouts measure it even when it is not visible.
   /// </summary>
   internal GraphObject GetLocationElement() {
-    return OwnPart?.LocationElement ?? this;
+    return Part?.LocationElement ?? this;
   }
 
   /// <summary>
@@ -656,7 +653,7 @@ public class Panel : GraphObject {
         if (def == null) continue;
         RowDefs[def.Row] = def;
         InvalidateMeasure();
-        OwnPart?.RaisePartChangedEvent(ChangeType.Insert, "RowDefinitions", this, null, def, null, def.Row);
+        Part?.RaisePartChangedEvent(ChangeType.Insert, "RowDefinitions", this, null, def, null, def.Row);
       }
     }
     return (T)this;
@@ -668,7 +665,7 @@ public class Panel : GraphObject {
         if (def == null) continue;
         ColDefs[def.Column] = def;
         InvalidateMeasure();
-        OwnPart?.RaisePartChangedEvent(ChangeType.Insert, "ColumnDefinitions", this, null, def, null, def.Column);
+        Part?.RaisePartChangedEvent(ChangeType.Insert, "ColumnDefinitions", this, null, def, null, def.Column);
       }
     }
     return (T)this;
@@ -691,10 +688,10 @@ public class Panel : GraphObject {
     if (index < 0 || index > count) index = count;
     _Elements.Insert(index, element);
     element._Panel = this;
-    SetPartTree(element, OwnPart);
+    SetPartTree(element, Part);
     GraduatedIntervals = null;
     InvalidateMeasure();
-    OwnPart?.RaisePartChangedEvent(ChangeType.Insert, "Elements", this, null, element, null, index);
+    Part?.RaisePartChangedEvent(ChangeType.Insert, "Elements", this, null, element, null, index);
     // an element added after the data was set still gets its bound values
     if (element is Panel ep && ep._Data != null) {
       ep.UpdateTargetBindings();
