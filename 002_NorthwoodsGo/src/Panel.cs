@@ -68,9 +68,6 @@ public class Panel : GraphObject {
     return null;
   }
 
-  // the Part that elements of this panel belong to
-  private Part OwnPart { get { return this as Part ?? this._Part; } }
-
   // sets the Part of an element and of everything inside it
   private static void SetPartTree(GraphObject elt, Part part) {
     elt._Part = part;
@@ -487,7 +484,7 @@ public class Panel : GraphObject {
     _Elements.RemoveAt(index);
     GraduatedIntervals = null;
     InvalidateMeasure();
-    OwnPart?.RaisePartChangedEvent(ChangeType.Remove, "Elements", this, elt, null, index, null);
+    Part?.RaisePartChangedEvent(ChangeType.Remove, "Elements", this, elt, null, index, null);
     elt._Panel = null;
     SetPartTree(elt, null);
   }
@@ -543,7 +540,7 @@ public class Panel : GraphObject {
   /// Layouts measure it even when it is not visible.
   /// </summary>
   internal GraphObject GetLocationElement() {
-    return OwnPart?.LocationElement ?? this;
+    return Part?.LocationElement ?? this;
   }
 
   /// <summary>
@@ -656,7 +653,7 @@ public class Panel : GraphObject {
         if (def == null) continue;
         RowDefs[def.Row] = def;
         InvalidateMeasure();
-        OwnPart?.RaisePartChangedEvent(ChangeType.Insert, "RowDefinitions", this, null, def, null, def.Row);
+        Part?.RaisePartChangedEvent(ChangeType.Insert, "RowDefinitions", this, null, def, null, def.Row);
       }
     }
     return (T)this;
@@ -668,7 +665,7 @@ public class Panel : GraphObject {
         if (def == null) continue;
         ColDefs[def.Column] = def;
         InvalidateMeasure();
-        OwnPart?.RaisePartChangedEvent(ChangeType.Insert, "ColumnDefinitions", this, null, def, null, def.Column);
+        Part?.RaisePartChangedEvent(ChangeType.Insert, "ColumnDefinitions", this, null, def, null, def.Column);
       }
     }
     return (T)this;
@@ -677,9 +674,7 @@ public class Panel : GraphObject {
   protected internal T _InsertAt<T>(int index, GraphObject element) where T : Panel {
     if (element == null) Trace.ArgumentNullError("element", "Cannot add a null element to a Panel");
     if (element is Part) Trace.ArgumentError("element", "Cannot add a Part to a Panel: " + element.ToString());
-    for (GraphObject p = this; p != null; p = p._Panel) {
-      if (p == element) Trace.ArgumentError("element", "Cannot add a Panel to itself or to one of its own elements: " + element.ToString());
-    }
+    if (element == this || IsContainedBy(element)) Trace.ArgumentError("element", "Cannot add a Panel to itself or to one of its own elements: " + element.ToString());
     var oldpanel = element._Panel;
     if (oldpanel == this) {
       // a move within this panel: the index counts the elements without it
@@ -693,17 +688,15 @@ public class Panel : GraphObject {
     if (index < 0 || index > count) index = count;
     _Elements.Insert(index, element);
     element._Panel = this;
-    SetPartTree(element, OwnPart);
+    SetPartTree(element, Part);
     GraduatedIntervals = null;
     InvalidateMeasure();
-    OwnPart?.RaisePartChangedEvent(ChangeType.Insert, "Elements", this, null, element, null, index);
+    Part?.RaisePartChangedEvent(ChangeType.Insert, "Elements", this, null, element, null, index);
     // an element added after the data was set still gets its bound values
     if (element is Panel ep && ep._Data != null) {
       ep.UpdateTargetBindings();
     } else {
-      for (var p = this; p != null; p = p._Panel) {
-        if (p._Data != null) { p.UpdateTargetBindings(element); break; }
-      }
+      FindBindingPanel()?.UpdateTargetBindings(element);
     }
     return (T)this;
   }
@@ -789,28 +782,13 @@ public class Panel : GraphObject {
   public override Rect NaturalBounds { get { return _NaturalBounds; } }
 
   /// <summary>
-  /// Copies the panel's own settings and a copy of each element, and makes new row and column
+  /// Gives the copy, which starts with this panel's own settings, a copy of each element and new row and column
   /// definitions. The copy has no data (its item elements keep their items) and none of the layouts' cached results.
   /// </summary>
   protected override void CloneProtected(GraphObject c) {
     base.CloneProtected(c);
     var p = (Panel)c;
-    p._Type = _Type;
     p._Data = null;
-    p._Padding = _Padding;
-    p._DefaultAlignment = _DefaultAlignment;
-    p._ItemIndex = _ItemIndex;
-    p._ItemList = _ItemList;
-    p._ItemTemplate = _ItemTemplate;
-    p._GridCellSize = _GridCellSize;
-    p._GridOrigin = _GridOrigin;
-    p._TopIndex = _TopIndex;
-    p._LeftIndex = _LeftIndex;
-    p._GraduatedMin = _GraduatedMin;
-    p._GraduatedMax = _GraduatedMax;
-    p._GraduatedTickUnit = _GraduatedTickUnit;
-    p._GraduatedTickBase = _GraduatedTickBase;
-    p._MeasuredUnion = _MeasuredUnion;
     p.InRowsCols = null;
     p.GraduatedMarks = null;
     p.GraduatedBounds = null;
