@@ -403,7 +403,9 @@ public class Layer {
   /// The document bounds of an element: the rectangle around its four corners.
   /// </summary>
   private static Rect _DocBounds(GraphObject obj) {
-    return obj is Part ? obj.ActualBounds : obj.GetDocumentBounds();
+    if (obj is Part) return obj.ActualBounds;
+    var r = new Rect(obj.GetDocumentPoint(Spot.TopLeft), obj.GetDocumentPoint(Spot.BottomRight));
+    return r.Union(obj.GetDocumentPoint(Spot.TopRight)).Union(obj.GetDocumentPoint(Spot.BottomLeft));
   }
 
   /// <summary>
