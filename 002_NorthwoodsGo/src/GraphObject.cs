@@ -54,11 +54,11 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
   /// <summary>
   /// Local coordinates to the panel's coordinates.
   /// </summary>
-  internal Transform _Transform = _Identity();
+  internal Transform _Transform = new Transform();
   /// <summary>
   /// Local coordinates to document coordinates.
   /// </summary>
-  internal Transform _AllTransforms = _Identity();
+  internal Transform _AllTransforms = new Transform();
   internal double _DocumentScale = 1;
   internal ReshapingBehavior _ReshapingBehavior = ReshapingBehavior.None;
   internal Panel _Panel;
@@ -113,12 +113,6 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
     InvalidArrange = true;
     InvalidTransform = true;
     InvalidAllTransforms = true;
-  }
-
-  private static Transform _Identity() {
-    var t = new Transform();
-    t.Reset();
-    return t;
   }
 
   #region Copying
@@ -232,7 +226,7 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
     get { return _DesiredSize; }
     set {
       var old = _DesiredSize;
-      if (!_SameSize(old, value)) {
+      if (old != value) {
         _DesiredSize = value;
         InvalidateMeasure();
         RaiseChanged("DesiredSize", old, value);
@@ -247,7 +241,7 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
     get { return _MinSize; }
     set {
       var old = _MinSize;
-      if (!_SameSize(old, value)) {
+      if (old != value) {
         if (double.IsNaN(value.Width)) value.Width = 0;
         if (double.IsNaN(value.Height)) value.Height = 0;
         _MinSize = value;
@@ -264,7 +258,7 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
     get { return _MaxSize; }
     set {
       var old = _MaxSize;
-      if (!_SameSize(old, value)) {
+      if (old != value) {
         if (double.IsNaN(value.Width)) value.Width = double.PositiveInfinity;
         if (double.IsNaN(value.Height)) value.Height = double.PositiveInfinity;
         _MaxSize = value;
@@ -393,7 +387,7 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
     get { return _Position; }
     set {
       var old = _Position;
-      if (_SamePoint(old, value)) return;
+      if (old == value) return;
       _Position = value;
       if (this is Part && _Panel == null) {
         // a part moves where it is: its elements keep their places in it
@@ -582,7 +576,7 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
     get { return _SegmentOffset; }
     set {
       var old = _SegmentOffset;
-      if (!_SamePoint(old, value)) {
+      if (old != value) {
         _SegmentOffset = value;
         _InvalidatePanelArrange();
         RaiseChanged("SegmentOffset", old, value);
@@ -858,14 +852,6 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
     return null;
   }
 
-  private static bool _SameSize(Size a, Size b) {
-    return a.Width.Equals(b.Width) && a.Height.Equals(b.Height);
-  }
-
-  private static bool _SamePoint(Point a, Point b) {
-    return a.X.Equals(b.X) && a.Y.Equals(b.Y);
-  }
-
   #endregion
 
   #region Measuring and arranging
@@ -1031,10 +1017,12 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
     InvalidateDraw();
   }
 
-  // A change that only moves this element within its panel.
+  // A change that only moves this element within its panel; the Link layout places its elements when it measures them.
   private void _InvalidatePanelArrange() {
     var pan = _Panel;
-    if (pan != null) pan.InvalidateArrange();
+    if (pan == null) return;
+    if (pan.Type is PanelLayouts.PanelLayoutLink) InvalidateMeasure();
+    else pan.InvalidateArrange();
   }
 
   /// <summary>
@@ -1090,10 +1078,8 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
     var local = _GetTransform();
     if (pan != null) {
       // the panel's transform to the document after this element's transform to the panel
-      var q = pan._GetAllTransforms();
-      t.Set(q.M11 * local.M11 + q.M21 * local.M12, q.M12 * local.M11 + q.M22 * local.M12,
-            q.M11 * local.M21 + q.M21 * local.M22, q.M12 * local.M21 + q.M22 * local.M22,
-            q.M11 * local.Dx + q.M21 * local.Dy + q.Dx, q.M12 * local.Dx + q.M22 * local.Dy + q.Dy);
+      t.Set(pan._GetAllTransforms());
+      t.Multiply(local);
       _DocumentScale = pan._DocumentScale * _Scale;
     } else {
       t.Set(local);
@@ -1139,13 +1125,11 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
   }
 
   /// <summary>
-  /// The stretch of this element in a Table cell of the given row and column. A Table does not stretch its
-  /// elements unless they ask to. With <paramref name="x"/> true, a dimension fixed by <see cref="DesiredSize"/> does not stretch.
+  /// The stretch of this element in a Table cell of the given row and column: its <see cref="GetEffectiveStretch"/>,
+  /// since rows and columns have no stretch of their own, so a Table does not stretch its elements unless they ask to.
   /// </summary>
   internal Stretch GetEffectiveTableStretch(RowDefinition row, ColumnDefinition col, bool x) {
-    var s = _Stretch;
-    if (s == Stretch.Default) s = Stretch.None;
-    return x ? _WithoutFixedSides(s) : s;
+    return GetEffectiveStretch(x);
   }
 
   private Stretch _WithoutFixedSides(Stretch s) {
@@ -1165,9 +1149,7 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
   /// Return the document point at a spot of this element's natural bounds.
   /// </summary>
   public Point GetDocumentPoint(Spot s) {
-    var nb = NaturalBounds;
-    var p = new Point(nb.X + s.X * nb.Width + s.OffsetX, nb.Y + s.Y * nb.Height + s.OffsetY);
-    return _GetAllTransforms().TransformPoint(p);
+    return _GetAllTransforms().TransformPoint(Point.SetSpot(NaturalBounds, s));
   }
 
   /// <summary>
@@ -1188,23 +1170,6 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
     inv.Set(t.M22 / det, -t.M12 / det, -t.M21 / det, t.M11 / det,
             (t.M21 * t.Dy - t.M22 * t.Dx) / det, (t.M12 * t.Dx - t.M11 * t.Dy) / det);
     return inv.TransformPoint(p);
-  }
-
-  /// <summary>
-  /// Return the bounds in document coordinates of this element's natural bounds.
-  /// </summary>
-  internal Rect GetDocumentBounds() {
-    var nb = NaturalBounds;
-    var t = _GetAllTransforms();
-    var p1 = t.TransformPoint(new Point(nb.X, nb.Y));
-    var p2 = t.TransformPoint(new Point(nb.X + nb.Width, nb.Y));
-    var p3 = t.TransformPoint(new Point(nb.X, nb.Y + nb.Height));
-    var p4 = t.TransformPoint(new Point(nb.X + nb.Width, nb.Y + nb.Height));
-    var x1 = Math.Min(Math.Min(p1.X, p2.X), Math.Min(p3.X, p4.X));
-    var y1 = Math.Min(Math.Min(p1.Y, p2.Y), Math.Min(p3.Y, p4.Y));
-    var x2 = Math.Max(Math.Max(p1.X, p2.X), Math.Max(p3.X, p4.X));
-    var y2 = Math.Max(Math.Max(p1.Y, p2.Y), Math.Max(p3.Y, p4.Y));
-    return new Rect(x1, y1, x2 - x1, y2 - y1);
   }
 
   /// <summary>
@@ -1267,8 +1232,7 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
   /// elements with another shape override this.
   /// </summary>
   internal virtual bool ContainsLocalPoint(Point p) {
-    var nb = NaturalBounds;
-    return p.X >= nb.X && p.X <= nb.X + nb.Width && p.Y >= nb.Y && p.Y <= nb.Y + nb.Height;
+    return NaturalBounds.Contains(p);
   }
 
   /// <summary>
@@ -1354,19 +1318,15 @@ public class GraphObject : IHasContextMenu, IHasToolTip {
     }
     var w = bounds.Width;
     var h = bounds.Height;
-    var s = gp.Start;
-    var e = gp.End;
-    var x0 = bounds.X + s.X * w + s.OffsetX;
-    var y0 = bounds.Y + s.Y * h + s.OffsetY;
-    var x1 = bounds.X + e.X * w + e.OffsetX;
-    var y1 = bounds.Y + e.Y * h + e.OffsetY;
+    var p0 = Point.SetSpot(bounds, gp.Start);
+    var p1 = Point.SetSpot(bounds, gp.End);
     GradientRef grad;
     if (gp is RadialGradientPaint rp) {
       var r0 = double.IsNaN(rp.StartRadius) ? 0 : rp.StartRadius;
       var r1 = double.IsNaN(rp.EndRadius) ? Math.Max(w, h) / 2 : rp.EndRadius;
-      grad = sk.CreateRadialGradient(b, w, h, x0, y0, r0, x1, y1, r1);
+      grad = sk.CreateRadialGradient(b, w, h, p0.X, p0.Y, r0, p1.X, p1.Y, r1);
     } else {
-      grad = sk.CreateLinearGradient(b, w, h, x0, y0, x1, y1);
+      grad = sk.CreateLinearGradient(b, w, h, p0.X, p0.Y, p1.X, p1.Y);
     }
     if (fill) sk.SetGradientFill(grad);
     else sk.SetGradientStroke(grad);
