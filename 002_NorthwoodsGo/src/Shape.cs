@@ -446,16 +446,8 @@ public class Shape : GraphObject, IGraduatedObject {
     return _DrawGeometry != null && _DrawSource == _Geometry ? _DrawGeometry : _Geometry;
   }
 
-  /// <summary>
-  /// The offset from the drawn geometry's coordinates to this shape's local coordinates: half the
-  /// stroke width, less the top-left of the bounds of a given geometry.
-  /// </summary>
-  internal Point GetGeometryOffset() {
-    var g = GetDrawGeometry();
-    GetOffset(g, out var ox, out var oy);
-    return new Point(ox, oy);
-  }
-
+  // The offset from the drawn geometry's coordinates to this shape's local coordinates: half the
+  // stroke width, less the top-left of the bounds of a given geometry.
   private void GetOffset(Geometry? g, out double ox, out double oy) {
     ox = oy = _StrokeWidth / 2;
     if (_Geometry != null && g != null) {
