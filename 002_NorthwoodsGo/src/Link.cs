@@ -560,18 +560,14 @@ public class Link : Part {
 
   private static bool SamePoints(List<Point> a, List<Point> b) {
     if (a.Count != b.Count) return false;
-    for (int i = 0; i < a.Count; i++) if (!a[i].X.Equals(b[i].X) || !a[i].Y.Equals(b[i].Y)) return false;
+    for (int i = 0; i < a.Count; i++) if (a[i] != b[i]) return false;
     return true;
   }
 
   private static Rect PointsBounds(List<Point> pts) {
-    if (pts.Count == 0) return Rect.NoRect;
-    double x1 = double.MaxValue, y1 = double.MaxValue, x2 = double.MinValue, y2 = double.MinValue;
-    foreach (var p in pts) {
-      x1 = Math.Min(x1, p.X); y1 = Math.Min(y1, p.Y);
-      x2 = Math.Max(x2, p.X); y2 = Math.Max(y2, p.Y);
-    }
-    return new Rect(x1, y1, x2 - x1, y2 - y1);
+    var r = Rect.NoRect;
+    foreach (var p in pts) r = r.Union(p);
+    return r;
   }
 
   #endregion
@@ -715,9 +711,8 @@ public class Link : Part {
 
   // the bounds of a port in document coordinates, or the point where there is no port
   private static Rect PortRect(GraphObject port, Point pt) {
-    if (port == null) return new Rect(pt.X, pt.Y, 0, 0);
-    var tl = port.GetDocumentPoint(Spot.TopLeft);
-    return new Rect(tl.X, tl.Y, 0, 0).Union(port.GetDocumentPoint(Spot.BottomRight));
+    if (port == null) return new Rect(pt, pt);
+    return new Rect(port.GetDocumentPoint(Spot.TopLeft), port.GetDocumentPoint(Spot.BottomRight));
   }
 
   private static double CornerSide(Rect rect, double angle) {
