@@ -669,12 +669,13 @@ public class Link : Part {
     var spot = ComputeSpot(from, port);
     var center = port.GetDocumentPoint(Spot.Center);
     var tilt = port.GetDocumentAngle();
+    LinkInfo info = null;
     if (spot.IsSpot()) {
       end.Pt = port.GetDocumentPoint(spot);
       end.Dir = SpotDirection(spot, end.Pt, center, other, tilt, ortho);
     } else if (spot.IsSide() || ortho) {
       var knot = node._GetKnot(port);
-      var info = spot.IsSide() && node.PortSpreading != PortSpreading.None ? knot.FindLinkInfo(this) : null;
+      info = spot.IsSide() && node.PortSpreading != PortSpreading.None ? knot.FindLinkInfo(this) : null;
       if (info != null) {
         end.Pt = info.LinkPoint;
         end.Dir = Norm(SideAngle(info.Side) + tilt);
@@ -690,7 +691,8 @@ public class Link : Part {
       return end;  // the point is found on the port's outline once the other end is known
     }
     end.Fixed = true;
-    end.Len = ComputeEndSegmentLength(node, port, spot, from);
+    // the length that the Knot gave the end it placed, else the link's own: the Knot is not asked again
+    end.Len = info != null ? info.EndSegmentLength : ComputeEndSegmentLength(node, port, Spot.None, from);
     return end;
   }
 
