@@ -684,7 +684,7 @@ public class Link : Part {
         var rect = PortRect(port, center);
         var angle = Norm(center.Direction(other) - tilt);
         var side = spot.IsSide() ? knot.GetSideAngle(rect, spot, angle, ortho) : CornerSide(rect, angle);
-        end.Pt = port.GetDocumentPoint(side == 0 ? new Spot(1, 0.5, 0, 0) : side == 90 ? new Spot(0.5, 1, 0, 0) : side == 180 ? new Spot(0, 0.5, 0, 0) : new Spot(0.5, 0, 0, 0));
+        end.Pt = port.GetDocumentPoint(side == 0 ? new Spot(1, 0.5, 0, 0) : side == 90 ? Spot.Bottom : side == 180 ? new Spot(0, 0.5, 0, 0) : Spot.Top);
         end.Dir = Norm(side + tilt);
       }
     } else {
@@ -815,7 +815,7 @@ public class Link : Part {
 
   private void LoopRoute(List<Point> pts, Node node, GraphObject port, bool ortho) {
     var a = port.GetDocumentPoint(new Spot(1, 0.5, 0, 0));
-    var b = port.GetDocumentPoint(new Spot(0.5, 1, 0, 0));
+    var b = port.GetDocumentPoint(Spot.Bottom);
     var len = ComputeEndSegmentLength(node, port, Spot.None, true);
     if (!ortho && ComputeCurve() == LinkCurve.Bezier) {
       pts.AddRange(new[] { a, new Point(a.X + 2 * len, a.Y), new Point(b.X, b.Y + 2 * len), b });

@@ -16,8 +16,8 @@ namespace Northwoods.Go.Tools;
 /// </remarks>
 public class ResizingTool : Tool {
   private static readonly Spot[] _HandleSpots = {
-    new Spot(0, 0, 0, 0), new Spot(0.5, 0, 0, 0), new Spot(1, 0, 0, 0), new Spot(1, 0.5, 0, 0),
-    new Spot(1, 1, 0, 0), new Spot(0.5, 1, 0, 0), new Spot(0, 1, 0, 0), new Spot(0, 0.5, 0, 0)
+    Spot.TopLeft, Spot.Top, Spot.TopRight, new Spot(1, 0.5, 0, 0),
+    Spot.BottomRight, Spot.Bottom, Spot.BottomLeft, new Spot(0, 0.5, 0, 0)
   };
   private static readonly string[] _HandleCursors = {
     "nw-resize", "n-resize", "ne-resize", "e-resize", "se-resize", "s-resize", "sw-resize", "w-resize"
