@@ -92,9 +92,11 @@ public class LinkingBaseTool : Tool {
     var elts = diagram.FindElementsNear(p, Math.Max(PortGravity, 0.1), null, x => x.Layer != null && !x.Layer.IsTemporary, true);
     GraphObject best = null;
     var bestdist = double.PositiveInfinity;
+    // many elements lie within one port: each port is judged once
+    var seen = new HashSet<GraphObject>();
     foreach (var elt in elts) {
       var port = FindPort(elt);
-      if (port == null || port == best || port.Part is not Node node) continue;
+      if (port == null || !seen.Add(port) || port.Part is not Node node) continue;
       var dist = port.GetDocumentPoint(Spot.Center).DistanceSquared(p);
       if (dist >= bestdist) continue;
       var valid = toend ? IsValidLink(OriginalFromNode, OriginalFromPort, node, port)
