@@ -380,7 +380,7 @@ public class Tool {
     var e = diagram.LastInput;
     var p1 = e.GetMultiTouchViewPoint(0, diagram._LastTouchpt);
     var p2 = e.GetMultiTouchViewPoint(1, e.ViewPoint);
-    var scale = diagram._OrigScale * TouchDistance(diagram) / diagram._StartDist;
+    var scale = diagram._OrigScale * Math.Sqrt(p1.DistanceSquared(p2)) / diagram._StartDist;
     scale = Math.Max(diagram.MinScale, Math.Min(diagram.MaxScale, scale));
     diagram.ZoomPoint = new Point((p1.X + p2.X) / 2, (p1.Y + p2.Y) / 2);
     diagram.Scale = scale;
