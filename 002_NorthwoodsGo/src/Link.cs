@@ -1119,7 +1119,8 @@ public class Link : Part {
       case SegmentOrientation.Plus90Upright: a = Upright(angle + 90); break;
       case SegmentOrientation.Minus90Upright: a = Upright(angle - 90); break;
       case SegmentOrientation.Upright45:
-        a = Upright(angle);
+        // Upright gives -90 to 90; normalized, steep angles fall between 45 and 315
+        a = Norm(Upright(angle));
         // steeper than 45 degrees stays level
         if (a > 45 && a < 315) a = 0;
         break;

@@ -116,6 +116,13 @@ public class LinkTests {
   }
 
   [Fact]
+  public void Upright45KeepsLabelsOfSteepSegmentsLevel() {
+    // 120 degrees turns upright to -60, which is steep whichever way it leans
+    Assert.Equal(0, Link.ComputeAngle(SegmentOrientation.Upright45, 120));
+    Assert.Equal(330, Link.ComputeAngle(SegmentOrientation.Upright45, 150));
+  }
+
+  [Fact]
   public void LinksOnASideSpotAreSpreadEvenly() {
     var a = MakeNode(0, 0);
     var up = MakeLink(a, MakeNode(100, -60), l => l.FromSpot = Spot.RightSide);
