@@ -170,11 +170,10 @@ public class DraggingTool : Tool {
     if (diagram.AllowDragOut && !diagram.ViewportBounds.Contains(e.DocumentPoint)) {
       _Source = this;
       _CurrentDiagram = diagram;
-      var input = diagram.LastInput;
       diagram.IsMouseCaptured = false;
       // this returns when the drop is done or the drag is cancelled, having stopped this tool
       diagram.DoDragDrop();
-      diagram.LastInput = input;
+      diagram.LastInput = e;
       return;
     }
     MoveTo(e);
@@ -192,7 +191,7 @@ public class DraggingTool : Tool {
         DropExternal(_CurrentDiagram);
       } else {
         var diagram = Diagram;
-        var e = _Source == this ? _CurrentDiagram.LastInput : diagram.LastInput;
+        var e = diagram.LastInput;
         MoveTo(e);
         if (diagram.DraggedLink != null) DragLinkEnds(diagram.DraggedLink, true);
         var parts = CopiedParts ?? DraggedParts;
