@@ -618,10 +618,12 @@ public class Link : Part {
       if (!b.Fixed) { b.Pt = tc; b.Dir = Quadrant(tc, a.Pt); }
       var a1 = Along(a.Pt, a.Dir, a.Len);
       var b1 = Along(b.Pt, b.Dir, b.Len);
+      // the heading with which the route reaches b1
+      var hb = (b.Dir + 180) % 360;
       pts.Add(a.Pt);
       pts.Add(a1);
-      if (!(IsAvoiding && AvoidRoute(pts, a1, a.Dir, b1, (b.Dir + 180) % 360))) {
-        OrthoMiddle(pts, a1, a.Dir, b1, (b.Dir + 180) % 360, PortRect(fp, fc), PortRect(tp, tc));
+      if (!(IsAvoiding && AvoidRoute(pts, a1, a.Dir, b1, hb))) {
+        OrthoMiddle(pts, a1, a.Dir, b1, hb, PortRect(fp, fc), PortRect(tp, tc));
       }
       pts.Add(b1);
       pts.Add(b.Pt);
@@ -1159,8 +1161,8 @@ public class Link : Part {
   }
 
   private void PositionLabelNodes() {
+    if (_Points.Count < 2) return;
     foreach (var node in LabelNodes) {
-      if (_Points.Count < 2) return;
       node.Location = PanelLayoutLink.PointOnRoute(_Points, node.SegmentIndex, node.SegmentFraction, out _);
     }
   }
