@@ -342,7 +342,7 @@ public class Link : Part {
   /// </summary>
   public LinkCurve Curve {
     get { return _Curve; }
-    set { var old = _Curve; if (old != value) { _Curve = value; RaiseChanged("Curve", old, value); InvalidateRoute(); } }
+    set { var old = _Curve; if (old != value) { _Curve = value; RaiseChanged("Curve", old, value); InvalidateRoute(); InvalidateGeometry(); } }
   }
 
   /// <summary>

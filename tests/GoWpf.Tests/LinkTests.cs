@@ -137,6 +137,19 @@ public class LinkTests {
   }
 
   [Fact]
+  public void ChangingTheCurveToJumpOverRedrawsTheSameRoute() {
+    var layer = new Layer();
+    var under = MakeLink(MakeNode(80, -100), MakeNode(80, 100));
+    var over = MakeLink(MakeNode(0, 0), MakeNode(200, 0));
+    layer.InternalAdd(-1, under, false);
+    layer.InternalAdd(-1, over, false);
+    over.Curve = LinkCurve.JumpOver;
+    over.Measure(double.PositiveInfinity, double.PositiveInfinity, 0, 0);
+    // the straight route is unchanged, but the path now jumps over the link before it in the layer
+    Assert.Contains(over.Path.Geometry.Figures[0].Segments, s => s.Type == SegmentType.Bezier);
+  }
+
+  [Fact]
   public void LinksBetweenTheSamePortsAreKeptApart() {
     Node a = MakeNode(0, 0), b = MakeNode(100, 0);
     var one = MakeLink(a, b);
