@@ -904,18 +904,17 @@ public class Link : Part {
     if (port == null) return focus;
     var lf = port.GetLocalPoint(focus);
     var lp = port.GetLocalPoint(p);
-    var tl = port.GetLocalPoint(port.GetDocumentPoint(Spot.TopLeft));
-    var br = port.GetLocalPoint(port.GetDocumentPoint(Spot.BottomRight));
+    // the port's bounds in its own coordinates
+    var nb = port.NaturalBounds;
     double dx = lp.X - lf.X, dy = lp.Y - lf.Y, len = Math.Sqrt(dx * dx + dy * dy);
     if (len < 1e-9) return focus;
     // a point beyond the port along the line, so that the line crosses all of the outline
-    var far = Math.Abs(br.X - tl.X) + Math.Abs(br.Y - tl.Y) + Math.Abs(lf.X - tl.X) + Math.Abs(lf.Y - tl.Y) + len;
+    var far = nb.Width + nb.Height + Math.Abs(lf.X - nb.X) + Math.Abs(lf.Y - nb.Y) + len;
     var lq = new Point(lf.X + dx / len * far, lf.Y + dy / len * far);
     var best = -1.0;
     if (port is Shape shape && shape.Geometry != null) {
       // the geometry as the shape draws it: its bounds fill the shape inside half the stroke
       var gb = shape.Geometry.Bounds;
-      var nb = shape.NaturalBounds;
       double sw = shape.StrokeWidth, h = sw / 2;
       double sx = gb.Width > 0 ? (nb.Width - sw) / gb.Width : 1, sy = gb.Height > 0 ? (nb.Height - sw) / gb.Height : 1;
       foreach (var fig in shape.Geometry.FlattenedSegments) {
@@ -925,8 +924,8 @@ public class Link : Part {
       }
     }
     if (best < 0) {
-      best = Math.Max(Math.Max(Cross(lf, lq, tl.X, tl.Y, br.X, tl.Y), Cross(lf, lq, br.X, tl.Y, br.X, br.Y)),
-                      Math.Max(Cross(lf, lq, br.X, br.Y, tl.X, br.Y), Cross(lf, lq, tl.X, br.Y, tl.X, tl.Y)));
+      best = Math.Max(Math.Max(Cross(lf, lq, nb.Left, nb.Top, nb.Right, nb.Top), Cross(lf, lq, nb.Right, nb.Top, nb.Right, nb.Bottom)),
+                      Math.Max(Cross(lf, lq, nb.Right, nb.Bottom, nb.Left, nb.Bottom), Cross(lf, lq, nb.Left, nb.Bottom, nb.Left, nb.Top)));
     }
     if (best < 0) return focus;
     return port.GetDocumentPoint(new Point(lf.X + (lq.X - lf.X) * best, lf.Y + (lq.Y - lf.Y) * best));
