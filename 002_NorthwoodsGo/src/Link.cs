@@ -610,8 +610,8 @@ public class Link : Part {
       LoopRoute(pts, fn, fp, ortho);
       return true;
     }
-    var a = ComputeEnd(true, fn, fp, tc, ortho);
-    var b = ComputeEnd(false, tn, tp, fc, ortho);
+    var a = ComputeEnd(true, fn, fp, fc, tc, ortho);
+    var b = ComputeEnd(false, tn, tp, tc, fc, ortho);
     if (ortho) {
       // a dangling end heads toward the other end
       if (!a.Fixed) { a.Pt = fc; a.Dir = Quadrant(fc, b.Fixed ? b.Pt : tc); }
@@ -665,11 +665,11 @@ public class Link : Part {
     }
   }
 
-  private End ComputeEnd(bool from, Node node, GraphObject port, Point other, bool ortho) {
+  // center is the port's center in document coordinates
+  private End ComputeEnd(bool from, Node node, GraphObject port, Point center, Point other, bool ortho) {
     var end = new End { Pt = from ? _DefaultFromPoint : _DefaultToPoint, Dir = double.NaN };
     if (port == null) return end;
     var spot = ComputeSpot(from, port);
-    var center = port.GetDocumentPoint(Spot.Center);
     var tilt = port.GetDocumentAngle();
     LinkInfo info = null;
     if (spot.IsSpot()) {
