@@ -831,21 +831,17 @@ public class Link : Part {
     var ortho = IsOrthogonal;
     int k = ortho ? 2 : 1, n = old.Count;
     var res = new List<Point>(pts.GetRange(0, k));
-    Point o0 = old[0], o1 = old[n - 1], n0 = pts[0], n1 = pts[pts.Count - 1];
+    Point o0 = old[0], n0 = pts[0];
+    // the old and new vectors from end to end: Scale turns and scales about the from end by their
+    // ratio as complex numbers (re, im); Stretch scales x and y apart
+    double ox = old[n - 1].X - o0.X, oy = old[n - 1].Y - o0.Y, nx = pts[pts.Count - 1].X - n0.X, ny = pts[pts.Count - 1].Y - n0.Y;
+    double dd = ox * ox + oy * oy, re = (nx * ox + ny * oy) / dd, im = (ny * ox - nx * oy) / dd;
+    double fx = ox != 0 ? nx / ox : 1, fy = oy != 0 ? ny / oy : 1;
     for (int i = k; i < n - k; i++) {
       var p = old[i];
-      if (adj == LinkAdjusting.Scale) {
-        // rotate and scale about the from end
-        double ox = o1.X - o0.X, oy = o1.Y - o0.Y, nx = n1.X - n0.X, ny = n1.Y - n0.Y, dd = ox * ox + oy * oy;
-        if (dd > 0) {
-          double re = (nx * ox + ny * oy) / dd, im = (ny * ox - nx * oy) / dd, px = p.X - o0.X, py = p.Y - o0.Y;
-          p = new Point(n0.X + px * re - py * im, n0.Y + px * im + py * re);
-        }
-      } else if (adj == LinkAdjusting.Stretch) {
-        var fx = o1.X != o0.X ? (n1.X - n0.X) / (o1.X - o0.X) : 1;
-        var fy = o1.Y != o0.Y ? (n1.Y - n0.Y) / (o1.Y - o0.Y) : 1;
-        p = new Point(n0.X + (p.X - o0.X) * fx, n0.Y + (p.Y - o0.Y) * fy);
-      }
+      double px = p.X - o0.X, py = p.Y - o0.Y;
+      if (adj == LinkAdjusting.Scale && dd > 0) p = new Point(n0.X + px * re - py * im, n0.Y + px * im + py * re);
+      else if (adj == LinkAdjusting.Stretch) p = new Point(n0.X + px * fx, n0.Y + py * fy);
       res.Add(p);
     }
     res.AddRange(pts.GetRange(pts.Count - k, k));
