@@ -200,18 +200,15 @@ public class Link : Part {
     var data = Data;
     var node = from ? _FromNode : _ToNode;
     if (d == null || data == null || node?.Data == null || d.SkipsModelSourceBindings || d.UndoManager.IsUndoingRedoing) return;
-    if (d.Model is ILinkDataModel m) {
-      var key = d.Model.GetKeyForNodeData(node.Data);
-      if (!Equals(m.GetNodeKeyForLinkData(data, from), key)) m.SetNodeKeyForLinkData(data, key, from);
-    }
+    var key = d.Model.GetKeyForNodeData(node.Data);
+    if (d.Model is ILinkDataModel m && !Equals(m.GetNodeKeyForLinkData(data, from), key)) m.SetNodeKeyForLinkData(data, key, from);
     if (d.Model is ILinkPortsModel pm) {
       var pid = from ? _FromPortId : _ToPortId;
       if (!Equals(pm.GetPortIdForLinkData(data, from) ?? "", pid)) pm.SetPortIdForLinkData(data, pid, from);
     }
     // a tree link's data is its child's: a new parent at its from end is the child's parent key
-    if (from && d.Model is ITreeModel tm && _ToNode?.Data == data) {
-      var key = d.Model.GetKeyForNodeData(node.Data);
-      if (!Equals(tm.GetParentKeyForNodeData(data), key)) tm.SetParentKeyForNodeData(data, key);
+    if (from && d.Model is ITreeModel tm && _ToNode?.Data == data && !Equals(tm.GetParentKeyForNodeData(data), key)) {
+      tm.SetParentKeyForNodeData(data, key);
     }
   }
 
