@@ -679,8 +679,9 @@ public class Link : Part {
         end.Pt = info.LinkPoint;
         end.Dir = Norm(SideAngle(info.Side) + tilt);
       } else {
-        // the middle of the side facing the other end; a plain port offers all four sides
-        var rect = PortRect(port, center);
+        // the middle of the side facing the other end; a plain port offers all four sides. The corners
+        // between the sides are those of the port's own bounds, as the angle is in the port's own frame
+        var rect = port.NaturalBounds;
         var angle = Norm(center.Direction(other) - tilt);
         var side = spot.IsSide() ? knot.GetSideAngle(rect, spot, angle, ortho) : CornerSide(rect, angle);
         end.Pt = port.GetDocumentPoint(side == 0 ? new Spot(1, 0.5, 0, 0) : side == 90 ? Spot.Bottom : side == 180 ? new Spot(0, 0.5, 0, 0) : Spot.Top);

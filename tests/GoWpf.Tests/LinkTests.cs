@@ -84,6 +84,21 @@ public class LinkTests {
   }
 
   [Fact]
+  public void RotatedPortChoosesItsSideByItsOwnProportions() {
+    // a 40x20 port turned upright: toward 135 degrees in the document is 45 in the port's own
+    // frame, past its 26.6 degree corner, so the route leaves by its long (bottom) side, now on the left
+    var a = new Node();
+    a.Add(new Shape("Rectangle") { DesiredSize = new Size(40, 20), StrokeWidth = 0, Angle = 90, PortId = "" });
+    a.Position = new Point(0, 0);
+    a.Measure(double.PositiveInfinity, double.PositiveInfinity, 0, 0);
+    a.Arrange();
+    var link = MakeLink(a, MakeNode(-110, 110), l => l.Routing = LinkRouting.Orthogonal);
+    var p = link.Points;
+    Assert.True(p[1].X < p[0].X);
+    Near(p[0].Y, p[1].Y);
+  }
+
+  [Fact]
   public void RouteLeavesAtTheFromSpot() {
     var link = MakeLink(MakeNode(0, 0), MakeNode(100, 60), l => l.FromSpot = Spot.Bottom);
     var p = link.Points;
