@@ -711,10 +711,11 @@ public class Link : Part {
     return Norm(dir + tilt);
   }
 
-  // the bounds of a port in document coordinates, or the point where there is no port
+  // the bounds of a port's four corners in document coordinates, or the point where there is no port
   private static Rect PortRect(GraphObject port, Point pt) {
     if (port == null) return new Rect(pt, pt);
-    return new Rect(port.GetDocumentPoint(Spot.TopLeft), port.GetDocumentPoint(Spot.BottomRight));
+    var r = new Rect(port.GetDocumentPoint(Spot.TopLeft), port.GetDocumentPoint(Spot.BottomRight));
+    return r.Union(port.GetDocumentPoint(Spot.TopRight)).Union(port.GetDocumentPoint(Spot.BottomLeft));
   }
 
   private static double CornerSide(Rect rect, double angle) {
