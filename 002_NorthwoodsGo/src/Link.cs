@@ -19,6 +19,8 @@ public class Link : Part {
   // the distance between the links of one bundle, and the half width of a jump over or gap
   private const double BundleSpacing = 10;
   private const double JumpSize = 5;
+  // the side spot with all four side flags: the Knot picks one by the port's corners
+  private static readonly Spot AllSides = new Spot(double.NaN, double.NaN, 0, 15);
 
   private Node _FromNode;
   private Node _ToNode;
@@ -683,7 +685,7 @@ public class Link : Part {
         // between the sides are those of the port's own bounds, as the angle is in the port's own frame
         var rect = port.NaturalBounds;
         var angle = Norm(center.Direction(other) - tilt);
-        var side = spot.IsSide() ? knot.GetSideAngle(rect, spot, angle, ortho) : CornerSide(rect, angle);
+        var side = knot.GetSideAngle(rect, spot.IsSide() ? spot : AllSides, angle, ortho);
         end.Pt = port.GetDocumentPoint(side == 0 ? new Spot(1, 0.5, 0, 0) : side == 90 ? Spot.Bottom : side == 180 ? new Spot(0, 0.5, 0, 0) : Spot.Top);
         end.Dir = Norm(side + tilt);
       }
@@ -716,14 +718,6 @@ public class Link : Part {
     if (port == null) return new Rect(pt, pt);
     var r = new Rect(port.GetDocumentPoint(Spot.TopLeft), port.GetDocumentPoint(Spot.BottomRight));
     return r.Union(port.GetDocumentPoint(Spot.TopRight)).Union(port.GetDocumentPoint(Spot.BottomLeft));
-  }
-
-  private static double CornerSide(Rect rect, double angle) {
-    var corner = Math.Atan2(rect.Height, rect.Width) * 180 / Math.PI;
-    if (angle > corner && angle < 180 - corner) return 90;
-    if (angle >= 180 - corner && angle <= 180 + corner) return 180;
-    if (angle > 180 + corner && angle < 360 - corner) return 270;
-    return 0;
   }
 
   // the angle of a Knot side flag
