@@ -19,6 +19,8 @@ public class Link : Part {
   // the distance between the links of one bundle, and the half width of a jump over or gap
   private const double BundleSpacing = 10;
   private const double JumpSize = 5;
+  // the side spot with all four side flags: the Knot picks one by the port's corners
+  private static readonly Spot AllSides = new Spot(double.NaN, double.NaN, 0, 15);
 
   private Node _FromNode;
   private Node _ToNode;
@@ -200,18 +202,15 @@ public class Link : Part {
     var data = Data;
     var node = from ? _FromNode : _ToNode;
     if (d == null || data == null || node?.Data == null || d.SkipsModelSourceBindings || d.UndoManager.IsUndoingRedoing) return;
-    if (d.Model is ILinkDataModel m) {
-      var key = d.Model.GetKeyForNodeData(node.Data);
-      if (!Equals(m.GetNodeKeyForLinkData(data, from), key)) m.SetNodeKeyForLinkData(data, key, from);
-    }
+    var key = d.Model.GetKeyForNodeData(node.Data);
+    if (d.Model is ILinkDataModel m && !Equals(m.GetNodeKeyForLinkData(data, from), key)) m.SetNodeKeyForLinkData(data, key, from);
     if (d.Model is ILinkPortsModel pm) {
       var pid = from ? _FromPortId : _ToPortId;
       if (!Equals(pm.GetPortIdForLinkData(data, from) ?? "", pid)) pm.SetPortIdForLinkData(data, pid, from);
     }
     // a tree link's data is its child's: a new parent at its from end is the child's parent key
-    if (from && d.Model is ITreeModel tm && _ToNode?.Data == data) {
-      var key = d.Model.GetKeyForNodeData(node.Data);
-      if (!Equals(tm.GetParentKeyForNodeData(data), key)) tm.SetParentKeyForNodeData(data, key);
+    if (from && d.Model is ITreeModel tm && _ToNode?.Data == data && !Equals(tm.GetParentKeyForNodeData(data), key)) {
+      tm.SetParentKeyForNodeData(data, key);
     }
   }
 
@@ -342,7 +341,7 @@ public class Link : Part {
   /// </summary>
   public LinkCurve Curve {
     get { return _Curve; }
-    set { var old = _Curve; if (old != value) { _Curve = value; RaiseChanged("Curve", old, value); InvalidateRoute(); } }
+    set { var old = _Curve; if (old != value) { _Curve = value; RaiseChanged("Curve", old, value); InvalidateRoute(); InvalidateGeometry(); } }
   }
 
   /// <summary>
@@ -560,18 +559,14 @@ public class Link : Part {
 
   private static bool SamePoints(List<Point> a, List<Point> b) {
     if (a.Count != b.Count) return false;
-    for (int i = 0; i < a.Count; i++) if (!a[i].X.Equals(b[i].X) || !a[i].Y.Equals(b[i].Y)) return false;
+    for (int i = 0; i < a.Count; i++) if (a[i] != b[i]) return false;
     return true;
   }
 
   private static Rect PointsBounds(List<Point> pts) {
-    if (pts.Count == 0) return Rect.NoRect;
-    double x1 = double.MaxValue, y1 = double.MaxValue, x2 = double.MinValue, y2 = double.MinValue;
-    foreach (var p in pts) {
-      x1 = Math.Min(x1, p.X); y1 = Math.Min(y1, p.Y);
-      x2 = Math.Max(x2, p.X); y2 = Math.Max(y2, p.Y);
-    }
-    return new Rect(x1, y1, x2 - x1, y2 - y1);
+    var r = Rect.NoRect;
+    foreach (var p in pts) r = r.Union(p);
+    return r;
   }
 
   #endregion
@@ -614,18 +609,20 @@ public class Link : Part {
       LoopRoute(pts, fn, fp, ortho);
       return true;
     }
-    var a = ComputeEnd(true, fn, fp, tc, ortho);
-    var b = ComputeEnd(false, tn, tp, fc, ortho);
+    var a = ComputeEnd(true, fn, fp, fc, tc, ortho);
+    var b = ComputeEnd(false, tn, tp, tc, fc, ortho);
     if (ortho) {
       // a dangling end heads toward the other end
       if (!a.Fixed) { a.Pt = fc; a.Dir = Quadrant(fc, b.Fixed ? b.Pt : tc); }
       if (!b.Fixed) { b.Pt = tc; b.Dir = Quadrant(tc, a.Pt); }
       var a1 = Along(a.Pt, a.Dir, a.Len);
       var b1 = Along(b.Pt, b.Dir, b.Len);
+      // the heading with which the route reaches b1
+      var hb = (b.Dir + 180) % 360;
       pts.Add(a.Pt);
       pts.Add(a1);
-      if (!(IsAvoiding && AvoidRoute(pts, a1, a.Dir, b1, (b.Dir + 180) % 360))) {
-        OrthoMiddle(pts, a1, a.Dir, b1, (b.Dir + 180) % 360, PortRect(fp, fc), PortRect(tp, tc));
+      if (!(IsAvoiding && AvoidRoute(pts, a1, a.Dir, b1, hb))) {
+        OrthoMiddle(pts, a1, a.Dir, b1, hb, PortRect(fp, fc), PortRect(tp, tc));
       }
       pts.Add(b1);
       pts.Add(b.Pt);
@@ -667,34 +664,37 @@ public class Link : Part {
     }
   }
 
-  private End ComputeEnd(bool from, Node node, GraphObject port, Point other, bool ortho) {
+  // center is the port's center in document coordinates
+  private End ComputeEnd(bool from, Node node, GraphObject port, Point center, Point other, bool ortho) {
     var end = new End { Pt = from ? _DefaultFromPoint : _DefaultToPoint, Dir = double.NaN };
     if (port == null) return end;
     var spot = ComputeSpot(from, port);
-    var center = port.GetDocumentPoint(Spot.Center);
     var tilt = port.GetDocumentAngle();
+    LinkInfo info = null;
     if (spot.IsSpot()) {
       end.Pt = port.GetDocumentPoint(spot);
       end.Dir = SpotDirection(spot, end.Pt, center, other, tilt, ortho);
     } else if (spot.IsSide() || ortho) {
       var knot = node._GetKnot(port);
-      var info = spot.IsSide() && node.PortSpreading != PortSpreading.None ? knot.FindLinkInfo(this) : null;
+      info = spot.IsSide() && node.PortSpreading != PortSpreading.None ? knot.FindLinkInfo(this) : null;
       if (info != null) {
         end.Pt = info.LinkPoint;
         end.Dir = Norm(SideAngle(info.Side) + tilt);
       } else {
-        // the middle of the side facing the other end; a plain port offers all four sides
-        var rect = PortRect(port, center);
+        // the middle of the side facing the other end; a plain port offers all four sides. The corners
+        // between the sides are those of the port's own bounds, as the angle is in the port's own frame
+        var rect = port.NaturalBounds;
         var angle = Norm(center.Direction(other) - tilt);
-        var side = spot.IsSide() ? knot.GetSideAngle(rect, spot, angle, ortho) : CornerSide(rect, angle);
-        end.Pt = port.GetDocumentPoint(side == 0 ? new Spot(1, 0.5, 0, 0) : side == 90 ? new Spot(0.5, 1, 0, 0) : side == 180 ? new Spot(0, 0.5, 0, 0) : new Spot(0.5, 0, 0, 0));
+        var side = knot.GetSideAngle(rect, spot.IsSide() ? spot : AllSides, angle, ortho);
+        end.Pt = port.GetDocumentPoint(side == 0 ? new Spot(1, 0.5, 0, 0) : side == 90 ? Spot.Bottom : side == 180 ? new Spot(0, 0.5, 0, 0) : Spot.Top);
         end.Dir = Norm(side + tilt);
       }
     } else {
       return end;  // the point is found on the port's outline once the other end is known
     }
     end.Fixed = true;
-    end.Len = ComputeEndSegmentLength(node, port, spot, from);
+    // the length that the Knot gave the end it placed, else the link's own: the Knot is not asked again
+    end.Len = info != null ? info.EndSegmentLength : ComputeEndSegmentLength(node, port, Spot.None, from);
     return end;
   }
 
@@ -713,19 +713,11 @@ public class Link : Part {
     return Norm(dir + tilt);
   }
 
-  // the bounds of a port in document coordinates, or the point where there is no port
+  // the bounds of a port's four corners in document coordinates, or the point where there is no port
   private static Rect PortRect(GraphObject port, Point pt) {
-    if (port == null) return new Rect(pt.X, pt.Y, 0, 0);
-    var tl = port.GetDocumentPoint(Spot.TopLeft);
-    return new Rect(tl.X, tl.Y, 0, 0).Union(port.GetDocumentPoint(Spot.BottomRight));
-  }
-
-  private static double CornerSide(Rect rect, double angle) {
-    var corner = Math.Atan2(rect.Height, rect.Width) * 180 / Math.PI;
-    if (angle > corner && angle < 180 - corner) return 90;
-    if (angle >= 180 - corner && angle <= 180 + corner) return 180;
-    if (angle > 180 + corner && angle < 360 - corner) return 270;
-    return 0;
+    if (port == null) return new Rect(pt, pt);
+    var r = new Rect(port.GetDocumentPoint(Spot.TopLeft), port.GetDocumentPoint(Spot.BottomRight));
+    return r.Union(port.GetDocumentPoint(Spot.TopRight)).Union(port.GetDocumentPoint(Spot.BottomLeft));
   }
 
   // the angle of a Knot side flag
@@ -818,7 +810,7 @@ public class Link : Part {
 
   private void LoopRoute(List<Point> pts, Node node, GraphObject port, bool ortho) {
     var a = port.GetDocumentPoint(new Spot(1, 0.5, 0, 0));
-    var b = port.GetDocumentPoint(new Spot(0.5, 1, 0, 0));
+    var b = port.GetDocumentPoint(Spot.Bottom);
     var len = ComputeEndSegmentLength(node, port, Spot.None, true);
     if (!ortho && ComputeCurve() == LinkCurve.Bezier) {
       pts.AddRange(new[] { a, new Point(a.X + 2 * len, a.Y), new Point(b.X, b.Y + 2 * len), b });
@@ -832,21 +824,17 @@ public class Link : Part {
     var ortho = IsOrthogonal;
     int k = ortho ? 2 : 1, n = old.Count;
     var res = new List<Point>(pts.GetRange(0, k));
-    Point o0 = old[0], o1 = old[n - 1], n0 = pts[0], n1 = pts[pts.Count - 1];
+    Point o0 = old[0], n0 = pts[0];
+    // the old and new vectors from end to end: Scale turns and scales about the from end by their
+    // ratio as complex numbers (re, im); Stretch scales x and y apart
+    double ox = old[n - 1].X - o0.X, oy = old[n - 1].Y - o0.Y, nx = pts[pts.Count - 1].X - n0.X, ny = pts[pts.Count - 1].Y - n0.Y;
+    double dd = ox * ox + oy * oy, re = (nx * ox + ny * oy) / dd, im = (ny * ox - nx * oy) / dd;
+    double fx = ox != 0 ? nx / ox : 1, fy = oy != 0 ? ny / oy : 1;
     for (int i = k; i < n - k; i++) {
       var p = old[i];
-      if (adj == LinkAdjusting.Scale) {
-        // rotate and scale about the from end
-        double ox = o1.X - o0.X, oy = o1.Y - o0.Y, nx = n1.X - n0.X, ny = n1.Y - n0.Y, dd = ox * ox + oy * oy;
-        if (dd > 0) {
-          double re = (nx * ox + ny * oy) / dd, im = (ny * ox - nx * oy) / dd, px = p.X - o0.X, py = p.Y - o0.Y;
-          p = new Point(n0.X + px * re - py * im, n0.Y + px * im + py * re);
-        }
-      } else if (adj == LinkAdjusting.Stretch) {
-        var fx = o1.X != o0.X ? (n1.X - n0.X) / (o1.X - o0.X) : 1;
-        var fy = o1.Y != o0.Y ? (n1.Y - n0.Y) / (o1.Y - o0.Y) : 1;
-        p = new Point(n0.X + (p.X - o0.X) * fx, n0.Y + (p.Y - o0.Y) * fy);
-      }
+      double px = p.X - o0.X, py = p.Y - o0.Y;
+      if (adj == LinkAdjusting.Scale && dd > 0) p = new Point(n0.X + px * re - py * im, n0.Y + px * im + py * re);
+      else if (adj == LinkAdjusting.Stretch) p = new Point(n0.X + px * fx, n0.Y + py * fy);
       res.Add(p);
     }
     res.AddRange(pts.GetRange(pts.Count - k, k));
@@ -905,18 +893,17 @@ public class Link : Part {
     if (port == null) return focus;
     var lf = port.GetLocalPoint(focus);
     var lp = port.GetLocalPoint(p);
-    var tl = port.GetLocalPoint(port.GetDocumentPoint(Spot.TopLeft));
-    var br = port.GetLocalPoint(port.GetDocumentPoint(Spot.BottomRight));
+    // the port's bounds in its own coordinates
+    var nb = port.NaturalBounds;
     double dx = lp.X - lf.X, dy = lp.Y - lf.Y, len = Math.Sqrt(dx * dx + dy * dy);
     if (len < 1e-9) return focus;
     // a point beyond the port along the line, so that the line crosses all of the outline
-    var far = Math.Abs(br.X - tl.X) + Math.Abs(br.Y - tl.Y) + Math.Abs(lf.X - tl.X) + Math.Abs(lf.Y - tl.Y) + len;
+    var far = nb.Width + nb.Height + Math.Abs(lf.X - nb.X) + Math.Abs(lf.Y - nb.Y) + len;
     var lq = new Point(lf.X + dx / len * far, lf.Y + dy / len * far);
     var best = -1.0;
     if (port is Shape shape && shape.Geometry != null) {
       // the geometry as the shape draws it: its bounds fill the shape inside half the stroke
       var gb = shape.Geometry.Bounds;
-      var nb = shape.NaturalBounds;
       double sw = shape.StrokeWidth, h = sw / 2;
       double sx = gb.Width > 0 ? (nb.Width - sw) / gb.Width : 1, sy = gb.Height > 0 ? (nb.Height - sw) / gb.Height : 1;
       foreach (var fig in shape.Geometry.FlattenedSegments) {
@@ -926,8 +913,8 @@ public class Link : Part {
       }
     }
     if (best < 0) {
-      best = Math.Max(Math.Max(Cross(lf, lq, tl.X, tl.Y, br.X, tl.Y), Cross(lf, lq, br.X, tl.Y, br.X, br.Y)),
-                      Math.Max(Cross(lf, lq, br.X, br.Y, tl.X, br.Y), Cross(lf, lq, tl.X, br.Y, tl.X, tl.Y)));
+      best = Math.Max(Math.Max(Cross(lf, lq, nb.Left, nb.Top, nb.Right, nb.Top), Cross(lf, lq, nb.Right, nb.Top, nb.Right, nb.Bottom)),
+                      Math.Max(Cross(lf, lq, nb.Right, nb.Bottom, nb.Left, nb.Bottom), Cross(lf, lq, nb.Left, nb.Bottom, nb.Left, nb.Top)));
     }
     if (best < 0) return focus;
     return port.GetDocumentPoint(new Point(lf.X + (lq.X - lf.X) * best, lf.Y + (lq.Y - lf.Y) * best));
@@ -1122,7 +1109,8 @@ public class Link : Part {
       case SegmentOrientation.Plus90Upright: a = Upright(angle + 90); break;
       case SegmentOrientation.Minus90Upright: a = Upright(angle - 90); break;
       case SegmentOrientation.Upright45:
-        a = Upright(angle);
+        // Upright gives -90 to 90; normalized, steep angles fall between 45 and 315
+        a = Norm(Upright(angle));
         // steeper than 45 degrees stays level
         if (a > 45 && a < 315) a = 0;
         break;
@@ -1161,8 +1149,8 @@ public class Link : Part {
   }
 
   private void PositionLabelNodes() {
+    if (_Points.Count < 2) return;
     foreach (var node in LabelNodes) {
-      if (_Points.Count < 2) return;
       node.Location = PanelLayoutLink.PointOnRoute(_Points, node.SegmentIndex, node.SegmentFraction, out _);
     }
   }

@@ -84,6 +84,21 @@ public class LinkTests {
   }
 
   [Fact]
+  public void RotatedPortChoosesItsSideByItsOwnProportions() {
+    // a 40x20 port turned upright: toward 135 degrees in the document is 45 in the port's own
+    // frame, past its 26.6 degree corner, so the route leaves by its long (bottom) side, now on the left
+    var a = new Node();
+    a.Add(new Shape("Rectangle") { DesiredSize = new Size(40, 20), StrokeWidth = 0, Angle = 90, PortId = "" });
+    a.Position = new Point(0, 0);
+    a.Measure(double.PositiveInfinity, double.PositiveInfinity, 0, 0);
+    a.Arrange();
+    var link = MakeLink(a, MakeNode(-110, 110), l => l.Routing = LinkRouting.Orthogonal);
+    var p = link.Points;
+    Assert.True(p[1].X < p[0].X);
+    Near(p[0].Y, p[1].Y);
+  }
+
+  [Fact]
   public void RouteLeavesAtTheFromSpot() {
     var link = MakeLink(MakeNode(0, 0), MakeNode(100, 60), l => l.FromSpot = Spot.Bottom);
     var p = link.Points;
@@ -116,6 +131,13 @@ public class LinkTests {
   }
 
   [Fact]
+  public void Upright45KeepsLabelsOfSteepSegmentsLevel() {
+    // 120 degrees turns upright to -60, which is steep whichever way it leans
+    Assert.Equal(0, Link.ComputeAngle(SegmentOrientation.Upright45, 120));
+    Assert.Equal(330, Link.ComputeAngle(SegmentOrientation.Upright45, 150));
+  }
+
+  [Fact]
   public void LinksOnASideSpotAreSpreadEvenly() {
     var a = MakeNode(0, 0);
     var up = MakeLink(a, MakeNode(100, -60), l => l.FromSpot = Spot.RightSide);
@@ -127,6 +149,19 @@ public class LinkTests {
     Near(20 / 3.0, up.GetPoint(0).Y);
     Near(40, down.GetPoint(0).X);
     Near(40 / 3.0, down.GetPoint(0).Y);
+  }
+
+  [Fact]
+  public void ChangingTheCurveToJumpOverRedrawsTheSameRoute() {
+    var layer = new Layer();
+    var under = MakeLink(MakeNode(80, -100), MakeNode(80, 100));
+    var over = MakeLink(MakeNode(0, 0), MakeNode(200, 0));
+    layer.InternalAdd(-1, under, false);
+    layer.InternalAdd(-1, over, false);
+    over.Curve = LinkCurve.JumpOver;
+    over.Measure(double.PositiveInfinity, double.PositiveInfinity, 0, 0);
+    // the straight route is unchanged, but the path now jumps over the link before it in the layer
+    Assert.Contains(over.Path.Geometry.Figures[0].Segments, s => s.Type == SegmentType.Bezier);
   }
 
   [Fact]
