@@ -19,6 +19,8 @@ public class Shape : GraphObject, IGraduatedObject {
   private Brush? _Fill = "black";
   private Brush? _Stroke = "black";
   private double _StrokeWidth = 1;
+  private LineCap _StrokeCap = LineCap.Butt;
+  private LineJoin _StrokeJoin = LineJoin.Miter;
   private float[]? _StrokeDashArray = null;
   private float _StrokeDashOffset = 0;
   private GeometryStretch _GeometryStretch = GeometryStretch.Default;
@@ -119,6 +121,36 @@ public class Shape : GraphObject, IGraduatedObject {
         _StrokeWidth = value;
         InvalidateMeasure();
         RaiseChanged("StrokeWidth", old, value);
+      }
+    }
+  }
+
+  /// <summary>
+  /// Gets or sets how open ends of the outline are drawn. The default is Butt.
+  /// </summary>
+  public LineCap StrokeCap {
+    get { return _StrokeCap; }
+    set {
+      var old = _StrokeCap;
+      if (old != value) {
+        _StrokeCap = value;
+        InvalidateDraw();
+        RaiseChanged("StrokeCap", old, value);
+      }
+    }
+  }
+
+  /// <summary>
+  /// Gets or sets how corners of the outline are drawn. The default is Miter.
+  /// </summary>
+  public LineJoin StrokeJoin {
+    get { return _StrokeJoin; }
+    set {
+      var old = _StrokeJoin;
+      if (old != value) {
+        _StrokeJoin = value;
+        InvalidateDraw();
+        RaiseChanged("StrokeJoin", old, value);
       }
     }
   }
@@ -444,6 +476,8 @@ public class Shape : GraphObject, IGraduatedObject {
     if (_Stroke != null && sw > 0) {
       SetBrush(context, _Stroke, false, b, ab);
       context.LineWidth = sw;
+      context.LineCap = _StrokeCap;
+      context.LineJoin = _StrokeJoin;
       var dashed = _StrokeDashArray != null && _StrokeDashArray.Length > 0;
       if (dashed) context.EnableDash(_StrokeDashArray, _StrokeDashOffset, (float)sw);
       context.BeginPath();
