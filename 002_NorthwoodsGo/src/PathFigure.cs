@@ -337,12 +337,14 @@ namespace Northwoods.Go {
             Trace.Error("Unknown Segment type: " + seg.Type.ToString());
             break;
         }
-        // A closed segment adds a line back to the subpath start. The line is skipped when the
-        // current point is already there.
+        // A closed segment adds a line back to the subpath start, where the current point then is.
+        // The line is skipped when the current point is already there.
         if (seg.IsClosed) {
           if (lastx != startx || lasty != starty) {
             if (Geo.LineContainsPoint(lastx, lasty, startx, starty, strokeWidth, px, py)) return true;
           }
+          lastx = startx;
+          lasty = starty;
         }
       }
       return false;
