@@ -65,6 +65,10 @@ public class ShapeTests {
     Assert.True(s.ContainsLocalPoint(new Point(50, 4.5)));
     Assert.False(s.ContainsLocalPoint(new Point(50, 6)));
     Assert.False(s.ContainsLocalPoint(new Point(106, 2)));
+    // after a close, the next line starts again at the figure's start
+    var closed = new Shape { GeometryString = "M0 0 L100 0 L100 100 Z L0 100", StrokeWidth = 4, Fill = null };
+    closed.Measure(double.PositiveInfinity, double.PositiveInfinity);
+    Assert.True(closed.ContainsLocalPoint(new Point(2, 60)));
   }
 
   [Fact]
