@@ -204,8 +204,9 @@ public class ResizingTool : Tool {
     var s = _HandleSpot;
     // distances in document units from the fixed point; a middle handle keeps the other dimension
     var orig = _OriginalDesiredSize;
-    var w = s.X != 0.5 ? Math.Abs(p.X - _FixedPoint.X) / scale : double.IsNaN(orig.Width) ? nb.Width : orig.Width;
-    var h = s.Y != 0.5 ? Math.Abs(p.Y - _FixedPoint.Y) / scale : double.IsNaN(orig.Height) ? nb.Height : orig.Height;
+    var sw = elt is Shape shape ? shape.StrokeWidth : 0;  // a shape's stroke lies outside its DesiredSize
+    var w = s.X != 0.5 ? Math.Abs(p.X - _FixedPoint.X) / scale - sw : double.IsNaN(orig.Width) ? nb.Width - sw : orig.Width;
+    var h = s.Y != 0.5 ? Math.Abs(p.Y - _FixedPoint.Y) / scale - sw : double.IsNaN(orig.Height) ? nb.Height - sw : orig.Height;
     var cell = CellSize;
     if (cell.Width > 0 && s.X != 0.5) w = Math.Max(cell.Width, Math.Round(w / cell.Width) * cell.Width);
     if (cell.Height > 0 && s.Y != 0.5) h = Math.Max(cell.Height, Math.Round(h / cell.Height) * cell.Height);
