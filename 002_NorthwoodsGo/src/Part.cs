@@ -889,7 +889,7 @@ public class Part : Panel {
       Arrange(p0.X, p0.Y, w, h);
       var loc = LocationElement.GetDocumentPoint(_EffectiveLocationSpot());
       _LocationOffset = new Point(loc.X - p0.X, loc.Y - p0.Y);
-      if (_Location.IsReal()) pos = new Point(p0.X + _Location.X - loc.X, p0.Y + _Location.Y - loc.Y);
+      if (_Location.IsReal()) pos = new Point(p0.X + (_Location.X - loc.X), p0.Y + (_Location.Y - loc.Y));
     }
     var ab = ActualBounds;
     if (pos != Position || InvalidArrange || !ab.Width.Equals(w) || !ab.Height.Equals(h)) Arrange(pos.X, pos.Y, w, h);

@@ -43,6 +43,21 @@ public class PartTests {
   }
 
   [Fact]
+  public void ArrangingAgainLeavesThePartWhereItIs() {
+    var n = new Node { LocationSpot = Spot.Center };
+    n.Add(Box(31.522847498, 37.655659998));
+    n.Location = new Point(59.5, 30);
+    n.EnsureBounds();
+    var b = n.ActualBounds;
+    // with nothing changed, no rounding of location to position and back may move the part
+    for (int i = 0; i < 2; i++) {
+      n.InvalidateArrange();
+      n.EnsureBounds();
+      Assert.Equal(b, n.ActualBounds);
+    }
+  }
+
+  [Fact]
   public void ElementsBoundToThePartFollowItsState() {
     var mark = Box(5, 5);
     mark.Bind(new Northwoods.Go.Models.Binding("Visible", "IsSelected").OfElement());
