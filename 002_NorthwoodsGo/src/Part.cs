@@ -306,9 +306,10 @@ public class Part : Panel {
       var pos = Position;
       if (!_InvalidPosition && pos.IsReal() && _LocationOffset.IsReal() && value.IsReal()) {
         Position = new Point(value.X - _LocationOffset.X, value.Y - _LocationOffset.Y);
-      } else {
-        InvalidPosition = true;
       }
+      // the next arrangement places the part by this location, at the size it has then,
+      // even if a position is set (as undo and redo do) before it
+      InvalidPosition = true;
       RaiseChanged("Location", old, value);
     }
   }

@@ -58,6 +58,28 @@ public class PartTests {
   }
 
   [Fact]
+  public void UndoingAResizePutsThePartBackAtItsLocation() {
+    var box = Box(60, 40);
+    var n = new Node { LocationSpot = Spot.Center };
+    n.Add(box);
+    n.Location = new Point(0, 0);
+    n.EnsureBounds();
+    // a resize by the bottom-right corner: the part grows about its location, then moves to keep its top-left corner
+    box.DesiredSize = new Size(90, 60);
+    n.EnsureBounds();
+    var grown = n.Position;
+    n.Location = new Point(15, 10);
+    n.EnsureBounds();
+    // undo replays the recorded changes backwards: the location, the position it had before, the size
+    n.Location = new Point(0, 0);
+    n.Position = grown;
+    box.DesiredSize = new Size(60, 40);
+    n.EnsureBounds();
+    Assert.Equal(new Point(0, 0), n.Location);
+    Assert.Equal(new Rect(-30, -20, 60, 40), n.ActualBounds);
+  }
+
+  [Fact]
   public void ElementsBoundToThePartFollowItsState() {
     var mark = Box(5, 5);
     mark.Bind(new Northwoods.Go.Models.Binding("Visible", "IsSelected").OfElement());
