@@ -409,11 +409,11 @@ public class Layer {
   }
 
   /// <summary>
-  /// Whether a point is on an element itself: on its real shape, and for a panel only where it has a background
-  /// (the point is tested on the elements of a panel before the panel).
+  /// Whether a point is on an element itself: on its real shape, and for a panel or a placeholder only where it has
+  /// a background (the point is tested on the elements of a panel before the panel).
   /// </summary>
   private static bool _Hit(GraphObject obj, Point p) {
-    if (obj is Panel && obj.Background == null) return false;
+    if ((obj is Panel || obj is Placeholder) && obj.Background == null) return false;
     return obj.ContainsPoint(p);
   }
 

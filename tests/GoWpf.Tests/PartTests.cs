@@ -166,6 +166,19 @@ public class PartTests {
   }
 
   [Fact]
+  public void SelectionAdornmentLetsClicksThroughItsPlaceholder() {
+    // made as the diagram's default selection adornment: a stroked box around a Placeholder, in front of the node
+    var layer = new Layer();
+    var n = NodeAt(0, 0, 40, 40);
+    var ad = new Adornment(PanelLayoutAuto.Instance) { AdornedElement = n };
+    ad.Add(new Shape { Fill = null, Stroke = "dodgerblue", StrokeWidth = 3 }, new Placeholder { Margin = new Margin(1.5) });
+    ad.EnsureBounds();
+    layer.InternalAdd(99999999, n, false);
+    layer.InternalAdd(99999999, ad, false);
+    Assert.Same(n, layer.FindElementAt<Part>(new Point(20, 20), o => o.Part));
+  }
+
+  [Fact]
   public void AdornmentsMadeByAToolKeepTheirOwnCategories() {
     var link = new Part();
     var from = new Adornment { AdornedElement = link };
