@@ -466,7 +466,7 @@ public class Shape : GraphObject, IGraduatedObject {
     GetOffset(g, out var ox, out var oy);
     var b = NaturalBounds;
     var ab = ActualBounds;
-    if (_Fill != null && (g.Type == GeometryType.Path ? g.Figures.Exists(f => f.IsFilled) : g.Type != GeometryType.Line)) {
+    if (_Fill?.Paint != null && (g.Type == GeometryType.Path ? g.Figures.Exists(f => f.IsFilled) : g.Type != GeometryType.Line)) {
       SetBrush(context, _Fill, true, b, ab);
       context.BeginPath();
       AddPath(context, g, ox, oy, true);
@@ -505,7 +505,7 @@ public class Shape : GraphObject, IGraduatedObject {
     GetOffset(g, out var ox, out var oy);
     var x = p.X - ox;
     var y = p.Y - oy;
-    if (_Fill != null && g.FillContainsPoint(x, y)) return true;
+    if (_Fill?.Paint != null && g.FillContainsPoint(x, y)) return true;
     if (_Stroke == null) return false;
     var fuzz = Math.Max(_StrokeWidth, 0) + 2;
     if (g.Type == GeometryType.Path) {

@@ -1,4 +1,5 @@
 using Northwoods.Go;
+using Northwoods.Go.Tools;
 using Xunit;
 
 namespace GoWpf.Tests;
@@ -54,6 +55,15 @@ public class ShapeTests {
     Assert.True(s.ContainsLocalPoint(new Point(20, 2)));
     Assert.False(s.ContainsLocalPoint(new Point(3, 3)));
     s.Fill = null;
+    Assert.False(s.ContainsLocalPoint(new Point(20, 20)));
+  }
+
+  [Fact]
+  public void DragSelectingBoxIsNotFilled() {
+    // its Fill is (string)null: a brush with no paint, which fills nothing
+    var s = (Shape)new DragSelectingTool().Box.FindElement("SHAPE");
+    s.DesiredSize = new Size(40, 40);
+    s.Measure(double.PositiveInfinity, double.PositiveInfinity);
     Assert.False(s.ContainsLocalPoint(new Point(20, 20)));
   }
 
