@@ -507,6 +507,7 @@ namespace Northwoods.Go {
       var h = b.Height;
       var stringheight = this.GetStringHeight(textInfo);
 
+      context.Font = this._Font;
       var align = context.TextAlign = this._TextAlign;
       var isRTL = diagram._IsRTL;
       // Default means the start of the reading direction and End means its end. In left-to-right
