@@ -248,6 +248,19 @@ public class Layer {
   }
 
   /// <summary>
+  /// Move <paramref name="back"/> just behind <paramref name="front"/> if both are in this layer at the same z-order
+  /// and <paramref name="back"/> is in front.
+  /// </summary>
+  internal void PutBehind(Part back, Part front) {
+    var i = _Parts.IndexOf(back);
+    var j = _Parts.IndexOf(front);
+    if (j < 0 || i < j || !back.ZOrder.Equals(front.ZOrder)) return;
+    _Parts.RemoveAt(i);
+    _Parts.Insert(j, back);
+    Diagram?.InvalidateDraw();
+  }
+
+  /// <summary>
   /// Tell every part of this layer that it is in this layer's Diagram.
   /// </summary>
   internal void NotifyParts() {

@@ -138,6 +138,8 @@ public class Part : Panel {
         value._ExternalLinksConnected = null;
         value._InvalidatePlaceholder();
       }
+      // a group is drawn, and hit, behind its members in their layer
+      for (Part m = this; m.ContainingGroup is Group cg; m = cg) m.Layer?.PutBehind(cg, m);
       if (this is Group grp && diagram != null) {
         if (value == null) diagram._TopLevelGroups.Add(grp);
         else diagram._TopLevelGroups.Remove(grp);

@@ -179,6 +179,18 @@ public class PartTests {
   }
 
   [Fact]
+  public void GroupGoesBehindTheNodesThatJoinIt() {
+    // as Ctrl+G does: the group is added after the nodes, which then join it
+    var layer = new Layer();
+    var a = NodeAt(0, 0, 40, 40);
+    var g = new Group();
+    layer.InternalAdd(99999999, a, false);
+    layer.InternalAdd(99999999, g, false);
+    a.ContainingGroup = g;
+    Assert.Equal(new Part[] { g, a }, layer.Parts);
+  }
+
+  [Fact]
   public void AdornmentsMadeByAToolKeepTheirOwnCategories() {
     var link = new Part();
     var from = new Adornment { AdornedElement = link };
