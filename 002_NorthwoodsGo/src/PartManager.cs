@@ -133,6 +133,8 @@ public class PartManager {
         }
         ldm.AddLinkData(ld);
         copy = diagram.FindLinkForData(ld);
+        // the copy keeps the route of its original, which is all a link with an end left out has
+        if (copy is Link cl) cl.Points = l.Points;
       } else if (Modeled(l) && model is ITreeModel tm) {
         // a tree link is the parent key of its child: it can only be copied with both of its nodes
         if (from == null || from == l.FromNode || to == null || to == l.ToNode) continue;
