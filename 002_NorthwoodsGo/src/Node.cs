@@ -171,7 +171,7 @@ public class Node : Part {
   internal void _AddLinkConnected(Link link) {
     if (link == null || _LinksConnected.Contains(link)) return;
     _LinksConnected.Add(link);
-    _LinksChanged();
+    _LinksChanged(link);
   }
 
   /// <summary>
@@ -179,12 +179,15 @@ public class Node : Part {
   /// </summary>
   internal void _RemoveLinkConnected(Link link) {
     if (!_LinksConnected.Remove(link)) return;
-    _LinksChanged();
+    _LinksChanged(link);
   }
 
-  private void _LinksChanged() {
+  private void _LinksChanged(Link link) {
     InvalidatePortInfo(null);
     UpdateTreeLeaf();
+    // the link's other end gains or loses a tree child as well
+    if (link.FromNode != this) link.FromNode?.UpdateTreeLeaf();
+    if (link.ToNode != this) link.ToNode?.UpdateTreeLeaf();
     var g = ContainingGroup;
     while (g != null) {
       g._ExternalLinksConnected = null;

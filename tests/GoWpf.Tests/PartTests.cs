@@ -60,6 +60,7 @@ public class PartTests {
     var b = new Node();
     var c = new Node();
     var ab = new Link { FromNode = a, ToNode = b };
+    Assert.False(a.IsTreeLeaf);  // its one child, whose link got its ToNode last
     var ac = new Link { FromNode = a, ToNode = c };
     Assert.Same(a, b.FindTreeParentNode());
     Assert.Same(ab, b.FindTreeParentLink());
