@@ -423,12 +423,16 @@ public class PartManager {
     if (data == null) return;
     if (p is Link l) {
       if (!(model is ILinkDataModel ldm) || !ldm.ContainsLinkData(data)) return;
-      l.FromNode = FindNodeForKey(ldm.GetNodeKeyForLinkData(data, true));
-      l.ToNode = FindNodeForKey(ldm.GetNodeKeyForLinkData(data, false));
+      // the ends are read first and the port ids set before the nodes: setting an end writes the
+      // link's port id and node key into its data
+      var from = FindNodeForKey(ldm.GetNodeKeyForLinkData(data, true));
+      var to = FindNodeForKey(ldm.GetNodeKeyForLinkData(data, false));
       if (model is ILinkPortsModel pm) {
         l.FromPortId = pm.GetPortIdForLinkData(data, true)?.ToString() ?? "";
         l.ToPortId = pm.GetPortIdForLinkData(data, false)?.ToString() ?? "";
       }
+      l.FromNode = from;
+      l.ToNode = to;
       if (model is ILinkLabelsModel lm) {
         var labels = new HashSet<Node>();
         var keys = lm.GetLabelKeysForLinkData(data);
