@@ -364,6 +364,13 @@ public class PartManager {
         foreach (var q in AllParts()) Relate(q);
       } else if (p != null) {
         Relate(p);
+        // node data added (again) after link data that name its key: those links connect to its node
+        if (m == ModelChangeType.NodeDataSource && Diagram.Model is ILinkDataModel ldm) {
+          var key = Diagram.Model.GetKeyForNodeData(data);
+          foreach (var (ld, l) in _LinkParts.ToList()) {
+            if (ldm.ContainsLinkData(ld) && (Equals(ldm.GetNodeKeyForLinkData(ld, true), key) || Equals(ldm.GetNodeKeyForLinkData(ld, false), key))) Relate(l);
+          }
+        }
       }
     }
   }
