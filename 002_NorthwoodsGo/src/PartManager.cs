@@ -366,6 +366,13 @@ public class PartManager {
         foreach (var q in AllParts()) Relate(q);
       } else if (p != null) {
         Relate(p);
+        // node data added (again) after link data that name its key: those links connect to its node
+        if (m == ModelChangeType.NodeDataSource && Diagram.Model is ILinkDataModel ldm) {
+          var key = Diagram.Model.GetKeyForNodeData(data);
+          foreach (var (ld, l) in _LinkParts.ToList()) {
+            if (ldm.ContainsLinkData(ld) && (Equals(ldm.GetNodeKeyForLinkData(ld, true), key) || Equals(ldm.GetNodeKeyForLinkData(ld, false), key))) Relate(l);
+          }
+        }
       }
     }
   }
@@ -425,12 +432,16 @@ public class PartManager {
     if (data == null) return;
     if (p is Link l) {
       if (!(model is ILinkDataModel ldm) || !ldm.ContainsLinkData(data)) return;
-      l.FromNode = FindNodeForKey(ldm.GetNodeKeyForLinkData(data, true));
-      l.ToNode = FindNodeForKey(ldm.GetNodeKeyForLinkData(data, false));
+      // the ends are read first and the port ids set before the nodes: setting an end writes the
+      // link's port id and node key into its data
+      var from = FindNodeForKey(ldm.GetNodeKeyForLinkData(data, true));
+      var to = FindNodeForKey(ldm.GetNodeKeyForLinkData(data, false));
       if (model is ILinkPortsModel pm) {
         l.FromPortId = pm.GetPortIdForLinkData(data, true)?.ToString() ?? "";
         l.ToPortId = pm.GetPortIdForLinkData(data, false)?.ToString() ?? "";
       }
+      l.FromNode = from;
+      l.ToNode = to;
       if (model is ILinkLabelsModel lm) {
         var labels = new HashSet<Node>();
         var keys = lm.GetLabelKeysForLinkData(data);
