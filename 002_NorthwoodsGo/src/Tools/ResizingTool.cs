@@ -202,11 +202,11 @@ public class ResizingTool : Tool {
     var scale = elt.GetDocumentScale();
     var nb = elt.NaturalBounds;
     var s = _HandleSpot;
-    // distances in document units from the fixed point; a middle handle keeps the other dimension
+    // distances in document units from the fixed point, negative past it; a middle handle keeps the other dimension
     var orig = _OriginalDesiredSize;
     var sw = elt is Shape shape ? shape.StrokeWidth : 0;  // a shape's stroke lies outside its DesiredSize
-    var w = s.X != 0.5 ? Math.Abs(p.X - _FixedPoint.X) / scale - sw : double.IsNaN(orig.Width) ? nb.Width - sw : orig.Width;
-    var h = s.Y != 0.5 ? Math.Abs(p.Y - _FixedPoint.Y) / scale - sw : double.IsNaN(orig.Height) ? nb.Height - sw : orig.Height;
+    var w = s.X != 0.5 ? (s.X == 0 ? _FixedPoint.X - p.X : p.X - _FixedPoint.X) / scale - sw : double.IsNaN(orig.Width) ? nb.Width - sw : orig.Width;
+    var h = s.Y != 0.5 ? (s.Y == 0 ? _FixedPoint.Y - p.Y : p.Y - _FixedPoint.Y) / scale - sw : double.IsNaN(orig.Height) ? nb.Height - sw : orig.Height;
     var cell = CellSize;
     if (cell.Width > 0 && s.X != 0.5) w = Math.Max(cell.Width, Math.Round(w / cell.Width) * cell.Width);
     if (cell.Height > 0 && s.Y != 0.5) h = Math.Max(cell.Height, Math.Round(h / cell.Height) * cell.Height);
