@@ -85,14 +85,15 @@ public class ResizingTool : Tool {
       if (elt != null && part.ActualBounds.IsReal() && part.IsVisible() && elt.ActualBounds.IsReal() && elt.IsVisibleElement()) {
         var ad = part.FindAdornment(Name);
         if (ad == null || ad.AdornedElement != elt) ad = MakeAdornment(elt);
-        var scale = elt.GetDocumentScale();
-        var nb = elt.NaturalBounds;
         var hs = HandleArchetype.DesiredSize;
-        // each handle is centered on its spot of the element's bounds
+        // each handle is centered on its spot of the element as drawn, also when it is turned
+        var pts = Array.ConvertAll(_HandleSpots, elt.GetDocumentPoint);
+        var x0 = pts.Min(q => q.X);
+        var y0 = pts.Min(q => q.Y);
         for (var i = 0; i < _HandleSpots.Length && i < ad._Elements.Count; i++) {
-          ad._Elements[i].Position = new Point(_HandleSpots[i].X * nb.Width * scale, _HandleSpots[i].Y * nb.Height * scale);
+          ad._Elements[i].Position = new Point(pts[i].X - x0, pts[i].Y - y0);
         }
-        ad.Position = elt.GetDocumentPoint(Spot.TopLeft).Offset(-hs.Width / 2, -hs.Height / 2);
+        ad.Position = new Point(x0 - hs.Width / 2, y0 - hs.Height / 2);
         part.AddAdornment(Name, ad);
         return;
       }
@@ -199,14 +200,16 @@ public class ResizingTool : Tool {
     var elt = AdornedElement;
     if (elt == null) return;
     var part = elt.Part;
-    var scale = elt.GetDocumentScale();
     var nb = elt.NaturalBounds;
     var s = _HandleSpot;
-    // distances in document units from the fixed point, negative past it; a middle handle keeps the other dimension
+    // distances from the fixed point along the element's own axes, in its units, negative past it;
+    // a middle handle keeps the other dimension
+    var lp = elt.GetLocalPoint(p);
+    var lf = elt.GetLocalPoint(_FixedPoint);
     var orig = _OriginalDesiredSize;
     var sw = elt is Shape shape ? shape.StrokeWidth : 0;  // a shape's stroke lies outside its DesiredSize
-    var w = s.X != 0.5 ? (s.X == 0 ? _FixedPoint.X - p.X : p.X - _FixedPoint.X) / scale - sw : double.IsNaN(orig.Width) ? nb.Width - sw : orig.Width;
-    var h = s.Y != 0.5 ? (s.Y == 0 ? _FixedPoint.Y - p.Y : p.Y - _FixedPoint.Y) / scale - sw : double.IsNaN(orig.Height) ? nb.Height - sw : orig.Height;
+    var w = s.X != 0.5 ? (s.X == 0 ? lf.X - lp.X : lp.X - lf.X) - sw : double.IsNaN(orig.Width) ? nb.Width - sw : orig.Width;
+    var h = s.Y != 0.5 ? (s.Y == 0 ? lf.Y - lp.Y : lp.Y - lf.Y) - sw : double.IsNaN(orig.Height) ? nb.Height - sw : orig.Height;
     var cell = CellSize;
     if (cell.Width > 0 && s.X != 0.5) w = Math.Max(cell.Width, Math.Round(w / cell.Width) * cell.Width);
     if (cell.Height > 0 && s.Y != 0.5) h = Math.Max(cell.Height, Math.Round(h / cell.Height) * cell.Height);
