@@ -352,8 +352,8 @@ public class Panel : GraphObject {
   /// </summary>
   public int ColumnCount { get { return ColDefs.Count == 0 ? 0 : ColDefs.Keys.Max() + 1; } }
 
-  internal Dictionary<int, RowDefinition> RowDefs { get; set; } = new Dictionary<int, RowDefinition>();
-  internal Dictionary<int, ColumnDefinition> ColDefs { get; set; } = new Dictionary<int, ColumnDefinition>();
+  internal SortedDictionary<int, RowDefinition> RowDefs { get; set; } = new SortedDictionary<int, RowDefinition>();
+  internal SortedDictionary<int, ColumnDefinition> ColDefs { get; set; } = new SortedDictionary<int, ColumnDefinition>();
   // the visible elements of a Table panel by row and column, as its last Measure found them
   internal List<GraphObject>[,] InRowsCols { get; set; }
 
@@ -795,12 +795,12 @@ public class Panel : GraphObject {
     p.GraduatedIntervals = null;
     p.TemporaryTextBlock = null;
     p.LinkBounds = null;
-    p.RowDefs = new Dictionary<int, RowDefinition>();
+    p.RowDefs = new SortedDictionary<int, RowDefinition>();
     foreach (var kv in RowDefs) {
       var d = kv.Value;
       p.RowDefs[kv.Key] = new RowDefinition { Row = d.Row, Height = d.Height, MinHeight = d.MinHeight, MaxHeight = d.MaxHeight, Alignment = d.Alignment };
     }
-    p.ColDefs = new Dictionary<int, ColumnDefinition>();
+    p.ColDefs = new SortedDictionary<int, ColumnDefinition>();
     foreach (var kv in ColDefs) {
       var d = kv.Value;
       p.ColDefs[kv.Key] = new ColumnDefinition { Column = d.Column, Width = d.Width, MinWidth = d.MinWidth, MaxWidth = d.MaxWidth, Alignment = d.Alignment };

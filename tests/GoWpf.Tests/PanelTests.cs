@@ -62,6 +62,17 @@ public class PanelTests {
   }
 
   [Fact]
+  public void TableRowsGoByIndexWhateverOrderTheyWereDefinedIn() {
+    var a = Box(10, 10);
+    var b = Box(10, 20);
+    b.Row = 1;
+    var table = new Panel(PanelLayoutTable.Instance).Add(new RowDefinition { Row = 1 });
+    table.Add(a, b);
+    Layout(table);
+    Assert.Equal(new Rect(0, 10, 10, 20), b.ActualBounds);
+  }
+
+  [Fact]
   public void HorizontalStacksAndStretches() {
     var a = Box(30, 10);
     var b = Box(20, 40);
