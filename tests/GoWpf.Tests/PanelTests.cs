@@ -73,6 +73,17 @@ public class PanelTests {
   }
 
   [Fact]
+  public void TableFixedRowHeightAndColumnWidthAreTheirSizes() {
+    var a = Box(10, 10);
+    var table = new Panel(PanelLayoutTable.Instance).Add(a);
+    table.GetRowDefinition(0).Height = 40;
+    table.GetColumnDefinition(0).Width = 60;
+    Layout(table);
+    Assert.Equal(new Rect(25, 15, 10, 10), a.ActualBounds);
+    Assert.Equal(new Rect(0, 0, 60, 40), table.NaturalBounds);
+  }
+
+  [Fact]
   public void HorizontalStacksAndStretches() {
     var a = Box(30, 10);
     var b = Box(20, 40);

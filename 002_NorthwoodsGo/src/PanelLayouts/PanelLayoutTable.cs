@@ -977,6 +977,7 @@ namespace Northwoods.Go.PanelLayouts
 			foreach (var cold in panel.ColDefs)
 			{
 				var c = cold.Value;
+				if (Util.IsFinite(c.Width)) c.ActualWidth = c.Width;
 				if (!Util.IsFinite(c.Width) && c.GetEffectiveSizing() != Sizing.None)
 				{
 					c.ActualWidth = c.ActualWidth * scaleX;
@@ -1033,6 +1034,7 @@ namespace Northwoods.Go.PanelLayouts
 			foreach (var row in panel.RowDefs)
 			{
 				var r = row.Value;
+				if (Util.IsFinite(r.Height)) r.ActualHeight = r.Height;
 				if (!Util.IsFinite(r.Height) && r.GetEffectiveSizing() != Sizing.None)
 				{
 					r.ActualHeight = r.ActualHeight * scaleY;
