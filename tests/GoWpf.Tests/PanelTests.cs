@@ -84,6 +84,14 @@ public class PanelTests {
   }
 
   [Fact]
+  public void AutoMainElementFillsTheDesiredSizeInsideThePadding() {
+    var main = new Shape("Rectangle");
+    var auto = new Panel(PanelLayoutAuto.Instance) { DesiredSize = new Size(14, 14), Padding = new Margin(1) }.Add(main, Box(2, 2));
+    Layout(auto);
+    Assert.Equal(new Rect(1, 1, 12, 12), main.ActualBounds);
+  }
+
+  [Fact]
   public void HorizontalStacksAndStretches() {
     var a = Box(30, 10);
     var b = Box(20, 40);

@@ -54,6 +54,11 @@ namespace Northwoods.Go.PanelLayouts {
             var availHeight = height;
             var marginW = margin.Right + margin.Left;
             var marginH = margin.Top + margin.Bottom;
+            // a DesiredSize fixes the room inside the padding, which the main element then fills
+            var ds = panel.DesiredSize;
+            var pad = panel.Padding;
+            if (!double.IsNaN(ds.Width)) width = Math.Max(ds.Width - pad.Left - pad.Right, 0);
+            if (!double.IsNaN(ds.Height)) height = Math.Max(ds.Height - pad.Top - pad.Bottom, 0);
 
             // we want to resize the main element, if there is one
             mainelt.Measure(width, height, minw, minh);
@@ -175,6 +180,8 @@ namespace Northwoods.Go.PanelLayouts {
                     if (Util.IsFinite(height)) newH = height;
                     break;
             }
+            if (!double.IsNaN(ds.Width)) newW = width;
+            if (!double.IsNaN(ds.Height)) newH = height;
 
             mainelt.InvalidateMeasureChildren();  // needed to get TextBlock to re-wrap
             // Second measure of the main element, now at the size that wraps the others. The union
