@@ -958,6 +958,14 @@ namespace Northwoods.Go
                     dia.PartManager.RememberItemListPanel(p, null);
                 });
             }
+            // Bindings to the model's shared data were skipped while the part was in no diagram.
+            if (Model?.SharedData != null)
+            {
+                part.WalkPanels(p =>
+                {
+                    if (p == part || p.Data != null) p.UpdateTargetBindings();
+                });
+            }
             if (part.InvalidArrange || part.InvalidPosition)
             {
                 InvalidatePart(part);
