@@ -352,6 +352,10 @@ public class PartManager {
       UpdateDataTargets(e.Object, e.PropertyName);
     } else if (m == ModelChangeType.None) {
       if (e.Change == ChangeType.Insert || e.Change == ChangeType.Remove) ItemListChanged(e);
+      // an undo or redo changes the item lists back without raising events: their panels follow once it is done
+      else if (e.Object is Transaction t && (e.PropertyName == "FinishedUndo" || e.PropertyName == "FinishedRedo")) {
+        foreach (var c in t.Changes) if (c.Model == e.Model && c.ModelChange == ModelChangeType.None && (c.Change == ChangeType.Insert || c.Change == ChangeType.Remove)) ItemListChanged(c);
+      }
     } else if ((m == ModelChangeType.NodeDataSource || m == ModelChangeType.LinkDataSource) && e.Change == ChangeType.Property) {
       RebuildParts();  // the whole source was replaced
     } else {
