@@ -117,7 +117,8 @@ public class Panel : GraphObject {
   /// binding panel is this one: data Bindings read <see cref="Data"/> (when there is data), model
   /// Bindings the model's shared data, element Bindings their source element. Nested panels
   /// with data of their own are left to themselves. A srcprop limits the update to Bindings of
-  /// that source property (and those of the whole data); elementsonly to the element Bindings.
+  /// that source property (and those of the whole data), after which all the element Bindings are
+  /// evaluated again; elementsonly limits it to the element Bindings.
   /// </summary>
   internal void UpdateTargetBindings(GraphObject root = null, string srcprop = "", bool elementsonly = false) {
     // values set by the bindings are not written back to the data by TwoWay bindings
@@ -125,6 +126,8 @@ public class Panel : GraphObject {
     _UpdatingTargets = true;
     try {
       UpdateTargetBindingsOf(root ?? this, srcprop, elementsonly);
+      // the data Bindings may have changed properties that element Bindings read
+      if (!elementsonly && srcprop != "") UpdateTargetBindingsOf(root ?? this, "", true);
     } finally {
       _UpdatingTargets = old;
     }
