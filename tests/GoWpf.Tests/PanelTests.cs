@@ -62,6 +62,36 @@ public class PanelTests {
   }
 
   [Fact]
+  public void TableRowsGoByIndexWhateverOrderTheyWereDefinedIn() {
+    var a = Box(10, 10);
+    var b = Box(10, 20);
+    b.Row = 1;
+    var table = new Panel(PanelLayoutTable.Instance).Add(new RowDefinition { Row = 1 });
+    table.Add(a, b);
+    Layout(table);
+    Assert.Equal(new Rect(0, 10, 10, 20), b.ActualBounds);
+  }
+
+  [Fact]
+  public void TableFixedRowHeightAndColumnWidthAreTheirSizes() {
+    var a = Box(10, 10);
+    var table = new Panel(PanelLayoutTable.Instance).Add(a);
+    table.GetRowDefinition(0).Height = 40;
+    table.GetColumnDefinition(0).Width = 60;
+    Layout(table);
+    Assert.Equal(new Rect(25, 15, 10, 10), a.ActualBounds);
+    Assert.Equal(new Rect(0, 0, 60, 40), table.NaturalBounds);
+  }
+
+  [Fact]
+  public void AutoMainElementFillsTheDesiredSizeInsideThePadding() {
+    var main = new Shape("Rectangle");
+    var auto = new Panel(PanelLayoutAuto.Instance) { DesiredSize = new Size(14, 14), Padding = new Margin(1) }.Add(main, Box(2, 2));
+    Layout(auto);
+    Assert.Equal(new Rect(1, 1, 12, 12), main.ActualBounds);
+  }
+
+  [Fact]
   public void HorizontalStacksAndStretches() {
     var a = Box(30, 10);
     var b = Box(20, 40);
