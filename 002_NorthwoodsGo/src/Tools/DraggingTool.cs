@@ -195,7 +195,7 @@ public class DraggingTool : Tool {
         MoveTo(e);
         if (diagram.DraggedLink != null) DragLinkEnds(diagram.DraggedLink, true);
         var parts = CopiedParts ?? DraggedParts;
-        DropOnto(diagram, e, parts.Keys);
+        if (CopiedParts != null || CurrentPart.CanMove()) DropOnto(diagram, e, parts.Keys);
         if (CopiedParts != null) {
           diagram.Select(CopiedParts.Keys);
           TransactionResult = "Copy";
