@@ -252,11 +252,12 @@ public class DraggingTool : Tool {
     else { link.FromNode = node; link.FromPortId = pid; }
   }
 
-  // The group under the mouse (or the group of the part there) that is not being dragged receives
-  // the dropped top-level parts that it accepts as members; a drop on the background calls the
-  // diagram's MouseDrop, and moves the parts out of their groups when it handles top-level parts.
+  // The group under the mouse (or the group of the part there) that is not being dragged, and is there
+  // other than by its placeholder following the dragged parts, receives the dropped top-level parts that
+  // it accepts as members; a drop on the background calls the diagram's MouseDrop, and moves the parts
+  // out of their groups when it handles top-level parts.
   private static void DropOnto(Diagram diagram, InputEvent e, ICollection<Part> parts) {
-    var target = diagram.FindElementAt(e.DocumentPoint, x => x.Part, x => x is Part p && !parts.Contains(p) && !p.Layer.IsTemporary) as Part;
+    var target = diagram.FindElementAt(e.DocumentPoint, x => x.Part, x => x is Part p && !parts.Contains(p) && !p.Layer.IsTemporary && !FollowsDragged(p, parts, e.DocumentPoint)) as Part;
     var group = target as Group ?? target?.ContainingGroup;
     var cmd = diagram.CommandHandler;
     if (group == null) {
@@ -269,6 +270,14 @@ public class DraggingTool : Tool {
       if (p is Link || (p.ContainingGroup != null && parts.Contains(p.ContainingGroup))) continue;
       if (p.ContainingGroup != group && cmd.IsValidMember(group, p)) p.ContainingGroup = group;
     }
+  }
+
+  // whether a group is at the point only because its placeholder covers its dragged members:
+  // the point is outside its other visible members with the placeholder's padding
+  private static bool FollowsDragged(Part p, ICollection<Part> parts, Point pt) {
+    if (p is not Group g || g.Placeholder == null || !g.MemberParts.Any(parts.Contains)) return false;
+    var others = g.MemberParts.Where(m => m.IsVisible() && !parts.Contains(m));
+    return !g.Diagram.ComputePartsBounds(others).Inflate(g.Placeholder.Padding).Contains(pt);
   }
 
   // while dragging between diagrams, follow the diagram that the mouse is over
