@@ -782,7 +782,7 @@ namespace Northwoods.Go
           }
           if (state.RemainsVisible)
           {
-            part.MadeVisible(false); // This is temporary
+            part.MadeVisible(); // This is temporary
           }
         }
       }

@@ -1046,10 +1046,9 @@ public class Part : Panel {
   }
 
   /// <summary>
-  /// Show or hide this part at the end of an animation that kept it visible.
+  /// Redraw this part at the end of an animation that kept it visible, leaving its own <see cref="GraphObject.Visible"/> as it is.
   /// </summary>
-  internal void MadeVisible(bool b) {
-    Visible = b;
+  internal void MadeVisible() {
     InvalidateContainingGroup();
     var diagram = Diagram;
     if (diagram != null) {
