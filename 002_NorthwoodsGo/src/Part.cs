@@ -753,7 +753,8 @@ public class Part : Panel {
 
   /// <summary>
   /// Whether this part is shown: it is <see cref="GraphObject.Visible"/> (or kept visible by a running animation),
-  /// its layer is visible, its containing groups are expanded and visible, and a label node's link is visible.
+  /// its layer is visible, its containing groups are expanded and visible, a label node's link is visible,
+  /// and a link's two ends are not members of the same collapsed group.
   /// </summary>
   public bool IsVisible() {
     if (!Visible) {
@@ -765,6 +766,12 @@ public class Part : Panel {
     var g = ContainingGroup;
     if (g != null && (!g.IsSubGraphExpanded || !g.IsVisible())) return false;
     if (this is Node n && n.LabeledLink != null && !n.LabeledLink.IsVisible()) return false;
+    // a link between two members hidden in the same collapsed group is hidden with them
+    if (this is Link l && l.ToNode != null) {
+      for (var c = l.FromNode?.ContainingGroup; c != null; c = c.ContainingGroup) {
+        if (!c.IsSubGraphExpanded && l.ToNode.IsMemberOf(c)) return false;
+      }
+    }
     return true;
   }
 

@@ -130,6 +130,18 @@ public class PartTests {
   }
 
   [Fact]
+  public void LinkBetweenMembersOfACollapsedGroupIsHidden() {
+    var g = new Group();
+    var x = new Node { ContainingGroup = g };
+    var z = new Node { ContainingGroup = g };
+    var xz = new Link { FromNode = x, ToNode = z };
+    var ez = new Link { FromNode = new Node(), ToNode = z };
+    g.IsSubGraphExpanded = false;
+    Assert.False(xz.IsVisible());
+    Assert.True(ez.IsVisible());
+  }
+
+  [Fact]
   public void UnnestedPartsLeaveOutMembersOfOtherParts() {
     var g = new Group();
     var n = new Node { ContainingGroup = g };
