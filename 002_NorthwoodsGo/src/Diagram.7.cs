@@ -1414,7 +1414,8 @@ public partial class Diagram : IDiagram, IHasContextMenu, IHasToolTip {
     {
       // Every group layout is invalidated, innermost first, then the diagram Layout. With
       // unconditional set, IsValidLayout is forced false instead of going through
-      // InvalidateLayout.
+      // InvalidateLayout, and the diagram is told that layouts are invalid.
+      if (unconditional) this._AnyLayoutInvalid = true;
       foreach (var i in this._TopLevelGroups)
       {
         this.InvalidateGroupLayouts(i, unconditional);
