@@ -756,7 +756,8 @@ public class Part : Panel {
 
   /// <summary>
   /// Whether this part is shown: it is <see cref="GraphObject.Visible"/> (or kept visible by a running animation),
-  /// its layer is visible, its containing groups are expanded and visible, and a label node's link is visible.
+  /// its layer is visible, its containing groups are expanded and visible, a label node's link is visible,
+  /// and a link's two ends are not members of the same collapsed group.
   /// </summary>
   public bool IsVisible() {
     if (!Visible) {
@@ -768,6 +769,12 @@ public class Part : Panel {
     var g = ContainingGroup;
     if (g != null && (!g.IsSubGraphExpanded || !g.IsVisible())) return false;
     if (this is Node n && n.LabeledLink != null && !n.LabeledLink.IsVisible()) return false;
+    // a link between two members hidden in the same collapsed group is hidden with them
+    if (this is Link l && l.ToNode != null) {
+      for (var c = l.FromNode?.ContainingGroup; c != null; c = c.ContainingGroup) {
+        if (!c.IsSubGraphExpanded && l.ToNode.IsMemberOf(c)) return false;
+      }
+    }
     return true;
   }
 
@@ -1049,10 +1056,9 @@ public class Part : Panel {
   }
 
   /// <summary>
-  /// Show or hide this part at the end of an animation that kept it visible.
+  /// Redraw this part at the end of an animation that kept it visible, leaving its own <see cref="GraphObject.Visible"/> as it is.
   /// </summary>
-  internal void MadeVisible(bool b) {
-    Visible = b;
+  internal void MadeVisible() {
     InvalidateContainingGroup();
     var diagram = Diagram;
     if (diagram != null) {
