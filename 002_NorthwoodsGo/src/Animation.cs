@@ -777,7 +777,6 @@ namespace Northwoods.Go
         {
           if (state.Cosmetic && final.TryGetValue("Location", out var s))
           {
-            part.EnsureBounds();  // arranged at its restored scale, so that the Location names its own place
             part.Location = (Point)s!;  // just in case canUndo got turned off for some reason
           }
           if (state.RemainsVisible)
