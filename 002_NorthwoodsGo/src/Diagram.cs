@@ -399,22 +399,8 @@ namespace Northwoods.Go
       Dispatcher dispatcher = control.Dispatcher;
       if(dispatcher == null || dispatcher.HasShutdownStarted) return Task.CompletedTask;
 
-      // While animating, the callback runs at once on the UI thread, or is queued at normal
-      // priority from another thread. Otherwise it waits for Render priority. The returned task is
-      // always already complete, so awaiting it never waits for the callback.
-      if (AnimationManager.IsAnimating)
-      {
-        if (dispatcher.CheckAccess())
-        {
-          callback?.Invoke();
-        }
-        else
-        {
-          _ = dispatcher.InvokeAsync(callback);
-        }
-        return Task.CompletedTask;
-      }
-
+      // Every frame, animating or not, is queued at Render priority. The returned task is always
+      // already complete, so awaiting it never waits for the callback.
       _ = dispatcher.InvokeAsync(callback, DispatcherPriority.Render);
       return Task.CompletedTask;
     }
