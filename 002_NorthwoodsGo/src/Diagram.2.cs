@@ -341,8 +341,9 @@ namespace Northwoods.Go {
       _DrawTainted = false;
       DrawForeign(ctx, padding, new(w,h), scale, position, parts, background, showTemporary, showGrid);
       _DrawTainted = true;
-      // One PDF page of w by h. EndPage must come before Close for the page to be written.
-      var document = SKDocument.CreatePdf(SkiaSharp.SKFileWStream.OpenStream(path));
+      // One PDF page of w by h. EndPage must come before Close for the page to be written. The
+      // document owns the file stream; disposing it on return closes both and completes the file.
+      using var document = SKDocument.CreatePdf(path);
       var canvas = document.BeginPage(w,h);
       canvas.Clear(ctx._BackColor);
       canvas.DrawPicture(ctx._Picture);
