@@ -677,6 +677,7 @@ namespace Northwoods.Go.Wpf {
         Key.Down => "ARROWDOWN",
         Key.Left => "ARROWLEFT",
         Key.Right => "ARROWRIGHT",
+        Key.PageUp => "PAGEUP",
         Key.PageDown => "PAGEDOWN",
         Key.Space => " ",
         Key.Subtract or Key.OemMinus => "-",
