@@ -73,8 +73,8 @@ public static class Templates {
       new LinkData { From = "Beta", To = "Delta" },
       new LinkData { From = "Gamma", To = "Delta" }
     });
-    model.UndoManager.IsEnabled = true;
     diagram.Model = model;
+    diagram.UndoManager.IsEnabled = true;
   }
 
   /// <summary>
