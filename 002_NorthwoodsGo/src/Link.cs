@@ -188,6 +188,12 @@ public class Link : Part {
     else node._RemoveLinkConnected(this);
   }
 
+  // the link joins or leaves its nodes' LinksConnected as it joins or leaves a Diagram
+  internal void ConnectEnds(bool add) {
+    if (_FromNode != null) ConnectNode(_FromNode, add);
+    if (_ToNode != null) ConnectNode(_ToNode, add);
+  }
+
   // after an end changed: update the model data, the bundle and the route
   private void Reconnected(bool from) {
     UpdateModel(from);

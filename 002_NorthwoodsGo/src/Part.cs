@@ -1073,6 +1073,8 @@ public class Part : Panel {
   /// </summary>
   internal void NotifyDiagram(bool added, Diagram diagram) {
     if (diagram == null) return;
+    // a link is among its nodes' connected links only while it is in the diagram
+    (this as Link)?.ConnectEnds(added);
     if (added) {
       if (this is Group g) {
         if (ContainingGroup == null) diagram._TopLevelGroups.Add(g);

@@ -392,6 +392,12 @@ public class PartManager {
     Part p = link ? FindLinkForData(data, model) : (_NodeParts.TryGetValue(data, out var np) ? np : null);
     if (!(link ? model is ILinkDataModel ldm && ldm.ContainsLinkData(data) : model.ContainsNodeData(data))) {
       if (p != null) diagram.Remove(p);
+      // a tree link has its child's data: it goes with its child, and the removed node's children lose theirs
+      if (!link && model is ITreeModel tm) {
+        if (FindLinkForData(data, model) is Link tl) diagram.DoRemove(tl, false);
+        var key = model.GetKeyForNodeData(data);
+        foreach (var c in _NodeParts.Values.ToList()) if (Equals(tm.GetParentKeyForNodeData(c.Data), key)) Relate(c);
+      }
       return null;
     }
     var cat = (link ? (model as ILinkModel)?.GetLinkCategoryForData(data) : model.GetCategoryForNodeData(data)) ?? "";
