@@ -214,7 +214,7 @@ public class DraggingTool : Tool {
   private void MoveTo(InputEvent e) {
     var diagram = Diagram;
     var offset = e.DocumentPoint.Subtract(_StartPoint);
-    var copying = e.Control && diagram.AllowCopy && diagram.AllowInsert && !diagram.IsModelReadOnly;
+    var copying = e.Control && diagram.AllowCopy && diagram.AllowInsert && !diagram.IsReadOnly && !diagram.IsModelReadOnly;
     if (copying && CopiedParts == null) {
       diagram.MoveParts2(DraggedParts, new Point(0, 0), DragOptions, true);
       CopiedParts = CopyInto(diagram, true);
