@@ -78,7 +78,8 @@ public class Group : Node {
       _InvalidatePlaceholder();
       _UpdateMemberAdornments(this);
       _ExternalLinksConnected = null;
-      foreach (var l in FindExternalLinksConnected()) l.InvalidateRoute();
+      // the links to the outside are routed again to their new ends: the animation does not put back their old routes
+      foreach (var l in FindExternalLinksConnected()) { l._SavedRoute = null; l.InvalidateRoute(); }
       InvalidatePortInfo(null);
       InvalidateLayout(value ? LayoutConditions.Added : LayoutConditions.Removed);
       if (diagram != null) {
