@@ -74,7 +74,8 @@ public class Layout {
     foreach (var p in coll) {
       if (p is not Node n || n.LabeledLink != null) continue;
       if (!n.IsVisible()) continue;
-      if (n.Location.IsReal()) placed.Add(n);
+      // a group that its own layout placed for want of a Location still needs one
+      if (n.Location.IsReal() && !(n is Group g && g.NeedsLocation)) placed.Add(n);
       else nodes.Add(n);
     }
     if (nodes.Count == 0) {
@@ -122,6 +123,7 @@ public class Layout {
         rowHeight = 0;
       }
       n.MoveTo(x, y);
+      if (n is Group mg) mg.NeedsLocation = false;
       x += w + _Spacing;
       rowHeight = Math.Max(rowHeight, h);
     }

@@ -203,6 +203,20 @@ public class PartTests {
   }
 
   [Fact]
+  public void LayoutPlacesAGroupThatStillNeedsALocation() {
+    var placed = NodeAt(0, 0, 20, 20);
+    var g = new Group(PanelLayoutAuto.Instance);
+    g.Add(new Placeholder());
+    var m = NodeAt(0, 0, 20, 20);
+    m.ContainingGroup = g;
+    g.EnsureBounds();
+    g.NeedsLocation = true;
+    new Northwoods.Go.Layouts.Layout().DoLayout(new Part[] { placed, g });
+    Assert.Equal(new Point(0, 30), g.Location);
+    Assert.False(g.NeedsLocation);
+  }
+
+  [Fact]
   public void LayerFindsTheFrontmostPartAtAPoint() {
     var layer = new Layer();
     var back = NodeAt(0, 0, 50, 50);
