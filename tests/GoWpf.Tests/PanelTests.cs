@@ -84,6 +84,23 @@ public class PanelTests {
   }
 
   [Fact]
+  public void TableSpansFitInFixedColumnsAndRows() {
+    var a = Box(40, 30);
+    a.Row = 1;
+    a.Column = 1;
+    var wide = Box(100, 10);
+    wide.ColumnSpan = 2;
+    var tall = Box(10, 70);
+    tall.RowSpan = 2;
+    var table = new Panel(PanelLayoutTable.Instance).Add(a, wide, tall);
+    table.GetColumnDefinition(0).Width = 80;
+    table.GetRowDefinition(0).Height = 50;
+    Layout(table);
+    Assert.Equal(40, table.GetColumnDefinition(1).ActualWidth);
+    Assert.Equal(30, table.GetRowDefinition(1).ActualHeight);
+  }
+
+  [Fact]
   public void AutoMainElementFillsTheDesiredSizeInsideThePadding() {
     var main = new Shape("Rectangle");
     var auto = new Panel(PanelLayoutAuto.Instance) { DesiredSize = new Size(14, 14), Padding = new Margin(1) }.Add(main, Box(2, 2));

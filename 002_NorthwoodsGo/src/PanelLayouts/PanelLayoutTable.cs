@@ -811,7 +811,8 @@ namespace Northwoods.Go.PanelLayouts
 						rowNumber = geElem.Row + ri;
 
 						var rowDef = panel.GetRowDefinition(geElem.Row + ri);
-						num += rowDef.TotalHeight; // add up the spanned rows height
+						// add up the spanned rows height; a fixed Height becomes the row's ActualHeight only later
+						num += Util.IsFinite(rowDef.Height) ? rowDef.Height + rowDef.ComputeEffectiveSpacing() : rowDef.TotalHeight;
 					}
 
 					var rdef2 = panel.GetRowDefinition(rowNumber);
@@ -874,7 +875,7 @@ namespace Northwoods.Go.PanelLayouts
 						colNumber = geElem.Column + ri;
 
 						var colDef = panel.GetColumnDefinition(geElem.Column + ri);
-						num += colDef.TotalWidth;
+						num += Util.IsFinite(colDef.Width) ? colDef.Width + colDef.ComputeEffectiveSpacing() : colDef.TotalWidth;
 					}
 
 					var cdef1 = panel.GetColumnDefinition(colNumber);
