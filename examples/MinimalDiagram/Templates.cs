@@ -28,7 +28,8 @@ public static class Templates {
   /// <summary>
   /// A node: a rounded rectangle filled with the data's Color, holding the data's Text, which the
   /// user can edit (the binding is two-way, so the edited text goes back into the data). The shape is
-  /// the node's port: a drag that starts on its border draws a new link; one that starts on the text moves the node.
+  /// the node's port: a drag that starts anywhere on the shape outside the text draws a new link; one that starts
+  /// on the text moves the node.
   /// </summary>
   public static Node MakeNodeTemplate() {
     var node = new Node { Type = PanelLayoutAuto.Instance, LocationSpot = Spot.Center };
