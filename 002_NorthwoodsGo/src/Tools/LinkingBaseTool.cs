@@ -22,6 +22,21 @@ public class LinkingBaseTool : Tool {
     TemporaryLink = link;
   }
 
+  /// <summary>
+  /// Remove the temporary link and nodes, release the mouse and stop the transaction.
+  /// </summary>
+  public override void DoDeactivate() {
+    // Marked inactive first, so mouse handling stops before the temporary parts are removed.
+    IsActive = false;
+    var diagram = Diagram;
+    diagram.Remove(TemporaryLink);
+    diagram.Remove(TemporaryFromNode);
+    diagram.Remove(TemporaryToNode);
+    diagram.IsMouseCaptured = false;
+    diagram.CurrentCursor = "";
+    StopTransaction();
+  }
+
   private static Node MakeTemporaryNode(GraphObject port) {
     var node = new Node { LayerName = "Tool", Selectable = false, LocationSpot = Spot.Center };
     node.Add(port);

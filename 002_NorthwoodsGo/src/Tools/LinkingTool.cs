@@ -76,20 +76,6 @@ public class LinkingTool : LinkingBaseTool {
   }
 
   /// <summary>
-  /// Remove the temporary link and nodes, release the mouse and stop the transaction.
-  /// </summary>
-  public override void DoDeactivate() {
-    IsActive = false;
-    var diagram = Diagram;
-    diagram.Remove(TemporaryLink);
-    diagram.Remove(TemporaryFromNode);
-    diagram.Remove(TemporaryToNode);
-    diagram.IsMouseCaptured = false;
-    diagram.CurrentCursor = "";
-    StopTransaction();
-  }
-
-  /// <summary>
   /// On mouse-up over a valid target port, insert the new link, select it and raise <b>LinkDrawn</b>;
   /// then stop the tool.
   /// </summary>

@@ -305,22 +305,6 @@ public class RelinkingTool : LinkingBaseTool
     }
 
     /// <summary>
-    /// Remove the temporary link and nodes.
-    /// </summary>
-    public override void DoDeactivate()
-    {
-        // Marked inactive first, so mouse handling stops before the temporary parts are removed.
-        IsActive = false;
-        var diagram = Diagram;
-        diagram.Remove(TemporaryLink);
-        diagram.Remove(TemporaryFromNode);
-        diagram.Remove(TemporaryToNode);
-        diagram.IsMouseCaptured = false;
-        diagram.CurrentCursor = "";
-        StopTransaction();
-    }
-
-    /// <summary>
     /// After calling the inherited method, remove the reference to the GraphObject that serves as the "handle" for drawing the temporary link.
     /// </summary>
     [Undocumented]
