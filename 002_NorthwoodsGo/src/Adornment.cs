@@ -70,10 +70,10 @@ namespace Northwoods.Go
         {
             base.CloneProtected(c);
             var cc = (Adornment) c;
-            // A copy does not adorn anything. It must not keep the original's placeholder
-            // reference, because that placeholder belongs to the original's visual tree.
+            // A copy does not adorn anything. It tracks the placeholder copied into its own
+            // visual tree, not the original's, since the copied elements raised no Insert events.
             cc._AdornedElement = null;
-            cc._Placeholder = null;
+            cc._Placeholder = cc.FindInVisualTree((g) => g is Placeholder) as Placeholder;
         }
 
         /// <summary>
