@@ -186,7 +186,7 @@ namespace Northwoods.Go {
         if (scale != null) {
           var sc = (double)scale;
           if (sc.IsNaN())
-            scale = newscale;
+            scale = sc = newscale;
           // With both dimensions real, the image uses them as given. A NaN dimension is instead
           // derived from the content bounds times the scale.
           if (sz.IsReal()) {
