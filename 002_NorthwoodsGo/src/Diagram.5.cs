@@ -126,22 +126,20 @@ public partial class Diagram : IDiagram, IHasContextMenu, IHasToolTip
             Go.Point fp = new Go.Point(), tp = new Go.Point();
             if (from != null)
             {
-              fp = from.Location;
               DraggingInfo info;
               if (parts.TryGetValue(from, out info))
               {
                 // For an end node that is being moved, fp becomes its displacement since the drag
-                // began; otherwise it stays the node's location.
-                fp = fp.Subtract(info.Point);
+                // began; otherwise it stays zero.
+                fp = from.Location.Subtract(info.Point);
               }
             }
             if (to != null)
             {
-              tp = to.Location;
               DraggingInfo info;
               if (parts.TryGetValue(to, out info))
               {
-                tp = tp.Subtract(info.Point);
+                tp = to.Location.Subtract(info.Point);
               }
             }
             if (from != null && to != null)
