@@ -1521,13 +1521,23 @@ public partial class Diagram : IDiagram, IHasContextMenu, IHasToolTip {
         }
 
         // in case of exception, finding that invalid Layouts remain
-        if (this._AnyLayoutInvalid)
+        this._AnyLayoutInvalid = !lay.IsValidLayout;  // maybe some of the layouts still aren't valid
+        foreach (var i in this._TopLevelGroups)
         {
-          this._AnyLayoutInvalid = !lay.IsValidLayout;  // maybe some of the layouts still aren't valid
+          if (this.AnyGroupLayoutInvalid(i)) this._AnyLayoutInvalid = true;
         }
 
         this.IsUpdatingModel = isUpdatingModel;
       }
+    }
+    private bool AnyGroupLayoutInvalid(Group grp)
+    {
+      if (grp == null) return false;
+      foreach (var i in grp._NestedGroups)
+      {
+        if (this.AnyGroupLayoutInvalid(i)) return true;
+      }
+      return grp.Layout != null && !grp.Layout.IsValidLayout;
     }
     private void UpdateGroupLayouts(Group grp, bool checkRealtime, double tl)
     {
