@@ -449,6 +449,7 @@ namespace Northwoods.Go
                 if (_DrawsTemporaryLayers != value)
                 {
                     _DrawsTemporaryLayers = value;
+                    _ObservedContentInvalid = true;
                     Redraw();
                 }
             }
@@ -470,6 +471,7 @@ namespace Northwoods.Go
                 if (_DrawsGrid != value)
                 {
                     _DrawsGrid = value;
+                    _ObservedContentInvalid = true;
                     Redraw();
                 }
             }
