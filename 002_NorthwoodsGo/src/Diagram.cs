@@ -699,7 +699,7 @@ namespace Northwoods.Go
 
         if(right > vr)
         {
-          double gap = sv.Width - _CanvasWidth;
+          double gap = sv.ActualWidth - _CanvasWidth;
           var pos = new Point(-gap + sv.HorizontalOffset - _CanvasWidth / s + right, Position.Y);
           Position = pos;
         }
@@ -715,7 +715,7 @@ namespace Northwoods.Go
 
         if(bottom > vbot)
         {
-          double gap = sv.Height- _CanvasHeight;
+          double gap = sv.ActualHeight- _CanvasHeight;
           var pos = new Point(Position.X, -gap + sv.VerticalOffset - _CanvasHeight / s + bottom);
           Position = pos;
         }
