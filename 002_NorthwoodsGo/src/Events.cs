@@ -88,6 +88,7 @@ namespace Northwoods.Go {
             Timestamp = evt.Timestamp;
             TargetDiagram = evt.TargetDiagram;
             TargetElement = evt.TargetElement;
+            EventType = evt.EventType;
         }
 
         [Undocumented]
@@ -114,6 +115,7 @@ namespace Northwoods.Go {
             copy.Timestamp = Timestamp;
             copy.TargetDiagram = TargetDiagram;
             copy.TargetElement = TargetElement;
+            copy.EventType = EventType;
             return copy;
         }
 
