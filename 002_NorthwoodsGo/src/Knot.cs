@@ -97,9 +97,9 @@ namespace Northwoods.Go
               if (angle > 180 + corner) return 270;
               return 90;
           }
-          // This point is reached only by OffsetY values that no case above matched; the value
-          // holding all four sides is never rotated.
-          if (ortho && spot.OffsetY != (TopSide | LeftSide | RightSide | BottomSide))  // rotate by 15 degrees for orthogonal links
+          // This point is reached only by OffsetY values that no case above matched; only the value
+          // holding all four sides is rotated.
+          if (ortho && spot.OffsetY == (TopSide | LeftSide | RightSide | BottomSide))  // rotate by 15 degrees for orthogonal links
           {
             angle -= 15;
             if (angle < 0) angle += 360;
