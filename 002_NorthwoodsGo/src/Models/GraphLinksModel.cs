@@ -603,9 +603,9 @@ namespace Northwoods.Go.Models
       string prop = ((isfrom) ? _LinkFromKeyProperty : _LinkToKeyProperty);
       if (prop == "") return default(TNodeKey)!;  // this is null if this feature has been declared as unimplemented
       var info = ((isfrom) ? _LinkFromKeyPropertyInfo : _LinkToKeyPropertyInfo);
-      var val = (TNodeKey)(ModelHelper.SafePropertyValue(linkdata, prop, info, ErrorMode.Throw)!);
+      var val = ModelHelper.SafePropertyValue(linkdata, prop, info, ErrorMode.Throw);
       if (val == null) return default(TNodeKey)!;
-      return val;
+      return (TNodeKey)val;
     }
     object? ILinkDataModel.GetNodeKeyForLinkData(object? linkdata, bool isfrom) => this.GetNodeKeyForLinkData((TLinkData)linkdata!, isfrom);
     internal void SetNodeKeyForLinkData(TLinkData linkdata, TNodeKey key, bool isfrom)
@@ -818,7 +818,7 @@ namespace Northwoods.Go.Models
         // without node data is delayed again.
         foreach (TNodeKey nk in currkeys) ForgetDelayedReference(nk, linkdata!);
         ModelHelper.SafePropertySet(linkdata, prop, arr);
-        foreach (TNodeKey nk in arr) {
+        if (arr != null) foreach (TNodeKey nk in arr) {
           // new label node is unbound
           if (FindNodeDataForKey(nk) == null) {
             DelayReference(nk, linkdata);  // will need to update when the target is bound
@@ -1038,9 +1038,9 @@ namespace Northwoods.Go.Models
       if (linkdata == null) return default(TLinkKey)!;
       string keyprop = this._LinkKeyProperty;
       if (keyprop == "") return default(TLinkKey)!;  // this is null if this feature has been declared as unimplemented
-      var val = (TLinkKey)(ModelHelper.SafePropertyValue(linkdata, keyprop, this._LinkKeyPropertyInfo!, ErrorMode.Throw)!);
+      var val = ModelHelper.SafePropertyValue(linkdata, keyprop, this._LinkKeyPropertyInfo!, ErrorMode.Throw);
       if (val == null) return default(TLinkKey)!;
-      return val;
+      return (TLinkKey)val;
     }
     object? ILinkDataModel.GetKeyForLinkData(object? linkdata) => this.GetKeyForLinkData((TLinkData)linkdata!);
 
