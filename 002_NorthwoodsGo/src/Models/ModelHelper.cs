@@ -385,9 +385,9 @@ namespace Northwoods.Go.Models
 				if (x == null) x = SafePropertyValue(val!, "Id", ErrorMode.Off);
 				if (x == null) x = SafePropertyValue(val!, "ID", ErrorMode.Off);
 			}
-			// When none of these properties has a value, the result is the text "null", not the
-			// object's ToString.
-			if (x == null) return "null";
+			// When none of these properties has a value, the result is the object's own ToString,
+			// or the text "null" for a null value.
+			if (x == null) return val?.ToString() ?? "null";
 			return x.ToString()!;
 		}
   }
