@@ -175,9 +175,9 @@ namespace Northwoods.Go.Models
             // An empty NodeParentKeyProperty turns parent keys off: this returns the default key
             // and SetParentKeyForNodeData does nothing.
             if (propname == "") return default(TNodeKey);
-            var val = (TNodeKey)ModelHelper.SafePropertyValue(nodedata, propname);
+            var val = ModelHelper.SafePropertyValue(nodedata, propname);
             if (val == null) return default(TNodeKey);
-            return val;
+            return (TNodeKey)val;
         }
 
 
@@ -206,7 +206,7 @@ namespace Northwoods.Go.Models
                 ModelHelper.SafePropertySet(nodedata, propname, key);
                 return;
             }
-            var oldval = (TNodeKey)ModelHelper.SafePropertyValue(nodedata, propname);
+            var oldval = GetParentKeyForNodeData(nodedata);
             if (!EqualityComparer<TNodeKey>.Default.Equals(oldval, key))
             {
                 // The child is unregistered from its old parent key first. Otherwise it would
