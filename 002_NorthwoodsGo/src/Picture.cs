@@ -258,7 +258,7 @@ namespace Northwoods.Go
                 string src = img.Src;
                 if (diag._PicturesMap.TryGetValue(src, out var pics))
                 {
-                    foreach (Picture pic in pics)
+                    foreach (Picture pic in new List<Picture>(pics))
                     {
                         diag._PicturesToInvalidate.Add(pic);
                         diag.RequestUpdate();
@@ -675,7 +675,7 @@ namespace Northwoods.Go
                 {
                     if (this.SourceRect.IsReal())
                         width = this.SourceRect.Width;
-                    else
+                    else if (img != null)
                         width = img.Width;
                 }
                 minw = 0;
@@ -697,7 +697,7 @@ namespace Northwoods.Go
                 {
                     if (this.SourceRect.IsReal())
                         height = this.SourceRect.Height;
-                    else
+                    else if (img != null)
                         height = img.Height;
                 }
                 minh = 0;
