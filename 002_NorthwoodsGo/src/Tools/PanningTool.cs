@@ -118,7 +118,7 @@ namespace Northwoods.Go.Tools {
     /// </summary>
     public override void DoCancel() {
       Diagram diagram = this.Diagram;
-      diagram.Position = this._OriginalPosition;
+      if (!this._Bubbles) diagram.Position = this._OriginalPosition;
       diagram.IsMouseCaptured = false;
       this.StopTool();
     }
