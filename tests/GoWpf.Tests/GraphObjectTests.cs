@@ -33,6 +33,14 @@ public class GraphObjectTests {
   }
 
   [Fact]
+  public void PictureWithoutSourceTakesItsDesiredSize() {
+    var pic = new Picture { DesiredSize = new Size(40, 30) };
+    pic.Measure(double.PositiveInfinity, double.PositiveInfinity);
+    Assert.Equal(40, pic.MeasuredBounds.Width, Prec);
+    Assert.Equal(30, pic.MeasuredBounds.Height, Prec);
+  }
+
+  [Fact]
   public void QuarterTurnSwapsMeasuredSizeAndKeepsTheBoxAtActualBounds() {
     var tb = new TextBlock("Hello") { Angle = 90 };
     tb.Measure(double.PositiveInfinity, double.PositiveInfinity);

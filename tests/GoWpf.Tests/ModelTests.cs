@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Northwoods.Go.Models;
 using Xunit;
@@ -10,6 +11,12 @@ public class LinkData : MyModel.LinkData { }
 
 public class MyTreeModel : TreeModel<TreeData, string, object> { }
 public class TreeData : MyTreeModel.NodeData { }
+
+public class BossData { public int Key { get; set; } public int? Boss { get; set; } }
+public class BossModel : TreeModel<BossData, int, object> { }
+public class IdData { public int Key { get; set; } }
+public class FreeLink { public int Key { get; set; } public int? From { get; set; } public int? To { get; set; } public List<int> Labels { get; set; } }
+public class FreeLinkModel : GraphLinksModel<IdData, int, object, FreeLink, int, string> { }
 
 public class ModelTests {
   private static MyModel MakeModel() {
@@ -62,6 +69,29 @@ public class ModelTests {
     Assert.Equal("R", model.GetParentKeyForNodeData(child));
     model.SetParentKeyForNodeData(child, null);
     Assert.Null(child.Parent);
+  }
+
+  [Fact]
+  public void MissingValueTypeParentKeyIsTheDefaultKey() {
+    var model = new BossModel { NodeParentKeyProperty = "Boss" };
+    var root = new BossData { Key = 1 };
+    var worker = new BossData { Key = 2 };
+    model.AddNodeData(new[] { root, worker });
+    Assert.Equal(0, model.GetParentKeyForNodeData(root));
+    model.SetParentKeyForNodeData(worker, 1);
+    Assert.Equal(1, worker.Boss);
+  }
+
+  [Fact]
+  public void LinkWithoutEndsOrLabelKeysStaysInTheModel() {
+    var model = new FreeLinkModel { LinkLabelKeysProperty = "Labels" };
+    model.AddNodeData(new IdData { Key = 1 });
+    var link = new FreeLink { Key = 1, From = 1, Labels = new List<int> { 1 } };
+    model.AddLinkData(link);
+    Assert.Equal(0, model.GetToKeyForLinkData(link));
+    model.SetLabelKeysForLinkData(link, null);
+    Assert.Null(link.Labels);
+    Assert.Empty(model.GetLabelKeysForLinkData(link));
   }
 
   [Fact]
