@@ -868,7 +868,7 @@ public class CommandHandler {
         // scheduled only from the LayoutCompleted handler. Once the stack is empty, the last
         // popped part is the target itself. It is centered and the handler is detached, so later
         // layouts don't restart the sequence.
-        void po() {
+        void ExpandNextAncestor() {
           diagram.StartTransaction("");
           var p = show.Pop();
           while (show.Count > 0) {
@@ -882,16 +882,16 @@ public class CommandHandler {
             if (p is Group g && !g.IsSubGraphExpanded) g.IsSubGraphExpanded = true;
           } else {
             if (p != null) diagram.CenterRect(p.ActualBounds);
-            diagram.LayoutCompleted -= pp;
+            diagram.LayoutCompleted -= OnLayoutCompleted;
           }
           diagram.CommitTransaction("Scroll To Part");
         }
 
-        void pp(object? sender, DiagramEvent e) {
+        void OnLayoutCompleted(object? sender, DiagramEvent e) {
           // The wait covers the expand animation plus the pause. With animation enabled, a 600 ms
           // duration and the default pause of 200, the next step runs 800 ms after the layout;
           // with animation disabled it runs after 200 ms.
-          Util.SetTimeout(po, (int)((AM.IsEnabled ? AM.Duration.TotalMilliseconds : 0) + pause), diagram);
+          Util.SetTimeout(ExpandNextAncestor, (int)((AM.IsEnabled ? AM.Duration.TotalMilliseconds : 0) + pause), diagram);
         }
 
         // A count of 1 means only the target itself was pushed, so nothing hides it. It is
@@ -904,8 +904,8 @@ public class CommandHandler {
         } else {
           // The handler is attached before the first step so that the layout caused by the first
           // expansion is seen.
-          diagram.LayoutCompleted += pp;
-          po();
+          diagram.LayoutCompleted += OnLayoutCompleted;
+          ExpandNextAncestor();
         }
       } else {
         // Without a positive pause, collapsed ancestors are not expanded and the part is only
@@ -1223,8 +1223,8 @@ public class CommandHandler {
     // The group's own MemberValidation runs first, and both must accept. This callback is also
     // called with a null group for top-level placement, despite its non-nullable parameter, so it
     // has to handle null.
-    var cb0 = MemberValidation;
-    return cb0 != null ? cb0(group!, part) : true;
+    var handlerValidation = MemberValidation;
+    return handlerValidation != null ? handlerValidation(group!, part) : true;
   }
 
   /// <summary>
@@ -1416,7 +1416,7 @@ public class CommandHandler {
     var coll = new List<Group>();
     // The deferral flag is saved and restored in finally, so a value set by a caller survives even
     // if expanding throws.
-    bool odd = am._DefersExpandAnimation;
+    bool savedDefersExpandAnimation = am._DefersExpandAnimation;
     try {
       diagram.StartTransaction(name);
       am.PrepareAutomaticAnimation(name);
@@ -1434,7 +1434,7 @@ public class CommandHandler {
       }
       diagram.RaiseSubGraphExpanded(coll);
     } finally {
-      am._DefersExpandAnimation = odd;
+      am._DefersExpandAnimation = savedDefersExpandAnimation;
       // Still inside the transaction, and even when the body threw part way, the member nodes of
       // every group expanded here are registered with AddExpandedNode.
       foreach (Group g in coll) {
