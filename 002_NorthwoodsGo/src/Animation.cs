@@ -255,7 +255,7 @@ namespace Northwoods.Go
     private bool _IsReversing;
     private int _Repeats = 0;
     private int _RunCount = 1;
-    internal ScrollMode _BoundsSkip; // tracks ScrollMode during animation
+    internal ScrollMode _SavedScrollMode; // tracks ScrollMode during animation
 
     internal void ClearState(Diagram? d)
     {
@@ -307,7 +307,6 @@ namespace Northwoods.Go
 
       foreach (KeyValuePair<object, AnimationState> kvp in this._ObjectsToAnimate)
       {
-        var end = kvp.Value.End;
         var o = kvp.Key;
         // The first key that is a Diagram, or a GraphObject already in a Diagram, supplies the
         // diagram. If no key does, nothing starts.
@@ -333,31 +332,31 @@ namespace Northwoods.Go
           return this;
       }
 
-      var predefined = this._AnimationManager;
-      if (!predefined.IsEnabled) return this; // do nothing if disabled
+      var am = this._AnimationManager;
+      if (!am.IsEnabled) return this; // do nothing if disabled
 
       // The animation's own Duration overrides the manager's. For example, with no Duration set
       // and a manager duration of 600 ms, the animation runs for 600 ms.
-      this._CurrentDuration = (int)(this._Duration ?? predefined.Duration).TotalMilliseconds;
+      this._CurrentDuration = (int)(this._Duration ?? am.Duration).TotalMilliseconds;
       this._CurrentEasing = this._Easing;
-      if (predefined._InitialAnimationOngoing && predefined._InitialAnimationStyle == AnimationStyle.AnimateExpansion)
+      if (am._InitialAnimationOngoing && am._InitialAnimationStyle == AnimationStyle.AnimateExpansion)
       {
-        if (this == predefined.DefaultAnimation) // only for the default animation
+        if (this == am.DefaultAnimation) // only for the default animation
         {
           this._CurrentEasing = Animation.EaseOutExpo;
           // During the initial expansion animation, the default animation uses EaseOutExpo. If
           // neither duration was changed from 600 ms, it is also stretched to 900 ms.
-          if (!this._Duration.HasValue && predefined.Duration == System.TimeSpan.FromMilliseconds(600)) this._CurrentDuration = 900;
+          if (!this._Duration.HasValue && am.Duration == System.TimeSpan.FromMilliseconds(600)) this._CurrentDuration = 900;
         }
       }
 
       // The ScrollMode is saved before it may be replaced, and DoCompletion restores it.
-      this._BoundsSkip = d.ScrollMode; // save current ScrollMode
+      this._SavedScrollMode = d.ScrollMode; // save current ScrollMode
       if (this.IsViewportUnconstrained)
         d._ScrollMode = ScrollMode.Infinite;  // temporarily modify ScrollMode
 
       // Add all temporary Parts to the Diagram.
-      predefined.SkipState(); // avoid writing to undo history
+      am.SkipState(); // avoid writing to undo history
       // Temporary parts are added only when the animation starts, and with undo skipped. Clearing
       // Data keeps them out of the model.
       foreach (Part obj in this._TemporaryParts)
@@ -365,7 +364,7 @@ namespace Northwoods.Go
         obj.Data = null;  // avoid these parts (e.g. copies of nodes or temporary nodes) from participating in the model
         d.Add(obj);
       }
-      predefined.RestoreState();
+      am.RestoreState();
 
       this._IsAnimating = true;
 
@@ -373,7 +372,7 @@ namespace Northwoods.Go
       this._Start = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
       this._Finish = this._Start + this._CurrentDuration;
 
-      predefined.AnimateObjects(this);
+      am.AnimateObjects(this);
       return this;
     }
     /// <summary>
@@ -575,8 +574,8 @@ namespace Northwoods.Go
       foreach (var kvp in this._ObjectsToAnimate)
       {
         var obj = kvp.Key;
-        var part = obj as GraphObject;
-        if ((part != null && part.Diagram != null) || obj is Diagram) return true;
+        var go = obj as GraphObject;
+        if ((go != null && go.Diagram != null) || obj is Diagram) return true;
       }
       return false;
     }
@@ -585,7 +584,7 @@ namespace Northwoods.Go
     {
       if (this._IsSuspended && !force) return;
 
-      var predefined = this._AnimationManager;
+      var am = this._AnimationManager;
 
       if (!this._IsAnimating) return;
 
@@ -612,10 +611,10 @@ namespace Northwoods.Go
       }
 
       // Frames and the following update run with undo recording skipped.
-      predefined!.SkipState();
+      am!.SkipState();
       this.ModifyObjects(timeValue);
       this._Diagram!.DoUpdate(true); // Called to invalidate position
-      predefined.RestoreState();
+      am.RestoreState();
 
       // This uses the clock time read above, not the forced time. The first overrun of a
       // reversible animation restarts the clock for the reverse leg. Any later overrun completes
@@ -639,7 +638,6 @@ namespace Northwoods.Go
     {
       var duration = this._CurrentDuration;
 
-      var objects = this._ObjectsToAnimate.GetEnumerator();
       var reversing = this._IsReversing;
 
       foreach (KeyValuePair<object, AnimationState> kvp in this._ObjectsToAnimate)
@@ -708,12 +706,12 @@ namespace Northwoods.Go
       if (!this._IsAnimating) return;
 
       var diagram = this._Diagram;
-      var predefined = this._AnimationManager!;
-      predefined._InitialAnimationOngoing = false;
+      var am = this._AnimationManager!;
+      am._InitialAnimationOngoing = false;
       this._IsAnimating = false;
       this._IsSuspended = false;  // don't remain suspended, ever; can't call animate step by step again
       // Removing temporary parts and applying the final values are kept out of the undo history.
-      predefined.SkipState();
+      am.SkipState();
 
       var objects = this._ObjectsToAnimate;
 
@@ -730,7 +728,6 @@ namespace Northwoods.Go
 
       var reversal = this._Reversible;
 
-      objects.GetEnumerator();
       var animationProperties = AnimationManager._AnimationProperties;
 
       foreach (KeyValuePair<object, AnimationState> kvp in objects)
@@ -797,7 +794,7 @@ namespace Northwoods.Go
       {
         // Only the default and bundle animations forget their objects. Other animations keep them
         // so they can be started again, because Start does nothing when there are no objects.
-        if (this == predefined._BundleAnimation || this == predefined.DefaultAnimation)
+        if (this == am._BundleAnimation || this == am.DefaultAnimation)
         {
           this._ObjectsToAnimate.Clear(); // don't need to remember objects until next animation if the animation does not repeat
         }
@@ -813,24 +810,24 @@ namespace Northwoods.Go
 
       // Saved routes are restored only after the final update, and another update follows because
       // restoring may change the layout.
-      if (predefined.DefaultAnimation == this)
+      if (am.DefaultAnimation == this)
       {
-        foreach (var link in predefined._SavedLinks)
+        foreach (var link in am._SavedLinks)
         {
           link.RestoreSavedRoute();
         }
 
-        predefined._SavedLinks.Clear();
+        am._SavedLinks.Clear();
       }
 
       diagram.DoUpdate(true);   // Invalidate again just in case restoring a link's route did something
 
       // Restore scrollmode. Leave this until after all scroll-changing events are done.
       if (this.IsViewportUnconstrained)
-        diagram.ScrollMode = this._BoundsSkip;  // restore temporarily modified ScrollMode
+        diagram.ScrollMode = this._SavedScrollMode;  // restore temporarily modified ScrollMode
 
       // restore previous SkipsUndoManager setting
-      predefined.RestoreState();
+      am.RestoreState();
 
       // Repeat Animation if there hasn't been `this._RunCount` full iterations.
       // This is done after the restore of SkipsUndoManager so that the repeat animation behaves predictably.
@@ -846,7 +843,7 @@ namespace Northwoods.Go
 
       this.ClearState(null);
       diagram.ClearDelayedGeometries(); // remove cached delayed geometries
-      predefined.DoCompletion(this);
+      am.DoCompletion(this);
 
       this._Finished?.Invoke(this);
 
