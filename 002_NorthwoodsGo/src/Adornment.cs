@@ -52,7 +52,7 @@ namespace Northwoods.Go
         /// <summary>
         /// Construct an <see cref="Adornment"/> with a given panel layout type.
         /// </summary>
-        /// <param name="type">the name of a particular kind of layout that is to be used, for example, "Graded" (for a <see cref="Northwoods.Go.PanelLayouts.GraduatedLayout"/>) ("auto" produces an <see cref="AutoLayout"/>)</param>
+        /// <param name="type">the name of a particular kind of layout that is to be used, for example, "Graduated" (for a <see cref="Northwoods.Go.PanelLayouts.PanelLayoutGraduated"/>) ("auto" produces a <see cref="Northwoods.Go.PanelLayouts.PanelLayoutAuto"/>)</param>
         public Adornment(string type) : base(type)
         {
             Init();
@@ -108,9 +108,9 @@ namespace Northwoods.Go
             if (!(obj is Shape)) return;
             // The path shape is captured before the link rebuilds its geometry. Its Geometry is
             // read only afterwards, so geo is the rebuilt one.
-            Shape pathgeo = link.Path;
+            Shape pathShape = link.Path;
             link.MakeShapeGeometry(force);
-            Geometry geo = pathgeo.Geometry;
+            Geometry geo = pathShape.Geometry;
 
             List<GraphObject> coll = this._Elements;
             for (int i = 0, len = coll.Count; i < len; i++)

@@ -657,9 +657,8 @@ namespace Northwoods.Go
                 // Radii are written only for radial paints; for linear ones Read keeps 0 and NaN.
                 if (isRadial)
                 {
-                    var rgp = rp;
-                    JsonHelper.WriteDouble(writer, "startRadius", rgp.StartRadius);
-                    JsonHelper.WriteDouble(writer, "endRadius", rgp.EndRadius);
+                    JsonHelper.WriteDouble(writer, "startRadius", rp.StartRadius);
+                    JsonHelper.WriteDouble(writer, "endRadius", rp.EndRadius);
                 }
 
                 writer.WritePropertyName("colorStops");

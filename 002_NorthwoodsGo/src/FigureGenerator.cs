@@ -302,7 +302,7 @@ namespace Northwoods.Go {
       // The key uses the radius after defaulting, so a missing radius and an explicit 5 share one
       // entry, e.g. "rr40,20,5,15".
       var key = "rr" + w + "," + h + "," + param1 + "," + param2;
-      if (Geo.CachedGeometries.TryGetValue(key, out var hasKey)) return hasKey;
+      if (Geo.CachedGeometries.TryGetValue(key, out var cached)) return cached;
     
       // A rounded corner's radius is capped at a third of a side when the neighbouring corner on
       // that side is also rounded, and at the whole side otherwise. For example, w=30, h=60,
