@@ -47,7 +47,6 @@ namespace Northwoods.Go
         protected override void CloneProtected(GraphObject c)
         {
             base.CloneProtected(c);
-            var _ = (Picture)c;
         }
         /// <inheritdoc/>
         [Undocumented]
@@ -251,9 +250,8 @@ namespace Northwoods.Go
             img._SavedErrorEvent = null;
             img._SavedSuccessEvent = e;
             if (img._Diagrams == null) return;
-            foreach (var item in img._Diagrams)
+            foreach (var diag in img._Diagrams)
             {
-                var diag = item;
                 diag.InvalidateDraw();
                 string src = img.Src;
                 if (diag._PicturesMap.TryGetValue(src, out var pics))
@@ -280,9 +278,8 @@ namespace Northwoods.Go
             img.IsComplete = true;
             img._SavedErrorEvent = e;
             if (img._Diagrams == null) return;
-            foreach (var item in img._Diagrams)
+            foreach (var diag in img._Diagrams)
             {
-                var diag = item;
                 string src = img.Src;
                 if (diag._PicturesMap.TryGetValue(src, out var pics))
                 {
@@ -472,7 +469,6 @@ namespace Northwoods.Go
         {
             ImageElement img = this._Element;
             if (img == null) return;  
-            string src = img.Src;
             // Failed elements are reported through ErrorFunction, so drawing just skips them.
             if (img._CannotDraw) return;
             if (img._SavedErrorEvent != null)
@@ -533,13 +529,13 @@ namespace Northwoods.Go
                         // Uniform keeps the aspect ratio and fits inside the bounds. A 200x100
                         // image in 100x100 bounds gets s = min(1, 0.5) = 0.5 and draws at 100x50,
                         // leaving a gap that the alignment below positions.
-                        s = (double)Math.Min((double)(nb.Height / dsth), (double)(nb.Width / dstw));
+                        s = Math.Min(nb.Height / dsth, nb.Width / dstw);
                         dstw = dstw * s;
                         dsth = dsth * s;
                     }
                     else if (sc == ImageStretch.UniformToFill)
                     {
-                        s = (double)Math.Max((double)(nb.Height / dsth), (double)(nb.Width / dstw));
+                        s = Math.Max(nb.Height / dsth, nb.Width / dstw);
                         dstw = dstw * s;
                         dsth = dsth * s;
                         // UniformToFill example with no SourceRect: a 200x100 image in 100x100
