@@ -450,18 +450,18 @@ namespace Northwoods.Go.Wpf
             }
 
             var img = elem.Image!;
-            SKRect first = new((float)sx, (float)sy, (float)(sx + sw), (float)(sy + sh));
-            SKRect second = new((float)dx!, (float)dy!, (float)(dx + dw), (float)(dy + dh));
+            SKRect srcRect = new((float)sx, (float)sy, (float)(sx + sw), (float)(sy + sh));
+            SKRect dstRect = new((float)dx!, (float)dy!, (float)(dx + dw), (float)(dy + dh));
 
             // First, attempt to choose a more efficient image scale.
 
             // Calculate the canvas's relative pixel scaling, in the form of a scalar and vertical skew.
-            float pixelSourceArea = first.Width * first.Height;
+            float pixelSourceArea = srcRect.Width * srcRect.Height;
             // The length of each matrix column gives the device scale along that axis, including
             // under rotation. actualArea is therefore the destination size in device pixels.
             var xScale = Math.Sqrt(_CachedTransform.M11 * _CachedTransform.M11 + _CachedTransform.M12 * _CachedTransform.M12);
             var yScale = Math.Sqrt(_CachedTransform.M21 * _CachedTransform.M21 + _CachedTransform.M22 * _CachedTransform.M22);
-            var actualArea = second.Width * xScale * (second.Height * yScale);
+            var actualArea = dstRect.Width * xScale * (dstRect.Height * yScale);
             // This is source pixels per device pixel. For example, a 1000x1000 source drawn into
             // 100x100 device pixels gives 100.
             var pixelImageRatio = pixelSourceArea / actualArea;
@@ -482,14 +482,14 @@ namespace Northwoods.Go.Wpf
                     img = possibleImage;
                     // The source rectangle is rebuilt from the smaller image's own size, keeping
                     // sx and sy.
-                    first = new((float)sx, (float)sy, (float)(sx + img.Width), (float)(sy + img.Height));
+                    srcRect = new((float)sx, (float)sy, (float)(sx + img.Width), (float)(sy + img.Height));
                 }
             }
 
             var sampling = ImageSmoothingEnabled ? new SKSamplingOptions(SKCubicResampler.Mitchell) : new SKSamplingOptions(SKFilterMode.Nearest);
             if (GlobalAlpha == 1)
             {
-                Canvas.DrawImage(img, first, second, sampling, paint: null);
+                Canvas.DrawImage(img, srcRect, dstRect, sampling, paint: null);
             }
             else
             {
@@ -497,7 +497,7 @@ namespace Northwoods.Go.Wpf
                 // GlobalAlpha, and Skia applies that to the image.
                 using var paint = new SKPaint();
                 ApplyGlobalAlpha(paint);
-                Canvas.DrawImage(img, first, second, sampling, paint);
+                Canvas.DrawImage(img, srcRect, dstRect, sampling, paint);
             }
         }
 

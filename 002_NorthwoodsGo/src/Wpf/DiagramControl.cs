@@ -145,8 +145,7 @@ namespace Northwoods.Go.Wpf {
         Background = Brushes.Transparent
       };
 
-      var boundCanvas = new Border { Child = _ScrollViewer };
-      _Border = boundCanvas;
+      _Border = new Border { Child = _ScrollViewer };
       // The control draws nothing itself; its border, background and padding properties reach the
       // screen only through these bindings.
       _Border.SetBinding(Border.BackgroundProperty, new Binding(nameof(Background)) { Source = this });
@@ -616,7 +615,7 @@ namespace Northwoods.Go.Wpf {
     private void Canvas_MouseMove(object sender, MouseEventArgs e) {
       if (!Diagram.IsEnabled) return;  // match Typescript GoJS: ignore input when disabled
       Diagram.IsMouseOverDiagram = true;
-      var inp = CommonEvent(e, InputEventType.PointerMove);
+      CommonEvent(e, InputEventType.PointerMove);
       Diagram.CurrentTool.DoMouseMove();
       // Once the pointer moves past the drag size, clearing the count cancels a pending tap or
       // click.
@@ -713,7 +712,7 @@ namespace Northwoods.Go.Wpf {
       Diagram? diagram = _Source.Diagram;
       if (diagram != null) {
         diagram.IsMouseOverDiagram = true;
-        var inp = CommonEvent(e, InputEventType.DragOver);
+        CommonEvent(e, InputEventType.DragOver);
         diagram.CurrentTool.DoMouseMove();
         if (diagram.CurrentTool.IsBeyondDragSize()) diagram.LastTouchCount = 0;  // cancel click
       }
@@ -752,7 +751,7 @@ namespace Northwoods.Go.Wpf {
       Diagram? diagram = _Source?.Diagram;
       if (diagram != null) {
         diagram.IsMouseOverDiagram = false;
-        var inp = CommonEvent(e, InputEventType.DragLeave);
+        CommonEvent(e, InputEventType.DragLeave);
         diagram.CurrentTool.DoMouseMove();
       }
     }

@@ -37,7 +37,7 @@ internal sealed class TextEditor : IHostInfo, IShowHidable {
   public TextEditor(TextBox textBox) {
     _TextBox = textBox;
     textBox.KeyDown += OnKeyDown;
-    textBox.TextChanged += OnTextChanging;
+    textBox.TextChanged += OnTextChanged;
   }
 
   /// <summary>
@@ -159,7 +159,7 @@ internal sealed class TextEditor : IHostInfo, IShowHidable {
     }
   }
 
-  private void OnTextChanging(object sender, TextChangedEventArgs e) {
+  private void OnTextChanged(object sender, TextChangedEventArgs e) {
     if (_TextBox == null || _TempText is null) return;
     // The box is resized to fit the current text, measured with the TextBlock's own font and no
     // width limit.
