@@ -146,8 +146,7 @@ namespace Northwoods.Go
         /// <inheritdoc />
         public override string ToString()
         {
-            var str = "SolidPaint(" + Color + ")";
-            return str;
+            return "SolidPaint(" + Color + ")";
         }
         /// <inheritdoc />
         public override bool Equals(object obj)

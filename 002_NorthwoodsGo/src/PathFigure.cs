@@ -71,8 +71,7 @@ namespace Northwoods.Go {
       var n = ss1.Count;
       var ss2 = newf._Segments;
       for (var i = 0; i < n; i++) {
-        var s = ss1[i].Copy();
-        ss2.Add(s);
+        ss2.Add(ss1[i].Copy());
       }
       // Adding the copied segments above fired the change handler on the copy. Restoring the
       // source's flags makes the copy's dirty state match the original's.
@@ -265,12 +264,11 @@ namespace Northwoods.Go {
     /// current subpath for closing.
     /// </summary>
     internal bool ContainsPoint(double px, double py, double strokeWidth) {
-      var fig = this;
-      var lastx = fig.StartX;
-      var lasty = fig.StartY;
+      var lastx = StartX;
+      var lasty = StartY;
       var startx = lastx;
       var starty = lasty;
-      var ss = fig.Segments;
+      var ss = Segments;
       for (int i = 0, len = ss.Count; i < len; i++) {
         var seg = ss[i];
         switch (seg.Type) {
@@ -305,7 +303,7 @@ namespace Northwoods.Go {
               // Arc segments are built from the figure, SvgArc segments from the current point.
               // With no Beziers, the segment is tested as a straight line to the center (Arc) or
               // to the end point (SvgArc).
-              var bs = (seg.Type == SegmentType.Arc) ? seg.BuildBeziers(fig) : seg.BuildSvgBeziers(fig, lastx, lasty);
+              var bs = (seg.Type == SegmentType.Arc) ? seg.BuildBeziers(this) : seg.BuildSvgBeziers(this, lastx, lasty);
               var nb = bs.Count;
               var x = (seg.Type == SegmentType.Arc) ? seg.CenterX : seg.EndX;
               var y = (seg.Type == SegmentType.Arc) ? seg.CenterY : seg.EndY;

@@ -126,11 +126,7 @@ namespace Northwoods.Go {
         var ab = labinfo.ActualBounds;
         if (ab.HasValue) {
           var rect = (Rect)labinfo.ActualBounds;
-          var x = rect.X;
-          var y = rect.Y;
-          var w = rect.Width;
-          var h = rect.Height;
-          this.Arrange(x, y, w, h, null);
+          this.Arrange(rect.X, rect.Y, rect.Width, rect.Height, null);
         }
       }
     }
@@ -832,12 +828,12 @@ namespace Northwoods.Go {
         this.AddLine(line, lineWidth);
         return new Size(lineWidth, stringheight);
       }
-      var jj = 0;
+      var linesAdded = 0;
 
       // Empty text, including text emptied by trimming, still yields one empty line, so it counts
       // toward height and LineCount.
       if (str.Length == 0) {
-        jj = 1;
+        linesAdded = 1;
         this.AddLine(str, 0);
       }
       while (str.Length > 0) {  // CLIP_OKAY
@@ -874,11 +870,11 @@ namespace Northwoods.Go {
           var subWord = nextWord.Substring(0, j);
 
           this.AddLine(subWord, width);
-          jj++;
+          linesAdded++;
           nextWord = nextWord.Substring(j); // chop the word
           // A chopped word can use up the remaining allowance by itself, so stop before adding
           // lines past MaxLines.
-          if (this.LineCount + jj > this._MaxLines) break;
+          if (this.LineCount + linesAdded > this._MaxLines) break;
         }
 
         // Build the rest of the line with whole words
@@ -913,14 +909,14 @@ namespace Northwoods.Go {
             maxWidth = Math.Max(maxWidth, prevWidth);
           }
           this.AddLine(line, width);
-          jj++;
-          if (this.LineCount + jj > this._MaxLines) break;
+          linesAdded++;
+          if (this.LineCount + linesAdded > this._MaxLines) break;
         }
       }
 
       // Caps the lines from this segment at what MaxLines still allows. For example, MaxLines 5
       // with 3 lines already counted and 4 produced here gives 2.
-      this._NumLines = Math.Min((this._MaxLines - this.LineCount), jj);
+      this._NumLines = Math.Min((this._MaxLines - this.LineCount), linesAdded);
       this._MaxLineWidth = Math.Max(this._MaxLineWidth, maxWidth);
       return new Size(this._MaxLineWidth, stringheight * this._NumLines);
     }
@@ -938,12 +934,12 @@ namespace Northwoods.Go {
       // lines that fit in h, minus one, capped at MaxLines - 1. The 0.010 absorbs rounding so an
       // exact fit still counts. For example h = 48 with a line height of 16 gives floor(3.01) - 1
       // = 2, which keeps three lines.
-      var numOverFlowAllowed = (int)Math.Min((this.MaxLines - 1), Math.Max(Math.Floor(h / stringheight + 0.010) - 1, 0));
+      var lastKeptLine = (int)Math.Min((this.MaxLines - 1), Math.Max(Math.Floor(h / stringheight + 0.010) - 1, 0));
       // Nothing is cut when every measured line already fits.
-      if (numOverFlowAllowed + 1 >= this._ArrText.Count) {
+      if (lastKeptLine + 1 >= this._ArrText.Count) {
         return;
       }
-      var line = this._ArrText[numOverFlowAllowed];
+      var line = this._ArrText[lastKeptLine];
       w = Math.Max(1, w - ellipsisSize);
       // Characters come off the end until the line plus the ellipsis fits. At least one character
       // always stays.
@@ -952,12 +948,12 @@ namespace Northwoods.Go {
       }
       line += _EllipsisCharacter;
       var lineWidth = this.GetStringWidth(line, textInfo);
-      this._ArrText[numOverFlowAllowed] = line;
+      this._ArrText[lastKeptLine] = line;
       // The lists are cut back only after the last kept line has been replaced, so both lists and
       // LineCount agree in length.
-      this._ArrText = this._ArrText.GetRange(0, numOverFlowAllowed + 1);
-      this._ArrSize[numOverFlowAllowed] = lineWidth;
-      this._ArrSize = this._ArrSize.GetRange(0, numOverFlowAllowed + 1);
+      this._ArrText = this._ArrText.GetRange(0, lastKeptLine + 1);
+      this._ArrSize[lastKeptLine] = lineWidth;
+      this._ArrSize = this._ArrSize.GetRange(0, lastKeptLine + 1);
       this._NumLines = this._ArrText.Count;
       this._MaxLineWidth = Math.Max(this._MaxLineWidth, lineWidth);
       this.LineCount = this._NumLines;
