@@ -39,7 +39,7 @@ public class Part : Panel {
   private bool _AdornmentsInvalid;
   private bool _ArrangedVisible = true;
   private Point _ArrangedPosition = new Point(double.NaN, double.NaN);
-  private Rect _ArrangedBounds = new Rect(double.NaN, double.NaN, double.NaN, double.NaN);
+  private Rect _ArrangedBounds = Rect.NoRect;
 
   /// <summary>
   /// Construct an empty Part.

@@ -5,7 +5,7 @@ namespace Northwoods.Go;
 /// group's visible member parts with <see cref="Padding"/> around it; in an <see cref="Adornment"/>, the adorned element.
 /// </summary>
 public class Placeholder : GraphObject {
-  private Margin _Padding = new Margin(0);
+  private Margin _Padding = Margin.ZeroMargin;
 
   /// <summary>
   /// Construct an empty Placeholder.
