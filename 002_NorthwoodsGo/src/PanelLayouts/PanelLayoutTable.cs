@@ -186,7 +186,7 @@ namespace Northwoods.Go.PanelLayouts
 
 			double delta = 0;
 			var stretch = Stretch.Default;
-			var rloa = panel.GetLocationElement();
+			var locelt = panel.GetLocationElement();
 			for (int i = 0; i < numRow; i++)
 			{
 				RowDefinition r = null;
@@ -218,7 +218,7 @@ namespace Northwoods.Go.PanelLayouts
 						GraphObject geElem = ary[e];
 
 						// The location element is measured even when invisible.
-						if (!geElem.Visible && geElem != rloa) continue;
+						if (!geElem.Visible && geElem != locelt) continue;
 
 						var rowSpan = geElem.RowSpan > 1;
 						var colSpan = geElem.ColumnSpan > 1;
@@ -449,7 +449,7 @@ namespace Northwoods.Go.PanelLayouts
 				GraphObject geElem = rStretched[i];
 
 				// only give a bounds to visible elements
-				if (geElem.Visible || geElem == rloa)
+				if (geElem.Visible || geElem == locelt)
 				{
 					var rdef = panel.GetRowDefinition(geElem.Row);
 					var cdef = panel.GetColumnDefinition(geElem.Column);
@@ -524,10 +524,7 @@ namespace Northwoods.Go.PanelLayouts
 					if (!Util.IsFinite(rdef.Height)) tempH = Math.Max(0, tempH - rdef.ComputeEffectiveSpacing());
 
 					// Max is applied after Min, so MinWidth wins when it exceeds MaxWidth.
-					var raw1 = Math.Max(cdef.MinWidth, Math.Min(tempW, cdef.MaxWidth));
-					var raw2 = Math.Max(rdef.MinHeight, Math.Min(tempH, rdef.MaxHeight));
-
-					size2 = new Size((raw1), (raw2));
+					size2 = new Size(Math.Max(cdef.MinWidth, Math.Min(tempW, cdef.MaxWidth)), Math.Max(rdef.MinHeight, Math.Min(tempH, rdef.MaxHeight)));
 
 					stretch = geElem.GetEffectiveTableStretch(rdef, cdef, false);
 					switch (stretch)
@@ -585,14 +582,12 @@ namespace Northwoods.Go.PanelLayouts
 						height3 = Math.Min(height3, size2.Height);
 					}
 
-					var fg = new double();
-
 					// measure only once by accumulating the difference in minimum sizes
 
-					fg = rdef.ActualHeight;
+					var oldSize = rdef.ActualHeight;
 					rdef.ActualHeight = Math.Max(rdef.ActualHeight, height3);
 					rdef.MeasuredHeight = Math.Max(rdef.MeasuredHeight, height3);
-					delta = rdef.ActualHeight - fg;
+					delta = rdef.ActualHeight - oldSize;
 					availH = Math.Max(availH - delta, 0);
 					// Growth of a row outside the proportional set comes out of allocHeight, so
 					// elements later in rStretched share a smaller pool. Growth of proportional
@@ -602,10 +597,10 @@ namespace Northwoods.Go.PanelLayouts
 						allocHeight = Math.Max(allocHeight - delta, 0);
 					}
 
-					fg = cdef.ActualWidth;
+					oldSize = cdef.ActualWidth;
 					cdef.ActualWidth = Math.Max(cdef.ActualWidth, width3);
 					cdef.MeasuredWidth = Math.Max(cdef.MeasuredWidth, width3);
-					delta = cdef.ActualWidth - fg;
+					delta = cdef.ActualWidth - oldSize;
 					availW = Math.Max(availW - delta, 0);
 					if (cminw.TryGetValue(geElem.Column, out var val2) && val2 == null)
 					{
@@ -649,7 +644,7 @@ namespace Northwoods.Go.PanelLayouts
 				GraphObject geElem = maxspan[i];
 
 				// only give a size to visible elements
-				if (geElem.Visible || geElem == rloa)
+				if (geElem.Visible || geElem == locelt)
 				{
 					RowDefinition rdef = panel.GetRowDefinition(geElem.Row);
 					ColumnDefinition cdef = panel.GetColumnDefinition(geElem.Column);
@@ -741,7 +736,7 @@ namespace Northwoods.Go.PanelLayouts
 						size2.Height = rdef.Height;
 					}
 
-					var size4 = new Size(0, 0);
+					var size4 = Size.ZeroSize;
 					double minw3 = cdef.MinWidth;
 					double minh3 = rdef.MinHeight;
 
@@ -820,7 +815,7 @@ namespace Northwoods.Go.PanelLayouts
 					if (num < height1)
 					{
 						var diffHeight = height1 - num;
-						var calcWidth = height1 - num;
+						var shortfall = height1 - num;
 						// The allocation function receives the full shortfall on every call. Each
 						// row gains its result, capped at MaxHeight, until the shortfall is
 						// covered. A result larger than needed leaves diffHeight negative and ends
@@ -836,12 +831,12 @@ namespace Northwoods.Go.PanelLayouts
 								rdef2 = panel.GetRowDefinition(geElem.Row + ri);
 								// record old value and update
 
-								var num1 = rdef2.ActualHeight;
-								var num2 = func(geElem, rdef2, calcWidth);
-								rdef2.ActualHeight = Math.Min(rdef2.MaxHeight, num1 + num2);
+								var oldHeight = rdef2.ActualHeight;
+								var added = func(geElem, rdef2, shortfall);
+								rdef2.ActualHeight = Math.Min(rdef2.MaxHeight, oldHeight + added);
 								// record difference
-								if (rdef2.ActualHeight != num1)
-									diffHeight -= rdef2.ActualHeight - num1;
+								if (rdef2.ActualHeight != oldHeight)
+									diffHeight -= rdef2.ActualHeight - oldHeight;
 							}
 						}
 
@@ -852,13 +847,13 @@ namespace Northwoods.Go.PanelLayouts
 						while (diffHeight > 0)
 						{
 							// record old value and update
-							var num1 = rdef2.ActualHeight;
-							if (Double.IsNaN(rdef2.Height) && rdef2.MaxHeight > num1)
+							var oldHeight = rdef2.ActualHeight;
+							if (Double.IsNaN(rdef2.Height) && rdef2.MaxHeight > oldHeight)
 							{
-								rdef2.ActualHeight = Math.Min(rdef2.MaxHeight, num1 + diffHeight);
+								rdef2.ActualHeight = Math.Min(rdef2.MaxHeight, oldHeight + diffHeight);
 								// record difference
-								if (rdef2.ActualHeight != num1)
-									diffHeight -= rdef2.ActualHeight - num1;
+								if (rdef2.ActualHeight != oldHeight)
+									diffHeight -= rdef2.ActualHeight - oldHeight;
 							}
 
 							if (rdef2.Row == 0) break;
@@ -881,7 +876,7 @@ namespace Northwoods.Go.PanelLayouts
 					var cdef1 = panel.GetColumnDefinition(colNumber);
 					if (num < width1) {
 						var diffWidth = width1 - num;
-						var calcWidth = width1 - num;
+						var shortfall = width1 - num;
 
 						if (geElem.ColumnSpanAllocation != null)
 						{
@@ -893,24 +888,24 @@ namespace Northwoods.Go.PanelLayouts
 
 								cdef1 = panel.GetColumnDefinition(geElem.Column + ri);
 								// record old value and update
-								var num2 = cdef1.ActualWidth;
-								var num3 = func(geElem, cdef1, calcWidth);
-								cdef1.ActualWidth = Math.Min(cdef1.MaxWidth, num2 + num3);
+								var oldWidth = cdef1.ActualWidth;
+								var added = func(geElem, cdef1, shortfall);
+								cdef1.ActualWidth = Math.Min(cdef1.MaxWidth, oldWidth + added);
 								// record difference
-								if (cdef1.ActualWidth != num2)
-									diffWidth -= cdef1.ActualWidth - num2;
+								if (cdef1.ActualWidth != oldWidth)
+									diffWidth -= cdef1.ActualWidth - oldWidth;
 							}
 						}
 
 						// As for rows: leftover width goes to the last spanned column, then
 						// leftward down to column 0.
 						while (diffWidth > 0) {
-							var num2 = cdef1.ActualWidth;
-							if (Double.IsNaN(cdef1.Width) && cdef1.MaxWidth > num2) {
-								cdef1.ActualWidth = Math.Min(cdef1.MaxWidth, num2 + diffWidth);
+							var oldWidth = cdef1.ActualWidth;
+							if (Double.IsNaN(cdef1.Width) && cdef1.MaxWidth > oldWidth) {
+								cdef1.ActualWidth = Math.Min(cdef1.MaxWidth, oldWidth + diffWidth);
 
-								if (cdef1.ActualWidth != num2)
-									diffWidth -= cdef1.ActualWidth - num2;
+								if (cdef1.ActualWidth != oldWidth)
+									diffWidth -= cdef1.ActualWidth - oldWidth;
 							}
 
 							if (cdef1.Column == 0) break;
@@ -1198,7 +1193,7 @@ namespace Northwoods.Go.PanelLayouts
 				}
 			}
 
-			var recsize = new Size(0, 0);
+			var recsize = Size.ZeroSize;
 			for (var p = 0; p < bRows; p++) {
 				RowDefinition newRow = null;
 
@@ -1225,15 +1220,15 @@ namespace Northwoods.Go.PanelLayouts
 					}
 
 					var ary = geBounds[p, q];
-					var ad3l = ary.Count;
-					for (var i = 0; i < ad3l; i++) {
+					var count = ary.Count;
+					for (var i = 0; i < count; i++) {
 						GraphObject ge = ary[i];
 						var newBounds = ge.MeasuredBounds;
-						recsize = new Size(0, 0);
+						recsize = Size.ZeroSize;
 						// spanned rows and columns need to calculate their spanned row/columns
 						// over each cell to determine the rectangular range of cells they take up
-						for (var nan = 1; nan < ge.RowSpan; nan++) {
-							var r1 = p + nan;
+						for (var k = 1; k < ge.RowSpan; k++) {
+							var r1 = p + k;
 							if (r1 >= panel.RowCount) break;
 
 							var spannedRowDef = panel.GetRowDefinition(r1);
@@ -1243,9 +1238,9 @@ namespace Northwoods.Go.PanelLayouts
 							}
 						}
 
-						for (var nan = 1; nan < ge.ColumnSpan; nan++) {
+						for (var k = 1; k < ge.ColumnSpan; k++) {
 
-							var c1 = q + nan;
+							var c1 = q + k;
 							if (c1 >= panel.ColumnCount) break;
 
 							var spannedColDef = panel.GetColumnDefinition(c1);
@@ -1259,12 +1254,10 @@ namespace Northwoods.Go.PanelLayouts
 						var dh = newRow.ActualHeight + recsize.Height;
 						var testcurx = curx;
 						var testcury = cury;
-						var dw1 = dw;
-						var dh1 = dh;
 						var width1 = dw;
 						var height1 = dh;
 						// width1/height1 trim the cell to what lies inside union and serve as the
-						// clip area, while dw1/dh1 keep the full cell.
+						// clip area, while dw/dh keep the full cell.
 						if (curx + dw > union.Width) {
 							width1 = Math.Max(union.Width - curx, 0);
 						}
@@ -1274,8 +1267,8 @@ namespace Northwoods.Go.PanelLayouts
 
 						var align = ge.Alignment;
 
-						var tmpx = 0.0;
-						var tmpy = 0.0;
+						var alignX = 0.0;
+						var alignY = 0.0;
 						var offx = 0.0;
 						var offy = 0.0;
 						// prefer GraphObject alignment
@@ -1286,34 +1279,34 @@ namespace Northwoods.Go.PanelLayouts
 								align = Spot.Center;
 							}
 
-							tmpx = align.X;
-							tmpy = align.Y;
+							alignX = align.X;
+							alignY = align.Y;
 							offx = align.OffsetX;
 							offy = align.OffsetY;
 
 							// prefer alignment on the individual columns and rows
-							Spot col1Align = newColumn.Alignment;
-							Spot col2Align = newRow.Alignment;
-							if (col1Align.IsSpot()) {
+							Spot colAlign = newColumn.Alignment;
+							Spot rowAlign = newRow.Alignment;
+							if (colAlign.IsSpot()) {
 
-								tmpx = col1Align.X;
-								offx = col1Align.OffsetX;
+								alignX = colAlign.X;
+								offx = colAlign.OffsetX;
 							}
-							if (col2Align.IsSpot()) {
-								tmpy = col2Align.Y;
-								offy = col2Align.OffsetY;
+							if (rowAlign.IsSpot()) {
+								alignY = rowAlign.Y;
+								offy = rowAlign.OffsetY;
 							}
 						} else {
-							tmpx = align.X;
-							tmpy = align.Y;
+							alignX = align.X;
+							alignY = align.Y;
 							offx = align.OffsetX;
 							offy = align.OffsetY;
 						}
 
 						// A NaN fraction on either axis resets both axes to center with no offset.
-						if (Double.IsNaN(tmpx) || Double.IsNaN(tmpy)) {
-							tmpx = 0.5;
-							tmpy = 0.5;
+						if (Double.IsNaN(alignX) || Double.IsNaN(alignY)) {
+							alignX = 0.5;
+							alignY = 0.5;
 							offx = 0;
 							offy = 0;
 						}
@@ -1330,13 +1323,13 @@ namespace Northwoods.Go.PanelLayouts
 						// cell minus margins.
 						if (Double.IsNaN(ge.DesiredSize.Width)) {
 							if (stretch == Stretch.Fill || stretch == Stretch.Horizontal) {
-								width2 = Math.Max(dw1 - width3, 0);
+								width2 = Math.Max(dw - width3, 0);
 							}
 						}
 
 						if (Double.IsNaN(ge.DesiredSize.Height)) {
 							if (stretch == Stretch.Fill || stretch == Stretch.Vertical) {
-								height2 = Math.Max(dh1 - height3, 0);
+								height2 = Math.Max(dh - height3, 0);
 							}
 						}
 
@@ -1357,8 +1350,8 @@ namespace Northwoods.Go.PanelLayouts
 						// times the fraction, plus the offset and the leading margin. For example,
 						// a cell 100 wide and an element 36 wide with 4 of margins at X 0.5 gives
 						// 30 + offx + margin.Left.
-						testcurx += dw1 * tmpx - dw2 * tmpx + offx + margin.Left;
-						testcury += dh1 * tmpy - dh2 * tmpy + offy + margin.Top;
+						testcurx += dw * alignX - dw2 * alignX + offx + margin.Left;
+						testcury += dh * alignY - dh2 * alignY + offy + margin.Top;
 
 						if (ge.Visible) {
 							// The fit test uses the measured size, not width2/height2. An element
