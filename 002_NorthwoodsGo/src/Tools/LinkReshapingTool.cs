@@ -176,8 +176,7 @@ public class LinkReshapingTool : Tool
     Adornment? adornment = null;
     if (part.IsSelected && !Diagram.IsReadOnly)
     {  // show a reshaping adornment only on the primary selection of a mutable diagram
-      var todo = part as Link;
-      var link = todo;
+      var link = part as Link;
       if (link != null)
       {
         var shape = link.Path;
@@ -419,11 +418,9 @@ public class LinkReshapingTool : Tool
     // A Handle set before activation is kept; otherwise it is found at the mouse-down point.
     if (null == Handle) Handle = FindToolHandleAt(diagram.FirstInput.DocumentPoint, Name);
     if (null == Handle) return;
-    var todo = Handle.Part as Adornment;
-    var adornment = todo;
+    var adornment = Handle.Part as Adornment;
     if (adornment == null) return;
-    var todo2 = adornment.AdornedPart as Link;
-    var link = todo2;
+    var link = adornment.AdornedPart as Link;
     if (link == null) return;
     _AdornedLink = link;
     // Capture is released in DoDeactivate.

@@ -458,7 +458,6 @@ namespace Northwoods.Go.Tools {
       }
       // Reached when the manager is inactive or no mouse-move tool could start.
       this.StandardMouseActivity(diagram);
-      var gevt = evt.Event;  // ignored
     }
 
     /// <summary>
