@@ -373,15 +373,14 @@ namespace Northwoods.Go.Models
       // array insertion or removal
       else if (e.Change == ChangeType.Insert)
       {
-        var object_insert_param = e.NewParam;
         // An index that is not an int becomes int.MinValue, the same marker DoAddLinkData and
         // DoRemoveLinkData raise when the source collection was left unchanged. Such events are
         // skipped here, so undo and redo touch the collection only when the original change did.
-        int index = object_insert_param is int i ? i : unchecked((int)0x80000000);
+        int index = e.NewParam is int i ? i : int.MinValue;
         if (e.ModelChange == ModelChangeType.LinkDataSource)
         {
           var newData = (TLinkData)e.NewValue!;
-          if (index != unchecked((int)0x80000000))
+          if (index != int.MinValue)
           {
             var key = GetKeyForLinkData(newData);
             if (undo)
@@ -414,7 +413,7 @@ namespace Northwoods.Go.Models
           // recorded index.
           var arr = GetLabelKeysForLinkData((TLinkData)e.Object!);
           TNodeKey nodekey = (TNodeKey)e.NewValue!;
-          if (arr != null && index != unchecked((int)0x80000000))
+          if (arr != null && index != int.MinValue)
           { // can only handle if it's an IList
             if (undo)
             {
@@ -430,12 +429,11 @@ namespace Northwoods.Go.Models
       }
       else if (e.Change == ChangeType.Remove)
       {
-        var object_remove_param = e.OldParam;
-        int index = object_remove_param is int i ? i : unchecked((int)0x80000000);
+        int index = e.OldParam is int i ? i : int.MinValue;
         if (e.ModelChange == ModelChangeType.LinkDataSource)
         {
           var oldData = (TLinkData)e.OldValue!;
-          if (index != unchecked((int)0x80000000))
+          if (index != int.MinValue)
           {
             var key = GetKeyForLinkData(oldData);
             if (undo)
@@ -465,7 +463,7 @@ namespace Northwoods.Go.Models
           // Undo of a removal puts the key back at its old index.
           var arr = GetLabelKeysForLinkData((TLinkData)e.Object!);
           TNodeKey nodekey = (TNodeKey)e.OldValue!;
-          if (arr != null && index != unchecked((int)0x80000000))
+          if (arr != null && index != int.MinValue)
           { // can only handle if it's an IList
             if (undo)
             {
@@ -1720,8 +1718,7 @@ namespace Northwoods.Go.Models
       var ldata = data as TLinkData;
       islink = ldata != null && ContainsLinkData(ldata);
 
-      var props_GetProperties = props.GetType().GetProperties();
-      foreach (var p in props_GetProperties) {
+      foreach (var p in props.GetType().GetProperties()) {
         if (isnode && p.Name == NodeKeyProperty) continue;  // volatile; not copyable
         if (isnode && p.Name == NodeIsGroupProperty && ModelHelper.SafePropertyValue(data, p.Name, ErrorMode.Throw) != p.GetValue(props)) continue;  // not copyable through all operations
         if (islink && p.Name == LinkKeyProperty) continue;

@@ -827,8 +827,8 @@ namespace Northwoods.Go.Models
         if (data != null && name == NodeKeyProperty && ContainsNodeData(data))
         {
           var tkey = (TNodeKey)val!;
-          var oldktey = (TNodeKey)e.GetValue(!undo)!;
-          if (oldktey != null) _MapKeyNodeData.Remove(oldktey);
+          var oldkey = (TNodeKey)e.GetValue(!undo)!;
+          if (oldkey != null) _MapKeyNodeData.Remove(oldkey);
           if (tkey != null) _MapKeyNodeData[tkey] = data;
         }
 
