@@ -106,7 +106,6 @@ namespace Northwoods.Go.Models
       // Two or more gives the full JSON; one adds each node and link; zero gives only the name.
       if (details >= 2) return ToJson();
 
-      var Name = this.Name;
       var str = (Name != "" ? Name : "") + " GraphLinksModel";
       if (details > 0)
       {
@@ -294,9 +293,8 @@ namespace Northwoods.Go.Models
       {
         foreach (var data in mod)
         {
-          var kkey = GetKeyForLinkData(data);
-          var enddata = FindLinkDataForKey(kkey);
-          if (enddata != null)
+          var existing = FindLinkDataForKey(GetKeyForLinkData(data));
+          if (existing != null)
           {
             // Every public property except the key goes through Set, so known properties reach the
             // model setters. Those setters keep the key map and delayed references current and
@@ -304,12 +302,12 @@ namespace Northwoods.Go.Models
             foreach (var prop in data.GetType().GetProperties())
             {
               if (prop.Name == LinkKeyProperty) continue;
-              Set(enddata, prop.Name, prop.GetValue(data, null));
+              Set(existing, prop.Name, prop.GetValue(data, null));
             }
 
             // Known link properties are applied again from the incoming data through their typed
             // setters, each of which raises an event only when the value differs.
-            SetKnownLinkDataProperties(data, enddata!);
+            SetKnownLinkDataProperties(data, existing!);
           }
         }
       }
@@ -788,9 +786,9 @@ namespace Northwoods.Go.Models
       if (linkdata == null) return Array.Empty<TNodeKey>();
       string prop = this._LinkLabelKeysProperty;
       if (prop == "") return Array.Empty<TNodeKey>(); // this is null if this feature has been declared as unimplemented
-      var str = ModelHelper.SafePropertyValue(linkdata, prop, ErrorMode.Throw) as ICollection<TNodeKey>;
-      if (str == null) return Array.Empty<TNodeKey>();
-      return str;
+      var keys = ModelHelper.SafePropertyValue(linkdata, prop, ErrorMode.Throw) as ICollection<TNodeKey>;
+      if (keys == null) return Array.Empty<TNodeKey>();
+      return keys;
     }
     ICollection? ILinkLabelsModel.GetLabelKeysForLinkData(object? linkdata) => (ICollection)this.GetLabelKeysForLinkData((TLinkData)linkdata!);
 
@@ -970,13 +968,13 @@ namespace Northwoods.Go.Models
           }
 
           // set of link data is set afterwards,
-          // because acore could still contain data even though there is no id or a duplicate id
-          var model = new HashSet<TLinkData>();
+          // because value could still contain data even though there is no id or a duplicate id
+          var linkSet = new HashSet<TLinkData>();
           for (int i = 0; i < count; i++) {
             TLinkData link = value.ElementAt(i);
-            model.Add(link);
+            linkSet.Add(link);
           }
-          this._LinkDataSet = model;
+          this._LinkDataSet = linkSet;
 
           RaiseModelChangedEvent(ModelChangeType.LinkDataSource, ChangeType.Property, "LinkDataSource", this, old, value);
 

@@ -125,7 +125,7 @@ namespace Northwoods.Go.Models
 			// stays null.
 			if (type == typeof(Brush?)) {
 				if (val is string vs) {
-					result = new Brush((string?)val);
+					result = new Brush(vs);
 					return true;
 				}
 			}

@@ -135,7 +135,7 @@ namespace Northwoods.Go.Models
             {
                 return ToJson();
             }
-            var s = (Name != "" ? Name : "").ToString() + " TreeModel";
+            var s = (Name != "" ? Name : "") + " TreeModel";
             if (details > 0)
             {
                 s += "\n node data:";
@@ -395,7 +395,7 @@ namespace Northwoods.Go.Models
             if (EqualityComparer<TNodeKey>.Default.Equals(val, oldkey))
             {
                 var propname = _NodeParentKeyProperty;
-                ModelHelper.SafePropertySet((object)d, propname, newkey);
+                ModelHelper.SafePropertySet(d, propname, newkey);
                 RaiseModelChangedEvent(ModelChangeType.NodeParentKey, ChangeType.Property, propname, d, oldkey, newkey);
                 if (propname != null) UpdateTargetBindings(d, propname);
             }

@@ -307,11 +307,10 @@ namespace Northwoods.Go.Models
                     }
                     if (IsEnabled && t != null)
                     {
-                        var transaction = t;
-                        if (!transaction.IsComplete)
+                        if (!t.IsComplete)
                         {  // ignore doCompletedAction
-                            transaction.IsComplete = true;
-                            transaction.Name = tname;
+                            t.IsComplete = true;
+                            t.Name = tname;
                         }
                         var his = _History;
                         // First, remove "redo" transactions
@@ -350,13 +349,12 @@ namespace Northwoods.Go.Models
                         }
                         if (max != 0)
                         {  // don't do a step if history size is zero
-                            if (his.Count == 0 || his[his.Count - 1] != transaction)
+                            if (his.Count == 0 || his[his.Count - 1] != t)
                             {  // don't add the same transaction a second time in a row
-                                his.Add(transaction);
+                                his.Add(t);
                                 HistoryIndex++;
                             }
                         }
-                        t = transaction;
                     }
                     if (!IsInternalTransaction) _RaiseChanged("CommittedTransaction", tname, t);
                 }
