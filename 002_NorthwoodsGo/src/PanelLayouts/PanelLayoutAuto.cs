@@ -64,10 +64,8 @@ namespace Northwoods.Go.PanelLayouts {
             mainelt.Measure(width, height, minw, minh);
             var ab = mainelt.MeasuredBounds;
             var strokeW = 0.0;
-            Shape mainShape = null;
-            var mainShapeAsShape = mainelt as Shape;
-            if (mainShapeAsShape != null) {
-                mainShape = mainShapeAsShape;
+            var mainShape = mainelt as Shape;
+            if (mainShape != null) {
                 strokeW = mainShape.StrokeWidth * mainShape.Scale;
             }
             var w = System.Math.Max(ab.Width + marginW, 0);

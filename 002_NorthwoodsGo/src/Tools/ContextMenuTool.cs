@@ -529,8 +529,6 @@ public class ContextMenuTool : Tool
   /// </remarks>
   public virtual void ShowDefaultContextMenu()
   {
-    _ = Diagram;
-
     // The button list is built once per tool instance, unlike the static default touch menu.
     _DefaultButtons ??= InitializeDefaultButtons();
   }

@@ -202,9 +202,9 @@ public class RelinkingTool : LinkingBaseTool
         var pt = diagram.FirstInput.DocumentPoint;
         // The "RelinkFrom" handle is checked first, so where both handles overlap on a very short
         // link, the from end is the one dragged.
-        var ad = FindToolHandleAt(pt, "RelinkFrom");
-        ad ??= FindToolHandleAt(pt, "RelinkTo");
-        return ad != null;
+        var handle = FindToolHandleAt(pt, "RelinkFrom");
+        handle ??= FindToolHandleAt(pt, "RelinkTo");
+        return handle != null;
     }
 
     public override void DoActivate()
