@@ -89,13 +89,13 @@ namespace Northwoods.Go {
 
         switch (type) {
         case "pdf":
-          this.GeneratePdf(path, (int)w, (int)h, pad, _Scale, _Position, parts, bg, showTemporary, (bool)showGrid);
+          this.GeneratePdf(path, (int)w, (int)h, pad, _Scale, _Position, parts, bg, showTemporary, showGrid);
           return null;
         case "svg":
-          this.GenerateSvg(path, (int)w, (int)h, pad, _Scale, _Position, parts, bg, showTemporary, (bool)showGrid);
+          this.GenerateSvg(path, (int)w, (int)h, pad, _Scale, _Position, parts, bg, showTemporary, showGrid);
           return null;
         default:
-          return this.GenerateBase64String((int)w, (int)h, pad, _Scale, _Position, parts, bg, showTemporary, (bool)showGrid);
+          return this.GenerateBase64String((int)w, (int)h, pad, _Scale, _Position, parts, bg, showTemporary, showGrid);
         }
       }
 
@@ -282,13 +282,13 @@ namespace Northwoods.Go {
 
       switch (type) {
       case "pdf":
-        this.GeneratePdf(path, (int)width, (int)height, pad, (double)scale, position, parts, bg, showTemporary, (bool)showGrid);
+        this.GeneratePdf(path, (int)width, (int)height, pad, (double)scale, position, parts, bg, showTemporary, showGrid);
         return null;
       case "svg":
-        this.GenerateSvg(path, (int)width, (int)height, pad, (double)scale, position, parts, bg, showTemporary, (bool)showGrid);
+        this.GenerateSvg(path, (int)width, (int)height, pad, (double)scale, position, parts, bg, showTemporary, showGrid);
         return null;
       default:
-        return this.GenerateBase64String((int)width, (int)height, pad, (double)scale, position, parts, bg, showTemporary, (bool)showGrid);
+        return this.GenerateBase64String((int)width, (int)height, pad, (double)scale, position, parts, bg, showTemporary, showGrid);
       }
     }
 

@@ -212,7 +212,7 @@ public partial class Diagram : IDiagram, Tools.IHasContextMenu, Tools.IHasToolTi
             return;
 
         AutoScale s;
-        double w;
+        double newScale;
 
         // On the initial pass a real InitialPosition wins outright. It returns before any auto
         // scale or content alignment is applied.
@@ -250,13 +250,13 @@ public partial class Diagram : IDiagram, Tools.IHasContextMenu, Tools.IHasToolTi
         {
             s = _InitialAutoScale;
         }
-        w = (s != AutoScale.None) ? _ComputeScaleForStretch(s) : Scale;
+        newScale = (s != AutoScale.None) ? _ComputeScaleForStretch(s) : Scale;
         double oldposx = _Position.X;
         double oldposy = _Position.Y;
         // This is the view size in document units at the new scale. For example, an 800-pixel
         // canvas at scale 2 is 400 wide.
-        double newpotw = _CanvasWidth / w;
-        double newpoth = _CanvasHeight / w;
+        double newpotw = _CanvasWidth / newScale;
+        double newpoth = _CanvasHeight / newScale;
 
         // determine how the content is aligned
         Spot spot = _ContentAlignment;
@@ -281,7 +281,7 @@ public partial class Diagram : IDiagram, Tools.IHasContextMenu, Tools.IHasToolTi
                  spot, initial);
 
         double oldScale = Scale;
-        Scale = w;  // this may raise ScaleChanged event, and others that bother the result of ActualBounds
+        Scale = newScale;  // this may raise ScaleChanged event, and others that bother the result of ActualBounds
 
         // This must be cleared before the scroll calls, because UpdateScrollbars does nothing
         // while _IsAligning is true. Passing align=false keeps UpdateScrollbars from calling back
@@ -290,11 +290,11 @@ public partial class Diagram : IDiagram, Tools.IHasContextMenu, Tools.IHasToolTi
         InvalidateScroll();
         UpdateScrollbars(true, false);
         // Raise external event only if there was a change
-        Rect oldViewb = ViewportBounds;
-        Rect newViewb = new Rect(oldposx, oldposy, newpotw, newpoth);
-        if (!oldViewb.EqualsApprox(newViewb))
+        Rect newViewb = ViewportBounds;
+        Rect oldViewb = new Rect(oldposx, oldposy, newpotw, newpoth);
+        if (!newViewb.EqualsApprox(oldViewb))
         {
-            OnViewportBoundsChanged(newViewb, oldViewb, oldScale, false);
+            OnViewportBoundsChanged(oldViewb, newViewb, oldScale, false);
         }
     }
 
@@ -629,10 +629,9 @@ public partial class Diagram : IDiagram, Tools.IHasContextMenu, Tools.IHasToolTi
         }
         else
         {
-            var go = FindElementAtNoTemp(p, (x) => { return x.Part; });
-            if (go != null)
+            var part = FindElementAtNoTemp(p, (x) => { return x.Part; });
+            if (part != null)
             {
-                Part part = go;
                 return part;
             }
         }

@@ -963,8 +963,7 @@ namespace Northwoods.Go
     public string MakeImageData(ImageDataProperties properties = null)
     {
       if(properties == null) properties = new ImageDataProperties();
-      var result = DrawData(properties, "string", null);
-      return (string)result;
+      return DrawData(properties, "string", null);
     }
 
     [Undocumented]
