@@ -505,18 +505,16 @@ namespace Northwoods.Go
             var oldheight = this._CanvasHeight;
             var vp = this.ViewportBounds;
             var oldvp = vp;
-            var view = this.ViewportBounds;
-            if (!view.IsReal()) return true;
-            var foldvp = oldvp;
-            var incsz = false;
+            if (!vp.IsReal()) return true;
+            var canvasSizeChanged = false;
             var horzv = this._HasVScroll ? this._ScrollBarBreadth : 0;
             var vertv = this._HasHScroll ? this._ScrollBarBreadth : 0;
-            var schg = GetScrollInfo();
-            var scw = schg.Width;
-            var sch = schg.Height;
-            var scw2 = schg.ClientWidth;
-            var sch2 = schg.ClientHeight;
-            var scl = schg.Left;
+            var scrollInfo = GetScrollInfo();
+            var scw = scrollInfo.Width;
+            var sch = scrollInfo.Height;
+            var scw2 = scrollInfo.ClientWidth;
+            var sch2 = scrollInfo.ClientHeight;
+            var scl = scrollInfo.Left;
 
             // The client size includes any visible scrollbar, but _CanvasWidth and _CanvasHeight
             // do not. That is why the breadth is added back before comparing. A non-finite client
@@ -534,11 +532,11 @@ namespace Northwoods.Go
                 this._CanvasWidth = w;
                 this._CanvasHeight = h;
                 this._InvalidCanvasSize = true;
-                incsz = true;
+                canvasSizeChanged = true;
                 SetViewportBounds();
                 vp = this.ViewportBounds;
             }
-            if (!incsz && !this._HasVScroll && !this._HasHScroll && !this._HasHorizontalScrollbar && !this._HasVerticalScrollbar)
+            if (!canvasSizeChanged && !this._HasVScroll && !this._HasHScroll && !this._HasHorizontalScrollbar && !this._HasVerticalScrollbar)
             {
                 return true;
             }
@@ -589,19 +587,18 @@ namespace Northwoods.Go
             var newHMax = (double)1;
             var newVMax = (double)1;
             var oldScale = Scale;
-            var oldXScale = oldScale;
-            var hhh = width > w / oldScale;
-            var vvv = height > h / oldScale;
-            if (this.ScrollMode == ScrollMode.Document && (hhh || vvv))
+            var overflowsH = width > w / oldScale;
+            var overflowsV = height > h / oldScale;
+            if (this.ScrollMode == ScrollMode.Document && (overflowsH || overflowsV))
             {
-                if (hhh && HasHorizontalScrollbar && AllowHorizontalScroll)
+                if (overflowsH && HasHorizontalScrollbar && AllowHorizontalScroll)
                 {
                     newHMax = 1;
                     if (docLeft + 1 < vpLeft) newHMax = Math.Max(((vpLeft - docLeft) * oldScale) + this._CanvasWidth, newHMax);
                     if (docRight > vpRight + 1) newHMax = Math.Max(((docRight - vpRight) * oldScale) + this._CanvasWidth, newHMax);
                     if (vw + horzv + 1 < width) newHMax = Math.Max(((width - vw) * oldScale) + this._CanvasWidth, newHMax);
                 }
-                if (vvv && HasVerticalScrollbar && AllowVerticalScroll)
+                if (overflowsV && HasVerticalScrollbar && AllowVerticalScroll)
                 {
                     newVMax = 1;
                     if (docTop + 1 < vpTop) newVMax = Math.Max(((vpTop - docTop) * oldScale) + this._CanvasHeight, newVMax);
@@ -609,34 +606,34 @@ namespace Northwoods.Go
                     if (vh + vertv + 1 < height) newVMax = Math.Max(((height - vh) * oldScale) + this._CanvasHeight, newVMax);
                 }
             }
-            var xchgd = newHMax != 1;
-            var ychgd = newVMax != 1;
+            var needsHScroll = newHMax != 1;
+            var needsVScroll = newVMax != 1;
             // When exactly one scrollbar appears, it takes room from the other axis. The other
             // axis is then checked again with the viewport shrunk by the bar breadth.
-            if (!(xchgd & ychgd) && (xchgd || ychgd))
+            if (!(needsHScroll & needsVScroll) && (needsHScroll || needsVScroll))
             {
-                hhh = width >= vw + horzv;
-                vvv = height >= vh + vertv;
-                if (ychgd) vpRight -= this._ScrollBarBreadth;
-                if (xchgd) vpBottom -= this._ScrollBarBreadth;
+                overflowsH = width >= vw + horzv;
+                overflowsV = height >= vh + vertv;
+                if (needsVScroll) vpRight -= this._ScrollBarBreadth;
+                if (needsHScroll) vpBottom -= this._ScrollBarBreadth;
 
-                if (hhh && HasHorizontalScrollbar && AllowHorizontalScroll)
+                if (overflowsH && HasHorizontalScrollbar && AllowHorizontalScroll)
                 {
                     newHMax = 1;
                     if (docLeft + 1 < vpLeft) newHMax = Math.Max(((vpLeft - docLeft) * oldScale) + this._CanvasWidth, newHMax);
                     if (docRight > vpRight + 1) newHMax = Math.Max(((docRight - vpRight) * oldScale) + this._CanvasWidth, newHMax);
                     if (vw + 1 < width) newHMax = Math.Max(((width - vw) * oldScale) + this._CanvasWidth, newHMax);
                 }
-                xchgd = newHMax != 1;
+                needsHScroll = newHMax != 1;
 
                 // If the horizontal bar appears or disappears, the vertical extent is measured
                 // against the canvas height it will have afterwards.
                 var subh = this._CanvasHeight;
-                if (xchgd != this._HasHScroll)
+                if (needsHScroll != this._HasHScroll)
                 {
-                    subh = xchgd ? this._CanvasHeight - _ScrollBarBreadth : this._CanvasHeight + _ScrollBarBreadth;
+                    subh = needsHScroll ? this._CanvasHeight - _ScrollBarBreadth : this._CanvasHeight + _ScrollBarBreadth;
                 }
-                if (vvv && HasVerticalScrollbar && AllowVerticalScroll)
+                if (overflowsV && HasVerticalScrollbar && AllowVerticalScroll)
                 {
                     newVMax = 1;
                     if (docTop + 1 < vpTop) newVMax = Math.Max(((vpTop - docTop) * oldScale) + subh, newVMax);
@@ -644,11 +641,11 @@ namespace Northwoods.Go
                     if (vh + 1 < height) newVMax = Math.Max(((height - vh) * oldScale) + subh, newVMax);
 
                 }
-                ychgd = newVMax != 1;
+                needsVScroll = newVMax != 1;
             }
             // While a scrollbar is being dragged and neither bar appears or disappears, the scroll
             // info is left untouched. Only a size change forces a repaint.
-            if (this._ScrollBarMoving && xchgd == this._HasHScroll && ychgd == this._HasVScroll)
+            if (this._ScrollBarMoving && needsHScroll == this._HasHScroll && needsVScroll == this._HasVScroll)
             {
                 if (oldwidth != this._CanvasWidth || oldheight != this._CanvasHeight)
                 {
@@ -656,12 +653,10 @@ namespace Northwoods.Go
                 }
                 return false;
             }
-            double newx1;
-            double newy1;
             double xLeftOffset = double.NaN;
             // Toggling one bar gives or takes its breadth from the canvas on the other axis. The
             // result never goes below 1.
-            if (xchgd != this._HasHScroll)
+            if (needsHScroll != this._HasHScroll)
             {
                 if (newHMax == 1)
                 {
@@ -671,11 +666,10 @@ namespace Northwoods.Go
                 {
                     this._CanvasHeight = Math.Max(this._CanvasHeight - this._ScrollBarBreadth, 1);
                 }
-                incsz = true;
+                canvasSizeChanged = true;
             }
-            this._HasHScroll = xchgd;
-            newx1 = newHMax;
-            if (ychgd != this._HasVScroll)
+            this._HasHScroll = needsHScroll;
+            if (needsVScroll != this._HasVScroll)
             {
                 if (newVMax == 1)
                 {
@@ -685,12 +679,12 @@ namespace Northwoods.Go
                 {
                     this._CanvasWidth = Math.Max(this._CanvasWidth - this._ScrollBarBreadth, 1);
                 }
-                incsz = true;
+                canvasSizeChanged = true;
                 // In right-to-left mode, the vertical bar sits on the left. Toggling it shifts
                 // Position by the breadth in document units, which is breadth / Scale.
                 if (this._IsRTL)
                 {
-                    if (ychgd)
+                    if (needsVScroll)
                     {
                         xLeftOffset = this._ScrollBarBreadth;
                         Position = new Point(this._Position.X + (this._ScrollBarBreadth / Scale), this._Position.Y);
@@ -702,13 +696,12 @@ namespace Northwoods.Go
                     }
                 }
             }
-            if (incsz)
+            if (canvasSizeChanged)
             {
                 SetViewportBounds();
             }
-            this._HasVScroll = ychgd;
-            newy1 = newVMax;
-            if (incsz)
+            this._HasVScroll = needsVScroll;
+            if (canvasSizeChanged)
             {
                 this._InvalidCanvasSize = true;
             }
@@ -774,14 +767,14 @@ namespace Northwoods.Go
                 Height = yh + (this._HasHScroll ? this._ScrollBarBreadth : 0),
                 Left = Math.Max(newLeft, 0),
                 Top = Math.Max(newTop, 0),
-                ClientWidth = newx1,
-                ClientHeight = newy1,
+                ClientWidth = newHMax,
+                ClientHeight = newVMax,
                 CanvasLeft = xLeftOffset
             });
 
             if (oldwidth != xw || oldheight != yh || this.AnimationManager._PendingAnimation)
             {
-                OnViewportBoundsChanged(foldvp, ViewportBounds, oldXScale, incsz);
+                OnViewportBoundsChanged(oldvp, ViewportBounds, oldScale, canvasSizeChanged);
                 return false;
             }
             return true;
