@@ -1152,8 +1152,7 @@ namespace Northwoods.Go.Models
           RaiseModelChangedEvent(ModelChangeType.NodeKey, ChangeType.Property, prop, nodedata, oldkey, key);
           if (prop != null)
           {
-            var propname = prop;
-            UpdateTargetBindings(nodedata, propname);
+            UpdateTargetBindings(nodedata, prop);
           }
 
           ReplaceAllKeyReferences(oldkey!, key);
@@ -1895,13 +1894,12 @@ namespace Northwoods.Go.Models
     /// </summary>
     private protected bool CheckDataReference(object data, string prop, object? val)
     {
-      var typ = val!.GetType();
-      string tin = typ.Name;
-      if (tin == "GraphObject" || tin == "Diagram" || tin == "Layer" ||
-          tin == "RowDefinition" || tin == "ColumnDefinition" ||
-          tin == "AnimationManager" || tin == "Tool" ||
-          tin == "CommandHandler" || tin == "Layout" ||
-          tin == "InputEvent" || tin == "DiagramEvent")
+      string typeName = val!.GetType().Name;
+      if (typeName == "GraphObject" || typeName == "Diagram" || typeName == "Layer" ||
+          typeName == "RowDefinition" || typeName == "ColumnDefinition" ||
+          typeName == "AnimationManager" || typeName == "Tool" ||
+          typeName == "CommandHandler" || typeName == "Layout" ||
+          typeName == "InputEvent" || typeName == "DiagramEvent")
       {
         if (prop[0] != '_')
         {

@@ -430,8 +430,8 @@ namespace Northwoods.Go.PanelLayouts {
                     if (grad.GraduatedSkip != null) {
                         var textblock = grad as TextBlock;
                         if (textblock == null || (grad.GraduatedSkip(val, textblock))) {
-                            var shapetemp = grad as Shape;
-                            if (shapetemp == null || (grad.GraduatedSkip(val, shapetemp))) {
+                            var shape = grad as Shape;
+                            if (shape == null || (grad.GraduatedSkip(val, shape))) {
                                 continue;
                             }
                         }
@@ -600,8 +600,7 @@ namespace Northwoods.Go.PanelLayouts {
             // sign of val, hence the two-sided check.
             var num = ints.Count;
             for (var i = 0; i < num; i++) {
-                var int2 = ints[i];
-                var tick = int2 * panel.GraduatedTickUnit;
+                var tick = ints[i] * panel.GraduatedTickUnit;
                 var mod = val % tick;
                 var tol = panel.GraduatedTickUnit * 0.000001;
                 if (mod < tol && mod > -tol) {  // dealing with floating-point roundoff
