@@ -794,7 +794,6 @@ namespace Northwoods.Go
             this._IsDrawingForeign = true;
             var oldScale = this._Scale;
             this._Scale = scale;
-            var dia = this;
             var layers = this._Layers;
             var l = this._Layers.Count;
             try
@@ -807,7 +806,7 @@ namespace Northwoods.Go
                 _UpdateBackgroundGrid(inflated);
 
                 ValidateParts();
-                SetInView(layers, l, dia, bounds);
+                SetInView(layers, l, this, bounds);
                 ctx.BeginDraw();
                 ctx.SetTransform(1, 0, 0, 1, 0, 0);
                 ctx.ClearRect(0, 0, size.Width, size.Height);
@@ -854,7 +853,7 @@ namespace Northwoods.Go
                     }
                     for (int i = 0; i < l; i++)
                     {
-                        layers[i].DrawOnly(ctx, dia, hash, showTemporary);
+                        layers[i].DrawOnly(ctx, this, hash, showTemporary);
                     }
                 }
                 else
@@ -866,12 +865,12 @@ namespace Northwoods.Go
                         {
                             if (showGrid)
                             {
-                                layer.Draw(ctx, dia, true);
+                                layer.Draw(ctx, this, true);
                             }
                         }
                         else
                         {
-                            layer.Draw(ctx, dia, showTemporary);
+                            layer.Draw(ctx, this, showTemporary);
                         }
                     }
                 }
@@ -886,7 +885,7 @@ namespace Northwoods.Go
                     this._Ctx.ClearContextCache(true);
                 }
                 InvalidateViewportElements();
-                SetInView(layers, l, dia, dia.ViewportBounds);
+                SetInView(layers, l, this, this.ViewportBounds);
                 _InvalidateBackgroundGrid();
             }
         }
@@ -934,10 +933,9 @@ namespace Northwoods.Go
         internal void InternalAdd(Part part)
         {
             PartManager.InternalAdd(part);
-            var dia = this;
             part.WalkPanels((p) =>
             {
-                dia.RememberPictures(p);
+                this.RememberPictures(p);
             });
             // A part with a placeholder is measured again.
             if (part.HasPlaceholder())
@@ -948,7 +946,7 @@ namespace Northwoods.Go
             {
                 part.WalkPanels(p =>
                 {
-                    dia.PartManager.RememberItemListPanel(p, null);
+                    this.PartManager.RememberItemListPanel(p, null);
                 });
             }
             // Bindings to the model's shared data were skipped while the part was in no diagram.
@@ -989,14 +987,13 @@ namespace Northwoods.Go
             // Adornments are cleared first.
             part.ClearAdornments();
             PartManager.InternalRemove(part);
-            var dia = this;
             // The pictures remembered when the part was added are forgotten.
-            part.WalkPanels(p => dia.ForgetPictures(p));
+            part.WalkPanels(p => this.ForgetPictures(p));
             if (part.Data != null)
             {
                 part.WalkPanels(p =>
                 {
-                    dia.PartManager.ForgetItemListPanel(p, dia);
+                    this.PartManager.ForgetItemListPanel(p, this);
                 });
             }
             // The part is dropped from the pending invalid set so a later validation does not

@@ -21,21 +21,20 @@ public partial class Diagram : IDiagram, IHasContextMenu, IHasToolTip {
       if (change == ChangeType.StateChange && propname.Length > 0 && propname[0] == 'S')
       {
         if (propname == "StartingFirstTransaction") {
-          Diagram diagram = this;
           var ctl = this.ToolManager;
           // Every tool in all three tool lists is pointed back at this diagram when the first
           // transaction starts.
           foreach (var currenttool in ctl.MouseDownTools)
           {
-            currenttool.Diagram = diagram;
+            currenttool.Diagram = this;
           }
           foreach (var currenttool in ctl.MouseMoveTools)
           {
-            currenttool.Diagram = diagram;
+            currenttool.Diagram = this;
           }
           foreach (var currenttool in ctl.MouseUpTools)
           {
-            currenttool.Diagram = diagram;
+            currenttool.Diagram = this;
           }
           // Skipped once the initial layout is done or while an update is running. Otherwise the
           // first transaction forces non-realtime layouts, and queues an update if the first
@@ -139,12 +138,11 @@ public partial class Diagram : IDiagram, IHasContextMenu, IHasToolTip {
           if (!this._MouseOverQueued && finishedTransaction && this.LastInput.TargetDiagram != null)
           {
             this._MouseOverQueued = true;
-            var diag = this;
             Util.SetTimeout(() =>
             {
-              diag.CurrentTool.StandardMouseOver();
-              diag._MouseOverQueued = false;
-            }, 10, diag);
+              this.CurrentTool.StandardMouseOver();
+              this._MouseOverQueued = false;
+            }, 10, this);
           }
         }
       }
@@ -956,11 +954,11 @@ public partial class Diagram : IDiagram, IHasContextMenu, IHasToolTip {
       }
       set
       {
-        var oldee = this._AutoScale;
-        if (oldee != value)
+        var old = this._AutoScale;
+        if (old != value)
         {
           this._AutoScale = value;
-          this.RaiseChanged("AutoScale", oldee, value, null, null);
+          this.RaiseChanged("AutoScale", old, value, null, null);
           // Switching to None does not realign and leaves the current Scale as it is.
           if (value != Go.AutoScale.None)
           {
@@ -981,11 +979,11 @@ public partial class Diagram : IDiagram, IHasContextMenu, IHasToolTip {
       }
       set
       {
-        var oldee = this._InitialAutoScale;
-        if (oldee != value)
+        var old = this._InitialAutoScale;
+        if (old != value)
         {
           this._InitialAutoScale = value;
-          this.RaiseChanged("InitialAutoScale", oldee, value, null, null);
+          this.RaiseChanged("InitialAutoScale", old, value, null, null);
         }
       }
     }
@@ -1590,11 +1588,11 @@ public partial class Diagram : IDiagram, IHasContextMenu, IHasToolTip {
       }
       set
       {
-        var ies = this._IsTreePathToChildren;
-        if (ies != value)
+        var old = this._IsTreePathToChildren;
+        if (old != value)
         {
           this._IsTreePathToChildren = value;
-          this.RaiseChanged("IsTreePathToChildren", ies, value, null, null);
+          this.RaiseChanged("IsTreePathToChildren", old, value, null, null);
           // Reversing the parent direction changes which nodes are tree leaves, so every node
           // recomputes its leaf state, except during undo/redo.
           if (!this.UndoManager.IsUndoingRedoing)

@@ -757,31 +757,30 @@ namespace Northwoods.Go
       // Only one auto-scroll timer exists at a time.
       if(_AutoScrollTimer != null) return;
 
-      var diagram = this;
       _AutoScrollTimer = new DispatcherTimer();
       _AutoScrollTimer.Tick += (s, e) =>
       {
-        if(diagram._AutoScrollTimer != null && diagram._AutoScrollTimer.IsEnabled)
+        if(this._AutoScrollTimer != null && this._AutoScrollTimer.IsEnabled)
         { 
           // Each tick is one-shot. It stops the timer and restarts it only if the position
           // actually moved, so auto-scrolling ends by itself once ComputeAutoScrollPosition stops
           // moving.
-          diagram.StopAutoScroll();
-          if (diagram.LastInput.Event == null) { return;  }
-          var newpos = diagram.ComputeAutoScrollPosition(diagram._AutoScrollPoint);
-          if (!newpos.EqualsApprox(diagram.Position)) {
-            diagram.Position = newpos;
+          this.StopAutoScroll();
+          if (this.LastInput.Event == null) { return;  }
+          var newpos = this.ComputeAutoScrollPosition(this._AutoScrollPoint);
+          if (!newpos.EqualsApprox(this.Position)) {
+            this.Position = newpos;
             // The mouse stays put in view coordinates, so its document point moves with the
             // scroll. Replaying the move keeps drag tools following.
-            diagram.LastInput.DocumentPoint = diagram.TransformViewToDoc(diagram._AutoScrollPoint);
-            diagram.DoMouseMove();
-            diagram._InvalidDocBounds = true;
+            this.LastInput.DocumentPoint = this.TransformViewToDoc(this._AutoScrollPoint);
+            this.DoMouseMove();
+            this._InvalidDocBounds = true;
             // The document bounds grow to cover what the drag has reached, so scrolling can
             // continue past the old edge.
-            diagram.DocumentBounds = diagram.DocumentBounds.Union(diagram.ComputeBounds());
-            diagram._InvalidDraw = true;
-            diagram.Immediate();
-            diagram.StartAutoScroll();
+            this.DocumentBounds = this.DocumentBounds.Union(this.ComputeBounds());
+            this._InvalidDraw = true;
+            this.Immediate();
+            this.StartAutoScroll();
           }
         }
       };
