@@ -164,8 +164,8 @@ namespace Northwoods.Go {
             scale = newscale;
         }
       }
-      var wid = pad.Left + pad.Right;
-      var hei = pad.Top + pad.Bottom;
+      var padWidth = pad.Left + pad.Right;
+      var padHeight = pad.Top + pad.Bottom;
 
       // constrain scale and size
       double sizeW = 0;
@@ -176,8 +176,8 @@ namespace Northwoods.Go {
         sizeH = sz.Height;
         // A given size includes the padding, so the padding is removed to get the drawing area,
         // clamped at 0. For example, size 200x100 with padding 5 on every side leaves 190x90.
-        if (Util.IsFinite(sizeW)) sizeW = Math.Max(0, sizeW - wid);
-        if (Util.IsFinite(sizeH)) sizeH = Math.Max(0, sizeH - hei);
+        if (Util.IsFinite(sizeW)) sizeW = Math.Max(0, sizeW - padWidth);
+        if (Util.IsFinite(sizeH)) sizeH = Math.Max(0, sizeH - padHeight);
       }
       double width;
       double height;
@@ -228,7 +228,7 @@ namespace Northwoods.Go {
         if (double.IsNaN(sc) && maxsz != null) {
           var mx = (Size)maxsz;
           if (mx.IsReal()) {
-            scale = Math.Min((mx.Width-wid)/b.Width, (mx.Height-hei)/b.Height);
+            scale = Math.Min((mx.Width-padWidth)/b.Width, (mx.Height-padHeight)/b.Height);
             if (scale > newscale) {
               scale = newscale;
               width  = b.Width;
@@ -251,8 +251,8 @@ namespace Northwoods.Go {
         height = b.Height;
       }
       // The padding that was removed or left out above is added back to get the final image size.
-      width  += wid;
-      height += hei;
+      width  += padWidth;
+      height += padHeight;
 
       // constrain computed result to given max size dimensions
       if (maxsz != null) {
@@ -826,22 +826,22 @@ namespace Northwoods.Go {
       Link lnk = new Link();
       // The first shape, marked IsPanelMain, is the link path. The second draws the "Standard"
       // arrowhead at the "to" end.
-      Shape lktrgt = new Shape(){ IsPanelMain = true };
-      lnk.Add(lktrgt);
-      Shape lkprop = new Shape()
+      Shape linkPath = new Shape(){ IsPanelMain = true };
+      lnk.Add(linkPath);
+      Shape linkArrowhead = new Shape()
       {
         ToArrow = "Standard",
         Fill = "black",
         Stroke = null,
         StrokeWidth = 0
       };
-      lnk.Add(lkprop);
+      lnk.Add(linkArrowhead);
       this._DefaultLinkTemplate = lnk;
       this._LinkTemplateMap[""] = lnk;
 
       Link comlnk = new Link() { };
-      Shape comlnktrgt = new Shape() { IsPanelMain = true, Stroke = "brown" };
-      comlnk.Add(comlnktrgt);
+      Shape commentLinkPath = new Shape() { IsPanelMain = true, Stroke = "brown" };
+      comlnk.Add(commentLinkPath);
       this._LinkTemplateMap["Comment"] = comlnk;
 
       Adornment nodeAdnmt = new Adornment(PanelLayoutAuto.Instance);

@@ -1469,11 +1469,11 @@ public partial class Diagram : IDiagram, Tools.IHasContextMenu, Tools.IHasToolTi
         // in _InvalidParts for a later call. The trace is written whenever a 23rd pass runs.
         for (int iter = 0; iter < 23; iter++)
         {
-            HashSet<Part> tmp = _InvalidParts;
+            HashSet<Part> toValidate = _InvalidParts;
             if (_InvalidParts.Count == 0)
                 break;
             _InvalidParts = new HashSet<Part>();
-            Validate(tmp, _InvalidParts);
+            Validate(toValidate, _InvalidParts);
             if (iter == 22) Trace.Debug("failure to validate parts");
         }
 

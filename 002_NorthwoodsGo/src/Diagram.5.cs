@@ -64,8 +64,7 @@ public partial class Diagram : IDiagram, IHasContextMenu, IHasToolTip
     // group and get no snapping, limits or CanMove check of their own.
     foreach (DraggingNodeInfoPair pair in groupedmoves)
     {
-      var info = pair.Info.Point;
-      pair.Node.Location = info.Add(pair.GroupInfo.Shifted);
+      pair.Node.Location = pair.Info.Point.Add(pair.GroupInfo.Shifted);
     }
 
     // Links come last because their new points are derived from the node locations set above. The

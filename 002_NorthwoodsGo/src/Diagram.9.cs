@@ -379,12 +379,12 @@ namespace Northwoods.Go
                     if (value == null)
                     {
                         // explicitly reset the Overview since there's no diagram to observe
-                        var canvasobj = _Canvas;
-                        var canvas = _Ctx;
-                        if (canvasobj != null && canvas != null)
+                        var canvas = _Canvas;
+                        var ctx = _Ctx;
+                        if (canvas != null && ctx != null)
                         {
-                            canvas.SetTransform(1, 0, 0, 1, 0, 0);
-                            canvas.ClearRect(0, 0, _CanvasWidth, _CanvasHeight);
+                            ctx.SetTransform(1, 0, 0, 1, 0, 0);
+                            ctx.ClearRect(0, 0, _CanvasWidth, _CanvasHeight);
                         }
                     }
                     else
