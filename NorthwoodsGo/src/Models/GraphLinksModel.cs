@@ -178,7 +178,7 @@ namespace Northwoods.Go.Models
       var remdata = new HashSet<TLinkData>();
 
       // This map leads from an object nested inside data to the data objects that contain it.
-      var demap = _NestedDataPartDataMap;
+      var map = _NestedDataPartDataMap;
 
       foreach (var e in txn.Changes)
       {
@@ -200,9 +200,9 @@ namespace Northwoods.Go.Models
           else if (e.Object != null)
           {
             // see if e.Object is boxed in a containing data or shared data, or part of a data inside a link data
-            if (demap != null && demap.TryGetValue(e.Object, out var ninner))
+            if (map != null && map.TryGetValue(e.Object, out var containers))
             { // found some data wrapping this modified object
-              foreach (var inner in ninner)
+              foreach (var inner in containers)
               {
                 if (model.ContainsLinkData(inner as TLinkData)) allchanged.Add((TLinkData)inner!);
               }

@@ -219,8 +219,8 @@ namespace Northwoods.Go.Models
       insertednodekeys.Clear();
       foreach (var nd in inserteddata)
       {
-        var lkey = model.GetKeyForNodeData(nd);
-        insertednodekeys.Add(lkey);
+        var nkey = model.GetKeyForNodeData(nd);
+        insertednodekeys.Add(nkey);
         // A forward insert also sends the full new data as modified data, so a receiver can build
         // the node from it. ReadIncrementalData adds that very object under the inserted key.
         if (!undo) modifieddata.Add(nd);
@@ -229,8 +229,8 @@ namespace Northwoods.Go.Models
       removednodekeys.Clear();
       foreach (var nd in removeddata)
       {
-        var lkey = model.GetKeyForNodeData(nd);
-        removednodekeys.Add(lkey);
+        var nkey = model.GetKeyForNodeData(nd);
+        removednodekeys.Add(nkey);
         // Undoing a removal puts the data back, so its full state is sent the same way.
         if (undo) modifieddata.Add(nd);
       }

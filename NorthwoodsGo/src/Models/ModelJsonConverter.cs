@@ -162,9 +162,9 @@ namespace Northwoods.Go.Models
       protected List<TData> ReadJsonArray<TData>(ref Utf8JsonReader reader, JsonSerializerOptions options, JsonConverter<TData>? converter) {
         reader.Read();
         if (reader.TokenType != JsonTokenType.StartArray) throw Trace.Error(new JsonException());
-        var builder = new List<TData>();
+        var list = new List<TData>();
         while (reader.Read()) {
-          if (reader.TokenType == JsonTokenType.EndArray) return builder;
+          if (reader.TokenType == JsonTokenType.EndArray) return list;
 
           TData v;
           if (converter != null) {
@@ -174,7 +174,7 @@ namespace Northwoods.Go.Models
             // The reader is already on the element's first token here.
             v = JsonSerializer.Deserialize<TData>(ref reader, options)!;
           }
-          builder.Add(v);
+          list.Add(v);
         }
         throw Trace.Error(new JsonException());
       }
