@@ -839,7 +839,6 @@ namespace Northwoods.Go
                 {
                     var hash = new HashSet<Part>();
                     var enumerator = parts.GetEnumerator();
-                    enumerator.Reset();
                     while (enumerator.MoveNext())
                     {
                         var part = enumerator.Current;

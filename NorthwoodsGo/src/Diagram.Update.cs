@@ -1134,9 +1134,9 @@ public partial class Diagram : IDiagram, Tools.IHasContextMenu, Tools.IHasToolTi
         _IsInitialLayoutCompleted = false;
         _SavedPosition = new Point(double.NaN, double.NaN);
         am.IsEnabled = ok;
-        // This blocks DoUpdate, and RequestUpdate calls made without alwaysQueueUpdate, until the
-        // timeout runs.
-        _IsUpdating = true;
+        // With a function, this blocks DoUpdate, and RequestUpdate calls made without
+        // alwaysQueueUpdate, until the timeout runs. Without one, nothing would clear it.
+        _IsUpdating = func != null;
         if (func != null)
         {
             Util.SetTimeout(() => {
