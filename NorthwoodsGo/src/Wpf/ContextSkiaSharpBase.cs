@@ -108,7 +108,9 @@ namespace Northwoods.Go.Wpf
 
                 _CurrentStroke.IsStroke = true;
                 _CurrentStroke.Color = PlatformConverters.StringToColor(value);
-                // A new solid stroke starts from the pen defaults (ResetCurrentPen), without dash or shadow.
+                // A new solid stroke starts from the pen defaults (ResetCurrentPen), without
+                // gradient, dash or shadow.
+                _CurrentStroke.Shader = null;
                 _CurrentStroke.PathEffect = null;
                 _CurrentStroke.ImageFilter = null;
                 ApplyGlobalAlpha(_CurrentStroke);
@@ -361,7 +363,9 @@ namespace Northwoods.Go.Wpf
             {
                 using (var pathBuilder = new SKPathBuilder())
                 {
-                    pathBuilder.AddRect(new(x, y + baselineY, x + (float)maxWidth!, float.NaN), SKPathDirection.Clockwise);
+                    // The text is laid along the baseline, and what goes past maxWidth is not drawn.
+                    pathBuilder.MoveTo(x, y + baselineY);
+                    pathBuilder.LineTo(x + (float)maxWidth!, y + baselineY);
                     using (var path = pathBuilder.Snapshot())
                     {
                         Canvas.DrawTextOnPath(text, path, 0, 0, align, _CurrentFont, paint);
@@ -404,6 +408,9 @@ namespace Northwoods.Go.Wpf
             // Only a sweep of exactly +360 is pulled just under a full turn. Larger sweeps or -360
             // pass through unchanged.
             if (sweep == 360f) sweep = 359.9999f;
+            // Skia sweeps clockwise for a positive sweep, so an anticlockwise arc goes the other
+            // way round. For example, from 0 to π/2 it sweeps -270.
+            if (anticlockwise && sweep > 0) sweep -= 360;
             // forceMoveTo is false, so the arc joins the previous point with a line.
             EditPath().ArcTo(new(
                         (float)(x - radius),
@@ -585,6 +592,8 @@ namespace Northwoods.Go.Wpf
             _CurrentStroke.StrokeCap = SKStrokeCap.Butt;
             _CurrentStroke.StrokeJoin = SKStrokeJoin.Miter;
             _CurrentStroke.StrokeMiter = 10;
+            // The stroke paint has no dash now, so the next EnableDash must set one.
+            _DashIntervals = null;
         }
 
         public void Restore()
@@ -623,11 +632,13 @@ namespace Northwoods.Go.Wpf
         private float _ShadowBlur;
 
         /// <summary>
-        /// Turns shadows off, which is the default.
+        /// Turns shadows off, which is the default, and clears the shadow from the current paints.
         /// </summary>
         public void ShadowsOff()
         {
             HasShadowsOn = false;
+            _CurrentFill.ImageFilter = null;
+            _CurrentStroke.ImageFilter = null;
         }
 
         /// <summary>
@@ -795,8 +806,8 @@ namespace Northwoods.Go.Wpf
             if (_CurrentFill != null && !_GradientArr.Contains(_CurrentFill))
                 _CurrentFill.Dispose();
             // The cached gradient paint becomes the current fill itself, not a copy. Shadow
-            // filters applied later land on that shared paint. The previous paint is disposed only
-            // if it is not a shared gradient. SetGradientStroke may have made that paint a stroke.
+            // filters applied later land on that shared paint until ShadowsOff. The previous paint
+            // is disposed only if it is not a shared gradient.
             _CurrentFill = _GradientArr[grad.UID];
             _CurrentFill.IsStroke = false;
         }
@@ -807,7 +818,8 @@ namespace Northwoods.Go.Wpf
             _StrokeStyle = grad.ToString();
             if (_CurrentStroke != null && !_GradientArr.Contains(_CurrentStroke))
                 _CurrentStroke.Dispose();
-            _CurrentStroke = _GradientArr[grad.UID];
+            // A copy, so that making it a stroke leaves the shared paint a fill.
+            _CurrentStroke = _GradientArr[grad.UID].Clone();
             _CurrentStroke.IsStroke = true;
             ResetCurrentPen();
         }
