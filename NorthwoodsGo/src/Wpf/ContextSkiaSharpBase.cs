@@ -809,7 +809,6 @@ namespace Northwoods.Go.Wpf
             // filters applied later land on that shared paint until ShadowsOff. The previous paint
             // is disposed only if it is not a shared gradient.
             _CurrentFill = _GradientArr[grad.UID];
-            _CurrentFill.IsStroke = false;
         }
 
         public void SetGradientStroke(GradientRef grad)
